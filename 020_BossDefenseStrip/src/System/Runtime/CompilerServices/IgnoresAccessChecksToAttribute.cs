@@ -1,0 +1,17 @@
+using System;
+using System.Runtime.CompilerServices;
+namespace System.Runtime.CompilerServices
+{
+    /// <summary>
+    /// The runtime recognises this attribute by name; one use per assembly.
+    /// </summary>
+    [AttributeUsage(AttributeTargets.Assembly, AllowMultiple = true)]
+    internal sealed class IgnoresAccessChecksToAttribute : Attribute
+    {
+        public IgnoresAccessChecksToAttribute(string assemblyName)
+        {
+            AssemblyName = assemblyName;
+        }
+        public string AssemblyName { get; }
+    }
+}
