@@ -40,6 +40,8 @@ namespace NoFalseSonGrowth
             Patch(harmony, AccessTools.Method(t, "OnEnable"), nameof(CostsPrefix), null);
             Patch(harmony, AccessTools.Method(t, "Start"), nameof(CostsPrefix), null);
             Patch(harmony, AccessTools.Method(t, "GetGrowthLaserBonusDuration"), null, nameof(ZeroFloatPostfix));
+            Patch(harmony, AccessTools.Method(t, "SetGrowthLevel"), nameof(SetLevelPrefix), null);
+            Patch(harmony, AccessTools.Method(t, "IsGrowthLevelDirty"), null, nameof(DirtyPostfix));
             Patch(harmony, AccessTools.Method(typeof(CharacterBody), "ComputeTamperedHeartBonus"), null, nameof(HeartPostfix));
         }
 

@@ -1,0 +1,33 @@
+// Stand-in for the game: the application's load event and the availability of a catalog.
+using System;
+
+namespace RoR2
+{
+    public class RoR2Application
+    {
+        // Raised once the game has loaded; the host raises it after the plug-ins start.
+        public static Action onLoad;
+    }
+
+    public struct ResourceAvailability
+    {
+        event Action onAvailable;
+
+        public bool available { get; private set; }
+
+        // Runs at once when already available, else when MakeAvailable is called.
+        public void CallWhenAvailable(Action callback)
+        {
+            if (available) callback();
+            else onAvailable += callback;
+        }
+
+        public void MakeAvailable()
+        {
+            if (available) return;
+            available = true;
+            onAvailable?.Invoke();
+            onAvailable = null;
+        }
+    }
+}

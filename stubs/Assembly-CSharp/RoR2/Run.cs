@@ -1,0 +1,22 @@
+// Stand-in for the game: the current run.
+using UnityEngine;
+
+namespace RoR2
+{
+    public enum DifficultyIndex { Invalid = -1, Easy, Normal, Hard, Eclipse1, Eclipse2, Eclipse3, Eclipse4, Eclipse5, Eclipse6, Eclipse7, Eclipse8, Count }
+
+    public class Run : MonoBehaviour
+    {
+        public static Run instance;
+
+        public int stageClearCount;
+        public DifficultyIndex selectedDifficulty = DifficultyIndex.Normal;
+
+        public void OnEnable() => instance = this;
+
+        public void OnDisable()
+        {
+            if (instance == this) instance = null;
+        }
+    }
+}

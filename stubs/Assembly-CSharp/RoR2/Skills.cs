@@ -1,0 +1,60 @@
+// Stand-in for the game: skill slots, skill families and their variants, and the user's loadouts.
+using System.Collections.Generic;
+using UnityEngine;
+using RoR2.Skills;
+
+namespace RoR2.Skills
+{
+    public class SkillDef : ScriptableObject
+    {
+        public string skillName;
+        public string skillNameToken;
+    }
+
+    public class SkillFamily : ScriptableObject
+    {
+        public struct Variant
+        {
+            public SkillDef skillDef;
+        }
+
+        public Variant[] variants = new Variant[0];
+        public uint defaultVariantIndex;
+    }
+}
+
+namespace RoR2
+{
+    public class GenericSkill : MonoBehaviour
+    {
+        public SkillFamily skillFamily;
+    }
+
+    // The chosen variant index of each skill family.
+    public class Loadout
+    {
+        public readonly Dictionary<SkillFamily, uint> variantChoices = new Dictionary<SkillFamily, uint>();
+
+        // A choice past the family's variants falls back to the family's default.
+        public void EnforceValidity()
+        {
+            foreach (SkillFamily family in new List<SkillFamily>(variantChoices.Keys))
+                if (variantChoices[family] >= family.variants.Length) variantChoices[family] = family.defaultVariantIndex;
+        }
+    }
+
+    public class UserProfile
+    {
+        public Loadout loadout = new Loadout();
+    }
+
+    public class SaveSystem
+    {
+        public readonly Dictionary<string, UserProfile> loadedUserProfiles = new Dictionary<string, UserProfile>();
+    }
+
+    public static class PlatformSystems
+    {
+        public static SaveSystem saveSystem;
+    }
+}

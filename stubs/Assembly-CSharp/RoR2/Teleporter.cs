@@ -1,0 +1,47 @@
+// Stand-in for the game: the teleporter, its charging zone and its boss group.
+using System.Collections.Generic;
+using UnityEngine;
+
+namespace RoR2
+{
+    public class HoldoutZoneController : MonoBehaviour
+    {
+        public delegate void CalcRadiusDelegate(ref float radius);
+
+        // Each frame, the zone's radius is baseRadius as the handlers of calcRadius leave it.
+        public event CalcRadiusDelegate calcRadius;
+
+        public float baseRadius;
+        public float currentRadius;
+        public TeamIndex chargingTeam = TeamIndex.Player;
+
+        public void OnEnable() { }
+
+        public void Update()
+        {
+            float radius = baseRadius;
+            calcRadius?.Invoke(ref radius);
+            currentRadius = radius;
+        }
+    }
+
+    public class TeleporterInteraction : MonoBehaviour
+    {
+        public bool isCharging;
+        public float chargeFraction;
+        public BossGroup bossGroup;
+        public bool monstersCleared;
+    }
+
+    public class BossGroup : MonoBehaviour
+    {
+        public CombatSquad combatSquad;
+    }
+
+    public class CombatSquad : MonoBehaviour
+    {
+        public readonly List<CharacterMaster> membersList = new List<CharacterMaster>();
+
+        public int memberCount => membersList.Count;
+    }
+}

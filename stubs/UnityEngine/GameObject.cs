@@ -1,0 +1,189 @@
+// Stand-in for Unity's engine: GameObject, its components, activation and the copy that Instantiate makes.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Reflection;
+
+namespace UnityEngine
+{
+    public sealed class GameObject : Object
+    {
+        internal readonly List<Component> components = new List<Component>();
+        bool active = true;
+        // An asset (a prefab or a loaded placeholder) is not in the scene: its scripts don't run.
+        internal bool isAsset;
+
+        public GameObject() : this("New Game Object") { }
+
+        public GameObject(string name)
+        {
+            this.name = name;
+            Attach(new Transform());
+            EngineLoop.objects.Add(this);
+        }
+
+        public Transform transform => (Transform)components[0];
+        public GameObject gameObject => this;
+        public bool activeSelf => active;
+        public bool activeInHierarchy => !isAsset && !destroyed && active && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
+        public int layer { get; set; }
+        public string tag { get; set; } = "Untagged";
+
+        public bool CompareTag(string tag) => this.tag == tag;
+
+        public void SetActive(bool value)
+        {
+            if (active == value) return;
+            var before = Hierarchy().Select(g => g.activeInHierarchy).ToList();
+            active = value;
+            var all = Hierarchy().ToList();
+            for (int i = 0; i < all.Count; i++)
+                if (before[i] != all[i].activeInHierarchy) all[i].ActiveChanged(all[i].activeInHierarchy);
+        }
+
+        void ActiveChanged(bool nowActive)
+        {
+            foreach (Component c in components.ToArray())
+            {
+                if (nowActive) EngineLoop.Wake(c);
+                else if (c is Behaviour b && b.enabled && b.awakened)
+                {
+                    EngineLoop.StopCoroutines(c as MonoBehaviour);
+                    EngineLoop.Message(b, "OnDisable");
+                }
+            }
+        }
+
+        internal IEnumerable<GameObject> Hierarchy()
+        {
+            yield return this;
+            foreach (Transform child in transform.children.ToArray())
+                foreach (GameObject g in child.gameObject.Hierarchy())
+                    yield return g;
+        }
+
+        void Attach(Component c)
+        {
+            c.gameObject = this;
+            components.Add(c);
+        }
+
+        public T AddComponent<T>() where T : Component => (T)AddComponent(typeof(T));
+
+        public Component AddComponent(Type componentType)
+        {
+            var c = (Component)Activator.CreateInstance(componentType, true);
+            Attach(c);
+            if (activeInHierarchy) EngineLoop.Wake(c);
+            return c;
+        }
+
+        internal void RemoveComponent(Component c)
+        {
+            if (c is Behaviour b && b.awakened)
+            {
+                EngineLoop.StopCoroutines(c as MonoBehaviour);
+                if (b.enabled && activeInHierarchy) EngineLoop.Message(b, "OnDisable");
+                EngineLoop.Message(b, "OnDestroy");
+            }
+            components.Remove(c);
+            c.destroyed = true;
+        }
+
+        internal void DestroyNow()
+        {
+            if (destroyed) return;
+            foreach (Transform child in transform.children.ToArray()) child.gameObject.DestroyNow();
+            foreach (Component c in Enumerable.Reverse(components.ToArray()))
+                if (!(c is Transform)) RemoveComponent(c);
+            transform.SetParent(null);
+            destroyed = true;
+            transform.destroyed = true;
+            EngineLoop.objects.Remove(this);
+        }
+
+        public T GetComponent<T>() => components.OfType<T>().FirstOrDefault();
+
+        public Component GetComponent(Type type) => components.FirstOrDefault(type.IsInstanceOfType);
+
+        public bool TryGetComponent<T>(out T component)
+        {
+            component = GetComponent<T>();
+            return component != null;
+        }
+
+        public T[] GetComponents<T>() => components.OfType<T>().ToArray();
+
+        public T GetComponentInChildren<T>() => GetComponentInChildren<T>(false);
+
+        public T GetComponentInChildren<T>(bool includeInactive) => GetComponentsInChildren<T>(includeInactive).FirstOrDefault();
+
+        public T[] GetComponentsInChildren<T>() => GetComponentsInChildren<T>(false);
+
+        public T[] GetComponentsInChildren<T>(bool includeInactive)
+            => Hierarchy().Where(g => includeInactive || g.activeInHierarchy || g.isAsset).SelectMany(g => g.components.OfType<T>()).ToArray();
+
+        public T GetComponentInParent<T>()
+        {
+            for (Transform t = transform; t != null; t = t.parent)
+            {
+                T found = t.gameObject.GetComponent<T>();
+                if (found != null) return found;
+            }
+            return default;
+        }
+
+        // The copy keeps each component's field values; references into the copied hierarchy
+        // are pointed at the copies, as Unity does.
+        internal GameObject CloneHierarchy(Transform parent)
+        {
+            var map = new Dictionary<object, object>();
+            GameObject copy = CopyTree(map);
+            copy.name = name + "(Clone)";
+            foreach (var pair in map)
+                if (pair.Value is Component c && !(c is Transform)) Remap(c, map);
+            if (parent != null) copy.transform.SetParent(parent, false);
+            foreach (GameObject g in copy.Hierarchy().ToList())
+                if (g.activeInHierarchy)
+                    foreach (Component c in g.components.ToArray()) EngineLoop.Wake(c);
+            return copy;
+        }
+
+        GameObject CopyTree(Dictionary<object, object> map)
+        {
+            var copy = new GameObject(name) { active = active, layer = layer, tag = tag };
+            map[this] = copy;
+            map[transform] = copy.transform;
+            copy.transform.localPosition = transform.localPosition;
+            copy.transform.localRotation = transform.localRotation;
+            copy.transform.localScale = transform.localScale;
+            foreach (Component c in components)
+            {
+                if (c is Transform) continue;
+                var cc = (Component)c.CloneFields();
+                cc.destroyed = false;
+                if (cc is Behaviour b) { b.awakened = false; b.started = false; }
+                copy.Attach(cc);
+                map[c] = cc;
+            }
+            foreach (Transform child in transform.children)
+                child.gameObject.CopyTree(map).transform.SetParent(copy.transform, false);
+            return copy;
+        }
+
+        static void Remap(Component c, Dictionary<object, object> map)
+        {
+            for (Type t = c.GetType(); t != typeof(Component) && t != null; t = t.BaseType)
+                foreach (FieldInfo f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
+                {
+                    object v = f.GetValue(c);
+                    if (v != null && map.TryGetValue(v, out object mapped)) f.SetValue(c, mapped);
+                    else if (v is System.Collections.IList list && f.FieldType.IsGenericType && f.FieldType.GetGenericTypeDefinition() == typeof(List<>))
+                        f.SetValue(c, Activator.CreateInstance(f.FieldType, list));
+                }
+        }
+
+        public static GameObject Find(string name)
+            => EngineLoop.objects.FirstOrDefault(g => g.name == name && g.activeInHierarchy);
+    }
+}
