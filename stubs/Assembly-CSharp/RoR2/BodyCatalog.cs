@@ -1,9 +1,12 @@
-// Stand-in for the game: the body catalog, empty until SetBodyPrefabs fills it.
+// Stand-in for the game: the body catalog, empty until SetBodyPrefabs fills it; a body's index is its place in it.
+using System;
 using System.Collections.Generic;
 using UnityEngine;
 
 namespace RoR2
 {
+    public enum BodyIndex { None = -1 }
+
     public static class BodyCatalog
     {
         static GameObject[] bodyPrefabs = new GameObject[0];
@@ -11,6 +14,12 @@ namespace RoR2
         public static ResourceAvailability availability;
 
         public static IEnumerable<GameObject> allBodyPrefabs => bodyPrefabs;
+
+        public static int bodyCount => bodyPrefabs.Length;
+
+        public static BodyIndex FindBodyIndex(string bodyName) => (BodyIndex)Array.FindIndex(bodyPrefabs, p => p.name == bodyName);
+
+        public static string GetBodyName(BodyIndex bodyIndex) => (int)bodyIndex >= 0 && (int)bodyIndex < bodyPrefabs.Length ? bodyPrefabs[(int)bodyIndex].name : null;
 
         public static void SetBodyPrefabs(GameObject[] newBodyPrefabs)
         {

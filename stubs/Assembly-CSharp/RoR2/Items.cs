@@ -1,4 +1,4 @@
-// Stand-in for the game: teams, items, inventories, masters and bodies.
+// Stand-in for the game: teams, items, buffs, inventories, masters and bodies.
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Reflection;
@@ -22,6 +22,12 @@ namespace RoR2
         {
             public static ItemDef FocusConvergence;
             static Items() => Blank(typeof(Items));
+        }
+
+        public static class Buffs
+        {
+            public static BuffDef PermanentCurse, HiddenInvincibility, Immune;
+            static Buffs() => Blank(typeof(Buffs));
         }
 
         static void Blank(System.Type holder)
@@ -59,6 +65,17 @@ namespace RoR2
     public class CharacterBody : MonoBehaviour
     {
         public float tamperedHeartBonus;
+        public BodyIndex bodyIndex = BodyIndex.None;
+        public CharacterMaster master;
+        readonly Dictionary<BuffIndex, int> buffCounts = new Dictionary<BuffIndex, int>();
+
+        public TeamComponent teamComponent => GetComponent<TeamComponent>();
+
+        public int GetBuffCount(BuffDef buffDef) => buffCounts.TryGetValue(buffDef.buffIndex, out int n) ? n : 0;
+
+        public bool HasBuff(BuffDef buffDef) => GetBuffCount(buffDef) > 0;
+
+        public void SetBuffCount(BuffIndex buffType, int newCount) => buffCounts[buffType] = newCount;
 
         public float ComputeTamperedHeartBonus() => tamperedHeartBonus;
     }

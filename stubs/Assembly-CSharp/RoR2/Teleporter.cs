@@ -1,5 +1,6 @@
 // Stand-in for the game: the teleporter, its charging zone and its boss group.
 using System.Collections.Generic;
+using System.Collections.ObjectModel;
 using UnityEngine;
 
 namespace RoR2
@@ -27,10 +28,19 @@ namespace RoR2
 
     public class TeleporterInteraction : MonoBehaviour
     {
+        public static TeleporterInteraction instance;
+
         public bool isCharging;
         public float chargeFraction;
         public BossGroup bossGroup;
         public bool monstersCleared;
+
+        public void OnEnable() => instance = this;
+
+        public void OnDisable()
+        {
+            if (instance == this) instance = null;
+        }
     }
 
     public class BossGroup : MonoBehaviour
@@ -43,5 +53,6 @@ namespace RoR2
         public readonly List<CharacterMaster> membersList = new List<CharacterMaster>();
 
         public int memberCount => membersList.Count;
+        public ReadOnlyCollection<CharacterMaster> readOnlyMembersList => membersList.AsReadOnly();
     }
 }

@@ -1,0 +1,7 @@
+// Stand-in for the game: the base of every entity state.
+namespace EntityStates
+{
+    public class EntityState
+    {
+    }
+}
