@@ -16,6 +16,7 @@ namespace HauntPortalOnStage4
 {
     // Spawns the Solutional Haunt portal on the 4th stage of a run.
     [BepInPlugin(GUID, NAME, VERSION)]
+    [BepInDependency("milalor.VoidLocusAfterMithrix", BepInDependency.DependencyFlags.SoftDependency)]
     public class HauntPortalPlugin : BaseUnityPlugin
     {
         public const string GUID = "custom.HauntPortalOnStage4";
@@ -99,7 +100,7 @@ namespace HauntPortalOnStage4
                 if (!NetworkServer.active || !alwaysVoidPortal.Value || !__instance ||
                     __instance.WillSpawn || !InArena())
                     return;
-                var card = __instance.PortalSpawnCard;
+                var card = __instance.portalSpawnCard;
                 // Only spawners whose card name contains "Void", in any case, are forced on.
                 if (!card || card.name.IndexOf("Void", StringComparison.OrdinalIgnoreCase) < 0)
                     return;

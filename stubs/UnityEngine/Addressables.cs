@@ -1,9 +1,13 @@
 // Stand-in for Unity's Addressables: what was registered under a key, else a blank placeholder of
-// the asked type, named after the key. Register is the stand-in's own way to add an asset.
+// the asked type, named after the key; only registered keys have locations. Register is the
+// stand-in's own way to add an asset.
 using System;
 using System.Collections;
 using System.Collections.Generic;
+using System.Linq;
+using UnityEngine.AddressableAssets.ResourceLocators;
 using UnityEngine.ResourceManagement.AsyncOperations;
+using UnityEngine.ResourceManagement.ResourceLocations;
 
 namespace UnityEngine.ResourceManagement.AsyncOperations
 {
@@ -31,13 +35,56 @@ namespace UnityEngine.ResourceManagement.AsyncOperations
     }
 }
 
+namespace UnityEngine.ResourceManagement.ResourceLocations
+{
+    public interface IResourceLocation
+    {
+    }
+}
+
+namespace UnityEngine.AddressableAssets.ResourceLocators
+{
+    public interface IResourceLocator
+    {
+        IEnumerable<object> Keys { get; }
+    }
+}
+
 namespace UnityEngine.AddressableAssets
 {
     public static class Addressables
     {
         static readonly Dictionary<string, object> assets = new Dictionary<string, object>();
+        static readonly HashSet<string> registered = new HashSet<string>();
 
-        public static void Register(string key, object asset) => assets[key] = asset;
+        // A registered GameObject is an asset (a prefab), out of the scene.
+        public static void Register(string key, object asset)
+        {
+            assets[key] = asset;
+            registered.Add(key);
+            if (asset is GameObject go) go.isAsset = true;
+        }
+
+        // One locator, holding the registered keys.
+        public static IEnumerable<IResourceLocator> ResourceLocators => new IResourceLocator[] { new Locator() };
+
+        // A registered key of that type has one location; any other key none.
+        public static AsyncOperationHandle<IList<IResourceLocation>> LoadResourceLocationsAsync(object key, Type type)
+        {
+            var found = new List<IResourceLocation>();
+            if (registered.Contains(key.ToString()) && type.IsInstanceOfType(assets[key.ToString()]))
+                found.Add(new Location());
+            return new AsyncOperationHandle<IList<IResourceLocation>>(found);
+        }
+
+        class Locator : IResourceLocator
+        {
+            public IEnumerable<object> Keys => registered.ToArray();
+        }
+
+        class Location : IResourceLocation
+        {
+        }
 
         public static AsyncOperationHandle<TObject> LoadAssetAsync<TObject>(object key)
             => new AsyncOperationHandle<TObject>((TObject)Asset(typeof(TObject), key.ToString()));
@@ -49,7 +96,7 @@ namespace UnityEngine.AddressableAssets
             object made;
             if (type == typeof(GameObject) || typeof(Component).IsAssignableFrom(type))
             {
-                var go = new GameObject(key) { isAsset = true };
+                var go = new GameObject(key) { isAsset = true, isPlaceholder = true };
                 made = type == typeof(GameObject) ? go : (object)go.AddComponent(type);
             }
             else if (typeof(ScriptableObject).IsAssignableFrom(type)) made = ScriptableObject.CreateInstance(type);

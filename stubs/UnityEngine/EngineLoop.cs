@@ -114,12 +114,12 @@ namespace UnityEngine
             for (int i = 0; i < frames; i++) Frame(deltaTime);
         }
 
-        // Destroys every object in the scene at once, as a scene unload does.
+        // Destroys every object in the scene at once, as a scene unload does; assets stay.
         public static void Clear()
         {
             foreach (GameObject go in objects.ToArray())
-                if (go && go.transform.parent == null) go.DestroyNow();
-            objects.Clear();
+                if (go && go.transform.parent == null && !go.isAsset) go.DestroyNow();
+            objects.RemoveAll(g => g.scene.IsValid());
             pendingDestroys.Clear();
             coroutines.Clear();
         }

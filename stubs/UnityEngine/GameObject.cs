@@ -12,6 +12,9 @@ namespace UnityEngine
         bool active = true;
         // An asset (a prefab or a loaded placeholder) is not in the scene: its scripts don't run.
         internal bool isAsset;
+        // A placeholder stands for an asset that wasn't registered: asked for a component it
+        // lacks, it gets a blank one.
+        internal bool isPlaceholder;
 
         public GameObject() : this("New Game Object") { }
 
@@ -26,6 +29,7 @@ namespace UnityEngine
         public GameObject gameObject => this;
         public bool activeSelf => active;
         public bool activeInHierarchy => !isAsset && !destroyed && active && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
+        public SceneManagement.Scene scene => new SceneManagement.Scene(!transform.root.gameObject.isAsset);
         public int layer { get; set; }
         public string tag { get; set; } = "Untagged";
 
@@ -102,9 +106,15 @@ namespace UnityEngine
             EngineLoop.objects.Remove(this);
         }
 
-        public T GetComponent<T>() => components.OfType<T>().FirstOrDefault();
+        public T GetComponent<T>()
+        {
+            T found = components.OfType<T>().FirstOrDefault();
+            return found != null || !isPlaceholder ? found : (T)(object)Blank(typeof(T));
+        }
 
-        public Component GetComponent(Type type) => components.FirstOrDefault(type.IsInstanceOfType);
+        public Component GetComponent(Type type) => components.FirstOrDefault(type.IsInstanceOfType) ?? (isPlaceholder ? Blank(type) : null);
+
+        Component Blank(Type type) => typeof(Component).IsAssignableFrom(type) && !type.IsAbstract ? AddComponent(type) : null;
 
         public bool TryGetComponent<T>(out T component)
         {

@@ -1,4 +1,6 @@
 // Stand-in for the game: the current run.
+using System.Collections.Generic;
+using RoR2.ExpansionManagement;
 using UnityEngine;
 
 namespace RoR2
@@ -11,6 +13,10 @@ namespace RoR2
 
         public int stageClearCount;
         public DifficultyIndex selectedDifficulty = DifficultyIndex.Normal;
+        public Xoroshiro128Plus stageRng;
+        public readonly List<ExpansionDef> enabledExpansions = new List<ExpansionDef>();
+
+        public bool IsExpansionEnabled(ExpansionDef expansionDef) => enabledExpansions.Contains(expansionDef);
 
         public void OnEnable() => instance = this;
 

@@ -1,4 +1,5 @@
 // Stand-in for the game: the teleporter, its charging zone and its boss group.
+using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using UnityEngine;
@@ -29,6 +30,8 @@ namespace RoR2
     public class TeleporterInteraction : MonoBehaviour
     {
         public static TeleporterInteraction instance;
+        // Raised when a teleporter finishes charging; a test raises it.
+        public static Action<TeleporterInteraction> onTeleporterChargedGlobal;
 
         public bool isCharging;
         public float chargeFraction;

@@ -1,0 +1,37 @@
+// Stand-in for Unity's engine: Physics, RaycastHit and LayerMask. The stand-in world has no
+// collision geometry, so a ray hits nothing.
+using System;
+
+namespace UnityEngine
+{
+    public struct RaycastHit
+    {
+        public Vector3 point;
+    }
+
+    public static class Physics
+    {
+        public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance, int layerMask)
+        {
+            hitInfo = default;
+            return false;
+        }
+    }
+
+    public struct LayerMask
+    {
+        // Unity's built-in layers, then the game's.
+        static readonly string[] layers = { "Default", "TransparentFX", "Ignore Raycast", "", "Water", "UI", "", "", "", "", "", "World" };
+
+        public static int GetMask(params string[] layerNames)
+        {
+            int mask = 0;
+            foreach (string name in layerNames)
+            {
+                int layer = Array.IndexOf(layers, name);
+                if (layer >= 0 && name != "") mask |= 1 << layer;
+            }
+            return mask;
+        }
+    }
+}
