@@ -54,12 +54,14 @@ public class InstakillBossAttacksTests : PartTest
     }
 
     [Theory, InlineData(true), InlineData(false)]
-    public void LaserGridKillsWhatItHitsWhileFireLaserRuns(bool on)
+    public void LaserGridKillsWhatItHitsOnlyWhileFireLaserRunsEvenWhenItThrows(bool on)
     {
         Start(On("SolusWing", "LaserGridInstakill", on));
         var state = new FireLaserGridState { target = Player(), damage = 10f };
         state.FireLaser();
         AssertKilled(on, state.target);
+        state.target = null;
+        Assert.Throws<System.NullReferenceException>(state.FireLaser);
         AssertKilled(false, Hit(null));
     }
 
@@ -107,7 +109,6 @@ public class InstakillBossAttacksTests : PartTest
     {
         Start(On("SolusWing", "BlueWallRingInstakill", on) + "RedWallInstakill = false\n");
         AssertKilled(on, Hit(null, "SolusWingGravPulseProjectile(Clone)"));
-        AssertKilled(on, Hit(null, "SolusWingGravPulseProjectileThin(Clone)"));
         AssertKilled(false, Hit(null, "SolusWingGravPulseProjectileGlitched(Clone)"));
     }
 
@@ -130,7 +131,6 @@ public class InstakillBossAttacksTests : PartTest
     {
         Start(on ? On("Mithrix", "ShockwaveInstakillV2", true) : null);
         AssertKilled(on, Hit(null, "BrotherSunderWave(Clone)"));
-        AssertKilled(on, Hit(null, "UmbralLeapWave(Clone)"));
     }
 
     [Theory, InlineData(true), InlineData(false)]

@@ -8,7 +8,6 @@ namespace RoR2
     [Flags]
     public enum DamageType : uint
     {
-        Generic = 0,
         BypassArmor = 1 << 1,
         BypassBlock = 1 << 5,
         VoidDeath = 1 << 16,
