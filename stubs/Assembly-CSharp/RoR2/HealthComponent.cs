@@ -1,4 +1,4 @@
-// Stand-in for the game: damage (DamageType, DamageTypeCombo, DamageInfo) and the HealthComponent that takes it.
+// Stand-in for the game: damage (DamageType, DamageTypeCombo, DamageInfo) and the HealthComponent that takes it, with its shield and barrier.
 using System;
 using System.Runtime.CompilerServices;
 using UnityEngine;
@@ -33,8 +33,14 @@ namespace RoR2
         public CharacterBody body;
         public float health;
         public float fullCombinedHealth;
+        public float shield;
+        public float barrier;
 
         public bool alive => health > 0f;
+
+        // The SyncVar setters act locally.
+        public float Networkshield { set => shield = value; }
+        public float Networkbarrier { set => barrier = value; }
 
         public void Awake() => body = GetComponent<CharacterBody>();
 

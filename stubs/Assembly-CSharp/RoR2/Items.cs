@@ -15,6 +15,28 @@ namespace RoR2
         public ItemIndex itemIndex = ItemIndex.None;
     }
 
+    // The item catalog, empty until SetItemDefs fills it.
+    public static class ItemCatalog
+    {
+        static ItemDef[] itemDefs = new ItemDef[0];
+
+        // Gives each def its index in the catalog.
+        public static void SetItemDefs(ItemDef[] newItemDefs)
+        {
+            itemDefs = newItemDefs;
+            for (int i = 0; i < itemDefs.Length; i++) itemDefs[i].itemIndex = (ItemIndex)i;
+        }
+
+        public static ItemIndex FindItemIndex(string itemName)
+        {
+            foreach (ItemDef def in itemDefs)
+                if (def.name == itemName) return def.itemIndex;
+            return ItemIndex.None;
+        }
+
+        public static ItemDef GetItemDef(ItemIndex itemIndex) => itemIndex >= 0 && (int)itemIndex < itemDefs.Length ? itemDefs[(int)itemIndex] : null;
+    }
+
     public static class RoR2Content
     {
         // Each def is a blank one named after its field, with no index until a test gives it one.
@@ -30,7 +52,7 @@ namespace RoR2
             static Buffs() => Blank(typeof(Buffs));
         }
 
-        static void Blank(System.Type holder)
+        internal static void Blank(System.Type holder)
         {
             foreach (FieldInfo f in holder.GetFields(BindingFlags.Public | BindingFlags.Static))
             {
@@ -41,6 +63,16 @@ namespace RoR2
         }
     }
 
+    public static class DLC4Content
+    {
+        public static class Items
+        {
+            public static ItemDef Blindness;
+            public static ItemDef LowerHealing;
+            static Items() => RoR2Content.Blank(typeof(Items));
+        }
+    }
+
     public class Inventory : MonoBehaviour
     {
         readonly Dictionary<ItemIndex, int> itemStacks = new Dictionary<ItemIndex, int>();
@@ -48,6 +80,8 @@ namespace RoR2
         public int GetItemCount(ItemIndex itemIndex) => itemStacks.TryGetValue(itemIndex, out int n) ? n : 0;
 
         public void GiveItem(ItemIndex itemIndex, int count = 1) => itemStacks[itemIndex] = GetItemCount(itemIndex) + count;
+
+        public void GiveItemPermanent(ItemIndex itemIndex, int countToAdd) => GiveItem(itemIndex, countToAdd);
     }
 
     public class CharacterMaster : MonoBehaviour
@@ -57,6 +91,20 @@ namespace RoR2
 
         public TeamIndex teamIndex;
         public Inventory inventory => GetComponent<Inventory>();
+        public CharacterBody body;
+
+        public CharacterBody GetBody() => body;
+
+        public void OnEnable() => instancesList.Add(this);
+        public void OnDisable() => instancesList.Remove(this);
+    }
+
+    public class PlayerCharacterMasterController : MonoBehaviour
+    {
+        static readonly List<PlayerCharacterMasterController> instancesList = new List<PlayerCharacterMasterController>();
+        public static readonly ReadOnlyCollection<PlayerCharacterMasterController> instances = instancesList.AsReadOnly();
+
+        public CharacterMaster master => GetComponent<CharacterMaster>();
 
         public void OnEnable() => instancesList.Add(this);
         public void OnDisable() => instancesList.Remove(this);
@@ -64,12 +112,21 @@ namespace RoR2
 
     public class CharacterBody : MonoBehaviour
     {
+        public static readonly List<CharacterBody> instancesList = new List<CharacterBody>();
+        public static readonly ReadOnlyCollection<CharacterBody> readOnlyInstancesList = instancesList.AsReadOnly();
+
         public float tamperedHeartBonus;
         public BodyIndex bodyIndex = BodyIndex.None;
         public CharacterMaster master;
         readonly Dictionary<BuffIndex, int> buffCounts = new Dictionary<BuffIndex, int>();
+        public float cursePenalty { get; set; } = 1f;
 
         public TeamComponent teamComponent => GetComponent<TeamComponent>();
+        public HealthComponent healthComponent => GetComponent<HealthComponent>();
+        public Vector3 corePosition => transform.position;
+
+        public void OnEnable() => instancesList.Add(this);
+        public void OnDisable() => instancesList.Remove(this);
 
         public int GetBuffCount(BuffDef buffDef) => buffCounts.TryGetValue(buffDef.buffIndex, out int n) ? n : 0;
 
@@ -78,6 +135,9 @@ namespace RoR2
         public void SetBuffCount(BuffIndex buffType, int newCount) => buffCounts[buffType] = newCount;
 
         public float ComputeTamperedHeartBonus() => tamperedHeartBonus;
+
+        // The game recomputes the body's stats here; the stand-in has none to compute.
+        public void RecalculateStats() { }
     }
 
     public static class Util
