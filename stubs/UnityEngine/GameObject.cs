@@ -193,6 +193,8 @@ namespace UnityEngine
                 }
         }
 
+        public static GameObject CreatePrimitive(PrimitiveType type) => new GameObject(type.ToString());
+
         public static GameObject Find(string name)
             => EngineLoop.objects.FirstOrDefault(g => g.name == name && g.activeInHierarchy);
     }

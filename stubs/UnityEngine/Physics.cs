@@ -4,6 +4,8 @@ using System;
 
 namespace UnityEngine
 {
+    public enum QueryTriggerInteraction { UseGlobal, Ignore, Collide }
+
     public struct RaycastHit
     {
         public Vector3 point;
@@ -16,6 +18,9 @@ namespace UnityEngine
             hitInfo = default;
             return false;
         }
+
+        public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance, int layerMask, QueryTriggerInteraction queryTriggerInteraction)
+            => Raycast(origin, direction, out hitInfo, maxDistance, layerMask);
     }
 
     public struct LayerMask

@@ -124,6 +124,7 @@ namespace RoR2
         public TeamComponent teamComponent => GetComponent<TeamComponent>();
         public HealthComponent healthComponent => GetComponent<HealthComponent>();
         public Vector3 corePosition => transform.position;
+        public Vector3 footPosition => transform.position;
 
         public void OnEnable() => instancesList.Add(this);
         public void OnDisable() => instancesList.Remove(this);
@@ -149,5 +150,8 @@ namespace RoR2
                 if (master.teamIndex == teamIndex && master.inventory) count += master.inventory.GetItemCount(itemIndex);
             return count;
         }
+
+        // Sound is not played in the stand-in.
+        public static uint PlaySound(string soundString, GameObject gameObject) => 0;
     }
 }

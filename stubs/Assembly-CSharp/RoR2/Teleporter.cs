@@ -44,6 +44,11 @@ namespace RoR2
         {
             if (instance == this) instance = null;
         }
+
+        // An idle teleporter can be started; a charging one can't.
+        public Interactability GetInteractability(Interactor activator) => isCharging ? Interactability.Disabled : Interactability.Available;
+
+        public string GetContextString(Interactor activator) => "TELEPORTER_BEGIN_CONTEXT";
     }
 
     public class BossGroup : MonoBehaviour

@@ -1,0 +1,86 @@
+// Stand-in for the game: content packs, their providers, and the loading that collects them.
+using System.Collections;
+using System.Collections.Generic;
+using System.Linq;
+
+namespace RoR2.ContentManagement
+{
+    public interface IContentPackProvider
+    {
+        string identifier { get; }
+        IEnumerator LoadStaticContentAsync(LoadStaticContentAsyncArgs args);
+        IEnumerator GenerateContentPackAsync(GetContentPackAsyncArgs args);
+        IEnumerator FinalizeAsync(FinalizeAsyncArgs args);
+    }
+
+    public class LoadStaticContentAsyncArgs
+    {
+        public void ReportProgress(float progress) { }
+    }
+
+    public class GetContentPackAsyncArgs
+    {
+        public ContentPack output = new ContentPack();
+
+        public void ReportProgress(float progress) { }
+    }
+
+    public class FinalizeAsyncArgs
+    {
+        public void ReportProgress(float progress) { }
+    }
+
+    public class NamedAssetCollection<T> : IEnumerable<T>
+    {
+        readonly List<T> assets = new List<T>();
+
+        public void Add(T[] newAssets) => assets.AddRange(newAssets);
+
+        public IEnumerator<T> GetEnumerator() => assets.GetEnumerator();
+        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
+    }
+
+    public class ContentPack
+    {
+        public string identifier { get; set; }
+        public NamedAssetCollection<EffectDef> effectDefs = new NamedAssetCollection<EffectDef>();
+
+        public static void Copy(ContentPack src, ContentPack dest)
+        {
+            dest.identifier = src.identifier;
+            dest.effectDefs.Add(src.effectDefs.ToArray());
+        }
+    }
+
+    public static class ContentManager
+    {
+        public delegate void AddContentPackProviderDelegate(IContentPackProvider contentPackProvider);
+        public delegate void CollectContentPackProvidersDelegate(AddContentPackProviderDelegate addContentPackProvider);
+
+        public static event CollectContentPackProvidersDelegate collectContentPackProviders;
+
+        // The game's content loading, which the host runs after the plug-ins start: each provider
+        // loads, gives its pack and finishes, then the catalogs take the packs' content.
+        public static void LoadContent()
+        {
+            var providers = new List<IContentPackProvider>();
+            collectContentPackProviders?.Invoke(providers.Add);
+            var packs = new List<ContentPack>();
+            foreach (IContentPackProvider provider in providers)
+            {
+                Drain(provider.LoadStaticContentAsync(new LoadStaticContentAsyncArgs()));
+                var args = new GetContentPackAsyncArgs();
+                Drain(provider.GenerateContentPackAsync(args));
+                packs.Add(args.output);
+            }
+            foreach (IContentPackProvider provider in providers) Drain(provider.FinalizeAsync(new FinalizeAsyncArgs()));
+            EffectCatalog.SetEntries(packs.SelectMany(p => p.effectDefs).ToArray());
+        }
+
+        static void Drain(IEnumerator routine)
+        {
+            while (routine.MoveNext())
+                if (routine.Current is IEnumerator nested) Drain(nested);
+        }
+    }
+}
