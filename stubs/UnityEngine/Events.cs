@@ -1,4 +1,4 @@
-// Stand-in for Unity's engine: UnityEngine.Events, an event with listeners added at run time.
+// Stand-in for Unity's engine: UnityEngine.Events, events with listeners added at run time.
 using System.Collections.Generic;
 
 namespace UnityEngine.Events
@@ -14,6 +14,20 @@ namespace UnityEngine.Events
         public void Invoke()
         {
             foreach (UnityAction call in listeners.ToArray()) call();
+        }
+    }
+
+    public delegate void UnityAction<T0>(T0 arg0);
+
+    public class UnityEvent<T0>
+    {
+        readonly List<UnityAction<T0>> listeners = new List<UnityAction<T0>>();
+
+        public void AddListener(UnityAction<T0> call) => listeners.Add(call);
+
+        public void Invoke(T0 arg0)
+        {
+            foreach (UnityAction<T0> call in listeners.ToArray()) call(arg0);
         }
     }
 }

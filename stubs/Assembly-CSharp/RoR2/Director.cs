@@ -1,5 +1,7 @@
-// Stand-in for the game: spawn cards, placement rules and the director that spawns them.
+// Stand-in for the game: spawn cards, placement rules and the directors that spawn them.
+using System;
 using UnityEngine;
+using UnityEngine.Events;
 using UnityEngine.Networking;
 
 namespace RoR2
@@ -34,7 +36,7 @@ namespace RoR2
 
     public class DirectorPlacementRule
     {
-        public enum PlacementMode { Direct, Approximate }
+        public enum PlacementMode { Direct, Approximate, Random }
 
         public float minDistance;
         public float maxDistance;
@@ -56,6 +58,20 @@ namespace RoR2
         }
     }
 
+    public class SceneDirector : MonoBehaviour
+    {
+        // Raised on the server once the scene's interactables and monsters are placed.
+        public static Action<SceneDirector> onPostPopulateSceneServer;
+    }
+
+    public class CombatDirector : MonoBehaviour
+    {
+        public class OnSpawnedServer : UnityEvent<GameObject> { }
+
+        // Called with each master the director spawns.
+        public OnSpawnedServer onSpawnedServer = new OnSpawnedServer();
+    }
+
     public class DirectorCore : MonoBehaviour
     {
         public static DirectorCore instance;
@@ -67,12 +83,14 @@ namespace RoR2
             if (instance == this) instance = null;
         }
 
-        // The stand-in has no node graph to search, so only a Direct placement finds its spot.
+        // The stand-in has no node graph to search, so an Approximate placement finds no spot, a
+        // Direct one finds its own and a Random one the scene's origin.
         public GameObject TrySpawnObject(DirectorSpawnRequest directorSpawnRequest)
         {
             DirectorPlacementRule rule = directorSpawnRequest.placementRule;
-            if (rule.placementMode != DirectorPlacementRule.PlacementMode.Direct) return null;
-            return directorSpawnRequest.spawnCard.DoSpawn(rule.position, Quaternion.identity, directorSpawnRequest).spawnedInstance;
+            if (rule.placementMode == DirectorPlacementRule.PlacementMode.Approximate) return null;
+            Vector3 position = rule.placementMode == DirectorPlacementRule.PlacementMode.Direct ? rule.position : Vector3.zero;
+            return directorSpawnRequest.spawnCard.DoSpawn(position, Quaternion.identity, directorSpawnRequest).spawnedInstance;
         }
     }
 }

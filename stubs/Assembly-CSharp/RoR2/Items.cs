@@ -1,4 +1,4 @@
-// Stand-in for the game: teams, items, buffs, inventories, masters and bodies.
+// Stand-in for the game: teams, items, buffs, equipment, inventories, masters and bodies.
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Reflection;
@@ -13,6 +13,13 @@ namespace RoR2
     public class ItemDef : ScriptableObject
     {
         public ItemIndex itemIndex = ItemIndex.None;
+    }
+
+    public enum EquipmentIndex { None = -1 }
+
+    public class EquipmentDef : ScriptableObject
+    {
+        public EquipmentIndex equipmentIndex = EquipmentIndex.None;
     }
 
     // The item catalog, empty until SetItemDefs fills it.
@@ -43,6 +50,7 @@ namespace RoR2
         public static class Items
         {
             public static ItemDef FocusConvergence;
+            public static ItemDef BoostHp;
             static Items() => Blank(typeof(Items));
         }
 
@@ -63,6 +71,21 @@ namespace RoR2
         }
     }
 
+    public static class DLC2Content
+    {
+        public static class Buffs
+        {
+            public static BuffDef EliteAurelionite;
+            static Buffs() => RoR2Content.Blank(typeof(Buffs));
+        }
+
+        public static class Equipment
+        {
+            public static EquipmentDef EliteAurelioniteEquipment;
+            static Equipment() => RoR2Content.Blank(typeof(Equipment));
+        }
+    }
+
     public static class DLC4Content
     {
         public static class Items
@@ -77,11 +100,15 @@ namespace RoR2
     {
         readonly Dictionary<ItemIndex, int> itemStacks = new Dictionary<ItemIndex, int>();
 
+        public EquipmentIndex currentEquipmentIndex = EquipmentIndex.None;
+
         public int GetItemCount(ItemIndex itemIndex) => itemStacks.TryGetValue(itemIndex, out int n) ? n : 0;
 
         public void GiveItem(ItemIndex itemIndex, int count = 1) => itemStacks[itemIndex] = GetItemCount(itemIndex) + count;
 
         public void GiveItemPermanent(ItemIndex itemIndex, int countToAdd) => GiveItem(itemIndex, countToAdd);
+
+        public void GiveItemPermanent(ItemDef itemDef, int countToAdd) => GiveItem(itemDef.itemIndex, countToAdd);
     }
 
     public class CharacterMaster : MonoBehaviour
@@ -120,9 +147,13 @@ namespace RoR2
         public CharacterMaster master;
         readonly Dictionary<BuffIndex, int> buffCounts = new Dictionary<BuffIndex, int>();
         public float cursePenalty { get; set; } = 1f;
+        public float baseMaxHealth, baseDamage;
+        public float maxHealth;
+        public float damage { get; set; }
 
         public TeamComponent teamComponent => GetComponent<TeamComponent>();
         public HealthComponent healthComponent => GetComponent<HealthComponent>();
+        public Inventory inventory => master ? master.inventory : null;
         public Vector3 corePosition => transform.position;
         public Vector3 footPosition => transform.position;
 
@@ -137,8 +168,13 @@ namespace RoR2
 
         public float ComputeTamperedHeartBonus() => tamperedHeartBonus;
 
-        // The game recomputes the body's stats here; the stand-in has none to compute.
-        public void RecalculateStats() { }
+        // Each BoostHp adds a tenth of the base health; damage is the base damage.
+        public void RecalculateStats()
+        {
+            int boostHp = inventory ? inventory.GetItemCount(RoR2Content.Items.BoostHp.itemIndex) : 0;
+            maxHealth = baseMaxHealth * (1f + 0.1f * boostHp);
+            damage = baseDamage;
+        }
     }
 
     public static class Util
