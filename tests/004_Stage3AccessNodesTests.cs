@@ -4,6 +4,7 @@ using EntityStates;
 using LOP;
 using RoR2;
 using RoR2.ContentManagement;
+using RoR2.ExpansionManagement;
 using RoR2.PointOfInterest;
 using Stage3AccessNodes;
 using UnityEngine;
@@ -106,6 +107,14 @@ public class Stage3AccessNodesTests : PartTest
         Run.instance.stageClearCount = stagesCleared;
         Mission(new Idle());
         Assert.Equal(locked, Locked());
+    }
+
+    [Fact]
+    public void NothingLocksWhenTheRunLacksTheMissionsExpansion()
+    {
+        Begin();
+        Mission(new Idle()).requiredExpansion = ScriptableObject.CreateInstance<ExpansionDef>();
+        Assert.False(Locked());
     }
 
     [Fact]

@@ -1,4 +1,5 @@
 // Stand-in for the game: the Access Codes mission, its controller and its nodes.
+using RoR2.ExpansionManagement;
 using UnityEngine;
 using UnityEngine.Events;
 
@@ -20,6 +21,7 @@ namespace RoR2
         public int _finalCode;
         public AccessCodesNodeData[] nodes;
         public UnityEvent onTriggerAlternateFightServer = new UnityEvent();
+        public ExpansionDef requiredExpansion;
 
         public void OnEnable() => instance = this;
 
@@ -32,7 +34,6 @@ namespace RoR2
 
         public void ActivateCode() { }
 
-        // Every expansion is owned in the stand-in, so a run is all the mission needs.
-        public bool RunHasRequiredExpansion() => Run.instance;
+        public bool RunHasRequiredExpansion() => Run.instance && (!requiredExpansion || Run.instance.IsExpansionEnabled(requiredExpansion));
     }
 }
