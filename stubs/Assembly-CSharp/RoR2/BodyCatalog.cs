@@ -24,6 +24,8 @@ namespace RoR2
         public static void SetBodyPrefabs(GameObject[] newBodyPrefabs)
         {
             bodyPrefabs = newBodyPrefabs;
+            for (int i = 0; i < bodyPrefabs.Length; i++)
+                if (bodyPrefabs[i].GetComponent<CharacterBody>() is CharacterBody body) body.bodyIndex = (BodyIndex)i;
             availability.MakeAvailable();
         }
     }

@@ -1,5 +1,7 @@
-// Stand-in for the game: spawn cards, placement rules and the directors that spawn them.
+// Stand-in for the game: spawn cards, placement rules and the directors that spawn them, director cards
+// and the combat director's boss choice.
 using System;
+using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.Events;
 using UnityEngine.Networking;
@@ -9,6 +11,7 @@ namespace RoR2
     public class SpawnCard : ScriptableObject
     {
         public GameObject prefab;
+        public int directorCreditCost;
 
         public struct SpawnResult
         {
@@ -58,6 +61,47 @@ namespace RoR2
         }
     }
 
+    public class CharacterSpawnCard : SpawnCard
+    {
+    }
+
+    public class DirectorCard
+    {
+        public SpawnCard spawnCard;
+        public int selectionWeight;
+        public int minimumStageCompletions;
+
+        public SpawnCard GetSpawnCard() => spawnCard;
+
+        // A card is locked until the run has cleared enough stages.
+        public bool IsAvailable() => !Run.instance || Run.instance.stageClearCount >= minimumStageCompletions;
+    }
+
+    public class WeightedSelection<T>
+    {
+        public struct ChoiceInfo
+        {
+            public T value;
+            public float weight;
+        }
+
+        public readonly List<ChoiceInfo> choices = new List<ChoiceInfo>();
+
+        public int Count => choices.Count;
+
+        public void AddChoice(T value, float weight) => choices.Add(new ChoiceInfo { value = value, weight = weight });
+
+        // The choice at this fraction (0 to 1) of the summed weights.
+        public T Evaluate(float normalizedIndex)
+        {
+            float total = 0f, at = 0f;
+            foreach (ChoiceInfo c in choices) total += c.weight;
+            foreach (ChoiceInfo c in choices)
+                if (normalizedIndex * total < (at += c.weight)) return c.value;
+            return choices[choices.Count - 1].value;
+        }
+    }
+
     public class SceneDirector : MonoBehaviour
     {
         // Raised on the server once the scene's interactables and monsters are placed.
@@ -70,6 +114,21 @@ namespace RoR2
 
         // Called with each master the director spawns.
         public OnSpawnedServer onSpawnedServer = new OnSpawnedServer();
+
+        public float monsterCredit;
+        public WeightedSelection<DirectorCard> monsterCardsSelection = new WeightedSelection<DirectorCard>();
+        public DirectorCard currentMonsterCard;
+
+        public WeightedSelection<DirectorCard> GetFinalMonsterCardSelection() => monsterCardsSelection;
+
+        // The boss is a card drawn by weight.
+        public void SetNextSpawnAsBoss()
+        {
+            WeightedSelection<DirectorCard> selection = GetFinalMonsterCardSelection();
+            if (selection.Count > 0) currentMonsterCard = selection.Evaluate(UnityEngine.Random.value);
+        }
+
+        public void OverrideCurrentMonsterCard(DirectorCard overrideMonsterCard) => currentMonsterCard = overrideMonsterCard;
     }
 
     public class DirectorCore : MonoBehaviour

@@ -1,4 +1,5 @@
 // Stand-in for the game: teams, items, buffs, equipment, inventories, masters and bodies.
+using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Reflection;
@@ -13,6 +14,9 @@ namespace RoR2
     public class ItemDef : ScriptableObject
     {
         public ItemIndex itemIndex = ItemIndex.None;
+        public ItemTier tier;
+        public bool hidden;
+        public string nameToken;
     }
 
     public enum EquipmentIndex { None = -1 }
@@ -42,6 +46,8 @@ namespace RoR2
         }
 
         public static ItemDef GetItemDef(ItemIndex itemIndex) => itemIndex >= 0 && (int)itemIndex < itemDefs.Length ? itemDefs[(int)itemIndex] : null;
+
+        public static IEnumerable<ItemDef> allItemDefs => itemDefs;
     }
 
     public static class RoR2Content
@@ -119,6 +125,7 @@ namespace RoR2
         public TeamIndex teamIndex;
         public Inventory inventory => GetComponent<Inventory>();
         public CharacterBody body;
+        public GameObject bodyPrefab;
 
         public CharacterBody GetBody() => body;
 
@@ -142,7 +149,11 @@ namespace RoR2
         public static readonly List<CharacterBody> instancesList = new List<CharacterBody>();
         public static readonly ReadOnlyCollection<CharacterBody> readOnlyInstancesList = instancesList.AsReadOnly();
 
+        // Raised when a body starts.
+        public static Action<CharacterBody> onBodyStartGlobal;
+
         public float tamperedHeartBonus;
+        public bool isChampion;
         public BodyIndex bodyIndex = BodyIndex.None;
         public CharacterMaster master;
         readonly Dictionary<BuffIndex, int> buffCounts = new Dictionary<BuffIndex, int>();
@@ -165,6 +176,8 @@ namespace RoR2
         public bool HasBuff(BuffDef buffDef) => GetBuffCount(buffDef) > 0;
 
         public void SetBuffCount(BuffIndex buffType, int newCount) => buffCounts[buffType] = newCount;
+
+        public void Start() => onBodyStartGlobal?.Invoke(this);
 
         public float ComputeTamperedHeartBonus() => tamperedHeartBonus;
 

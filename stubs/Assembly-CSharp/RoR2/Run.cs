@@ -17,6 +17,11 @@ namespace RoR2
         public readonly List<ExpansionDef> enabledExpansions = new List<ExpansionDef>();
 
         public bool IsExpansionEnabled(ExpansionDef expansionDef) => enabledExpansions.Contains(expansionDef);
+        public ItemMask availableItems = new ItemMask();
+        public List<PickupIndex> availableTier2DropList = new List<PickupIndex>();
+        public List<PickupIndex> availableTier3DropList = new List<PickupIndex>();
+
+        public int participatingPlayerCount => PlayerCharacterMasterController.instances.Count;
 
         public void OnEnable() => instance = this;
 

@@ -2,6 +2,7 @@
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
+using System.Linq;
 using UnityEngine;
 
 namespace RoR2
@@ -37,6 +38,7 @@ namespace RoR2
         public float chargeFraction;
         public BossGroup bossGroup;
         public bool monstersCleared;
+        public CombatDirector bossDirector;
 
         public void OnEnable() => instance = this;
 
@@ -54,6 +56,24 @@ namespace RoR2
     public class BossGroup : MonoBehaviour
     {
         public CombatSquad combatSquad;
+        public int bonusRewardCount;
+        public bool scaleRewardsByPlayerCount = true;
+        public Transform dropPosition;
+
+        // The group whose squad holds the body's master.
+        public static BossGroup FindBossGroup(CharacterBody body)
+            => body && body.master ? FindObjectsOfType<BossGroup>().FirstOrDefault(g => g.combatSquad && g.combatSquad.membersList.Contains(body.master)) : null;
+
+        // Each player (or the team once, unscaled) gets 1 + bonusRewardCount drops from the run's green items.
+        public void DropRewards()
+        {
+            List<PickupIndex> drops = Run.instance ? Run.instance.availableTier2DropList : null;
+            if (drops == null || drops.Count == 0) return;
+            int count = (scaleRewardsByPlayerCount ? Run.instance.participatingPlayerCount : 1) * (1 + bonusRewardCount);
+            Vector3 position = dropPosition ? dropPosition.position : transform.position;
+            for (int i = 0; i < count; i++)
+                PickupDropletController.CreatePickupDroplet(new UniquePickup(drops[UnityEngine.Random.Range(0, drops.Count)]), position, Vector3.up * 20f, false, false);
+        }
     }
 
     public class CombatSquad : MonoBehaviour
