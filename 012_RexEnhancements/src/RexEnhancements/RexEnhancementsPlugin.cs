@@ -105,7 +105,7 @@ namespace RexEnhancements
 		private void OnDestroy()
 		{
 			// Removes every patch registered under this plugin's Harmony id.
-			if (harmony != null) harmony.UnpatchSelf();
+			if (harmony != null) harmony.UnpatchAll(harmony.Id);
 			RoR2Application.onLoad -= OnGameLoaded;
 		}
 

@@ -3,5 +3,6 @@ namespace EntityStates
 {
     public class EntityState
     {
+        public virtual void OnEnter() { }
     }
 }

@@ -1,5 +1,6 @@
-// Stand-in for the game: the global death event and the report it carries.
+// Stand-in for the game: the global death event and the report it carries, and the events that a hit raises.
 using System;
+using UnityEngine;
 
 namespace RoR2
 {
@@ -9,8 +10,11 @@ namespace RoR2
         public CharacterMaster victimMaster;
     }
 
-    public static class GlobalEventManager
+    public class GlobalEventManager : MonoBehaviour
     {
         public static Action<DamageReport> onCharacterDeathGlobal;
+
+        // The game's on-hit effects; none are stood in.
+        public void OnHitEnemy(DamageInfo damageInfo, GameObject victim) { }
     }
 }

@@ -37,6 +37,7 @@ namespace RoR2
         public float barrier;
 
         public bool alive => health > 0f;
+        public float fullHealth => body ? body.maxHealth : 0f;
 
         // The SyncVar setters act locally.
         public float Networkshield { set => shield = value; }

@@ -1,4 +1,4 @@
-// Stand-in for the game: teams, items, buffs, equipment, inventories, masters and bodies.
+// Stand-in for the game: teams, items, buffs, equipment, inventories, masters and bodies with their stats.
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
@@ -156,11 +156,14 @@ namespace RoR2
         public bool isChampion;
         public BodyIndex bodyIndex = BodyIndex.None;
         public CharacterMaster master;
+        public string baseNameToken;
+        public float baseArmor;
         readonly Dictionary<BuffIndex, int> buffCounts = new Dictionary<BuffIndex, int>();
         public float cursePenalty { get; set; } = 1f;
         public float baseMaxHealth, baseDamage;
-        public float maxHealth;
         public float damage { get; set; }
+        public float armor { get; set; }
+        public float maxHealth { get; set; }
 
         public TeamComponent teamComponent => GetComponent<TeamComponent>();
         public HealthComponent healthComponent => GetComponent<HealthComponent>();
@@ -179,14 +182,28 @@ namespace RoR2
 
         public void Start() => onBodyStartGlobal?.Invoke(this);
 
+        // A buff without an index (not registered) is ignored; one that can't stack is added once.
+        public void AddBuff(BuffDef buffDef)
+        {
+            if (buffDef.buffIndex == BuffIndex.None || (!buffDef.canStack && HasBuff(buffDef))) return;
+            SetBuffCount(buffDef.buffIndex, GetBuffCount(buffDef) + 1);
+        }
+
+        public void RemoveBuff(BuffDef buffDef)
+        {
+            if (HasBuff(buffDef)) SetBuffCount(buffDef.buffIndex, GetBuffCount(buffDef) - 1);
+        }
+
         public float ComputeTamperedHeartBonus() => tamperedHeartBonus;
 
-        // Each BoostHp adds a tenth of the base health; damage is the base damage.
+        // Each BoostHp adds a tenth of the base health, and the curse, as it was set, divides it;
+        // damage and armor are the base values.
         public void RecalculateStats()
         {
             int boostHp = inventory ? inventory.GetItemCount(RoR2Content.Items.BoostHp.itemIndex) : 0;
-            maxHealth = baseMaxHealth * (1f + 0.1f * boostHp);
+            maxHealth = baseMaxHealth * (1f + 0.1f * boostHp) / cursePenalty;
             damage = baseDamage;
+            armor = baseArmor;
         }
     }
 

@@ -1,4 +1,4 @@
-// Stand-in for the game: skill slots, skill families and their variants, and the user's loadouts.
+// Stand-in for the game: skill slots, a body's skill locator, skill families and their variants, and the user's loadouts.
 using System.Collections.Generic;
 using UnityEngine;
 using RoR2.Skills;
@@ -9,6 +9,9 @@ namespace RoR2.Skills
     {
         public string skillName;
         public string skillNameToken;
+        public string skillDescriptionToken;
+        public string[] keywordTokens = new string[0];
+        public float baseRechargeInterval;
     }
 
     public class SkillFamily : ScriptableObject
@@ -28,6 +31,19 @@ namespace RoR2
     public class GenericSkill : MonoBehaviour
     {
         public SkillFamily skillFamily;
+    }
+
+    // A body's skill slots and its passive.
+    public class SkillLocator : MonoBehaviour
+    {
+        public struct PassiveSkill
+        {
+            public string keywordToken;
+        }
+
+        public PassiveSkill passiveSkill;
+        public GenericSkill secondary;
+        public GenericSkill special;
     }
 
     // The chosen variant index of each skill family.

@@ -10,7 +10,7 @@ namespace EntityStates.PrimeMeridian
         public float damage;
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public void OnEnter() { }
+        public override void OnEnter() { }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void FixedUpdate() => target.TakeDamage(new DamageInfo { damage = damage });

@@ -44,11 +44,13 @@ namespace RoR2.ContentManagement
     {
         public string identifier { get; set; }
         public NamedAssetCollection<EffectDef> effectDefs = new NamedAssetCollection<EffectDef>();
+        public NamedAssetCollection<BuffDef> buffDefs = new NamedAssetCollection<BuffDef>();
 
         public static void Copy(ContentPack src, ContentPack dest)
         {
             dest.identifier = src.identifier;
             dest.effectDefs.Add(src.effectDefs.ToArray());
+            dest.buffDefs.Add(src.buffDefs.ToArray());
         }
     }
 
@@ -75,6 +77,7 @@ namespace RoR2.ContentManagement
             }
             foreach (IContentPackProvider provider in providers) Drain(provider.FinalizeAsync(new FinalizeAsyncArgs()));
             EffectCatalog.SetEntries(packs.SelectMany(p => p.effectDefs).ToArray());
+            BuffCatalog.SetBuffDefs(packs.SelectMany(p => p.buffDefs).ToArray());
         }
 
         static void Drain(IEnumerator routine)
