@@ -16,14 +16,10 @@ namespace RoR2
 
     public static class BuffCatalog
     {
-        static BuffDef[] buffDefs = new BuffDef[0];
-
-        public static int buffCount => buffDefs.Length;
-
+        // Each buff's index is its place in the list.
         public static void SetBuffDefs(BuffDef[] newBuffDefs)
         {
-            buffDefs = newBuffDefs;
-            for (int i = 0; i < buffDefs.Length; i++) buffDefs[i].buffIndex = (BuffIndex)i;
+            for (int i = 0; i < newBuffDefs.Length; i++) newBuffDefs[i].buffIndex = (BuffIndex)i;
         }
     }
 }
