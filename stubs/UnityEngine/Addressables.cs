@@ -52,6 +52,21 @@ namespace UnityEngine.AddressableAssets.ResourceLocators
 
 namespace UnityEngine.AddressableAssets
 {
+    // A reference to an asset by its key; an empty key is no reference.
+    public class AssetReference
+    {
+        public AssetReference(string guid) => RuntimeKey = guid;
+
+        public object RuntimeKey { get; }
+
+        public bool RuntimeKeyIsValid() => !string.IsNullOrEmpty(RuntimeKey as string);
+    }
+
+    public class AssetReferenceTexture : AssetReference
+    {
+        public AssetReferenceTexture(string guid) : base(guid) { }
+    }
+
     public static class Addressables
     {
         static readonly Dictionary<string, object> assets = new Dictionary<string, object>();

@@ -17,6 +17,12 @@ namespace UnityEngine
         public Transform root => parentTransform == null ? this : parentTransform.root;
         public int childCount => children.Count;
         public Transform GetChild(int index) => children[index];
+
+        public void SetSiblingIndex(int index)
+        {
+            parentTransform.children.Remove(this);
+            parentTransform.children.Insert(index, this);
+        }
         public IEnumerator GetEnumerator() => children.ToArray().GetEnumerator();
 
         public void SetParent(Transform p) => SetParent(p, true);

@@ -27,7 +27,7 @@ namespace UnifiedStagePool
     // catalog, and every group gets its own On/Off rule in a Stages lobby category.
     public static class StageBans
     {
-        private const string StageFilterGuid = "com.SampleModder.StageFilter";
+        private const string StageFilterGuid = "com.ExampleAuthor.StageFilter";
 
         private const string HeaderToken = "USP_RULE_HEADER_STAGES";
         private const string StageTokenPrefix = "USP_STAGE_";
@@ -162,7 +162,7 @@ namespace UnifiedStagePool
         /// log.
         /// </summary>
         private static void Patch(Harmony harmony, MethodBase target, string prefix,
-            string postfix, string transpiler = null, int priority = -1)
+            string postfix = null, string transpiler = null, int priority = -1)
         {
             var hook = prefix ?? postfix ?? transpiler;
             if (target == null)
@@ -233,8 +233,7 @@ namespace UnifiedStagePool
                 // Labels on the instruction that followed the last AddRule move onto the inserted
                 // call. Any branch that jumped there now runs CreateCategory first instead of
                 // skipping past it.
-                builder.labels.AddRange(code[last + 1].labels);
-                code[last + 1].labels.Clear();
+                builder.MoveLabelsFrom(code[last + 1]);
             }
 
             // The call goes right after that AddRule, so the Stages category and its rules come

@@ -89,7 +89,18 @@ namespace RoR2
 
         public int Count => choices.Count;
 
+        public WeightedSelection(int capacity = 8) => choices.Capacity = capacity;
+
         public void AddChoice(T value, float weight) => choices.Add(new ChoiceInfo { value = value, weight = weight });
+
+        public void RemoveChoice(int choiceIndex) => choices.RemoveAt(choiceIndex);
+
+        public float GetTotalWeight()
+        {
+            float total = 0f;
+            foreach (ChoiceInfo c in choices) total += c.weight;
+            return total;
+        }
 
         // The choice at this fraction (0 to 1) of the summed weights.
         public T Evaluate(float normalizedIndex)

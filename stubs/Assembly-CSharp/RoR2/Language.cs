@@ -1,8 +1,25 @@
-// Stand-in for the game: a language's strings. The game's texts are not shipped, so a token stands for itself.
+// Stand-in for the game: a language's strings, and the current language. The game's texts are not
+// shipped, so a token that was given no text stands for itself.
+using System.Collections.Generic;
+
 namespace RoR2
 {
     public class Language
     {
-        public string GetLocalizedStringByToken(string token) => token;
+        public static Language currentLanguage;
+
+        readonly Dictionary<string, string> strings = new Dictionary<string, string>();
+
+        // With no current language, too, a token stands for itself.
+        public static string GetString(string token) => currentLanguage != null ? currentLanguage.GetLocalizedStringByToken(token) : token;
+
+        public string GetLocalizedStringByToken(string token) => strings.TryGetValue(token, out string text) ? text : token;
+
+        public void SetStringByToken(string token, string localizedString) => strings[token] = localizedString;
+    }
+
+    public static class CommonLanguageTokens
+    {
+        public const string ok = "OK";
     }
 }

@@ -1,5 +1,6 @@
-// Stand-in for the game: the current run.
+// Stand-in for the game: the current run and its pick of the next stage.
 using System.Collections.Generic;
+using System.Linq;
 using RoR2.ExpansionManagement;
 using UnityEngine;
 
@@ -12,8 +13,16 @@ namespace RoR2
         public static Run instance;
 
         public int stageClearCount;
+        public int stageClearCountInCurrentLoop;
+        public int loopClearCount;
         public DifficultyIndex selectedDifficulty = DifficultyIndex.Normal;
+        public GameModeIndex gameModeIndex;
+        public RuleBook ruleBook = new RuleBook();
+        public ulong seed;
         public Xoroshiro128Plus stageRng;
+        public Xoroshiro128Plus nextStageRng = new Xoroshiro128Plus(0);
+        public SceneDef nextStageScene;
+        public SceneDef[] blacklistedScenesForFirstScene = new SceneDef[0];
         public readonly List<ExpansionDef> enabledExpansions = new List<ExpansionDef>();
 
         public bool IsExpansionEnabled(ExpansionDef expansionDef) => enabledExpansions.Contains(expansionDef);
@@ -22,6 +31,18 @@ namespace RoR2
         public List<PickupIndex> availableTier3DropList = new List<PickupIndex>();
 
         public int participatingPlayerCount => PlayerCharacterMasterController.instances.Count;
+
+        // Normal order draws from the choices by weight; Random order takes any stage that leads on.
+        public void PickNextStageScene(WeightedSelection<SceneDef> choices)
+        {
+            if (ruleBook.stageOrder == StageOrder.Normal)
+            {
+                nextStageScene = choices.Evaluate(nextStageRng.nextNormalizedFloat);
+                return;
+            }
+            SceneDef[] stages = SceneCatalog.allStageSceneDefs.Where(s => s.hasAnyDestinations && s.validForRandomSelection).ToArray();
+            nextStageScene = stages[nextStageRng.RangeInt(0, stages.Length)];
+        }
 
         public void OnEnable() => instance = this;
 
