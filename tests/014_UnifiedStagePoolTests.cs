@@ -106,6 +106,16 @@ public class UnifiedStagePoolTests : PartTest
     }
 
     [Fact]
+    public void WithMergeAndRoutesOffThePoolsKeepTheirOwnVariantsAndTheAddedStagesTheirExits()
+    {
+        Load<UnifiedStagePoolPlugin>("[Loops]\nMergeLoopVariants = false\n[Routes]\nRouteStagesUseNormalExit = false\n");
+        Assert.Equal("golemplains 1, blackbeach 1", Pool(normal[1]));
+        Assert.Equal("golemplains2 1, blackbeach 1", Pool(looped[1]));
+        Assert.Null(lemuriantemple.destinationsGroup);
+        Assert.Null(lemuriantemple.loopedDestinationsGroup);
+    }
+
+    [Fact]
     public void DlcStagesJoinTheirTiersAndExtraStagesAreAddedByNameAndStage()
     {
         Dlc("Base", "mymap", 3);
@@ -267,6 +277,22 @@ public class UnifiedStagePoolTests : PartTest
         var dialog = Object.FindObjectOfType<SimpleDialogBox>();
         Assert.Equal("USP_BANLIST_HEADER", dialog.headerToken.token);
         Assert.Equal("<style=cIsUtility>Stage 1:</style> MAP_BLACKBEACH_TITLE, Titanic Plains", dialog.descriptionToken.token);
+    }
+
+    [Fact]
+    public void WithTheStageFilterOffTheCategoryIsHiddenAndBansAreIgnored()
+    {
+        Load<UnifiedStagePoolPlugin>("[Stage Filter]\nEnabled = false\n");
+        RuleCatalog.Init();
+        new GameObject("Lobby").AddComponent<PreGameController>();
+        Assert.True(RuleCatalog.allCategoryDefs.Last().hiddenTest());
+        var run = new GameObject("Run").AddComponent<Run>();
+        run.ruleBook.ApplyChoice(Choice("USP.Stage.golemplains", 1));
+        var choices = new WeightedSelection<SceneDef>();
+        choices.AddChoice(golemplains, 1f);
+        choices.AddChoice(blackbeach, 1f);
+        run.PickNextStageScene(choices);
+        Assert.Equal(2, choices.Count);
     }
 
     [Fact]
