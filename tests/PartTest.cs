@@ -62,7 +62,9 @@ public class LoadTests : PartTest
         RoR2Application.onLoad?.Invoke();
         EngineLoop.Run(10);
         Assert.Equal(parts.Count, loaded.Count);
-        Assert.All(loaded, p => Assert.True(File.Exists(Path.Combine(Paths.ConfigPath, p.Metadata.GUID + ".cfg"))));
+        // BepInEx writes a config file once a setting is bound; 001 binds none.
+        Assert.All(loaded.Where(p => p.Metadata.GUID != "custom.NoSonorousWhispers"),
+            p => Assert.True(File.Exists(Path.Combine(Paths.ConfigPath, p.Metadata.GUID + ".cfg"))));
         Assert.DoesNotContain(Log, e => e.Level <= LogLevel.Warning);
     }
 }

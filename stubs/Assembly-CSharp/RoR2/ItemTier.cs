@@ -11,5 +11,6 @@ namespace RoR2
 
         public bool Contains(ItemIndex itemIndex) => items.Contains(itemIndex);
         public void Add(ItemIndex itemIndex) => items.Add(itemIndex);
+        public void Remove(ItemIndex itemIndex) => items.Remove(itemIndex);
     }
 }

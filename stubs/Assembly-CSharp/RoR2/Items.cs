@@ -79,6 +79,12 @@ namespace RoR2
 
     public static class DLC2Content
     {
+        public static class Items
+        {
+            public static ItemDef ItemDropChanceOnKill;
+            static Items() => RoR2Content.Blank(typeof(Items));
+        }
+
         public static class Buffs
         {
             public static BuffDef EliteAurelionite;

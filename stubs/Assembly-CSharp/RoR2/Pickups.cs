@@ -1,4 +1,5 @@
-// Stand-in for the game: pickups, the pickup catalog (empty until SetEntries fills it), droplets and CHEF's food.
+// Stand-in for the game: pickups, the pickup catalog (empty until SetEntries fills it), droplets, pickers,
+// shop terminals and CHEF's food.
 using System;
 using UnityEngine;
 
@@ -79,5 +80,54 @@ namespace RoR2
             droplet.pickup = pickup;
             droplet.velocity = velocity;
         }
+    }
+
+    public static class PickupDropTable
+    {
+        // The stand-in's drop tables draw from the run's lists as they are.
+        public static void RegenerateAll(Run run) { }
+    }
+
+    // A pickup lying in the world.
+    public class GenericPickupController : MonoBehaviour
+    {
+        public struct CreatePickupInfo
+        {
+            public UniquePickup pickup;
+            public PickupIndex pickupIndex { get => pickup.pickupIndex; set => pickup.pickupIndex = value; }
+        }
+
+        public UniquePickup pickup;
+
+        public static GenericPickupController CreatePickup(CreatePickupInfo createPickupInfo)
+        {
+            var controller = new GameObject("GenericPickup").AddComponent<GenericPickupController>();
+            controller.pickup = createPickupInfo.pickup;
+            return controller;
+        }
+    }
+
+    // The choices a picker (such as a Command cube) offers.
+    public class PickupPickerController : MonoBehaviour
+    {
+        public struct Option
+        {
+            public UniquePickup pickup;
+        }
+
+        public Option[] options = new Option[0];
+
+        public void SetOptionsServer(Option[] newOptions) => SetOptionsInternal(newOptions);
+
+        public void SetOptionsInternal(Option[] newOptions) => options = newOptions;
+    }
+
+    public class ShopTerminalBehavior : MonoBehaviour
+    {
+        public UniquePickup pickup;
+
+        public void SetPickupIndex(PickupIndex newPickupIndex) => SetPickup(new UniquePickup(newPickupIndex));
+
+        public void SetPickup(UniquePickup newPickup) => pickup = newPickup;
     }
 }

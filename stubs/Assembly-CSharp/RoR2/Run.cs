@@ -1,4 +1,5 @@
 // Stand-in for the game: the current run and its pick of the next stage.
+using System;
 using System.Collections.Generic;
 using System.Linq;
 using RoR2.ExpansionManagement;
@@ -11,6 +12,8 @@ namespace RoR2
     public class Run : MonoBehaviour
     {
         public static Run instance;
+        // Raised when a run starts.
+        public static Action<Run> onRunStartGlobal;
 
         public int stageClearCount;
         public int stageClearCountInCurrentLoop;
@@ -27,8 +30,15 @@ namespace RoR2
 
         public bool IsExpansionEnabled(ExpansionDef expansionDef) => enabledExpansions.Contains(expansionDef);
         public ItemMask availableItems = new ItemMask();
+        public List<PickupIndex> availableTier1DropList = new List<PickupIndex>();
         public List<PickupIndex> availableTier2DropList = new List<PickupIndex>();
         public List<PickupIndex> availableTier3DropList = new List<PickupIndex>();
+        public List<PickupIndex> availableBossDropList = new List<PickupIndex>();
+        public List<PickupIndex> availableLunarItemDropList = new List<PickupIndex>();
+        public List<PickupIndex> availableVoidTier1DropList = new List<PickupIndex>();
+        public List<PickupIndex> availableVoidTier2DropList = new List<PickupIndex>();
+        public List<PickupIndex> availableVoidTier3DropList = new List<PickupIndex>();
+        public List<PickupIndex> availableVoidBossDropList = new List<PickupIndex>();
 
         public int participatingPlayerCount => PlayerCharacterMasterController.instances.Count;
 
@@ -43,6 +53,9 @@ namespace RoR2
             SceneDef[] stages = SceneCatalog.allStageSceneDefs.Where(s => s.hasAnyDestinations && s.validForRandomSelection).ToArray();
             nextStageScene = stages[nextStageRng.RangeInt(0, stages.Length)];
         }
+
+        // The drop lists are kept as the run fills them.
+        public void BuildDropTable() { }
 
         public void OnEnable() => instance = this;
 
