@@ -16,6 +16,7 @@ namespace BossSuperArmor {
         internal static ConfigEntry<bool> AdaptiveEnabled, SoftCap, FixSharedSuffering, FixStormboundPhase3, AnimaP2NoHeal;
         internal static ConfigEntry<int> AdaptiveStacks;
         internal static ConfigEntry<float> AdaptiveCap, RemoveAfter, CapPercent, ExcessMult, EchoHpMult, AnimaP2HpMult;
+        internal static ConfigEntry<float> ExtraCap, ExtraDecay;
         internal static ConfigEntry<bool> VoidlingAddsToggle;
         internal static ConfigEntry<bool> WeakPointAdaptive, WeakPointSoftCap;
         private static readonly HashSet<BodyIndex> weakPointIdx = new HashSet<BodyIndex>();
@@ -77,6 +78,8 @@ namespace BossSuperArmor {
                 "the current part's third of the bar); it all decays at 40 armor per second. Stormbound False Son gives him 2.");
             AdaptiveCap = cfg.Bind("Adaptive Armor", "Cap", 500f,
                 "Maximum adaptive armor. Vanilla is 400; Stormbound False Son raises it to 400 x (1 + 0.25 per extra stack) = 500 with 2 stacks.");
+            ExtraCap = cfg.Bind("Adaptive Armor", "ExtraCap", 500f, "Maximum extra armor a StormboundArmor body stores.");
+            ExtraDecay = cfg.Bind("Adaptive Armor", "ExtraDecay", 40f, "Extra armor a StormboundArmor body loses per second.");
             RemoveAfter = cfg.Bind("Adaptive Armor", "RemovedAfterSeconds", 200f,
                 "Every boss (all of them, including False Son and teleporter bosses) loses all adaptive armor once the current " +
                 "phase of its fight has lasted this many seconds. Every phase starts again with its armor (Echo of Providence phase 4 counts from when its music starts). Paused time doesn't count. 0 = never.");
@@ -325,6 +328,7 @@ namespace BossSuperArmor {
                         b.healthComponent.TakeDamage(d);
                     } catch (Exception e) { if (!sharedSufferingErrorLogged) { sharedSufferingErrorLogged = true; BossSuperArmorPlugin.Log.LogWarning("Shared Suffering tick on one enemy failed (others still hit): " + e.Message); } }
                 }
+                pools[p] = 0f;
             }
             __instance.onDamageDealt?.Invoke();
             // Returning false skips the original DealDamage.

@@ -13,7 +13,7 @@ namespace UnityEngine
         // An asset (a prefab or a loaded placeholder) is not in the scene: its scripts don't run.
         internal bool isAsset;
         // A placeholder stands for an asset that wasn't registered: asked for a component it
-        // lacks, it gets a blank one.
+        // lacks, it gets a blank one (from GetComponent or GetComponentInChildren).
         internal bool isPlaceholder;
 
         public GameObject() : this("New Game Object") { }
@@ -114,7 +114,17 @@ namespace UnityEngine
 
         public Component GetComponent(Type type) => components.FirstOrDefault(type.IsInstanceOfType) ?? (isPlaceholder ? Blank(type) : null);
 
-        Component Blank(Type type) => typeof(Component).IsAssignableFrom(type) && !type.IsAbstract ? AddComponent(type) : null;
+        // A blank component of a placeholder refers to placeholder assets, named after the key and
+        // the field, where its fields would hold a prefab or a ScriptableObject.
+        Component Blank(Type type)
+        {
+            if (!typeof(Component).IsAssignableFrom(type) || type.IsAbstract) return null;
+            Component c = AddComponent(type);
+            foreach (FieldInfo f in type.GetFields(BindingFlags.Instance | BindingFlags.Public))
+                if ((f.FieldType == typeof(GameObject) || typeof(ScriptableObject).IsAssignableFrom(f.FieldType)) && f.GetValue(c) == null)
+                    f.SetValue(c, AddressableAssets.Addressables.Asset(f.FieldType, name + "/" + f.Name));
+            return c;
+        }
 
         public bool TryGetComponent<T>(out T component)
         {
@@ -126,7 +136,11 @@ namespace UnityEngine
 
         public T GetComponentInChildren<T>() => GetComponentInChildren<T>(false);
 
-        public T GetComponentInChildren<T>(bool includeInactive) => GetComponentsInChildren<T>(includeInactive).FirstOrDefault();
+        public T GetComponentInChildren<T>(bool includeInactive)
+        {
+            T found = GetComponentsInChildren<T>(includeInactive).FirstOrDefault();
+            return found != null || !isPlaceholder ? found : GetComponent<T>();
+        }
 
         public T[] GetComponentsInChildren<T>() => GetComponentsInChildren<T>(false);
 

@@ -19,6 +19,8 @@ namespace RoR2
 
         public static BodyIndex FindBodyIndex(string bodyName) => (BodyIndex)Array.FindIndex(bodyPrefabs, p => p.name == bodyName);
 
+        public static GameObject FindBodyPrefab(string bodyName) => Array.Find(bodyPrefabs, p => p.name == bodyName);
+
         public static string GetBodyName(BodyIndex bodyIndex) => (int)bodyIndex >= 0 && (int)bodyIndex < bodyPrefabs.Length ? bodyPrefabs[(int)bodyIndex].name : null;
 
         public static void SetBodyPrefabs(GameObject[] newBodyPrefabs)

@@ -1,4 +1,5 @@
 // Stand-in for the game: buffs, each a BuffDef with its catalog index, and the buff catalog that gives the content packs' buffs their indices.
+using System;
 using UnityEngine;
 
 namespace RoR2
@@ -16,10 +17,17 @@ namespace RoR2
 
     public static class BuffCatalog
     {
+        static BuffDef[] buffDefs = new BuffDef[0];
+
+        public static int buffCount => buffDefs.Length;
+
         // Each buff's index is its place in the list.
         public static void SetBuffDefs(BuffDef[] newBuffDefs)
         {
+            buffDefs = newBuffDefs;
             for (int i = 0; i < newBuffDefs.Length; i++) newBuffDefs[i].buffIndex = (BuffIndex)i;
         }
+
+        public static BuffIndex FindBuffIndex(string buffName) => (BuffIndex)Array.FindIndex(buffDefs, d => d.name == buffName);
     }
 }

@@ -140,6 +140,11 @@ namespace RoR2
         }
 
         public void OverrideCurrentMonsterCard(DirectorCard overrideMonsterCard) => currentMonsterCard = overrideMonsterCard;
+
+        // A Halcyon Shrine's director starts its wave; the stand-in spawns nothing by itself.
+        public void HalcyoniteShrineActivation(float monsterCredit, DirectorCard chosenDirectorCard, int difficultyLevel, Transform shrineTransform)
+        {
+        }
     }
 
     public class DirectorCore : MonoBehaviour

@@ -7,6 +7,10 @@ namespace RoR2
     public class EffectData
     {
         public Vector3 origin;
+        public Vector3 start;
+        public Quaternion rotation;
+        public float scale;
+        public GameObject rootObject;
         public uint genericUInt;
     }
 

@@ -55,7 +55,7 @@ namespace RoR2
         // Each def is a blank one named after its field, with no index until a test gives it one.
         public static class Items
         {
-            public static ItemDef FocusConvergence;
+            public static ItemDef FocusConvergence, AdaptiveArmor;
             public static ItemDef BoostHp;
             static Items() => Blank(typeof(Items));
         }
@@ -106,6 +106,12 @@ namespace RoR2
             public static ItemDef LowerHealing;
             static Items() => RoR2Content.Blank(typeof(Items));
         }
+
+        public static class Buffs
+        {
+            public static BuffDef DamageReduction;
+            static Buffs() => RoR2Content.Blank(typeof(Buffs));
+        }
     }
 
     public class Inventory : MonoBehaviour
@@ -121,6 +127,15 @@ namespace RoR2
         public void GiveItemPermanent(ItemIndex itemIndex, int countToAdd) => GiveItem(itemIndex, countToAdd);
 
         public void GiveItemPermanent(ItemDef itemDef, int countToAdd) => GiveItem(itemDef.itemIndex, countToAdd);
+
+        // The stand-in holds no temporary items: the permanent and effective counts are the same.
+        public int GetItemCountPermanent(ItemDef itemDef) => GetItemCount(itemDef.itemIndex);
+
+        public int GetItemCountEffective(ItemDef itemDef) => GetItemCount(itemDef.itemIndex);
+
+        public void GiveItem(ItemDef itemDef, int count = 1) => GiveItem(itemDef.itemIndex, count);
+
+        public void RemoveItemPermanent(ItemDef itemDef, int countToRemove) => GiveItem(itemDef.itemIndex, -countToRemove);
     }
 
     public class CharacterMaster : MonoBehaviour
@@ -170,6 +185,12 @@ namespace RoR2
         public float damage { get; set; }
         public float armor { get; set; }
         public float maxHealth { get; set; }
+        readonly List<(BuffIndex buffIndex, float end)> timedBuffs = new List<(BuffIndex, float)>();
+        public bool hasStarted;
+        public Run.FixedTimeStamp localStartTime;
+        public bool isBoss;
+        public float levelMaxHealth, levelArmor, baseMoveSpeed;
+        public float radius;
 
         public TeamComponent teamComponent => GetComponent<TeamComponent>();
         public HealthComponent healthComponent => GetComponent<HealthComponent>();
@@ -180,13 +201,39 @@ namespace RoR2
         public void OnEnable() => instancesList.Add(this);
         public void OnDisable() => instancesList.Remove(this);
 
-        public int GetBuffCount(BuffDef buffDef) => buffCounts.TryGetValue(buffDef.buffIndex, out int n) ? n : 0;
+        public void Start()
+        {
+            hasStarted = true;
+            localStartTime = Run.FixedTimeStamp.now;
+            onBodyStartGlobal?.Invoke(this);
+        }
+
+        // A timed buff's stack ends when its time is up.
+        public void FixedUpdate()
+        {
+            foreach (var timed in timedBuffs.ToArray())
+                if (timed.end <= Time.fixedTime)
+                {
+                    timedBuffs.Remove(timed);
+                    SetBuffCount(timed.buffIndex, GetBuffCount(timed.buffIndex) - 1);
+                }
+        }
+
+        public int GetBuffCount(BuffDef buffDef) => GetBuffCount(buffDef.buffIndex);
+
+        public int GetBuffCount(BuffIndex buffType) => buffCounts.TryGetValue(buffType, out int n) ? n : 0;
 
         public bool HasBuff(BuffDef buffDef) => GetBuffCount(buffDef) > 0;
 
-        public void SetBuffCount(BuffIndex buffType, int newCount) => buffCounts[buffType] = newCount;
+        public bool HasBuff(BuffIndex buffType) => GetBuffCount(buffType) > 0;
 
-        public void Start() => onBodyStartGlobal?.Invoke(this);
+        public void AddTimedBuff(BuffDef buffDef, float duration)
+        {
+            SetBuffCount(buffDef.buffIndex, GetBuffCount(buffDef) + 1);
+            timedBuffs.Add((buffDef.buffIndex, Time.fixedTime + duration));
+        }
+
+        public void SetBuffCount(BuffIndex buffType, int newCount) => buffCounts[buffType] = newCount;
 
         // A buff without an index (not registered) is ignored; one that can't stack is added once.
         public void AddBuff(BuffDef buffDef)

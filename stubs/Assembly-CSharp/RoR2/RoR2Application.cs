@@ -1,12 +1,16 @@
-// Stand-in for the game: the application's load event and the availability of a catalog.
+// Stand-in for the game: the application, its load and fixed-update events, and the availability of a catalog.
 using System;
+using UnityEngine;
 
 namespace RoR2
 {
-    public class RoR2Application
+    public class RoR2Application : MonoBehaviour
     {
         // Raised once the game has loaded; the host raises it after the plug-ins start.
         public static Action onLoad;
+        public static Action onFixedUpdate;
+
+        public void FixedUpdate() => onFixedUpdate?.Invoke();
     }
 
     public struct ResourceAvailability

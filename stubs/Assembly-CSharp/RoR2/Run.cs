@@ -1,4 +1,4 @@
-// Stand-in for the game: the current run and its pick of the next stage.
+// Stand-in for the game: the current run, its fixed-time clock and its pick of the next stage.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -27,6 +27,19 @@ namespace RoR2
         public SceneDef nextStageScene;
         public SceneDef[] blacklistedScenesForFirstScene = new SceneDef[0];
         public readonly List<ExpansionDef> enabledExpansions = new List<ExpansionDef>();
+        public float fixedTime;
+
+        // A moment of the run's fixed-time clock.
+        public struct FixedTimeStamp
+        {
+            public readonly float t;
+
+            public FixedTimeStamp(float t) { this.t = t; }
+
+            public static readonly FixedTimeStamp zero = new FixedTimeStamp(0f);
+            public static FixedTimeStamp now => new FixedTimeStamp(instance ? instance.fixedTime : 0f);
+            public float timeSince => now.t - t;
+        }
 
         public bool IsExpansionEnabled(ExpansionDef expansionDef) => enabledExpansions.Contains(expansionDef);
         public ItemMask availableItems = new ItemMask();
@@ -58,6 +71,8 @@ namespace RoR2
         public void BuildDropTable() { }
 
         public void OnEnable() => instance = this;
+
+        public void FixedUpdate() => fixedTime += Time.fixedDeltaTime;
 
         public void OnDisable()
         {
