@@ -145,6 +145,17 @@ public class BossSuperArmorTests : PartTest
     }
 
     [Fact]
+    public void APlayersBodyNeverGetsSuperArmor()
+    {
+        Start(ArmorOnly);
+        CharacterBody heart = Body("SolusHeartBody", 10000f);
+        heart.teamComponent.teamIndex = TeamIndex.Player;
+        Hit(heart, 2500f);
+        Assert.Equal(7500f, heart.healthComponent.health);
+        Assert.False(heart.HasBuff(mithrixBuff));
+    }
+
+    [Fact]
     public void WithRequireKarmaSuperArmorNeedsMithrixsKarma()
     {
         Start(NoArmorNoCap + "[Adaptive Armor]\nEnabled = false\n");
