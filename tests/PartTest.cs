@@ -59,12 +59,15 @@ public class LoadTests : PartTest
         var parts = typeof(PartTest).Assembly.GetCustomAttributes<AssemblyMetadataAttribute>()
             .Where(a => a.Key == "Part").Select(a => Assembly.Load(a.Value)).ToList();
         var loaded = Chainloader.Start(parts);
+        Assert.DoesNotContain(Log, e => e.Level <= LogLevel.Warning);
+        // The catalogs are empty here, so a part may warn at load that the game content it
+        // changes is missing (007 does); none may fail.
         RoR2Application.onLoad?.Invoke();
         EngineLoop.Run(10);
         Assert.Equal(parts.Count, loaded.Count);
         // BepInEx writes a config file once a setting is bound; 001 binds none.
         Assert.All(loaded.Where(p => p.Metadata.GUID != "custom.NoSonorousWhispers"),
             p => Assert.True(File.Exists(Path.Combine(Paths.ConfigPath, p.Metadata.GUID + ".cfg"))));
-        Assert.DoesNotContain(Log, e => e.Level <= LogLevel.Warning);
+        Assert.DoesNotContain(Log, e => e.Level <= LogLevel.Error);
     }
 }

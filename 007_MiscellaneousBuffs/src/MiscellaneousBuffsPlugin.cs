@@ -30,6 +30,7 @@ using EntityStates.CaptainDefenseMatrixItem;
 namespace MiscellaneousBuffs
 {
     [BepInPlugin("custom.MiscellaneousBuffs", "MiscellaneousBuffs", "1.5.4")]
+    [BepInDependency("jaldevan.OverexposedMercenary", BepInDependency.DependencyFlags.SoftDependency)]
     public class MiscellaneousBuffsPlugin : BaseUnityPlugin
     {
         internal static ManualLogSource Log;
@@ -1342,7 +1343,7 @@ namespace MiscellaneousBuffs
                     var hook = new CodeInstruction(OpCodes.Call, AccessTools.Method(typeof(MiscellaneousBuffsPlugin), helperName));
                     // The replaced call's labels and exception blocks are moved onto the new call
                     // instruction.
-                    hook.labels.AddRange(list[j].labels); hook.blocks.AddRange(list[j].blocks);
+                    hook.MoveLabelsFrom(list[j]).MoveBlocksFrom(list[j]);
                     list[j] = hook;
                     // Pushes this CharacterBody after the inventory and item already on the stack.
                     // The helper therefore receives (inventory, item, body) where the original

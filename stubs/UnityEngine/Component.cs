@@ -1,4 +1,4 @@
-// Stand-in for Unity's engine: Component, Behaviour, MonoBehaviour and Collider.
+// Stand-in for Unity's engine: Component, Behaviour, MonoBehaviour, Collider and SphereCollider.
 using System;
 using System.Collections;
 
@@ -53,7 +53,17 @@ namespace UnityEngine
         public void StopAllCoroutines() => EngineLoop.StopCoroutines(this);
     }
 
+    // A collider with no shape of its own: its closest point is its position.
     public class Collider : Component
     {
+        public bool enabled { get; set; } = true;
+
+        public virtual Vector3 ClosestPoint(Vector3 position) => transform.position;
+    }
+
+    public class SphereCollider : Collider
+    {
+        public float radius = 0.5f;
+        public Vector3 center;
     }
 }

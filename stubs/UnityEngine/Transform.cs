@@ -65,6 +65,8 @@ namespace UnityEngine
 
         public Vector3 TransformDirection(Vector3 d) => rotation * d;
 
+        public Vector3 lossyScale => LossyScale();
+
         Vector3 LossyScale() => parentTransform == null ? localScale : Vector3.Scale(parentTransform.LossyScale(), localScale);
 
         public void SetPositionAndRotation(Vector3 p, Quaternion r) { position = p; rotation = r; }

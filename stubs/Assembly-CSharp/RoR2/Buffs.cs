@@ -9,7 +9,9 @@ namespace RoR2
     public class BuffDef : ScriptableObject
     {
         public BuffIndex buffIndex = BuffIndex.None;
+        public Color buffColor = Color.white;
         public bool canStack;
+        public bool isCooldown;
         public bool isDebuff;
         public bool isHidden;
         public Sprite iconSprite;
@@ -29,5 +31,6 @@ namespace RoR2
         }
 
         public static BuffIndex FindBuffIndex(string buffName) => (BuffIndex)Array.FindIndex(buffDefs, d => d.name == buffName);
+        public static BuffDef GetBuffDef(BuffIndex buffIndex) => buffIndex >= 0 && (int)buffIndex < buffDefs.Length ? buffDefs[(int)buffIndex] : null;
     }
 }

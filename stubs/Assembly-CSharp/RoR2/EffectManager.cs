@@ -64,5 +64,8 @@ namespace RoR2
             EffectComponent component = effect.GetComponent<EffectComponent>();
             if (component) component.effectData = effectData;
         }
+
+        public static void SimpleEffect(GameObject effectPrefab, Vector3 position, Quaternion rotation, bool transmit)
+            => SpawnEffect(effectPrefab, new EffectData { origin = position }, transmit);
     }
 }

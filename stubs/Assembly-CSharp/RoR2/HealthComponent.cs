@@ -12,20 +12,23 @@ namespace RoR2
         BypassArmor = 1 << 1,
         BypassBlock = 1 << 5,
         VoidDeath = 1 << 16,
-        BypassOneShotProtection = 1 << 20
+        BypassOneShotProtection = 1 << 20,
+        LunarRuin = 1 << 30
     }
 
     public enum DamageTypeExtended : uint { }
 
     public enum DamageColorIndex : byte { }
 
-    public enum ProcType : uint { }
+    public enum ProcType : uint { Backup }
 
     public struct ProcChainMask
     {
         public uint mask;
 
         public void AddProc(ProcType procType) => mask |= 1u << (int)procType;
+
+        public bool HasProc(ProcType procType) => (mask & (1u << (int)procType)) != 0;
     }
 
     public struct DamageTypeCombo
@@ -70,13 +73,20 @@ namespace RoR2
 
         public void TakeDamage(DamageInfo damageInfo) => TakeDamageProcess(damageInfo);
 
-        // A hit that is not rejected lowers health (to no less than 1 when it is NonLethal); on
-        // Eclipse 8 a player-team body also gains PermanentCurse stacks in proportion to the share
-        // of its health that the hit took.
+        // A hit that is not rejected lowers health (to no less than 1 when it is NonLethal); Expose,
+        // when the body has it, is consumed for 350% of the attacker's damage more; on Eclipse 8 a
+        // player-team body also gains PermanentCurse stacks in proportion to the share of its health
+        // that the hit took.
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void TakeDamageProcess(DamageInfo damageInfo)
         {
             if (damageInfo.rejected || !alive) return;
+            CharacterBody attackerBody = damageInfo.attacker ? damageInfo.attacker.GetComponent<CharacterBody>() : null;
+            if (body && attackerBody && body.HasBuff(RoR2Content.Buffs.MercExpose))
+            {
+                body.RemoveBuff(RoR2Content.Buffs.MercExpose);
+                damageInfo.damage += attackerBody.damage * 3.5f;
+            }
             health -= damageInfo.damage;
             if ((damageInfo.damageType.damageType & DamageType.NonLethal) != 0) health = Mathf.Max(1f, health);
             if (body && body.teamComponent && body.teamComponent.teamIndex == TeamIndex.Player && Run.instance && Run.instance.selectedDifficulty >= DifficultyIndex.Eclipse8)

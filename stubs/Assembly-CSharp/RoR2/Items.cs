@@ -2,7 +2,9 @@
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
+using System.Linq;
 using System.Reflection;
+using System.Runtime.CompilerServices;
 using UnityEngine;
 
 namespace RoR2
@@ -55,14 +57,14 @@ namespace RoR2
         // Each def is a blank one named after its field, with no index until a test gives it one.
         public static class Items
         {
-            public static ItemDef FocusConvergence, AdaptiveArmor;
+            public static ItemDef FocusConvergence, AdaptiveArmor, ShieldOnly;
             public static ItemDef BoostHp;
             static Items() => Blank(typeof(Items));
         }
 
         public static class Buffs
         {
-            public static BuffDef PermanentCurse, HiddenInvincibility, Immune;
+            public static BuffDef PermanentCurse, HiddenInvincibility, Immune, PowerBuff, MercExpose;
             static Buffs() => Blank(typeof(Buffs));
         }
 
@@ -87,7 +89,7 @@ namespace RoR2
 
         public static class Buffs
         {
-            public static BuffDef EliteAurelionite;
+            public static BuffDef EliteAurelionite, ChakraBuff, HiddenRejectAllDamage, lunarruin;
             static Buffs() => RoR2Content.Blank(typeof(Buffs));
         }
 
@@ -104,6 +106,7 @@ namespace RoR2
         {
             public static ItemDef Blindness;
             public static ItemDef LowerHealing;
+            public static ItemDef ConvertHealingToAttackSpeed;
             static Items() => RoR2Content.Blank(typeof(Items));
         }
 
@@ -136,6 +139,8 @@ namespace RoR2
         public void GiveItem(ItemDef itemDef, int count = 1) => GiveItem(itemDef.itemIndex, count);
 
         public void RemoveItemPermanent(ItemDef itemDef, int countToRemove) => GiveItem(itemDef.itemIndex, -countToRemove);
+
+        public int GetItemCountEffective(ItemIndex itemIndex) => GetItemCount(itemIndex);
     }
 
     public class CharacterMaster : MonoBehaviour
@@ -192,11 +197,19 @@ namespace RoR2
         public float levelMaxHealth, levelArmor, baseMoveSpeed;
         public float radius;
 
+        public float level = 1f, levelDamage;
+        public float maxShield, aimTimer;
+        public bool statsDirty;
+
         public TeamComponent teamComponent => GetComponent<TeamComponent>();
         public HealthComponent healthComponent => GetComponent<HealthComponent>();
         public Inventory inventory => master ? master.inventory : null;
         public Vector3 corePosition => transform.position;
         public Vector3 footPosition => transform.position;
+        public CharacterMotor characterMotor => GetComponent<CharacterMotor>();
+
+        public BuffIndex[] activeBuffsList => buffCounts.Where(b => b.Value > 0).Select(b => b.Key).ToArray();
+        public int activeBuffsListCount => activeBuffsList.Length;
 
         public void OnEnable() => instancesList.Add(this);
         public void OnDisable() => instancesList.Remove(this);
@@ -235,6 +248,25 @@ namespace RoR2
 
         public void SetBuffCount(BuffIndex buffType, int newCount) => buffCounts[buffType] = newCount;
 
+        // The stack with the least time left.
+        public void RemoveOldestTimedBuff(BuffDef buffDef)
+        {
+            var stacks = timedBuffs.Where(t => t.buffIndex == buffDef.buffIndex).OrderBy(t => t.end).ToList();
+            if (stacks.Count == 0) return;
+            timedBuffs.Remove(stacks[0]);
+            SetBuffCount(buffDef.buffIndex, GetBuffCount(buffDef) - 1);
+        }
+
+        public void SetTimedBuffDurationIfPresent(BuffDef buffDef, float duration, bool maxDuration = true)
+        {
+            for (int i = 0; i < timedBuffs.Count; i++)
+                if (timedBuffs[i].buffIndex == buffDef.buffIndex) timedBuffs[i] = (buffDef.buffIndex, Time.fixedTime + duration);
+        }
+
+        public void MarkAllStatsDirty() => statsDirty = true;
+
+        public void SetAimTimer(float duration) => aimTimer = duration;
+
         // A buff without an index (not registered) is ignored; one that can't stack is added once.
         public void AddBuff(BuffDef buffDef)
         {
@@ -249,14 +281,24 @@ namespace RoR2
 
         public float ComputeTamperedHeartBonus() => tamperedHeartBonus;
 
-        // Each BoostHp adds a tenth of the base health, and the curse, as it was set, divides it;
-        // damage and armor are the base values.
+        // Health, damage and armor from the base and per-level values; each BoostHp adds a tenth of
+        // the health, and the curse, as it was set, divides it; Transcendence (ShieldOnly) turns the
+        // health into shield, +50% for the first and +25% for each more, leaving 1 HP.
+        [MethodImpl(MethodImplOptions.NoInlining)]
         public void RecalculateStats()
         {
+            statsDirty = false;
             int boostHp = inventory ? inventory.GetItemCount(RoR2Content.Items.BoostHp.itemIndex) : 0;
-            maxHealth = baseMaxHealth * (1f + 0.1f * boostHp) / cursePenalty;
-            damage = baseDamage;
+            maxHealth = (baseMaxHealth + levelMaxHealth * (level - 1f)) * (1f + 0.1f * boostHp) / cursePenalty;
+            damage = baseDamage + levelDamage * (level - 1f);
             armor = baseArmor;
+            maxShield = 0f;
+            int shieldOnly = inventory ? inventory.GetItemCountEffective(RoR2Content.Items.ShieldOnly) : 0;
+            if (shieldOnly > 0)
+            {
+                maxShield = maxHealth * (1.25f + 0.25f * shieldOnly);
+                maxHealth = 1f;
+            }
         }
     }
 

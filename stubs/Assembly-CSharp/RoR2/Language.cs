@@ -1,5 +1,6 @@
-// Stand-in for the game: a language's strings, and the current language. The game's texts are not
-// shipped, so a token that was given no text stands for itself.
+// Stand-in for the game: a language's strings, and the current language and its change event. The
+// game's texts are not shipped, so a token that was given no text stands for itself.
+using System;
 using System.Collections.Generic;
 
 namespace RoR2
@@ -7,7 +8,9 @@ namespace RoR2
     public class Language
     {
         public static Language currentLanguage;
+        public static Action onCurrentLanguageChanged;
 
+        public string name;
         readonly Dictionary<string, string> strings = new Dictionary<string, string>();
 
         // With no current language, too, a token stands for itself.

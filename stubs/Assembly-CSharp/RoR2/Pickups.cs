@@ -10,6 +10,8 @@ namespace RoR2
         public GameObject baseObject;
         public float flatHealing;
         public float fractionalHealing;
+        public bool alive = true;
+        public TeamFilter teamFilter;
 
         public void OnTriggerStay(Collider other) { }
     }

@@ -1,4 +1,4 @@
-// Stand-in for the game: skill slots, a body's skill locator, skill families and their variants, and the user's loadouts.
+// Stand-in for the game: skills and their catalog, skill slots, a body's skill locator, skill families and their variants, and the user's loadouts.
 using System.Collections.Generic;
 using UnityEngine;
 using RoR2.Skills;
@@ -12,6 +12,14 @@ namespace RoR2.Skills
         public string skillDescriptionToken;
         public string[] keywordTokens = new string[0];
         public float baseRechargeInterval;
+    }
+
+    // Empty until SetSkillDefs fills it.
+    public static class SkillCatalog
+    {
+        public static SkillDef[] allSkillDefs { get; private set; } = new SkillDef[0];
+
+        public static void SetSkillDefs(SkillDef[] newSkillDefs) => allSkillDefs = newSkillDefs;
     }
 
     public class SkillFamily : ScriptableObject
@@ -31,6 +39,7 @@ namespace RoR2
     public class GenericSkill : MonoBehaviour
     {
         public SkillFamily skillFamily;
+        public string skillName;
     }
 
     // A body's skill slots and its passive.
@@ -39,6 +48,8 @@ namespace RoR2
         public struct PassiveSkill
         {
             public string keywordToken;
+            public bool enabled;
+            public string skillDescriptionToken;
         }
 
         public PassiveSkill passiveSkill;

@@ -1,9 +1,20 @@
-// Stand-in for the game: the team an object belongs to.
+// Stand-in for the game: the team an object belongs to (TeamComponent on bodies, TeamFilter on other objects).
 using UnityEngine;
 
 namespace RoR2
 {
     public class TeamComponent : MonoBehaviour
+    {
+        public TeamIndex teamIndex = TeamIndex.None;
+
+        public static TeamIndex GetObjectTeam(GameObject gameObject)
+        {
+            TeamComponent team = gameObject ? gameObject.GetComponent<TeamComponent>() : null;
+            return team ? team.teamIndex : TeamIndex.None;
+        }
+    }
+
+    public class TeamFilter : MonoBehaviour
     {
         public TeamIndex teamIndex = TeamIndex.None;
     }

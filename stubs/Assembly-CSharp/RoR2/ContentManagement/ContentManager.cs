@@ -45,13 +45,25 @@ namespace RoR2.ContentManagement
         public string identifier { get; set; }
         public NamedAssetCollection<EffectDef> effectDefs = new NamedAssetCollection<EffectDef>();
         public NamedAssetCollection<BuffDef> buffDefs = new NamedAssetCollection<BuffDef>();
+        public NamedAssetCollection<SurvivorDef> survivorDefs = new NamedAssetCollection<SurvivorDef>();
 
         public static void Copy(ContentPack src, ContentPack dest)
         {
             dest.identifier = src.identifier;
             dest.effectDefs.Add(src.effectDefs.ToArray());
             dest.buffDefs.Add(src.buffDefs.ToArray());
+            dest.survivorDefs.Add(src.survivorDefs.ToArray());
         }
+    }
+
+    public struct ReadOnlyContentPack
+    {
+        readonly ContentPack src;
+
+        public ReadOnlyContentPack(ContentPack contentPack) => src = contentPack;
+
+        public string identifier => src.identifier;
+        public IEnumerable<SurvivorDef> survivorDefs => src.survivorDefs;
     }
 
     public static class ContentManager
@@ -60,6 +72,8 @@ namespace RoR2.ContentManagement
         public delegate void CollectContentPackProvidersDelegate(AddContentPackProviderDelegate addContentPackProvider);
 
         public static event CollectContentPackProvidersDelegate collectContentPackProviders;
+
+        public static ReadOnlyContentPack[] allLoadedContentPacks { get; private set; } = new ReadOnlyContentPack[0];
 
         // The game's content loading, which the host runs after the plug-ins start: each provider
         // loads, gives its pack and finishes, then the catalogs take the packs' content.
@@ -76,6 +90,7 @@ namespace RoR2.ContentManagement
                 packs.Add(args.output);
             }
             foreach (IContentPackProvider provider in providers) Drain(provider.FinalizeAsync(new FinalizeAsyncArgs()));
+            allLoadedContentPacks = packs.Select(p => new ReadOnlyContentPack(p)).ToArray();
             EffectCatalog.SetEntries(packs.SelectMany(p => p.effectDefs).ToArray());
             BuffCatalog.SetBuffDefs(packs.SelectMany(p => p.buffDefs).ToArray());
         }

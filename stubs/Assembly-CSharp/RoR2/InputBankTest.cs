@@ -1,0 +1,15 @@
+// Stand-in for the game: a body's input, its skill keys up or down.
+using UnityEngine;
+
+namespace RoR2
+{
+    public class InputBankTest : MonoBehaviour
+    {
+        public struct ButtonState
+        {
+            public bool down;
+        }
+
+        public ButtonState skill2;
+    }
+}
