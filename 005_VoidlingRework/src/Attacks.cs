@@ -230,7 +230,7 @@ public class VLAttack : BaseState
                 float r = P(VoidlingReworkPlugin.SafeRadius), ft = P(VoidlingReworkPlugin.SafeTime);
                 Vector3 c = C.RandomOnDonut(r * 0.5f);
                 VoidlingReworkPlugin.FxTimer(c, r, ft);
-                if (C.hz) C.hz.AddOutsideBurst(ft, c, r);
+                if (C.hz) C.hz.AddOutsideBurst(ft, c, r, null);
                 duration = ft + 1f;
                 break;
             }

@@ -104,10 +104,10 @@ namespace UnityEngine.AddressableAssets
         public static AsyncOperationHandle<TObject> LoadAssetAsync<TObject>(object key)
             => new AsyncOperationHandle<TObject>((TObject)Asset(typeof(TObject), key.ToString()));
 
-        // A placeholder is made once per key and type, and kept.
+        // A placeholder is made once per key and type, and kept until a scene clear destroys it.
         internal static object Asset(Type type, string key)
         {
-            if (assets.TryGetValue(key, out object found) && type.IsInstanceOfType(found)) return found;
+            if (assets.TryGetValue(key, out object found) && type.IsInstanceOfType(found) && !(found is Object kept && !kept)) return found;
             object made;
             if (type == typeof(GameObject) || typeof(Component).IsAssignableFrom(type))
             {

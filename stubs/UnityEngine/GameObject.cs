@@ -18,6 +18,11 @@ namespace UnityEngine
 
         public GameObject() : this("New Game Object") { }
 
+        public GameObject(string name, params Type[] components) : this(name)
+        {
+            foreach (Type t in components) AddComponent(t);
+        }
+
         public GameObject(string name)
         {
             this.name = name;

@@ -24,3 +24,23 @@ namespace UnityEngine.Networking
         public static void RegisterPrefab(GameObject prefab) => prefabs.Add(prefab);
     }
 }
+
+namespace UnityEngine.Networking
+{
+    // Values written are read back in order.
+    public class NetworkWriter
+    {
+        internal readonly System.Collections.Generic.List<object> values = new System.Collections.Generic.List<object>();
+
+        public void Write(int value) => values.Add(value);
+    }
+
+    public class NetworkReader
+    {
+        readonly System.Collections.Generic.Queue<object> values;
+
+        public NetworkReader(NetworkWriter writer) { values = new System.Collections.Generic.Queue<object>(writer.values); }
+
+        public int ReadInt32() => (int)values.Dequeue();
+    }
+}

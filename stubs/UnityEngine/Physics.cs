@@ -1,10 +1,24 @@
-// Stand-in for Unity's engine: Physics, RaycastHit and LayerMask. The stand-in world has no
+// Stand-in for Unity's engine: Physics, RaycastHit, LayerMask, Ray and Rigidbody. The stand-in world has no
 // collision geometry, so a ray hits nothing.
 using System;
 
 namespace UnityEngine
 {
     public enum QueryTriggerInteraction { UseGlobal, Ignore, Collide }
+    public class Rigidbody : Component
+    {
+        public bool isKinematic;
+        public Vector3 velocity;
+
+        public Vector3 position { get => transform.position; set => transform.position = value; }
+    }
+
+    public struct Ray
+    {
+        public Vector3 origin { get; set; }
+        public Vector3 direction { get; set; }
+        public Ray(Vector3 origin, Vector3 direction) { this.origin = origin; this.direction = direction.normalized; }
+    }
 
     public struct RaycastHit
     {

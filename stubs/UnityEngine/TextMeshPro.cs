@@ -1,10 +1,34 @@
-// Stand-in for TextMeshPro: a UI text component as plain data.
+// Stand-in for TextMeshPro: text components as plain data (text, colour, font, layout).
 using UnityEngine;
 
 namespace TMPro
 {
-    public class TextMeshProUGUI : Behaviour
+    public enum TextAlignmentOptions { TopLeft, Top, TopRight, Left, Center, Right, BottomLeft, Bottom, BottomRight }
+
+    public class TMP_FontAsset : Object
     {
-        public string text { get; set; } = "";
+    }
+
+    public class TMP_Text : Behaviour
+    {
+        public virtual string text { get; set; } = "";
+        public Color color { get; set; } = Color.white;
+        public TMP_FontAsset font;
+        public Material fontSharedMaterial;
+        public TextAlignmentOptions alignment;
+        public float fontSize = 36f;
+        public bool enableWordWrapping;
+        public bool raycastTarget = true;
+
+        public RectTransform rectTransform => GetComponent<RectTransform>() ?? gameObject.AddComponent<RectTransform>();
+    }
+
+    public class TextMeshProUGUI : TMP_Text
+    {
+    }
+
+    public class TMP_InputField : Behaviour
+    {
+        public TMP_Text textComponent;
     }
 }

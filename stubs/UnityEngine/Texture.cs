@@ -34,6 +34,10 @@ namespace UnityEngine
             return true;
         }
 
+        public static Texture2D whiteTexture { get; } = new Texture2D(4, 4);
+
+        public void SetPixel(int x, int y, Color color) => pixels[y * width + x] = new Color32((byte)(color.r * 255f), (byte)(color.g * 255f), (byte)(color.b * 255f), (byte)(color.a * 255f));
+
         public Color32[] GetPixels32() => (Color32[])pixels.Clone();
 
         public void SetPixels32(Color32[] colors) => pixels = (Color32[])colors.Clone();

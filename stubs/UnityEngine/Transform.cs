@@ -4,6 +4,8 @@ using System.Collections.Generic;
 
 namespace UnityEngine
 {
+    public enum Space { World, Self }
+
     public class Transform : Component, IEnumerable
     {
         internal readonly List<Transform> children = new List<Transform>();
@@ -81,6 +83,19 @@ namespace UnityEngine
                 if (t == null) return null;
             }
             return t;
+        }
+
+        public void SetAsLastSibling()
+        {
+            if (parentTransform == null) return;
+            parentTransform.children.Remove(this);
+            parentTransform.children.Add(this);
+        }
+
+        public void Rotate(Vector3 eulers, Space relativeTo)
+        {
+            Quaternion q = Quaternion.Euler(eulers);
+            localRotation = relativeTo == Space.Self ? localRotation * q : Quaternion.Inverse(parentTransform == null ? Quaternion.identity : parentTransform.rotation) * q * rotation;
         }
 
         public bool IsChildOf(Transform p)

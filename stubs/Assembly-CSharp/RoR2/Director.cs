@@ -1,10 +1,19 @@
-// Stand-in for the game: spawn cards, placement rules and the directors that spawn them, director cards
-// and the combat director's boss choice.
+// Stand-in for the game: spawn cards, placement rules and the directors that spawn them (a master with its body, on the override
+// team), director cards and the combat director's boss choice.
 using System;
 using System.Collections.Generic;
+using RoR2.Navigation;
 using UnityEngine;
 using UnityEngine.Events;
 using UnityEngine.Networking;
+
+namespace RoR2.Navigation
+{
+    public class MapNodeGroup
+    {
+        public enum GraphType { Ground, Air, Rail }
+    }
+}
 
 namespace RoR2
 {
@@ -12,6 +21,7 @@ namespace RoR2
     {
         public GameObject prefab;
         public int directorCreditCost;
+        public MapNodeGroup.GraphType nodeGraphType;
 
         public struct SpawnResult
         {
@@ -39,7 +49,7 @@ namespace RoR2
 
     public class DirectorPlacementRule
     {
-        public enum PlacementMode { Direct, Approximate, Random }
+        public enum PlacementMode { Direct, Approximate, Random, NearestNode }
 
         public float minDistance;
         public float maxDistance;
@@ -52,6 +62,8 @@ namespace RoR2
         public SpawnCard spawnCard;
         public DirectorPlacementRule placementRule;
         public Xoroshiro128Plus rng;
+        public TeamIndex? teamIndexOverride;
+        public bool ignoreTeamMemberLimit;
 
         public DirectorSpawnRequest(SpawnCard spawnCard, DirectorPlacementRule placementRule, Xoroshiro128Plus rng)
         {
@@ -158,14 +170,22 @@ namespace RoR2
             if (instance == this) instance = null;
         }
 
-        // The stand-in has no node graph to search, so an Approximate placement finds no spot, a
-        // Direct one finds its own and a Random one the scene's origin.
+        // The stand-in has no node graph to search, so an Approximate or NearestNode placement finds
+        // no spot, a Direct one finds its own and a Random one the scene's origin. A master comes
+        // with its body, on the request's team.
         public GameObject TrySpawnObject(DirectorSpawnRequest directorSpawnRequest)
         {
             DirectorPlacementRule rule = directorSpawnRequest.placementRule;
-            if (rule.placementMode == DirectorPlacementRule.PlacementMode.Approximate) return null;
+            if (rule.placementMode == DirectorPlacementRule.PlacementMode.Approximate || rule.placementMode == DirectorPlacementRule.PlacementMode.NearestNode) return null;
             Vector3 position = rule.placementMode == DirectorPlacementRule.PlacementMode.Direct ? rule.position : Vector3.zero;
-            return directorSpawnRequest.spawnCard.DoSpawn(position, Quaternion.identity, directorSpawnRequest).spawnedInstance;
+            GameObject spawned = directorSpawnRequest.spawnCard.DoSpawn(position, Quaternion.identity, directorSpawnRequest).spawnedInstance;
+            CharacterMaster master = spawned ? spawned.GetComponent<CharacterMaster>() : null;
+            if (master)
+            {
+                if (directorSpawnRequest.teamIndexOverride.HasValue) master.teamIndex = directorSpawnRequest.teamIndexOverride.Value;
+                if (master.bodyPrefab) master.SpawnBody(position, Quaternion.identity);
+            }
+            return spawned;
         }
     }
 }

@@ -12,6 +12,8 @@ namespace RoR2
         public float scale;
         public GameObject rootObject;
         public uint genericUInt;
+        public float genericFloat;
+        public Color32 color = new Color32(255, 255, 255, 255);
     }
 
     public class EffectComponent : MonoBehaviour
@@ -67,5 +69,10 @@ namespace RoR2
 
         public static void SimpleEffect(GameObject effectPrefab, Vector3 position, Quaternion rotation, bool transmit)
             => SpawnEffect(effectPrefab, new EffectData { origin = position }, transmit);
+
+        public static void SimpleMuzzleFlash(GameObject effectPrefab, GameObject obj, string muzzleName, bool transmit)
+        {
+            if (obj) SpawnEffect(effectPrefab, new EffectData { origin = obj.transform.position }, transmit);
+        }
     }
 }

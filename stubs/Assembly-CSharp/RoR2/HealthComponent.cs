@@ -18,7 +18,7 @@ namespace RoR2
 
     public enum DamageTypeExtended : uint { }
 
-    public enum DamageColorIndex : byte { }
+    public enum DamageColorIndex : byte { Default, Void = 9 }
 
     public enum ProcType : uint { Backup }
 
@@ -50,6 +50,8 @@ namespace RoR2
         public DamageColorIndex damageColorIndex;
         public float procCoefficient;
         public Vector3 position;
+        public Vector3 force;
+        public bool crit;
     }
 
     public class HealthComponent : MonoBehaviour

@@ -11,5 +11,6 @@ namespace RoR2
         }
 
         public ButtonState skill2;
+        public Vector3 aimDirection = Vector3.forward;
     }
 }

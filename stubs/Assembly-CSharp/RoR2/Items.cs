@@ -59,12 +59,13 @@ namespace RoR2
         {
             public static ItemDef FocusConvergence, AdaptiveArmor, ShieldOnly;
             public static ItemDef BoostHp;
+            public static ItemDef TitanGoldDuringTP;
             static Items() => Blank(typeof(Items));
         }
 
         public static class Buffs
         {
-            public static BuffDef PermanentCurse, HiddenInvincibility, Immune, PowerBuff, MercExpose;
+            public static BuffDef PermanentCurse, HiddenInvincibility, Immune, PowerBuff, MercExpose, VoidFogMild, VoidFogStrong;
             static Buffs() => Blank(typeof(Buffs));
         }
 
@@ -131,6 +132,8 @@ namespace RoR2
 
         public void GiveItemPermanent(ItemDef itemDef, int countToAdd) => GiveItem(itemDef.itemIndex, countToAdd);
 
+        public void SetEquipmentIndex(EquipmentIndex newEquipmentIndex) => currentEquipmentIndex = newEquipmentIndex;
+
         // The stand-in holds no temporary items: the permanent and effective counts are the same.
         public int GetItemCountPermanent(ItemDef itemDef) => GetItemCount(itemDef.itemIndex);
 
@@ -155,6 +158,22 @@ namespace RoR2
 
         public CharacterBody GetBody() => body;
 
+        // The master's body, on its team.
+        public CharacterBody SpawnBody(Vector3 position, Quaternion rotation)
+        {
+            body = UnityEngine.Object.Instantiate(bodyPrefab, position, rotation).GetComponent<CharacterBody>();
+            if (!body) return null;
+            body.master = this;
+            if (body.teamComponent) body.teamComponent.teamIndex = teamIndex;
+            return body;
+        }
+
+        // Kills the body at once.
+        public void TrueKill()
+        {
+            if (body && body.healthComponent) body.healthComponent.health = 0f;
+        }
+
         public void OnEnable() => instancesList.Add(this);
         public void OnDisable() => instancesList.Remove(this);
     }
@@ -172,6 +191,9 @@ namespace RoR2
 
     public class CharacterBody : MonoBehaviour
     {
+        [Flags]
+        public enum BodyFlags : uint { None = 0, IgnoreFallDamage = 1, Mechanical = 2, ImmuneToExecutes = 1024, ImmuneToVoidDeath = 8192 }
+
         public static readonly List<CharacterBody> instancesList = new List<CharacterBody>();
         public static readonly ReadOnlyCollection<CharacterBody> readOnlyInstancesList = instancesList.AsReadOnly();
 
@@ -196,6 +218,9 @@ namespace RoR2
         public bool isBoss;
         public float levelMaxHealth, levelArmor, baseMoveSpeed;
         public float radius;
+        public float attackSpeed { get; set; } = 1f;
+        public float crit { get; set; }
+        public BodyFlags bodyFlags;
 
         public float level = 1f, levelDamage;
         public float maxShield, aimTimer;
@@ -204,6 +229,8 @@ namespace RoR2
         public TeamComponent teamComponent => GetComponent<TeamComponent>();
         public HealthComponent healthComponent => GetComponent<HealthComponent>();
         public Inventory inventory => master ? master.inventory : null;
+        public ModelLocator modelLocator => GetComponent<ModelLocator>();
+        public InputBankTest inputBank => GetComponent<InputBankTest>();
         public Vector3 corePosition => transform.position;
         public Vector3 footPosition => transform.position;
         public CharacterMotor characterMotor => GetComponent<CharacterMotor>();
@@ -214,8 +241,14 @@ namespace RoR2
         public void OnEnable() => instancesList.Add(this);
         public void OnDisable() => instancesList.Remove(this);
 
+        // A body with no health yet starts at full health.
         public void Start()
         {
+            if (healthComponent && healthComponent.health <= 0f)
+            {
+                RecalculateStats();
+                healthComponent.health = healthComponent.fullHealth;
+            }
             hasStarted = true;
             localStartTime = Run.FixedTimeStamp.now;
             onBodyStartGlobal?.Invoke(this);
@@ -267,6 +300,15 @@ namespace RoR2
 
         public void SetAimTimer(float duration) => aimTimer = duration;
 
+        public void ClearTimedBuffs(BuffDef buffDef)
+        {
+            foreach (var timed in timedBuffs.FindAll(t => t.buffIndex == buffDef.buffIndex))
+            {
+                timedBuffs.Remove(timed);
+                SetBuffCount(timed.buffIndex, GetBuffCount(timed.buffIndex) - 1);
+            }
+        }
+
         // A buff without an index (not registered) is ignored; one that can't stack is added once.
         public void AddBuff(BuffDef buffDef)
         {
@@ -304,6 +346,33 @@ namespace RoR2
 
     public static class Util
     {
+        public class GetTotalItemCountFromTeamArgs
+        {
+            public ItemIndex itemIndex;
+            public TeamIndex requiredTeam = TeamIndex.None;
+            public bool requiresAlive;
+            public bool requiresConnected;
+            public GetTotalItemCountFromTeamArgs(ItemIndex itemIndex) { this.itemIndex = itemIndex; }
+        }
+
+        public static int GetTotalItemCountFromTeam(GetTotalItemCountFromTeamArgs args)
+        {
+            int count = 0;
+            foreach (CharacterMaster master in CharacterMaster.readOnlyInstancesList)
+            {
+                if (args.requiredTeam != TeamIndex.None && master.teamIndex != args.requiredTeam) continue;
+                CharacterBody body = master.GetBody();
+                if (args.requiresAlive && !(body && body.healthComponent && body.healthComponent.alive)) continue;
+                if (master.inventory) count += master.inventory.GetItemCount(args.itemIndex);
+            }
+            return count;
+        }
+
+        public static Quaternion QuaternionSafeLookRotation(Vector3 forward)
+            => forward.sqrMagnitude > 1e-6f ? Quaternion.LookRotation(forward) : Quaternion.identity;
+
+        public static bool CheckRoll(float percentChance, CharacterMaster master = null) => UnityEngine.Random.value * 100f < percentChance;
+
         public static int GetItemCountForTeam(TeamIndex teamIndex, ItemIndex itemIndex, bool requiresAlive, bool requiresConnected = true)
         {
             int count = 0;

@@ -9,6 +9,7 @@ namespace RoR2
     {
         public static Language currentLanguage;
         public static Action onCurrentLanguageChanged;
+        public static Language english = new Language();
 
         public string name;
         readonly Dictionary<string, string> strings = new Dictionary<string, string>();

@@ -10,6 +10,8 @@ namespace RoR2
         public static Action onLoad;
         public static Action onFixedUpdate;
 
+        public static Xoroshiro128Plus rng = new Xoroshiro128Plus(0UL);
+
         public void FixedUpdate() => onFixedUpdate?.Invoke();
     }
 

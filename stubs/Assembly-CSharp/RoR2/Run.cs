@@ -70,6 +70,13 @@ namespace RoR2
         // The drop lists are kept as the run fills them.
         public void BuildDropTable() { }
 
+        // The scene loads at once.
+        public void AdvanceStage(SceneDef nextScene)
+        {
+            nextStageScene = nextScene;
+            SceneCatalog.mostRecentSceneDef = nextScene;
+        }
+
         public void OnEnable() => instance = this;
 
         public void FixedUpdate() => fixedTime += Time.fixedDeltaTime;

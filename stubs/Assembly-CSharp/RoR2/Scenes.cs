@@ -59,6 +59,8 @@ namespace RoR2
             => sceneIndex >= 0 && (int)sceneIndex < sceneDefs.Length ? sceneDefs[(int)sceneIndex] : null;
 
         public static SceneDef FindSceneDef(string sceneName) => Array.Find(sceneDefs, d => d.cachedName == sceneName);
+
+        public static SceneDef GetSceneDefFromSceneName(string sceneName) => FindSceneDef(sceneName);
     }
 
     public class SceneInfo : MonoBehaviour

@@ -1,5 +1,6 @@
-// Stand-in for the game: skills and their catalog, skill slots, a body's skill locator, skill families and their variants, and the user's loadouts.
+// Stand-in for the game: skills and their catalog, skill slots (a ready skill sets its state on its state machine), a body's skill locator, skill families and their variants, and the user's loadouts.
 using System.Collections.Generic;
+using EntityStates;
 using UnityEngine;
 using RoR2.Skills;
 
@@ -12,6 +13,9 @@ namespace RoR2.Skills
         public string skillDescriptionToken;
         public string[] keywordTokens = new string[0];
         public float baseRechargeInterval;
+        public SerializableEntityStateType activationState;
+        public string activationStateMachineName;
+        public int baseMaxStock = 1;
     }
 
     // Empty until SetSkillDefs fills it.
@@ -40,6 +44,26 @@ namespace RoR2
     {
         public SkillFamily skillFamily;
         public string skillName;
+        public int stock;
+
+        public SkillDef skillDef => skillFamily && skillFamily.variants.Length > 0 ? skillFamily.variants[skillFamily.defaultVariantIndex].skillDef : null;
+
+        // Refills the stock.
+        public void Reset() => stock = skillDef ? skillDef.baseMaxStock : 0;
+
+        // With stock left, the skill's state goes to its state machine and uses one.
+        public bool ExecuteIfReady()
+        {
+            SkillDef def = skillDef;
+            if (!def || stock <= 0) return false;
+            EntityStateMachine esm = EntityStateMachine.FindByCustomName(gameObject, def.activationStateMachineName);
+            EntityState state = EntityStateCatalog.InstantiateState(ref def.activationState);
+            if (!esm || state == null) return false;
+            if (state is ISkillState skill) skill.activatorSkillSlot = this;
+            esm.SetNextState(state);
+            stock--;
+            return true;
+        }
     }
 
     // A body's skill slots and its passive.

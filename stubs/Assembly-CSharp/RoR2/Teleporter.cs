@@ -82,5 +82,15 @@ namespace RoR2
 
         public int memberCount => membersList.Count;
         public ReadOnlyCollection<CharacterMaster> readOnlyMembersList => membersList.AsReadOnly();
+
+        public void OnEnable() => InstanceTracker.Add(this);
+        public void OnDisable() => InstanceTracker.Remove(this);
+
+        public bool ContainsMember(CharacterMaster master) => membersList.Contains(master);
+
+        public void AddMember(CharacterMaster memberMaster)
+        {
+            if (!ContainsMember(memberMaster)) membersList.Add(memberMaster);
+        }
     }
 }

@@ -1,7 +1,10 @@
 // Stand-in for the game: content packs, their providers, and the loading that collects them.
+using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
+using EntityStates;
+using UnityEngine;
 
 namespace RoR2.ContentManagement
 {
@@ -46,6 +49,8 @@ namespace RoR2.ContentManagement
         public NamedAssetCollection<EffectDef> effectDefs = new NamedAssetCollection<EffectDef>();
         public NamedAssetCollection<BuffDef> buffDefs = new NamedAssetCollection<BuffDef>();
         public NamedAssetCollection<SurvivorDef> survivorDefs = new NamedAssetCollection<SurvivorDef>();
+        public NamedAssetCollection<GameObject> projectilePrefabs = new NamedAssetCollection<GameObject>();
+        public NamedAssetCollection<Type> entityStateTypes = new NamedAssetCollection<Type>();
 
         public static void Copy(ContentPack src, ContentPack dest)
         {
@@ -53,6 +58,8 @@ namespace RoR2.ContentManagement
             dest.effectDefs.Add(src.effectDefs.ToArray());
             dest.buffDefs.Add(src.buffDefs.ToArray());
             dest.survivorDefs.Add(src.survivorDefs.ToArray());
+            dest.projectilePrefabs.Add(src.projectilePrefabs.ToArray());
+            dest.entityStateTypes.Add(src.entityStateTypes.ToArray());
         }
     }
 
@@ -93,6 +100,7 @@ namespace RoR2.ContentManagement
             allLoadedContentPacks = packs.Select(p => new ReadOnlyContentPack(p)).ToArray();
             EffectCatalog.SetEntries(packs.SelectMany(p => p.effectDefs).ToArray());
             BuffCatalog.SetBuffDefs(packs.SelectMany(p => p.buffDefs).ToArray());
+            foreach (Type stateType in packs.SelectMany(p => p.entityStateTypes)) EntityStateCatalog.Register(stateType);
         }
 
         static void Drain(IEnumerator routine)

@@ -9,6 +9,11 @@ namespace RoR2.Projectile
     {
         public float procCoefficient = 1f;
         public GameObject owner;
+        public GameObject ghostPrefab;
+        public ProjectileGhostController ghost;
+        public float damage;
+
+
         public bool cannotBeDeleted;
 
         public TeamFilter teamFilter => GetComponent<TeamFilter>();
@@ -16,8 +21,12 @@ namespace RoR2.Projectile
         public void OnEnable() => InstanceTracker.Add(this);
         public void OnDisable() => InstanceTracker.Remove(this);
 
+        // The ghost follows from the projectile's first frame.
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public void Start() { }
+        public void Start()
+        {
+            if (ghostPrefab && !ghost) ghost = Instantiate(ghostPrefab, transform.position, transform.rotation).GetComponent<ProjectileGhostController>();
+        }
     }
 
     public class ProjectileSimple : MonoBehaviour
