@@ -33,8 +33,6 @@ public class MiscellaneousBuffsTests : PartTest
         SetStatic("loadChangesApplied", false);
         SetStatic("r2Looked", false);
         BodyCatalog.SetBodyPrefabs(bodies);
-        var buffs = new[] { DLC2Content.Buffs.HiddenRejectAllDamage, DLC2Content.Buffs.lunarruin, DLC2Content.Buffs.ChakraBuff, RoR2Content.Buffs.MercExpose, RoR2Content.Buffs.PowerBuff };
-        BuffCatalog.SetBuffDefs(buffs);
         DLC2Content.Buffs.lunarruin.canStack = true;
         RoR2Content.Items.ShieldOnly.itemIndex = (ItemIndex)40;
         DLC4Content.Items.ConvertHealingToAttackSpeed.itemIndex = (ItemIndex)41;
@@ -51,15 +49,19 @@ public class MiscellaneousBuffsTests : PartTest
         SkillCatalog.SetSkillDefs(new SkillDef[0]);
         ProjectileCatalog.SetProjectilePrefabs(new GameObject[0]);
         NetworkServer.active = true;
+        DLC2Content.Buffs.lunarruin.isDebuff = false;
         LanguageAPI.overlays.Clear();
         base.Dispose();
     }
 
     // The plug-in loaded and the game loaded (content, then onLoad).
-    void Boot(string cfg = null)
+    void Boot()
     {
-        Load<MiscellaneousBuffsPlugin>(cfg);
+        Load<MiscellaneousBuffsPlugin>();
         ContentManager.LoadContent();
+        // The game's own buffs in the catalog too, after the part's Hearty Meal.
+        var meal = (BuffDef)typeof(MiscellaneousBuffsPlugin).GetField("chefFeastBuff", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+        BuffCatalog.SetBuffDefs(new[] { meal, DLC2Content.Buffs.HiddenRejectAllDamage, DLC2Content.Buffs.lunarruin, DLC2Content.Buffs.ChakraBuff, RoR2Content.Buffs.MercExpose, RoR2Content.Buffs.PowerBuff });
         RoR2Application.onLoad?.Invoke();
     }
 
@@ -481,9 +483,13 @@ public class MiscellaneousBuffsTests : PartTest
         motor.ApplyForceImpulse(ref push);
         Assert.Equal(10f, motor.velocity.z);
         motor.velocity = Vector3.zero;
+        DLC2Content.Buffs.lunarruin.isDebuff = true;
+        mage.AddTimedBuff(DLC2Content.Buffs.lunarruin, 10f);
         motor.isGrounded = false;
         EngineLoop.Run(1);
+        // Taking off marks the stats dirty and cleanses the debuff.
         Assert.True(mage.statsDirty);
+        Assert.False(mage.HasBuff(DLC2Content.Buffs.lunarruin));
         mage.RecalculateStats();
         Assert.Equal((24f, 100f), (mage.damage, mage.armor));
         motor.ApplyForceImpulse(ref push);
