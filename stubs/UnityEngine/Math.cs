@@ -1,4 +1,4 @@
-// Stand-in for Unity's engine: the math types (Vector2, Vector3, Quaternion, Mathf, Random, Color), with their real math.
+// Stand-in for Unity's engine: the math types (Vector2, Vector3, Vector4, Quaternion, Mathf, Random, Color), with their real math.
 using System;
 
 namespace UnityEngine
@@ -79,6 +79,12 @@ namespace UnityEngine
         public override bool Equals(object o) => o is Vector3 v && Equals(v);
         public override int GetHashCode() => x.GetHashCode() ^ (y.GetHashCode() << 2) ^ (z.GetHashCode() >> 2);
         public override string ToString() => $"({x:F2}, {y:F2}, {z:F2})";
+    }
+
+    public struct Vector4
+    {
+        public float x, y, z, w;
+        public Vector4(float x, float y, float z, float w) { this.x = x; this.y = y; this.z = z; this.w = w; }
     }
 
     public struct Quaternion

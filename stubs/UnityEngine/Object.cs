@@ -77,6 +77,8 @@ namespace UnityEngine
 
         public static T FindObjectOfType<T>() where T : Object => FindObjectsOfType<T>().FirstOrDefault();
 
+        public static Object FindObjectOfType(Type type) => FindObjectsOfType<Object>().FirstOrDefault(type.IsInstanceOfType);
+
         public static T[] FindObjectsOfType<T>() where T : Object
         {
             var found = new List<T>();

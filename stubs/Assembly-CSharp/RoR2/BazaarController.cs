@@ -1,4 +1,4 @@
-// Stand-in for the game: the bazaar and its Lunar Seers, each of which offers one next stage.
+// Stand-in for the game: the bazaar and its Lunar Seers, each of which offers one next stage; purchases.
 using System.Runtime.CompilerServices;
 using UnityEngine;
 
@@ -21,10 +21,27 @@ namespace RoR2
         public void SetTargetScene(SceneDef sceneDef) => targetSceneDefIndex = (int)sceneDef.sceneDefIndex;
     }
 
-    public class PurchaseInteraction : MonoBehaviour
+    public enum CostTypeIndex { None = -1, Money, LunarCoin }
+
+    // An interactable bought with a cost (money, Lunar Coins), which can be made unavailable.
+    public class PurchaseInteraction : MonoBehaviour, IInteractable
     {
+        public CostTypeIndex costType;
+        public int cost;
         public bool available = true;
 
+        // The SyncVar's setter: the host plays as the server, so it sets the cost locally.
+        public int Networkcost { get => cost; set => cost = value; }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void Awake() { }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void Start() { }
+
         public void SetAvailable(bool newAvailable) => available = newAvailable;
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public Interactability GetInteractability(Interactor activator) => available ? Interactability.Available : Interactability.Disabled;
     }
 }

@@ -5,6 +5,10 @@ namespace RoR2
 {
     public enum Interactability { Disabled, ConditionsNotMet, Available }
 
+    public interface IInteractable
+    {
+    }
+
     public class Interactor : MonoBehaviour
     {
     }

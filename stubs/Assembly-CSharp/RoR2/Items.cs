@@ -381,6 +381,15 @@ namespace RoR2
             return count;
         }
 
+        // The Karma events triggered so far, by identifier.
+        public static readonly List<string> karmaEvents = new List<string>();
+
+        public static bool KarmaEventTrigger(string identifier)
+        {
+            karmaEvents.Add(identifier);
+            return true;
+        }
+
         // Sound is not played in the stand-in.
         public static uint PlaySound(string soundString, GameObject gameObject) => 0;
     }

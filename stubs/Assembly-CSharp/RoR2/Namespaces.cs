@@ -1,4 +1,4 @@
-// Stand-in for the game: namespaces that a part names in a using and takes nothing from (017's StormboundArmor.cs).
+// Stand-in for the game: namespaces that a part names in a using and takes nothing from (017's StormboundArmor.cs, 006's RoR2.ConVar).
 namespace RoR2.Mecanim
 {
     public static class Namespace { }
@@ -10,6 +10,11 @@ namespace RoR2.Networking
 }
 
 namespace RoR2.UI
+{
+    public static class Namespace { }
+}
+
+namespace RoR2.ConVar
 {
     public static class Namespace { }
 }

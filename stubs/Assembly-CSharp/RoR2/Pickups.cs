@@ -1,6 +1,7 @@
 // Stand-in for the game: pickups, the pickup catalog (empty until SetEntries fills it), droplets, pickers,
 // shop terminals and CHEF's food.
 using System;
+using System.Collections.Generic;
 using UnityEngine;
 
 namespace RoR2
@@ -74,13 +75,18 @@ namespace RoR2
     {
         public UniquePickup pickup;
         public Vector3 velocity;
+        public GenericPickupController.CreatePickupInfo createPickupInfo;
 
         public static void CreatePickupDroplet(UniquePickup pickup, Vector3 position, Vector3 velocity, bool isCommand, bool isVoid)
+            => CreatePickupDroplet(new GenericPickupController.CreatePickupInfo { pickup = pickup, position = position }, position, velocity);
+
+        public static void CreatePickupDroplet(GenericPickupController.CreatePickupInfo pickupInfo, Vector3 position, Vector3 velocity)
         {
             var droplet = new GameObject("PickupDroplet").AddComponent<PickupDropletController>();
             droplet.transform.position = position;
-            droplet.pickup = pickup;
+            droplet.pickup = pickupInfo.pickup;
             droplet.velocity = velocity;
+            droplet.createPickupInfo = pickupInfo;
         }
     }
 
@@ -93,10 +99,16 @@ namespace RoR2
     // A pickup lying in the world.
     public class GenericPickupController : MonoBehaviour
     {
+        // COMMAND makes the pickup a Command Essence.
+        public enum PickupArtifactFlag { NONE, COMMAND }
+
         public struct CreatePickupInfo
         {
             public UniquePickup pickup;
             public PickupIndex pickupIndex { get => pickup.pickupIndex; set => pickup.pickupIndex = value; }
+            public Vector3 position;
+            public Quaternion rotation;
+            public PickupArtifactFlag artifactFlag;
         }
 
         public UniquePickup pickup;
@@ -124,9 +136,22 @@ namespace RoR2
         public void SetOptionsInternal(Option[] newOptions) => options = newOptions;
     }
 
+    // A shop terminal (a printer's or a shop's), holding the pickup it sells.
     public class ShopTerminalBehavior : MonoBehaviour
     {
-        public UniquePickup pickup;
+        public ItemTier itemTier;
+        public UniquePickup pickup = new UniquePickup(PickupIndex.none);
+
+        public PickupIndex CurrentPickupIndex() => pickup.pickupIndex;
+
+        // A pickup drawn from the run's drop list of the terminal's tier.
+        public void GenerateNewPickupServer()
+        {
+            List<PickupIndex> drops = itemTier == ItemTier.Tier1 ? Run.instance.availableTier1DropList
+                : itemTier == ItemTier.Tier2 ? Run.instance.availableTier2DropList
+                : itemTier == ItemTier.Tier3 ? Run.instance.availableTier3DropList : Run.instance.availableBossDropList;
+            if (drops.Count > 0) SetPickupIndex(drops[UnityEngine.Random.Range(0, drops.Count)]);
+        }
 
         public void SetPickupIndex(PickupIndex newPickupIndex) => SetPickup(new UniquePickup(newPickupIndex));
 

@@ -3,6 +3,7 @@ using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Linq;
+using System.Runtime.CompilerServices;
 using UnityEngine;
 
 namespace RoR2
@@ -33,14 +34,20 @@ namespace RoR2
         public static TeleporterInteraction instance;
         // Raised when a teleporter finishes charging; a test raises it.
         public static Action<TeleporterInteraction> onTeleporterChargedGlobal;
+        // Raised when a teleporter starts charging; a test raises it.
+        public static Action<TeleporterInteraction> onTeleporterBeginChargingGlobal;
 
         public bool isCharging;
         public float chargeFraction;
         public BossGroup bossGroup;
         public bool monstersCleared;
         public CombatDirector bossDirector;
+        public bool shouldAttemptToSpawnShopPortal;
 
         public void OnEnable() => instance = this;
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void Start() { }
 
         public void OnDisable()
         {

@@ -28,11 +28,16 @@ namespace RoR2
             return result;
         }
 
+        public ulong nextUlong => Next();
+
         // In [0, 1).
         public float nextNormalizedFloat => (Next() >> 40) * (1f / (1UL << 24));
 
         // In [minInclusive, maxExclusive).
         public int RangeInt(int minInclusive, int maxExclusive)
             => minInclusive + (int)(Next() % (ulong)(maxExclusive - minInclusive));
+
+        // In [minInclusive, maxExclusive).
+        public float RangeFloat(float minInclusive, float maxExclusive) => minInclusive + nextNormalizedFloat * (maxExclusive - minInclusive);
     }
 }
