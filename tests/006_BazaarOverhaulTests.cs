@@ -87,6 +87,8 @@ public class BazaarOverhaulTests : PartTest
         SceneCatalog.mostRecentSceneDef = null;
         BodyCatalog.SetBodyPrefabs(new GameObject[0]);
         BodyCatalog.availability = default;
+        ItemCatalog.SetItemDefs(new ItemDef[0]);
+        RoR2Content.Items.BoostHp.itemIndex = ItemIndex.None;
         Util.karmaEvents.Clear();
         Chat.log.Clear();
         ItemQualitiesContent.SpawnCards.QualityDuplicatorLarge = null;
@@ -206,6 +208,7 @@ public class BazaarOverhaulTests : PartTest
         body.levelArmor = 5f;
         body.baseMaxHealth = 1000f;
         BodyCatalog.SetBodyPrefabs(new[] { prefab });
+        ItemCatalog.SetItemDefs(new[] { RoR2Content.Items.BoostHp });
         Load<BazaarOverhaulPlugin>("[Newt]\nHealthMultiplier = 3\nArmor = 20\n");
         RoR2Application.onLoad();
         Assert.Equal(20f, body.baseArmor);
