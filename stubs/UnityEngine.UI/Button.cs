@@ -1,9 +1,14 @@
-// Stand-in for Unity's UI package: a button, whose click raises its onClick event.
+// Stand-in for Unity's UI package: a button, whose click raises its onClick event, and whether it can be pressed.
 using UnityEngine.Events;
 
 namespace UnityEngine.UI
 {
-    public class Button : Behaviour
+    public class Selectable : Behaviour
+    {
+        public bool interactable { get; set; } = true;
+    }
+
+    public class Button : Selectable
     {
         public class ButtonClickedEvent : UnityEvent
         {

@@ -23,8 +23,41 @@ namespace UnityEngine.UI
         public float matchWidthOrHeight;
     }
 
+    public class RawImage : Graphic
+    {
+        public Texture texture;
+    }
+
+    public class LayoutGroup : Behaviour
+    {
+        public RectOffset padding = new RectOffset(0, 0, 0, 0);
+        public TextAnchor childAlignment;
+    }
+
+    public class HorizontalOrVerticalLayoutGroup : LayoutGroup
+    {
+        public float spacing;
+        public bool childControlWidth, childControlHeight, childForceExpandWidth = true, childForceExpandHeight = true;
+    }
+
+    public class VerticalLayoutGroup : HorizontalOrVerticalLayoutGroup
+    {
+    }
+
+    public class HorizontalLayoutGroup : HorizontalOrVerticalLayoutGroup
+    {
+    }
+
     public class LayoutElement : Behaviour
     {
         public bool ignoreLayout { get; set; }
+        public float minWidth = -1f, minHeight = -1f, preferredWidth = -1f, preferredHeight = -1f, flexibleWidth = -1f, flexibleHeight = -1f;
+    }
+
+    public class ContentSizeFitter : Behaviour
+    {
+        public enum FitMode { Unconstrained, MinSize, PreferredSize }
+
+        public FitMode horizontalFit, verticalFit;
     }
 }

@@ -79,8 +79,17 @@ namespace UnityEngine
 
         public T AddComponent<T>() where T : Component => (T)AddComponent(typeof(T));
 
+        // A RectTransform takes the Transform's place, with its parent, children and position, as in Unity.
         public Component AddComponent(Type componentType)
         {
+            if (typeof(Transform).IsAssignableFrom(componentType))
+            {
+                var t = (Transform)Activator.CreateInstance(componentType, true);
+                t.gameObject = this;
+                transform.MoveTo(t);
+                components[0] = t;
+                return t;
+            }
             var c = (Component)Activator.CreateInstance(componentType, true);
             Attach(c);
             if (activeInHierarchy) EngineLoop.Wake(c);
@@ -180,7 +189,8 @@ namespace UnityEngine
 
         GameObject CopyTree(Dictionary<object, object> map)
         {
-            var copy = new GameObject(name) { active = active, layer = layer, tag = tag };
+            var copy = new GameObject(name, transform is RectTransform ? new[] { typeof(RectTransform) } : Type.EmptyTypes) { active = active, layer = layer, tag = tag };
+            (transform as RectTransform)?.CopyLayout((RectTransform)copy.transform);
             map[this] = copy;
             map[transform] = copy.transform;
             copy.transform.localPosition = transform.localPosition;

@@ -24,7 +24,18 @@ namespace UnityEngine
 
         public static bool operator !=(Object a, Object b) => !(a == b);
 
-        internal Object CloneFields() => (Object)MemberwiseClone();
+        static int lastInstanceId;
+        int instanceId;
+
+        // Unique to the object, and given at the first ask.
+        public int GetInstanceID() => instanceId != 0 ? instanceId : (instanceId = ++lastInstanceId);
+
+        internal Object CloneFields()
+        {
+            var copy = (Object)MemberwiseClone();
+            copy.instanceId = 0;
+            return copy;
+        }
 
         public override string ToString() => name + " (" + GetType().FullName + ")";
 

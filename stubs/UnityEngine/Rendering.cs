@@ -54,16 +54,4 @@ namespace UnityEngine
 
     public enum RenderMode { ScreenSpaceOverlay, ScreenSpaceCamera, WorldSpace }
 
-    public class Canvas : Behaviour
-    {
-        public RenderMode renderMode;
-        public int sortingOrder;
-    }
-
-    // A UI element's layout; here a component of its own beside the Transform.
-    public class RectTransform : Component
-    {
-        public Vector2 anchorMin, anchorMax, pivot, anchoredPosition, offsetMin, offsetMax;
-        public Vector3 localScale { get => transform.localScale; set => transform.localScale = value; }
-    }
 }

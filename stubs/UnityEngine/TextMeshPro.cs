@@ -3,7 +3,9 @@ using UnityEngine;
 
 namespace TMPro
 {
-    public enum TextAlignmentOptions { TopLeft, Top, TopRight, Left, Center, Right, BottomLeft, Bottom, BottomRight }
+    public enum TextAlignmentOptions { TopLeft, Top, TopRight, Left, Center, Right, MidlineLeft, BottomLeft, Bottom, BottomRight }
+
+    public enum TextOverflowModes { Overflow, Ellipsis, Masking, Truncate }
 
     public class TMP_FontAsset : Object
     {
@@ -19,6 +21,11 @@ namespace TMPro
         public float fontSize = 36f;
         public bool enableWordWrapping;
         public bool raycastTarget = true;
+        public bool richText = true, enableAutoSizing;
+        public TextOverflowModes overflowMode;
+        public Vector4 margin;
+
+        public Canvas canvas => GetComponentInParent<Canvas>();
 
         public RectTransform rectTransform => GetComponent<RectTransform>() ?? gameObject.AddComponent<RectTransform>();
     }

@@ -19,6 +19,8 @@ namespace UnityEngine
         public Transform root => parentTransform == null ? this : parentTransform.root;
         public int childCount => children.Count;
         public Transform GetChild(int index) => children[index];
+        public int GetSiblingIndex() => parentTransform == null ? 0 : parentTransform.children.IndexOf(this);
+        public void SetAsFirstSibling() => SetSiblingIndex(0);
 
         public void SetSiblingIndex(int index)
         {
@@ -28,6 +30,16 @@ namespace UnityEngine
         public IEnumerator GetEnumerator() => children.ToArray().GetEnumerator();
 
         public void SetParent(Transform p) => SetParent(p, true);
+
+        internal void MoveTo(Transform t)
+        {
+            t.localPosition = localPosition; t.localRotation = localRotation; t.localScale = localScale;
+            t.parentTransform = parentTransform;
+            if (parentTransform != null) parentTransform.children[parentTransform.children.IndexOf(this)] = t;
+            foreach (Transform child in children) child.parentTransform = t;
+            t.children.AddRange(children);
+            children.Clear();
+        }
 
         public void SetParent(Transform p, bool worldPositionStays)
         {
@@ -64,6 +76,8 @@ namespace UnityEngine
             Vector3 s = LossyScale();
             return new Vector3(local.x / s.x, local.y / s.y, local.z / s.z);
         }
+
+        public Vector3 TransformVector(Vector3 v) => rotation * Vector3.Scale(LossyScale(), v);
 
         public Vector3 TransformDirection(Vector3 d) => rotation * d;
 

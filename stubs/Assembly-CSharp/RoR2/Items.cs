@@ -123,10 +123,45 @@ namespace RoR2
         readonly Dictionary<ItemIndex, int> itemStacks = new Dictionary<ItemIndex, int>();
 
         public EquipmentIndex currentEquipmentIndex = EquipmentIndex.None;
+        public readonly List<ItemIndex> itemAcquisitionOrder = new List<ItemIndex>();
+        public uint infusionBonus;
+        // Equipment by slot, then set.
+        readonly List<List<EquipmentState>> equipment = new List<List<EquipmentState>>();
 
         public int GetItemCount(ItemIndex itemIndex) => itemStacks.TryGetValue(itemIndex, out int n) ? n : 0;
 
-        public void GiveItem(ItemIndex itemIndex, int count = 1) => itemStacks[itemIndex] = GetItemCount(itemIndex) + count;
+        public int GetItemCountPermanent(ItemIndex itemIndex) => GetItemCount(itemIndex);
+
+        // An item enters the acquisition order when first given and leaves it when none is left.
+        public void GiveItem(ItemIndex itemIndex, int count = 1)
+        {
+            if (GetItemCount(itemIndex) <= 0 && count > 0) itemAcquisitionOrder.Add(itemIndex);
+            itemStacks[itemIndex] = GetItemCount(itemIndex) + count;
+        }
+
+        public void RemoveItemPermanent(ItemIndex itemIndex, int countToRemove)
+        {
+            itemStacks[itemIndex] = System.Math.Max(0, GetItemCount(itemIndex) - countToRemove);
+            if (itemStacks[itemIndex] == 0) itemAcquisitionOrder.Remove(itemIndex);
+        }
+
+        public void AddInfusionBonus(uint value) => infusionBonus += value;
+
+        public int GetEquipmentSlotCount() => equipment.Count;
+
+        public int GetEquipmentSetCount() => equipment.Count == 0 ? 0 : equipment[0].Count;
+
+        public EquipmentState GetEquipment(uint slot, uint set)
+            => slot < equipment.Count && set < equipment[(int)slot].Count ? equipment[(int)slot][(int)set] : EquipmentState.empty;
+
+        // Slots and sets grow to hold what is set.
+        public void SetEquipment(EquipmentState equipmentState, uint slot, uint set)
+        {
+            while (equipment.Count <= slot) equipment.Add(new List<EquipmentState>());
+            foreach (List<EquipmentState> sets in equipment)
+                while (sets.Count <= set) sets.Add(EquipmentState.empty);
+            equipment[(int)slot][(int)set] = equipmentState;
+        }
 
         public void GiveItemPermanent(ItemIndex itemIndex, int countToAdd) => GiveItem(itemIndex, countToAdd);
 
@@ -152,9 +187,10 @@ namespace RoR2
         public static readonly ReadOnlyCollection<CharacterMaster> readOnlyInstancesList = instancesList.AsReadOnly();
 
         public TeamIndex teamIndex;
+        public GameObject bodyPrefab;
+        public uint money, voidCoins;
         public Inventory inventory => GetComponent<Inventory>();
         public CharacterBody body;
-        public GameObject bodyPrefab;
 
         public CharacterBody GetBody() => body;
 
@@ -184,6 +220,7 @@ namespace RoR2
         public static readonly ReadOnlyCollection<PlayerCharacterMasterController> instances = instancesList.AsReadOnly();
 
         public CharacterMaster master => GetComponent<CharacterMaster>();
+        public NetworkUser networkUser;
 
         public void OnEnable() => instancesList.Add(this);
         public void OnDisable() => instancesList.Remove(this);
@@ -202,6 +239,7 @@ namespace RoR2
 
         public float tamperedHeartBonus;
         public bool isChampion;
+        public Texture portraitIcon;
         public BodyIndex bodyIndex = BodyIndex.None;
         public CharacterMaster master;
         public string baseNameToken;

@@ -1,4 +1,4 @@
-// Stand-in for the game: namespaces that a part names in a using and takes nothing from (017's StormboundArmor.cs, 006's RoR2.ConVar).
+// Stand-in for the game: namespaces that a part names in a using and takes nothing from (017's StormboundArmor.cs, 006's RoR2.ConVar, 019's Restore.cs).
 namespace RoR2.Mecanim
 {
     public static class Namespace { }
@@ -10,6 +10,16 @@ namespace RoR2.Networking
 }
 
 namespace RoR2.UI
+{
+    public static class Namespace { }
+}
+
+namespace RoR2.Artifacts
+{
+    public static class Namespace { }
+}
+
+namespace RoR2.CharacterAI
 {
     public static class Namespace { }
 }

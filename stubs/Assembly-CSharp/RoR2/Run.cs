@@ -37,6 +37,8 @@ namespace RoR2
             public FixedTimeStamp(float t) { this.t = t; }
 
             public static readonly FixedTimeStamp zero = new FixedTimeStamp(0f);
+            public static readonly FixedTimeStamp positiveInfinity = new FixedTimeStamp(float.PositiveInfinity);
+            public static readonly FixedTimeStamp negativeInfinity = new FixedTimeStamp(float.NegativeInfinity);
             public static FixedTimeStamp now => new FixedTimeStamp(instance ? instance.fixedTime : 0f);
             public float timeSince => now.t - t;
         }
@@ -76,6 +78,16 @@ namespace RoR2
             nextStageScene = nextScene;
             SceneCatalog.mostRecentSceneDef = nextScene;
         }
+
+        float stopwatchStart;
+
+        public float GetRunStopwatch() => Time.time - stopwatchStart;
+
+        public void SetRunStopwatch(float t) => stopwatchStart = Time.time - t;
+
+        public void Awake() => stopwatchStart = Time.time;
+
+        public void Start() => onRunStartGlobal?.Invoke(this);
 
         public void OnEnable() => instance = this;
 

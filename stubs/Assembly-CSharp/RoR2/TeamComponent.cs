@@ -7,6 +7,11 @@ namespace RoR2
     {
         public TeamIndex teamIndex = TeamIndex.None;
 
+        public CharacterBody body => GetComponent<CharacterBody>();
+
+        public static System.Collections.Generic.IEnumerable<TeamComponent> GetTeamMembers(TeamIndex teamIndex)
+            => System.Array.FindAll(FindObjectsOfType<TeamComponent>(), t => t.teamIndex == teamIndex);
+
         public static TeamIndex GetObjectTeam(GameObject gameObject)
         {
             TeamComponent team = gameObject ? gameObject.GetComponent<TeamComponent>() : null;

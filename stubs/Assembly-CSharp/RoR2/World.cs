@@ -27,6 +27,9 @@ namespace RoR2
 
         public bool isParticipating = true;
         public bool isReady;
+        public string userName = "";
+        public bool isLocalPlayer;
+        public NetworkUserId id;
 
         public void OnEnable() => instancesList.Add(this);
         public void OnDisable() => instancesList.Remove(this);

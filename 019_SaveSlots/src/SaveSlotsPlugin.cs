@@ -1,0 +1,165 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using BepInEx;
+using BepInEx.Logging;
+using HarmonyLib;
+using ProperSave;
+using RoR2;
+using RoR2.UI;
+using TMPro;
+using UnityEngine;
+using UnityEngine.Networking;
+
+namespace SaveSlots
+{
+    /// <summary>
+    /// The start: a "Save Slots" button in the lobby opens SlotMenu, a starting run closes it, and
+    /// each stage start writes the run to its slot (the active one, else the one chosen for the next
+    /// new run, else the first empty one) with ProperSave's data and the players' backups. A loaded
+    /// slot's backups are checked against the players once ProperSave has put the run back.
+    /// </summary>
+    [BepInPlugin(GUID, "SaveSlots", "1.0.0")]
+    [BepInDependency(ProperSavePlugin.GUID)]
+    public class SaveSlotsPlugin : BaseUnityPlugin
+    {
+        internal const string GUID = "custom.SaveSlots";
+
+        internal static ManualLogSource Log;
+        internal static string Folder;
+        /// <summary>The slot the next new run is written to; -1 for none chosen.</summary>
+        internal static int nextNewRunSlot = -1;
+        /// <summary>The slot the current run is written to; -1 for none yet.</summary>
+        internal static int activeSlot = -1;
+
+        private static List<PlayerBackup> loadedBackups;
+        private static bool loading;
+        private static TooltipProvider lobbyTooltip;
+
+        private void Awake()
+        {
+            Log = Logger;
+            var folder = Config.Bind("General", "Folder", "", "Folder of the slot files (slot01.sav to slot100.sav); empty for SaveSlots beside the config files.").Value;
+            Folder = folder.Length > 0 ? folder : Path.Combine(Paths.ConfigPath, "SaveSlots");
+            new Harmony(GUID).PatchAll(typeof(SaveSlotsPlugin).Assembly);
+            Run.onRunStartGlobal += run =>
+            {
+                SlotMenu.Close();
+                // A new run starts without a slot of its own; a loaded one keeps the slot it came from.
+                if (!loading) activeSlot = -1;
+                loading = false;
+            };
+            Stage.onStageStartGlobal += stage => { if (NetworkServer.active && Run.instance) WriteRun(); };
+            Loading.OnLoadingEnded += () =>
+            {
+                PlayerBackup.Verify(loadedBackups, "after loading slot " + (activeSlot + 1));
+                loadedBackups = null;
+            };
+        }
+
+        /// <summary>The lobby's "Save Slots" button, added to the character select screen.</summary>
+        [HarmonyPatch(typeof(CharacterSelectController), nameof(CharacterSelectController.Awake))]
+        private static class LobbyButton
+        {
+            private static void Postfix(CharacterSelectController __instance) => AddLobbyButton(__instance);
+        }
+
+        private static void AddLobbyButton(CharacterSelectController __instance)
+        {
+            var go = new GameObject("SaveSlotsButton", typeof(RectTransform));
+            go.transform.SetParent(__instance.transform, false);
+            var button = go.AddComponent<MPButton>();
+            var label = new GameObject("Text", typeof(RectTransform));
+            label.transform.SetParent(go.transform, false);
+            label.AddComponent<TextMeshProUGUI>().text = "Save Slots";
+            button.onClick.AddListener(SlotMenu.Open);
+            lobbyTooltip = go.AddComponent<TooltipProvider>();
+            lobbyTooltip.titleToken = "Save Slots";
+            RefreshLobbyTooltip();
+        }
+
+        internal static void RefreshLobbyTooltip()
+        {
+            if (!lobbyTooltip) return;
+            lobbyTooltip.overrideBodyText = nextNewRunSlot >= 0
+                ? "The next new run is saved in slot " + (nextNewRunSlot + 1) + "."
+                : "The next new run is saved in the first empty slot.";
+        }
+
+        internal static bool IsLobbyHost() => NetworkServer.active;
+
+        /// <summary>"Classic" for the classic run: the game mode's name without its "Run".</summary>
+        internal static string ModeName(GameModeIndex mode)
+        {
+            var name = GameModeCatalog.GetGameModeName(mode) ?? string.Empty;
+            return name.EndsWith("Run") ? name.Substring(0, name.Length - 3) : name;
+        }
+
+        internal static string UserKey(PlayerCharacterMasterController pc) => pc.networkUser ? pc.networkUser.id.ToString() : null;
+
+        /// <summary>
+        /// Copies ProperSave's own save into the first empty slot when it is newer than every
+        /// slot, as it is after a run played without SaveSlots. Returns the status line, or null.
+        /// </summary>
+        internal static string ImportProperSaveFile()
+        {
+            try
+            {
+                if (!File.Exists(Saving.SavePath)) return null;
+                var when = File.GetLastWriteTimeUtc(Saving.SavePath);
+                var recent = SlotStore.MostRecent();
+                if (recent >= 0 && SlotStore.Read(recent, false).savedUtc >= when) return null;
+                var slot = SlotStore.FirstEmpty();
+                if (slot < 0) return "All slots are taken: ProperSave's save wasn't imported.";
+                var bytes = File.ReadAllBytes(Saving.SavePath);
+                SlotStore.Write(slot, SlotInfo.FromHeader(slot, SaveFile.FromBytes(bytes).Header, when), null, bytes);
+                return "Imported ProperSave's save into slot " + (slot + 1) + ".";
+            }
+            catch (Exception e)
+            {
+                Log.LogWarning("Importing ProperSave's save: " + e.Message);
+                return "ProperSave's save couldn't be imported (see the log).";
+            }
+        }
+
+        internal static bool LoadSlot(int slot)
+        {
+            var info = SlotStore.Read(slot, true);
+            if (!info.exists || info.blob == null || info.blob.Length == 0)
+            {
+                SlotMenu.ShowStatus("Slot " + (slot + 1) + " couldn't be loaded: " + (info.error ?? "it holds no run") + ".");
+                return false;
+            }
+            try
+            {
+                loading = true;
+                Loading.Load(info.blob);
+            }
+            catch (Exception e)
+            {
+                loading = false;
+                Log.LogError("Loading slot " + (slot + 1) + ": " + e);
+                SlotMenu.ShowStatus("Slot " + (slot + 1) + " couldn't be loaded (see the log).");
+                return false;
+            }
+            activeSlot = slot;
+            loadedBackups = info.backups;
+            SlotMenu.Close();
+            return true;
+        }
+
+        private static void WriteRun()
+        {
+            var slot = activeSlot >= 0 ? activeSlot : nextNewRunSlot >= 0 ? nextNewRunSlot : SlotStore.FirstEmpty();
+            if (slot < 0) { Log.LogWarning("All slots are taken: the run isn't saved."); return; }
+            try
+            {
+                var save = SaveFile.Capture();
+                SlotStore.Write(slot, SlotInfo.FromCurrentRun(slot, save.Header, null), null, save.ToBytes(), PlayerBackup.CaptureAll());
+                activeSlot = slot;
+                if (nextNewRunSlot == slot) nextNewRunSlot = -1;
+            }
+            catch (Exception e) { Log.LogError("Saving into slot " + (slot + 1) + ": " + e); }
+        }
+    }
+}
