@@ -132,9 +132,11 @@ namespace RoR2
 
         public int GetItemCountPermanent(ItemIndex itemIndex) => GetItemCount(itemIndex);
 
-        // An item enters the acquisition order when first given and leaves it when none is left.
+        // An item enters the acquisition order when first given and leaves it when none is left; an
+        // item with no index (ItemIndex.None) is not held.
         public void GiveItem(ItemIndex itemIndex, int count = 1)
         {
+            if (itemIndex == ItemIndex.None) return;
             if (GetItemCount(itemIndex) <= 0 && count > 0) itemAcquisitionOrder.Add(itemIndex);
             itemStacks[itemIndex] = GetItemCount(itemIndex) + count;
         }
