@@ -84,6 +84,9 @@ public class SaveSlotsTests : PartTest
         typeof(SlotMenu).GetField("clipboard", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
         typeof(Stage).GetField("onStageStartGlobal", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
         Run.onRunStartGlobal = null;
+        SceneDirector.onPostPopulateSceneServer = null;
+        TeleporterInteraction.onTeleporterBeginChargingGlobal = null;
+        typeof(SaveSlotsPlugin).GetField("restore", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
         typeof(Loading).GetField("OnLoadingEnded", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
         typeof(Loading).GetProperty("IsLoading").SetValue(null, false);
         ItemCatalog.SetItemDefs(new ItemDef[0]);
@@ -269,5 +272,45 @@ public class SaveSlotsTests : PartTest
         StartStage();
         Assert.Equal((2, 0), (ann.inventory.GetItemCount(hoof), ann.inventory.GetItemCount(syringe)));
         Assert.Contains("Restored Ann's items, equipment and money from SaveSlots' own copy (after loading slot 1; 2 item type(s) and 0 equipment off).", Lines(LogLevel.Warning));
+    }
+
+    static void Populate() => SceneDirector.onPostPopulateSceneServer(new GameObject("SceneDirector").AddComponent<SceneDirector>());
+
+    static GameObject Chest(bool opened)
+    {
+        var chest = new GameObject("Chest(Clone)", typeof(UnityEngine.Networking.NetworkIdentity), typeof(ChestBehavior));
+        chest.transform.position = new Vector3(5f, 0f, 0f);
+        chest.AddComponent<PurchaseInteraction>().available = !opened;
+        return chest;
+    }
+
+    [Fact]
+    public void ATeleporterCheckpointPutsThePlayersBackAndKeepsUsedChestsUsed()
+    {
+        Lobby();
+        ann.body = new GameObject("AnnBody").AddComponent<CharacterBody>();
+        new GameObject("Run").AddComponent<Run>();
+        EngineLoop.Frame();
+        StartStage();
+        Chest(true);
+        Populate();
+        ann.body.transform.position = new Vector3(1f, 2f, 3f);
+        var tp = new GameObject("Teleporter", typeof(UnityEngine.Networking.NetworkIdentity)).AddComponent<TeleporterInteraction>();
+        TeleporterInteraction.onTeleporterBeginChargingGlobal(tp);
+        Assert.Equal("Teleporter", SlotStore.Read(0, false).kindLabel);
+        UnityEngine.Object.Destroy(Run.instance.gameObject);
+        UnityEngine.Object.Destroy(GameObject.Find("Chest(Clone)"));
+        EngineLoop.Frame();
+
+        ann.body.transform.position = Vector3.zero;
+        Assert.True(SaveSlotsPlugin.LoadSlot(0));
+        StartStage();
+        var chest = Chest(false);
+        Populate();
+        EngineLoop.Frame();
+        Assert.False(chest);
+        Assert.Equal(new Vector3(1f, 2f, 3f), ann.body.transform.position);
+        Assert.Contains("Checkpoint restored: Teleporter.", Lines(LogLevel.Info));
+        Assert.Equal("Teleporter", SlotStore.Read(0, false).kindLabel);
     }
 }

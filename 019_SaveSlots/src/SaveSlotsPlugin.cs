@@ -16,8 +16,10 @@ namespace SaveSlots
     /// <summary>
     /// The start: a "Save Slots" button in the lobby opens SlotMenu, a starting run closes it, and
     /// each stage start writes the run to its slot (the active one, else the one chosen for the next
-    /// new run, else the first empty one) with ProperSave's data and the players' backups. A loaded
-    /// slot's backups are checked against the players once ProperSave has put the run back.
+    /// new run, else the first empty one) with ProperSave's data and the players' backups; the
+    /// teleporter starting to charge writes a checkpoint there. A loaded slot's backups are checked
+    /// against the players once ProperSave has put the run back, and its checkpoint is put back
+    /// once the stage is populated.
     /// </summary>
     [BepInPlugin(GUID, "SaveSlots", "1.0.0")]
     [BepInDependency(ProperSavePlugin.GUID)]
@@ -33,6 +35,8 @@ namespace SaveSlots
         internal static int activeSlot = -1;
 
         private static List<PlayerBackup> loadedBackups;
+        /// <summary>The loaded slot's checkpoint, put back once its stage is populated.</summary>
+        private static Restore restore;
         private static bool loading;
         private static TooltipProvider lobbyTooltip;
 
@@ -49,7 +53,18 @@ namespace SaveSlots
                 if (!loading) activeSlot = -1;
                 loading = false;
             };
-            Stage.onStageStartGlobal += stage => { if (NetworkServer.active && Run.instance) WriteRun(); };
+            Stage.onStageStartGlobal += stage =>
+            {
+                Interactables.Reset();
+                // A stage that is about to get its checkpoint back keeps the checkpoint in its slot.
+                if (NetworkServer.active && Run.instance && restore == null) WriteRun(null);
+            };
+            SceneDirector.onPostPopulateSceneServer += director =>
+            {
+                Interactables.Scan();
+                if (restore != null) RestoreCheckpoint();
+            };
+            TeleporterInteraction.onTeleporterBeginChargingGlobal += tp => WriteCheckpoint(CpKind.Teleporter, tp.gameObject);
             Loading.OnLoadingEnded += () =>
             {
                 PlayerBackup.Verify(loadedBackups, "after loading slot " + (activeSlot + 1));
@@ -144,18 +159,57 @@ namespace SaveSlots
             }
             activeSlot = slot;
             loadedBackups = info.backups;
+            restore = info.checkpoint != null && info.checkpoint.kind != CpKind.None ? new Restore { cp = info.checkpoint } : null;
             SlotMenu.Close();
             return true;
         }
 
-        private static void WriteRun()
+        /// <summary>
+        /// A checkpoint at the object that starts it: where each player stands and what the stage
+        /// has used so far, the object itself left out.
+        /// </summary>
+        private static void WriteCheckpoint(CpKind kind, GameObject at)
+        {
+            if (!NetworkServer.active || !Run.instance) return;
+            var cp = new Checkpoint
+            {
+                kind = kind, scene = (SceneCatalog.mostRecentSceneDef ? SceneCatalog.mostRecentSceneDef.cachedName : null) ?? string.Empty,
+                anchor = at.transform.position, spot = at.transform.position, objectPath = at.name, exclude = at,
+            };
+            foreach (var pc in PlayerCharacterMasterController.instances)
+            {
+                var body = pc && pc.master ? pc.master.GetBody() : null;
+                if (body) cp.players.Add(new KeyValuePair<string, Vector3>(UserKey(pc) ?? string.Empty, body.transform.position));
+            }
+            cp.used = Interactables.Used(cp.exclude);
+            WriteRun(cp);
+        }
+
+        /// <summary>Puts the players back where they stood and shuts what was used.</summary>
+        private static void RestoreCheckpoint()
+        {
+            var r = restore;
+            restore = null;
+            r.stage = UnityEngine.Object.FindObjectOfType<Stage>();
+            Interactables.Apply(r.cp.used);
+            foreach (var pc in PlayerCharacterMasterController.instances)
+            {
+                var body = pc && pc.master ? pc.master.GetBody() : null;
+                var key = UserKey(pc) ?? string.Empty;
+                foreach (var p in r.cp.players) { if (body && p.Key == key) body.transform.position = p.Value; }
+            }
+            r.done = true;
+            Log.LogInfo("Checkpoint restored: " + r.cp.Label() + ".");
+        }
+
+        private static void WriteRun(Checkpoint cp)
         {
             var slot = activeSlot >= 0 ? activeSlot : nextNewRunSlot >= 0 ? nextNewRunSlot : SlotStore.FirstEmpty();
             if (slot < 0) { Log.LogWarning("All slots are taken: the run isn't saved."); return; }
             try
             {
                 var save = SaveFile.Capture();
-                SlotStore.Write(slot, SlotInfo.FromCurrentRun(slot, save.Header, null), null, save.ToBytes(), PlayerBackup.CaptureAll());
+                SlotStore.Write(slot, SlotInfo.FromCurrentRun(slot, save.Header, cp), cp, save.ToBytes(), PlayerBackup.CaptureAll());
                 activeSlot = slot;
                 if (nextNewRunSlot == slot) nextNewRunSlot = -1;
             }
