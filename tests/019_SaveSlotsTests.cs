@@ -313,4 +313,18 @@ public class SaveSlotsTests : PartTest
         Assert.Contains("Checkpoint restored: Teleporter.", Lines(LogLevel.Info));
         Assert.Equal("Teleporter", SlotStore.Read(0, false).kindLabel);
     }
+
+    [Fact]
+    public void TheMithrixFightStartingWritesACheckpointAtItsController()
+    {
+        Lobby();
+        new GameObject("Run").AddComponent<Run>();
+        EngineLoop.Frame();
+        StartStage();
+        var encounter = new GameObject("BrotherEncounter").AddComponent<EntityStateMachine>();
+        encounter.transform.position = new Vector3(0f, 10f, 0f);
+        encounter.SetState(new EntityStates.Missions.BrotherEncounter.Phase1());
+        var cp = SlotStore.Read(0, false).checkpoint;
+        Assert.Equal((CpKind.Mithrix, new Vector3(0f, 10f, 0f)), (cp.kind, cp.anchor));
+    }
 }

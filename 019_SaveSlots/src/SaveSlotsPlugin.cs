@@ -17,7 +17,7 @@ namespace SaveSlots
     /// The start: a "Save Slots" button in the lobby opens SlotMenu, a starting run closes it, and
     /// each stage start writes the run to its slot (the active one, else the one chosen for the next
     /// new run, else the first empty one) with ProperSave's data and the players' backups; the
-    /// teleporter starting to charge writes a checkpoint there. A loaded slot's backups are checked
+    /// teleporter starting to charge and the Mithrix fight starting write a checkpoint there. A loaded slot's backups are checked
     /// against the players once ProperSave has put the run back, and its checkpoint is put back
     /// once the stage is populated.
     /// </summary>
@@ -77,6 +77,13 @@ namespace SaveSlots
         private static class LobbyButton
         {
             private static void Postfix(CharacterSelectController __instance) => AddLobbyButton(__instance);
+        }
+
+        /// <summary>The Mithrix fight starting: a checkpoint at the fight's controller.</summary>
+        [HarmonyPatch(typeof(EntityStates.Missions.BrotherEncounter.Phase1), nameof(EntityStates.Missions.BrotherEncounter.Phase1.OnEnter))]
+        private static class MithrixFight
+        {
+            private static void Postfix(EntityStates.Missions.BrotherEncounter.Phase1 __instance) => WriteCheckpoint(CpKind.Mithrix, __instance.outer.gameObject);
         }
 
         private static void AddLobbyButton(CharacterSelectController __instance)
