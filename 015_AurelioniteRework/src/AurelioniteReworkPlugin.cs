@@ -766,7 +766,7 @@ namespace AurelioniteRework
             var squad = GoldTitanManager.currentChanneler as CombatSquad;
             // A plain null check: no channeler, or a channeler that isn't a combat squad, never
             // counts as a finished fight. The Voidling channel is kept while voidlingStays is on.
-            if (squad == null || (voidlingStays.Value && GoldTitanManager.currentChanneler == voidlingChanneler)) { fightOverSince = -1f; return; }
+            if ((object)squad == null || (voidlingStays.Value && GoldTitanManager.currentChanneler == voidlingChanneler)) { fightOverSince = -1f; return; }
             // A destroyed squad fails this Unity check and counts as defeated, so its titans are
             // sent away too.
             if (squad && !squad.defeatedServer) { fightOverSince = -1f; return; }

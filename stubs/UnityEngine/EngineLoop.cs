@@ -42,6 +42,13 @@ namespace UnityEngine
         public void Reset() { }
     }
 
+    public sealed class WaitForSecondsRealtime : CustomYieldInstruction
+    {
+        readonly float waitUntil;
+        public WaitForSecondsRealtime(float time) { waitUntil = Time.realtimeSinceStartup + time; }
+        public override bool keepWaiting => Time.realtimeSinceStartup < waitUntil;
+    }
+
     public sealed class WaitUntil : CustomYieldInstruction
     {
         readonly Func<bool> predicate;

@@ -18,6 +18,8 @@ namespace RoR2
     {
         public int targetSceneDefIndex = -1;
 
+        public int ReturnTargetSceneDefIndex() => targetSceneDefIndex;
+
         public void SetTargetScene(SceneDef sceneDef) => targetSceneDefIndex = (int)sceneDef.sceneDefIndex;
     }
 

@@ -55,6 +55,7 @@ namespace RoR2
         public float maxDistance;
         public PlacementMode placementMode;
         public Vector3 position;
+        public Transform spawnOnTarget;
     }
 
     public class DirectorSpawnRequest
@@ -129,10 +130,17 @@ namespace RoR2
     {
         // Raised on the server once the scene's interactables and monsters are placed.
         public static Action<SceneDirector> onPostPopulateSceneServer;
+        // Raised with the interactables' card selection before the scene's interactables are placed.
+        public static Action<SceneDirector, DirectorCardCategorySelection> onGenerateInteractableCardSelection;
     }
 
     public class CombatDirector : MonoBehaviour
     {
+        public static readonly List<CombatDirector> instancesList = new List<CombatDirector>();
+
+        public void OnEnable() => instancesList.Add(this);
+        public void OnDisable() => instancesList.Remove(this);
+
         public class OnSpawnedServer : UnityEvent<GameObject> { }
 
         // Called with each master the director spawns.
@@ -170,14 +178,26 @@ namespace RoR2
             if (instance == this) instance = null;
         }
 
-        // The stand-in has no node graph to search, so an Approximate or NearestNode placement finds
-        // no spot, a Direct one finds its own and a Random one the scene's origin. A master comes
-        // with its body, on the request's team.
+        // An Approximate placement finds no spot, a NearestNode one the scene's ground node nearest
+        // to its target (or position) within its distances, if any; a Direct one finds its own and
+        // a Random one the scene's origin. A master comes with its body, on the request's team.
         public GameObject TrySpawnObject(DirectorSpawnRequest directorSpawnRequest)
         {
             DirectorPlacementRule rule = directorSpawnRequest.placementRule;
-            if (rule.placementMode == DirectorPlacementRule.PlacementMode.Approximate || rule.placementMode == DirectorPlacementRule.PlacementMode.NearestNode) return null;
+            if (rule.placementMode == DirectorPlacementRule.PlacementMode.Approximate) return null;
             Vector3 position = rule.placementMode == DirectorPlacementRule.PlacementMode.Direct ? rule.position : Vector3.zero;
+            if (rule.placementMode == DirectorPlacementRule.PlacementMode.NearestNode)
+            {
+                Vector3 from = rule.spawnOnTarget ? rule.spawnOnTarget.position : rule.position;
+                NodeGraph graph = SceneInfo.instance ? SceneInfo.instance.groundNodes : null;
+                float best = float.PositiveInfinity;
+                foreach (NodeGraph.Node node in graph ? graph.nodes : new NodeGraph.Node[0])
+                {
+                    float d = Vector3.Distance(node.position, from);
+                    if (d >= rule.minDistance && d <= rule.maxDistance && d < best) { best = d; position = node.position; }
+                }
+                if (float.IsPositiveInfinity(best)) return null;
+            }
             GameObject spawned = directorSpawnRequest.spawnCard.DoSpawn(position, Quaternion.identity, directorSpawnRequest).spawnedInstance;
             CharacterMaster master = spawned ? spawned.GetComponent<CharacterMaster>() : null;
             if (master)

@@ -8,9 +8,12 @@ namespace RoR2
         public struct ButtonState
         {
             public bool down;
+
+            public void PushState(bool newState) => down = newState;
         }
 
-        public ButtonState skill2;
+        public ButtonState skill1, skill2, skill3, skill4;
         public Vector3 aimDirection = Vector3.forward;
+        public Vector3 moveVector;
     }
 }

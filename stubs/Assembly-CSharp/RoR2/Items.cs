@@ -19,6 +19,10 @@ namespace RoR2
         public ItemTier tier;
         public bool hidden;
         public string nameToken;
+        public string descriptionToken;
+        public string pickupToken;
+        public bool canRemove = true;
+        public ItemTag[] tags = new ItemTag[0];
     }
 
     public enum EquipmentIndex { None = -1 }
@@ -60,6 +64,7 @@ namespace RoR2
             public static ItemDef FocusConvergence, AdaptiveArmor, ShieldOnly;
             public static ItemDef BoostHp;
             public static ItemDef TitanGoldDuringTP;
+            public static ItemDef PercentMaxHealth;
             static Items() => Blank(typeof(Items));
         }
 
@@ -169,6 +174,26 @@ namespace RoR2
 
         public void GiveItemPermanent(ItemDef itemDef, int countToAdd) => GiveItem(itemDef.itemIndex, countToAdd);
 
+        // Turning one item into another (scrapping, corruption and the like).
+        public struct ItemTransformation
+        {
+            public ItemIndex originalItemIndex;
+            public ItemIndex newItemIndex;
+
+            public struct CanTakeResult
+            {
+                public int takenCount;
+            }
+
+            // One can be taken while the inventory holds the original.
+            [MethodImpl(MethodImplOptions.NoInlining)]
+            public bool CanTake(Inventory inventory, out CanTakeResult result)
+            {
+                result = new CanTakeResult { takenCount = Math.Min(1, inventory.GetItemCount(originalItemIndex)) };
+                return result.takenCount > 0;
+            }
+        }
+
         public void SetEquipmentIndex(EquipmentIndex newEquipmentIndex) => currentEquipmentIndex = newEquipmentIndex;
 
         // The stand-in holds no temporary items: the permanent and effective counts are the same.
@@ -245,6 +270,7 @@ namespace RoR2
         public BodyIndex bodyIndex = BodyIndex.None;
         public CharacterMaster master;
         public string baseNameToken;
+        public string subtitleNameToken;
         public float baseArmor;
         readonly Dictionary<BuffIndex, int> buffCounts = new Dictionary<BuffIndex, int>();
         public float cursePenalty { get; set; } = 1f;
@@ -269,6 +295,7 @@ namespace RoR2
         public TeamComponent teamComponent => GetComponent<TeamComponent>();
         public HealthComponent healthComponent => GetComponent<HealthComponent>();
         public Inventory inventory => master ? master.inventory : null;
+        public bool isPlayerControlled => master && master.GetComponent<PlayerCharacterMasterController>();
         public ModelLocator modelLocator => GetComponent<ModelLocator>();
         public InputBankTest inputBank => GetComponent<InputBankTest>();
         public Vector3 corePosition => transform.position;
@@ -363,15 +390,19 @@ namespace RoR2
 
         public float ComputeTamperedHeartBonus() => tamperedHeartBonus;
 
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public string GetSubtitle() => Language.GetString(subtitleNameToken);
+
         // Health, damage and armor from the base and per-level values; each BoostHp adds a tenth of
-        // the health, and the curse, as it was set, divides it; Transcendence (ShieldOnly) turns the
-        // health into shield, +50% for the first and +25% for each more, leaving 1 HP.
+        // the health and each PercentMaxHealth a hundredth, and the curse, as it was set, divides it;
+        // Transcendence (ShieldOnly) turns the health into shield, +50% for the first and +25% for each more, leaving 1 HP.
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void RecalculateStats()
         {
             statsDirty = false;
             int boostHp = inventory ? inventory.GetItemCount(RoR2Content.Items.BoostHp.itemIndex) : 0;
-            maxHealth = (baseMaxHealth + levelMaxHealth * (level - 1f)) * (1f + 0.1f * boostHp) / cursePenalty;
+            int percent = inventory ? inventory.GetItemCount(RoR2Content.Items.PercentMaxHealth.itemIndex) : 0;
+            maxHealth = (baseMaxHealth + levelMaxHealth * (level - 1f)) * (1f + 0.1f * boostHp + 0.01f * percent) / cursePenalty;
             damage = baseDamage + levelDamage * (level - 1f);
             armor = baseArmor;
             maxShield = 0f;
@@ -389,7 +420,7 @@ namespace RoR2
         public class GetTotalItemCountFromTeamArgs
         {
             public ItemIndex itemIndex;
-            public TeamIndex requiredTeam = TeamIndex.None;
+            public TeamIndex? requiredTeam;
             public bool requiresAlive;
             public bool requiresConnected;
             public GetTotalItemCountFromTeamArgs(ItemIndex itemIndex) { this.itemIndex = itemIndex; }
@@ -400,7 +431,7 @@ namespace RoR2
             int count = 0;
             foreach (CharacterMaster master in CharacterMaster.readOnlyInstancesList)
             {
-                if (args.requiredTeam != TeamIndex.None && master.teamIndex != args.requiredTeam) continue;
+                if (args.requiredTeam.HasValue && master.teamIndex != args.requiredTeam) continue;
                 CharacterBody body = master.GetBody();
                 if (args.requiresAlive && !(body && body.healthComponent && body.healthComponent.alive)) continue;
                 if (master.inventory) count += master.inventory.GetItemCount(args.itemIndex);

@@ -2,6 +2,7 @@
 // game's texts are not shipped, so a token that was given no text stands for itself.
 using System;
 using System.Collections.Generic;
+using System.Runtime.CompilerServices;
 
 namespace RoR2
 {
@@ -17,6 +18,7 @@ namespace RoR2
         // With no current language, too, a token stands for itself.
         public static string GetString(string token) => currentLanguage != null ? currentLanguage.GetLocalizedStringByToken(token) : token;
 
+        [MethodImpl(MethodImplOptions.NoInlining)]
         public string GetLocalizedStringByToken(string token) => strings.TryGetValue(token, out string text) ? text : token;
 
         public void SetStringByToken(string token, string localizedString) => strings[token] = localizedString;

@@ -2,6 +2,7 @@
 // shop terminals and CHEF's food.
 using System;
 using System.Collections.Generic;
+using System.Runtime.CompilerServices;
 using UnityEngine;
 
 namespace RoR2
@@ -80,6 +81,10 @@ namespace RoR2
         public static void CreatePickupDroplet(UniquePickup pickup, Vector3 position, Vector3 velocity, bool isCommand, bool isVoid)
             => CreatePickupDroplet(new GenericPickupController.CreatePickupInfo { pickup = pickup, position = position }, position, velocity);
 
+        public static void CreatePickupDroplet(UniquePickup pickup, Vector3 position, Vector3 velocity)
+            => CreatePickupDroplet(new GenericPickupController.CreatePickupInfo { pickup = pickup, position = position }, position, velocity);
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
         public static void CreatePickupDroplet(GenericPickupController.CreatePickupInfo pickupInfo, Vector3 position, Vector3 velocity)
         {
             var droplet = new GameObject("PickupDroplet").AddComponent<PickupDropletController>();
@@ -90,7 +95,7 @@ namespace RoR2
         }
     }
 
-    public static class PickupDropTable
+    public class PickupDropTable : ScriptableObject
     {
         // The stand-in's drop tables draw from the run's lists as they are.
         public static void RegenerateAll(Run run) { }

@@ -72,6 +72,15 @@ namespace RoR2
         // The drop lists are kept as the run fills them.
         public void BuildDropTable() { }
 
+        readonly HashSet<string> eventFlags = new HashSet<string>();
+
+        public bool GetEventFlag(string name) => eventFlags.Contains(name);
+        public void SetEventFlag(string name) => eventFlags.Add(name);
+
+        // The stand-in has no node graph to search: the destination, or the scene's origin.
+        public Vector3 FindSafeTeleportPosition(CharacterBody characterBody, Transform targetDestination)
+            => targetDestination ? targetDestination.position : Vector3.zero;
+
         // The scene loads at once.
         public void AdvanceStage(SceneDef nextScene)
         {

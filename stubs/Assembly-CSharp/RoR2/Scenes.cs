@@ -30,6 +30,7 @@ namespace RoR2
         public SceneCollection loopedDestinationsGroup;
         public Texture previewTexture;
         public AssetReferenceTexture previewTextureReference;
+        public Material portalMaterial;
 
         // Set by the catalog.
         public SceneIndex sceneDefIndex { get; set; } = SceneIndex.Invalid;
@@ -81,5 +82,8 @@ namespace RoR2
     {
         public bool useRunNextStageScene;
         public SceneDef destinationScene;
+
+        public void OnEnable() => InstanceTracker.Add(this);
+        public void OnDisable() => InstanceTracker.Remove(this);
     }
 }

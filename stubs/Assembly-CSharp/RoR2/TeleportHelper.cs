@@ -5,6 +5,6 @@ namespace RoR2
 {
     public static class TeleportHelper
     {
-        public static void TeleportBody(CharacterBody body, Vector3 targetFootPosition, bool forceOutOfVehicle) => body.transform.position = targetFootPosition;
+        public static void TeleportBody(CharacterBody body, Vector3 targetFootPosition, bool forceOutOfVehicle = false) => body.transform.position = targetFootPosition;
     }
 }

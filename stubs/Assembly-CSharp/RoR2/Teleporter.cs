@@ -1,9 +1,10 @@
-// Stand-in for the game: the teleporter, its charging zone and its boss group.
+// Stand-in for the game: the teleporter (and its gold portal), its charging zone, its boss group (its bar and objective) and squad.
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Linq;
 using System.Runtime.CompilerServices;
+using RoR2.UI;
 using UnityEngine;
 
 namespace RoR2
@@ -43,6 +44,7 @@ namespace RoR2
         public bool monstersCleared;
         public CombatDirector bossDirector;
         public bool shouldAttemptToSpawnShopPortal;
+        public bool shouldAttemptToSpawnGoldshoresPortal;
 
         public void OnEnable() => instance = this;
 
@@ -58,6 +60,16 @@ namespace RoR2
         public Interactability GetInteractability(Interactor activator) => isCharging ? Interactability.Disabled : Interactability.Available;
 
         public string GetContextString(Interactor activator) => "TELEPORTER_BEGIN_CONTEXT";
+
+        // Tries once to place the gold portal near the teleporter.
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void AttemptToSpawnGoldshoresPortal()
+        {
+            if (!shouldAttemptToSpawnGoldshoresPortal) return;
+            shouldAttemptToSpawnGoldshoresPortal = false;
+            DirectorCore.instance.TrySpawnObject(new DirectorSpawnRequest(LegacyResourcesAPI.Load<SpawnCard>("SpawnCards/InteractableSpawnCard/iscGoldshoresPortal"),
+                new DirectorPlacementRule { minDistance = 10f, maxDistance = 40f, placementMode = DirectorPlacementRule.PlacementMode.NearestNode, position = transform.position }, Run.instance.stageRng));
+        }
     }
 
     public class BossGroup : MonoBehaviour
@@ -66,6 +78,27 @@ namespace RoR2
         public int bonusRewardCount;
         public bool scaleRewardsByPlayerCount = true;
         public Transform dropPosition;
+        public string bestObservedSubtitle = "";
+
+        public struct BossMemory
+        {
+            public CharacterMaster cachedMaster;
+            public CharacterBody cachedBody;
+        }
+
+        // The objective "defeat the boss" while the group is alive.
+        public class DefeatBossObjectiveTracker : ObjectivePanelController.ObjectiveTracker
+        {
+            public DefeatBossObjectiveTracker() { baseToken = "OBJECTIVE_DEFEAT_BOSS"; }
+        }
+
+        // The bar shows the subtitle of the member's body.
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void UpdateObservations(ref BossMemory memory)
+        {
+            memory.cachedBody = memory.cachedMaster ? memory.cachedMaster.GetBody() : null;
+            if (memory.cachedBody) bestObservedSubtitle = memory.cachedBody.GetSubtitle();
+        }
 
         // The group whose squad holds the body's master.
         public static BossGroup FindBossGroup(CharacterBody body)
@@ -86,6 +119,7 @@ namespace RoR2
     public class CombatSquad : MonoBehaviour
     {
         public readonly List<CharacterMaster> membersList = new List<CharacterMaster>();
+        public bool defeatedServer;
 
         public int memberCount => membersList.Count;
         public ReadOnlyCollection<CharacterMaster> readOnlyMembersList => membersList.AsReadOnly();

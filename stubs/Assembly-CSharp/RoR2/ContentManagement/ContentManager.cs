@@ -1,4 +1,4 @@
-// Stand-in for the game: content packs, their providers, and the loading that collects them.
+// Stand-in for the game: content packs, their providers, and the loading that collects them into the catalogs (an item's pickup too).
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -49,6 +49,7 @@ namespace RoR2.ContentManagement
         public NamedAssetCollection<EffectDef> effectDefs = new NamedAssetCollection<EffectDef>();
         public NamedAssetCollection<BuffDef> buffDefs = new NamedAssetCollection<BuffDef>();
         public NamedAssetCollection<SurvivorDef> survivorDefs = new NamedAssetCollection<SurvivorDef>();
+        public NamedAssetCollection<ItemDef> itemDefs = new NamedAssetCollection<ItemDef>();
         public NamedAssetCollection<GameObject> projectilePrefabs = new NamedAssetCollection<GameObject>();
         public NamedAssetCollection<Type> entityStateTypes = new NamedAssetCollection<Type>();
 
@@ -58,6 +59,7 @@ namespace RoR2.ContentManagement
             dest.effectDefs.Add(src.effectDefs.ToArray());
             dest.buffDefs.Add(src.buffDefs.ToArray());
             dest.survivorDefs.Add(src.survivorDefs.ToArray());
+            dest.itemDefs.Add(src.itemDefs.ToArray());
             dest.projectilePrefabs.Add(src.projectilePrefabs.ToArray());
             dest.entityStateTypes.Add(src.entityStateTypes.ToArray());
         }
@@ -100,6 +102,8 @@ namespace RoR2.ContentManagement
             allLoadedContentPacks = packs.Select(p => new ReadOnlyContentPack(p)).ToArray();
             EffectCatalog.SetEntries(packs.SelectMany(p => p.effectDefs).ToArray());
             BuffCatalog.SetBuffDefs(packs.SelectMany(p => p.buffDefs).ToArray());
+            ItemCatalog.SetItemDefs(packs.SelectMany(p => p.itemDefs).ToArray());
+            PickupCatalog.SetEntries(ItemCatalog.allItemDefs.Select(d => new PickupDef { itemIndex = d.itemIndex }).ToArray());
             foreach (Type stateType in packs.SelectMany(p => p.entityStateTypes)) EntityStateCatalog.Register(stateType);
         }
 
