@@ -86,6 +86,8 @@ public class SaveSlotsTests : PartTest
         Run.onRunStartGlobal = null;
         SceneDirector.onPostPopulateSceneServer = null;
         TeleporterInteraction.onTeleporterBeginChargingGlobal = null;
+        CampDirector.onCampClearedServer = null;
+        VoidlingRework.VoidlingReworkPlugin.CheckpointStartPhase9 = false;
         typeof(SaveSlotsPlugin).GetField("restore", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
         typeof(Loading).GetField("OnLoadingEnded", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
         typeof(Loading).GetProperty("IsLoading").SetValue(null, false);
@@ -284,8 +286,17 @@ public class SaveSlotsTests : PartTest
         return chest;
     }
 
+    static GameObject VoidSeed()
+    {
+        var seed = new GameObject("VoidCamp(Clone)", typeof(UnityEngine.Networking.NetworkIdentity));
+        new GameObject("Camp", typeof(CampDirector)).transform.SetParent(seed.transform);
+        return seed;
+    }
+
+    static TeleporterInteraction Teleporter() => new GameObject("Teleporter", typeof(UnityEngine.Networking.NetworkIdentity)).AddComponent<TeleporterInteraction>();
+
     [Fact]
-    public void ATeleporterCheckpointPutsThePlayersBackAndKeepsUsedChestsUsed()
+    public void ATeleporterCheckpointPutsThePlayersBackAndKeepsUsedChestsAndClearedSeedsUsed()
     {
         Lobby();
         ann.body = new GameObject("AnnBody").AddComponent<CharacterBody>();
@@ -293,38 +304,66 @@ public class SaveSlotsTests : PartTest
         EngineLoop.Frame();
         StartStage();
         Chest(true);
+        CampDirector.onCampClearedServer(VoidSeed().GetComponentInChildren<CampDirector>());
         Populate();
         ann.body.transform.position = new Vector3(1f, 2f, 3f);
-        var tp = new GameObject("Teleporter", typeof(UnityEngine.Networking.NetworkIdentity)).AddComponent<TeleporterInteraction>();
+        var tp = Teleporter();
+        tp.shouldAttemptToSpawnShopPortal = true;
         TeleporterInteraction.onTeleporterBeginChargingGlobal(tp);
         Assert.Equal("Teleporter", SlotStore.Read(0, false).kindLabel);
         UnityEngine.Object.Destroy(Run.instance.gameObject);
-        UnityEngine.Object.Destroy(GameObject.Find("Chest(Clone)"));
+        foreach (var name in new[] { "Chest(Clone)", "VoidCamp(Clone)", "Teleporter" }) UnityEngine.Object.Destroy(GameObject.Find(name));
         EngineLoop.Frame();
 
         ann.body.transform.position = Vector3.zero;
         Assert.True(SaveSlotsPlugin.LoadSlot(0));
         StartStage();
-        var chest = Chest(false);
+        var (chest, seed, teleporter) = (Chest(false), VoidSeed(), Teleporter());
         Populate();
         EngineLoop.Frame();
         Assert.False(chest);
+        Assert.False(seed);
+        Assert.True(teleporter.shouldAttemptToSpawnShopPortal);
         Assert.Equal(new Vector3(1f, 2f, 3f), ann.body.transform.position);
         Assert.Contains("Checkpoint restored: Teleporter.", Lines(LogLevel.Info));
         Assert.Equal("Teleporter", SlotStore.Read(0, false).kindLabel);
     }
 
-    [Fact]
-    public void TheMithrixFightStartingWritesACheckpointAtItsController()
+    [Theory]
+    [InlineData(typeof(EntityStates.Missions.BrotherEncounter.Phase1), (int)CpKind.Mithrix)]
+    [InlineData(typeof(EntityStates.MeridianEvent.Phase1), (int)CpKind.FalseSon)]
+    [InlineData(typeof(EntityStates.ShrineHalcyonite.ShrineHalcyoniteActivatedState), (int)CpKind.Shrine)]
+    public void AFightOrAHalcyonShrineStartingWritesACheckpointAtItsStateMachine(Type state, int kind)
     {
         Lobby();
         new GameObject("Run").AddComponent<Run>();
         EngineLoop.Frame();
         StartStage();
-        var encounter = new GameObject("BrotherEncounter").AddComponent<EntityStateMachine>();
-        encounter.transform.position = new Vector3(0f, 10f, 0f);
-        encounter.SetState(new EntityStates.Missions.BrotherEncounter.Phase1());
+        var machine = new GameObject("Encounter").AddComponent<EntityStateMachine>();
+        machine.transform.position = new Vector3(0f, 10f, 0f);
+        machine.SetState((EntityStates.EntityState)Activator.CreateInstance(state));
         var cp = SlotStore.Read(0, false).checkpoint;
-        Assert.Equal((CpKind.Mithrix, new Vector3(0f, 10f, 0f)), (cp.kind, cp.anchor));
+        Assert.Equal((kind, new Vector3(0f, 10f, 0f)), ((int)cp.kind, cp.anchor));
     }
+
+    // VoidlingRework reaching phase 9 (its stage 40) and the slot loaded again: the fight is told to start there.
+    [Fact]
+    public void AVoidlingPhaseCheckpointStartsTheFightAtThatPhaseAfterALoad()
+    {
+        Lobby();
+        VoidlingRework.VoidlingReworkPlugin.Log = new ManualLogSource("VoidlingRework");
+        new GameObject("Run").AddComponent<Run>();
+        EngineLoop.Frame();
+        StartStage();
+        var voidling = new GameObject("Voidling").AddComponent<VoidlingRework.VLController>();
+        typeof(VoidlingRework.VLController).GetMethod("SetStage", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(voidling, new object[] { 40 });
+        Assert.Equal("Voidling phase 9", SlotStore.Read(0, false).kindLabel);
+        UnityEngine.Object.Destroy(Run.instance.gameObject);
+        EngineLoop.Frame();
+        Assert.True(SaveSlotsPlugin.LoadSlot(0));
+        StartStage();
+        Populate();
+        Assert.True(VoidlingRework.VoidlingReworkPlugin.CheckpointStartPhase9);
+    }
+
 }

@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
+using System.Reflection;
 using BepInEx;
 using BepInEx.Logging;
 using HarmonyLib;
@@ -16,8 +18,9 @@ namespace SaveSlots
     /// <summary>
     /// The start: a "Save Slots" button in the lobby opens SlotMenu, a starting run closes it, and
     /// each stage start writes the run to its slot (the active one, else the one chosen for the next
-    /// new run, else the first empty one) with ProperSave's data and the players' backups; the
-    /// teleporter starting to charge and the Mithrix fight starting write a checkpoint there. A loaded slot's backups are checked
+    /// new run, else the first empty one) with ProperSave's data and the players' backups; a Halcyon
+    /// Shrine activated, the teleporter starting to charge, the Mithrix and False Son fights and
+    /// VoidlingRework's phases starting write a checkpoint there. A loaded slot's backups are checked
     /// against the players once ProperSave has put the run back, and its checkpoint is put back
     /// once the stage is populated.
     /// </summary>
@@ -45,7 +48,11 @@ namespace SaveSlots
             Log = Logger;
             var folder = Config.Bind("General", "Folder", "", "Folder of the slot files (slot01.sav to slot100.sav); empty for SaveSlots beside the config files.").Value;
             Folder = folder.Length > 0 ? folder : Path.Combine(Paths.ConfigPath, "SaveSlots");
-            new Harmony(GUID).PatchAll(typeof(SaveSlotsPlugin).Assembly);
+            var harmony = new Harmony(GUID);
+            harmony.PatchAll(typeof(SaveSlotsPlugin).Assembly);
+            var setStage = AccessTools.Method("VoidlingRework.VLController:SetStage");
+            if (setStage != null) harmony.Patch(setStage, postfix: new HarmonyMethod(typeof(SaveSlotsPlugin), nameof(VoidlingPhase)));
+            CampDirector.onCampClearedServer += camp => Interactables.MarkVoidSeedCleared(camp.gameObject);
             Run.onRunStartGlobal += run =>
             {
                 SlotMenu.Close();
@@ -79,11 +86,28 @@ namespace SaveSlots
             private static void Postfix(CharacterSelectController __instance) => AddLobbyButton(__instance);
         }
 
-        /// <summary>The Mithrix fight starting: a checkpoint at the fight's controller.</summary>
-        [HarmonyPatch(typeof(EntityStates.Missions.BrotherEncounter.Phase1), nameof(EntityStates.Missions.BrotherEncounter.Phase1.OnEnter))]
-        private static class MithrixFight
+        /// <summary>A Halcyon Shrine activated, or the Mithrix or False Son fight starting: a checkpoint at its state machine.</summary>
+        [HarmonyPatch]
+        private static class Starts
         {
-            private static void Postfix(EntityStates.Missions.BrotherEncounter.Phase1 __instance) => WriteCheckpoint(CpKind.Mithrix, __instance.outer.gameObject);
+            private static readonly Dictionary<Type, CpKind> kinds = new Dictionary<Type, CpKind>
+            {
+                [typeof(EntityStates.ShrineHalcyonite.ShrineHalcyoniteActivatedState)] = CpKind.Shrine,
+                [typeof(EntityStates.Missions.BrotherEncounter.Phase1)] = CpKind.Mithrix,
+                [typeof(EntityStates.MeridianEvent.Phase1)] = CpKind.FalseSon,
+            };
+            private static IEnumerable<MethodBase> TargetMethods() => kinds.Keys.Select(t => t.GetMethod(nameof(EntityStates.EntityState.OnEnter)));
+            private static void Postfix(EntityStates.EntityState __instance) => WriteCheckpoint(kinds[__instance.GetType()], __instance.outer.gameObject);
+        }
+
+        /// <summary>
+        /// VoidlingRework's fight reaching phase 2, 6, 9 or 12 (its stages 20, 30, 40, 45 and up):
+        /// a checkpoint at the Voidling, its phase stored as the arena Checkpoint labels (2 to 5).
+        /// </summary>
+        private static void VoidlingPhase(MonoBehaviour __instance, int s)
+        {
+            var arena = s == 20 ? 2 : s == 30 ? 3 : s == 40 ? 4 : s >= 45 ? 5 : 0;
+            if (arena > 0) WriteCheckpoint(CpKind.Voidling, __instance.gameObject, arena);
         }
 
         private static void AddLobbyButton(CharacterSelectController __instance)
@@ -175,12 +199,14 @@ namespace SaveSlots
         /// A checkpoint at the object that starts it: where each player stands and what the stage
         /// has used so far, the object itself left out.
         /// </summary>
-        private static void WriteCheckpoint(CpKind kind, GameObject at)
+        private static void WriteCheckpoint(CpKind kind, GameObject at, int phase = 0)
         {
             if (!NetworkServer.active || !Run.instance) return;
+            var tp = TeleporterInteraction.instance;
             var cp = new Checkpoint
             {
-                kind = kind, scene = (SceneCatalog.mostRecentSceneDef ? SceneCatalog.mostRecentSceneDef.cachedName : null) ?? string.Empty,
+                kind = kind, phase = phase, shopPortal = tp && tp.shouldAttemptToSpawnShopPortal,
+                goldPortal = tp && tp.shouldAttemptToSpawnGoldshoresPortal, msPortal = tp && tp.shouldAttemptToSpawnMSPortal, scene = (SceneCatalog.mostRecentSceneDef ? SceneCatalog.mostRecentSceneDef.cachedName : null) ?? string.Empty,
                 anchor = at.transform.position, spot = at.transform.position, objectPath = at.name, exclude = at,
             };
             foreach (var pc in PlayerCharacterMasterController.instances)
@@ -192,7 +218,10 @@ namespace SaveSlots
             WriteRun(cp);
         }
 
-        /// <summary>Puts the players back where they stood and shuts what was used.</summary>
+        /// <summary>
+        /// Puts the players back where they stood, shuts what was used, asks the teleporter again
+        /// for the portals it had, and has VoidlingRework start at phase 9 or 12 (arena 4 or 5).
+        /// </summary>
         private static void RestoreCheckpoint()
         {
             var r = restore;
@@ -205,6 +234,15 @@ namespace SaveSlots
                 var key = UserKey(pc) ?? string.Empty;
                 foreach (var p in r.cp.players) { if (body && p.Key == key) body.transform.position = p.Value; }
             }
+            var tp = TeleporterInteraction.instance;
+            if (tp)
+            {
+                tp.shouldAttemptToSpawnShopPortal |= r.cp.shopPortal;
+                tp.shouldAttemptToSpawnGoldshoresPortal |= r.cp.goldPortal;
+                tp.shouldAttemptToSpawnMSPortal |= r.cp.msPortal;
+            }
+            if (r.cp.kind == CpKind.Voidling && r.cp.phase >= 4)
+                AccessTools.Field(AccessTools.TypeByName("VoidlingRework.VoidlingReworkPlugin"), r.cp.phase == 4 ? "CheckpointStartPhase9" : "CheckpointStartPhase12")?.SetValue(null, true);
             r.done = true;
             Log.LogInfo("Checkpoint restored: " + r.cp.Label() + ".");
         }

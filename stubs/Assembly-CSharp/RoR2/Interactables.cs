@@ -34,6 +34,9 @@ namespace RoR2
     // A void seed's camp: the monsters it spawns stand around its centre.
     public class CampDirector : MonoBehaviour
     {
+        // Raised on the server when the camp's monsters are all killed; a test raises it.
+        public static System.Action<CampDirector> onCampClearedServer;
+
         public Transform campCenterTransform;
         public float campMaximumRadius;
     }

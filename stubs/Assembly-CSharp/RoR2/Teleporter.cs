@@ -45,6 +45,7 @@ namespace RoR2
         public CombatDirector bossDirector;
         public bool shouldAttemptToSpawnShopPortal;
         public bool shouldAttemptToSpawnGoldshoresPortal;
+        public bool shouldAttemptToSpawnMSPortal;
 
         public void OnEnable() => instance = this;
 
