@@ -93,6 +93,7 @@ public class SaveSlotsTests : PartTest
         typeof(Loading).GetProperty("IsLoading").SetValue(null, false);
         ItemCatalog.SetItemDefs(new ItemDef[0]);
         BodyCatalog.SetBodyPrefabs(new GameObject[0]);
+        SceneCatalog.SetSceneDefs(new SceneDef[0]);
         base.Dispose();
     }
 
@@ -309,6 +310,10 @@ public class SaveSlotsTests : PartTest
         ann.body.transform.position = new Vector3(1f, 2f, 3f);
         var tp = Teleporter();
         tp.shouldAttemptToSpawnShopPortal = true;
+        var goolake = ScriptableObject.CreateInstance<SceneDef>();
+        goolake.cachedName = "goolake";
+        SceneCatalog.SetSceneDefs(new[] { goolake });
+        Run.instance.nextStageScene = goolake;
         TeleporterInteraction.onTeleporterBeginChargingGlobal(tp);
         Assert.Equal("Teleporter", SlotStore.Read(0, false).kindLabel);
         UnityEngine.Object.Destroy(Run.instance.gameObject);
@@ -324,6 +329,7 @@ public class SaveSlotsTests : PartTest
         Assert.False(chest);
         Assert.False(seed);
         Assert.True(teleporter.shouldAttemptToSpawnShopPortal);
+        Assert.Equal(goolake, Run.instance.nextStageScene);
         Assert.Equal(new Vector3(1f, 2f, 3f), ann.body.transform.position);
         Assert.Contains("Checkpoint restored: Teleporter.", Lines(LogLevel.Info));
         Assert.Equal("Teleporter", SlotStore.Read(0, false).kindLabel);

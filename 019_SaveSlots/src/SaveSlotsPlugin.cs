@@ -208,6 +208,7 @@ namespace SaveSlots
                 kind = kind, phase = phase, shopPortal = tp && tp.shouldAttemptToSpawnShopPortal,
                 goldPortal = tp && tp.shouldAttemptToSpawnGoldshoresPortal, msPortal = tp && tp.shouldAttemptToSpawnMSPortal, scene = (SceneCatalog.mostRecentSceneDef ? SceneCatalog.mostRecentSceneDef.cachedName : null) ?? string.Empty,
                 anchor = at.transform.position, spot = at.transform.position, objectPath = at.name, exclude = at,
+                nextScene = Run.instance.nextStageScene ? Run.instance.nextStageScene.cachedName : string.Empty,
             };
             foreach (var pc in PlayerCharacterMasterController.instances)
             {
@@ -219,8 +220,8 @@ namespace SaveSlots
         }
 
         /// <summary>
-        /// Puts the players back where they stood, shuts what was used, asks the teleporter again
-        /// for the portals it had, and has VoidlingRework start at phase 9 or 12 (arena 4 or 5).
+        /// Puts the players back where they stood, shuts what was used, sets the next stage and
+        /// asks the teleporter again for the portals it had, and has VoidlingRework start at phase 9 or 12 (arena 4 or 5).
         /// </summary>
         private static void RestoreCheckpoint()
         {
@@ -234,6 +235,8 @@ namespace SaveSlots
                 var key = UserKey(pc) ?? string.Empty;
                 foreach (var p in r.cp.players) { if (body && p.Key == key) body.transform.position = p.Value; }
             }
+            var next = SceneCatalog.GetSceneDefFromSceneName(r.cp.nextScene);
+            if (next && Run.instance) Run.instance.nextStageScene = next;
             var tp = TeleporterInteraction.instance;
             if (tp)
             {
