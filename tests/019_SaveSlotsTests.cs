@@ -287,6 +287,23 @@ public class SaveSlotsTests : PartTest
         return chest;
     }
 
+    static GameObject Shop(bool bought)
+    {
+        var shop = new GameObject("ShopTerminal(Clone)", typeof(UnityEngine.Networking.NetworkIdentity), typeof(ShopTerminalBehavior));
+        shop.AddComponent<PurchaseInteraction>().available = !bought;
+        return shop;
+    }
+
+    class ShrineOfChance : ShrineBehavior { public Transform symbolTransform = new GameObject("Symbol").transform; }
+
+    static GameObject Shrine(bool used)
+    {
+        var shrine = new GameObject("ShrineChance(Clone)", typeof(UnityEngine.Networking.NetworkIdentity), typeof(ShrineOfChance));
+        shrine.transform.position = new Vector3(0f, 0f, 9f);
+        shrine.AddComponent<PurchaseInteraction>().available = !used;
+        return shrine;
+    }
+
     static GameObject VoidSeed()
     {
         var seed = new GameObject("VoidCamp(Clone)", typeof(UnityEngine.Networking.NetworkIdentity));
@@ -305,6 +322,8 @@ public class SaveSlotsTests : PartTest
         EngineLoop.Frame();
         StartStage();
         Chest(true);
+        Shop(true);
+        Shrine(true);
         CampDirector.onCampClearedServer(VoidSeed().GetComponentInChildren<CampDirector>());
         Populate();
         ann.body.transform.position = new Vector3(1f, 2f, 3f);
@@ -317,22 +336,69 @@ public class SaveSlotsTests : PartTest
         TeleporterInteraction.onTeleporterBeginChargingGlobal(tp);
         Assert.Equal("Teleporter", SlotStore.Read(0, false).kindLabel);
         UnityEngine.Object.Destroy(Run.instance.gameObject);
-        foreach (var name in new[] { "Chest(Clone)", "VoidCamp(Clone)", "Teleporter" }) UnityEngine.Object.Destroy(GameObject.Find(name));
+        foreach (var name in new[] { "Chest(Clone)", "ShopTerminal(Clone)", "ShrineChance(Clone)", "VoidCamp(Clone)", "Teleporter" }) UnityEngine.Object.Destroy(GameObject.Find(name));
         EngineLoop.Frame();
 
         ann.body.transform.position = Vector3.zero;
         Assert.True(SaveSlotsPlugin.LoadSlot(0));
         StartStage();
-        var (chest, seed, teleporter) = (Chest(false), VoidSeed(), Teleporter());
+        var (chest, shop, shrine, seed, teleporter) = (Chest(false), Shop(false), Shrine(false), VoidSeed(), Teleporter());
         Populate();
         EngineLoop.Frame();
         Assert.False(chest);
+        Assert.False(shop);
         Assert.False(seed);
+        var chance = shrine.GetComponent<ShrineOfChance>();
+        Assert.Equal((false, false, false), (shrine.GetComponent<PurchaseInteraction>().available, chance.symbolTransform.gameObject.activeSelf, chance.pingable));
         Assert.True(teleporter.shouldAttemptToSpawnShopPortal);
         Assert.Equal(goolake, Run.instance.nextStageScene);
         Assert.Equal(new Vector3(1f, 2f, 3f), ann.body.transform.position);
         Assert.Contains("Checkpoint restored: Teleporter.", Lines(LogLevel.Info));
         Assert.Equal("Teleporter", SlotStore.Read(0, false).kindLabel);
+    }
+
+    // The stage as the checkpoint found it: a portal opened by the stage's spawner, one of two
+    // Access Nodes hit and the code complete, two Mountain stacks and a hidden portal to come.
+    static (PortalSpawner, AccessCodesMissionController, TeleporterInteraction) PortalsAndNodes(InteractableSpawnCard card, bool played)
+    {
+        var spawner = new GameObject("FrogInteractable").AddComponent<PortalSpawner>();
+        (spawner.portalSpawnCard, spawner.WillSpawn) = (card, played);
+        var mc = new GameObject("AccessCodes").AddComponent<AccessCodesMissionController>();
+        mc.nodes = new[] { 0, 1 }.Select(id => new AccessCodesNodeData { node = new GameObject("Node" + id), id = id }).ToArray();
+        (mc._finalCode, mc._currentCode) = (7, played ? 7 : 0);
+        var tp = Teleporter();
+        tp.shrineBonusStacks = played ? 2 : 0;
+        if (played)
+        {
+            mc.nodes[1].node.SetActive(false);
+            UnityEngine.Object.Instantiate(card.prefab, new Vector3(4f, 0f, 4f), Quaternion.identity);
+        }
+        return (spawner, mc, tp);
+    }
+
+    [Fact]
+    public void ACheckpointOpensItsPortalsAgainAndSetsTheAccessNodesAndMountainStacksAsTheyWere()
+    {
+        Lobby();
+        new GameObject("Run").AddComponent<Run>();
+        new GameObject("DirectorCore").AddComponent<DirectorCore>();
+        EngineLoop.Frame();
+        StartStage();
+        var card = ScriptableObject.CreateInstance<InteractableSpawnCard>();
+        card.prefab = new GameObject("PortalArena", typeof(UnityEngine.Networking.NetworkIdentity), typeof(SceneExitController));
+        var (_, _, tp) = PortalsAndNodes(card, true);
+        TeleporterInteraction.onTeleporterBeginChargingGlobal(tp);
+        UnityEngine.Object.Destroy(Run.instance.gameObject);
+        foreach (var name in new[] { "FrogInteractable", "AccessCodes", "Teleporter", "PortalArena(Clone)" }) UnityEngine.Object.Destroy(GameObject.Find(name));
+        EngineLoop.Frame();
+
+        Assert.True(SaveSlotsPlugin.LoadSlot(0));
+        StartStage();
+        var (spawner, mc, teleporter) = PortalsAndNodes(card, false);
+        Populate();
+        var portal = GameObject.Find("PortalArena(Clone)");
+        Assert.Equal(new Vector3(4f, 0f, 4f), portal.transform.position);
+        Assert.Equal((true, 2, true, false, 7), (spawner.WillSpawn, teleporter.shrineBonusStacks, mc.nodes[0].node.activeSelf, mc.nodes[1].node.activeSelf, mc._currentCode));
     }
 
     [Theory]

@@ -196,8 +196,9 @@ namespace SaveSlots
         }
 
         /// <summary>
-        /// A checkpoint at the object that starts it: where each player stands and what the stage
-        /// has used so far, the object itself left out.
+        /// A checkpoint at the object that starts it: where each player stands, what the stage
+        /// has used so far (the object itself left out), the teleporter's stacks and portals, the
+        /// portals standing and the Access Node mission.
         /// </summary>
         private static void WriteCheckpoint(CpKind kind, GameObject at, int phase = 0)
         {
@@ -209,7 +210,17 @@ namespace SaveSlots
                 goldPortal = tp && tp.shouldAttemptToSpawnGoldshoresPortal, msPortal = tp && tp.shouldAttemptToSpawnMSPortal, scene = (SceneCatalog.mostRecentSceneDef ? SceneCatalog.mostRecentSceneDef.cachedName : null) ?? string.Empty,
                 anchor = at.transform.position, spot = at.transform.position, objectPath = at.name, exclude = at,
                 nextScene = Run.instance.nextStageScene ? Run.instance.nextStageScene.cachedName : string.Empty,
+                shrineStacks = tp ? tp.shrineBonusStacks : 0, hiddenPortal = UnityEngine.Object.FindObjectsOfType<PortalSpawner>().Any(s => s.WillSpawn),
             };
+            foreach (var exit in UnityEngine.Object.FindObjectsOfType<SceneExitController>())
+                cp.portals.Add(new KeyValuePair<string, Vector3>(Interactables.Clean(exit.name), exit.transform.position));
+            // The Access Node mission: the nodes already switched off (hit or gone), and whether its code is complete.
+            var mc = AccessCodesMissionController.instance;
+            if (mc && mc.nodes != null)
+            {
+                cp.accessNodes = mc.nodes.Where(n => !n.node || !n.node.activeInHierarchy).Select(n => n.id).ToList();
+                cp.accessDone = mc._finalCode != 0 && mc._currentCode == mc._finalCode;
+            }
             foreach (var pc in PlayerCharacterMasterController.instances)
             {
                 var body = pc && pc.master ? pc.master.GetBody() : null;
@@ -220,8 +231,9 @@ namespace SaveSlots
         }
 
         /// <summary>
-        /// Puts the players back where they stood, shuts what was used, sets the next stage and
-        /// asks the teleporter again for the portals it had, and has VoidlingRework start at phase 9 or 12 (arena 4 or 5).
+        /// Puts the players back where they stood, shuts what was used, sets the next stage, gives
+        /// the teleporter its Mountain stacks and portals back, opens the portals that stood, sets the
+        /// Access Node mission as it was, and has VoidlingRework start at phase 9 or 12 (arena 4 or 5).
         /// </summary>
         private static void RestoreCheckpoint()
         {
@@ -243,6 +255,22 @@ namespace SaveSlots
                 tp.shouldAttemptToSpawnShopPortal |= r.cp.shopPortal;
                 tp.shouldAttemptToSpawnGoldshoresPortal |= r.cp.goldPortal;
                 tp.shouldAttemptToSpawnMSPortal |= r.cp.msPortal;
+                tp.shrineBonusStacks = r.cp.shrineStacks;
+            }
+            foreach (var spawner in UnityEngine.Object.FindObjectsOfType<PortalSpawner>()) spawner.WillSpawn |= r.cp.hiddenPortal;
+            // A portal that stood there and isn't on the reloaded stage is opened again from the stage's spawner of its kind.
+            foreach (var p in r.cp.portals)
+            {
+                if (UnityEngine.Object.FindObjectsOfType<SceneExitController>().Any(e => Interactables.Clean(e.name) == p.Key && (e.transform.position - p.Value).sqrMagnitude < 2.25f)) continue;
+                var card = UnityEngine.Object.FindObjectsOfType<PortalSpawner>().Select(s => s.portalSpawnCard).FirstOrDefault(c => c && c.prefab && c.prefab.name == p.Key);
+                if (card && DirectorCore.instance) DirectorCore.instance.TrySpawnObject(new DirectorSpawnRequest(card, new DirectorPlacementRule { placementMode = DirectorPlacementRule.PlacementMode.Direct, position = p.Value }, Run.instance.stageRng));
+                else Log.LogWarning("The portal " + p.Key + " couldn't be opened again.");
+            }
+            var mc = AccessCodesMissionController.instance;
+            if (mc && mc.nodes != null)
+            {
+                foreach (var n in mc.nodes) { if (n.node && r.cp.accessNodes.Contains(n.id)) n.node.SetActive(false); }
+                if (r.cp.accessDone) mc._currentCode = mc._finalCode;
             }
             if (r.cp.kind == CpKind.Voidling && r.cp.phase >= 4)
                 AccessTools.Field(AccessTools.TypeByName("VoidlingRework.VoidlingReworkPlugin"), r.cp.phase == 4 ? "CheckpointStartPhase9" : "CheckpointStartPhase12")?.SetValue(null, true);

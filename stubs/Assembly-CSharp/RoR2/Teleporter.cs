@@ -46,6 +46,8 @@ namespace RoR2
         public bool shouldAttemptToSpawnShopPortal;
         public bool shouldAttemptToSpawnGoldshoresPortal;
         public bool shouldAttemptToSpawnMSPortal;
+        // Shrines of the Mountain hit this stage.
+        public int shrineBonusStacks;
 
         public void OnEnable() => instance = this;
 
