@@ -257,12 +257,13 @@ namespace SaveSlots
                 tp.shouldAttemptToSpawnMSPortal |= r.cp.msPortal;
                 tp.shrineBonusStacks = r.cp.shrineStacks;
             }
-            foreach (var spawner in UnityEngine.Object.FindObjectsOfType<PortalSpawner>()) spawner.WillSpawn |= r.cp.hiddenPortal;
+            var spawners = UnityEngine.Object.FindObjectsOfType<PortalSpawner>();
+            foreach (var spawner in spawners) spawner.WillSpawn |= r.cp.hiddenPortal;
             // A portal that stood there and isn't on the reloaded stage is opened again from the stage's spawner of its kind.
             foreach (var p in r.cp.portals)
             {
                 if (UnityEngine.Object.FindObjectsOfType<SceneExitController>().Any(e => Interactables.Clean(e.name) == p.Key && (e.transform.position - p.Value).sqrMagnitude < 2.25f)) continue;
-                var card = UnityEngine.Object.FindObjectsOfType<PortalSpawner>().Select(s => s.portalSpawnCard).FirstOrDefault(c => c && c.prefab && c.prefab.name == p.Key);
+                var card = spawners.Select(s => s.portalSpawnCard).FirstOrDefault(c => c && c.prefab && c.prefab.name == p.Key);
                 if (card && DirectorCore.instance) DirectorCore.instance.TrySpawnObject(new DirectorSpawnRequest(card, new DirectorPlacementRule { placementMode = DirectorPlacementRule.PlacementMode.Direct, position = p.Value }, Run.instance.stageRng));
                 else Log.LogWarning("The portal " + p.Key + " couldn't be opened again.");
             }
