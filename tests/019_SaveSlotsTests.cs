@@ -438,4 +438,13 @@ public class SaveSlotsTests : PartTest
         Assert.True(VoidlingRework.VoidlingReworkPlugin.CheckpointStartPhase9);
     }
 
+    // BepInEx loads each plug-in's assembly in its turn: VoidlingRework's is there before SaveSlots looks up its phases.
+    [Fact]
+    public void VoidlingReworkLoadsBeforeSaveSlots()
+    {
+        var order = BepInEx.Bootstrap.Chainloader.Start(new[] { typeof(SaveSlotsPlugin).Assembly, typeof(ProperSavePlugin).Assembly,
+            typeof(VoidlingRework.VoidlingReworkPlugin).Assembly }).Select(p => p.Metadata.GUID).ToList();
+        Assert.True(order.IndexOf("custom.VoidlingRework") < order.IndexOf("custom.SaveSlots"));
+    }
+
 }

@@ -65,8 +65,8 @@ public class LoadTests : PartTest
         RoR2Application.onLoad?.Invoke();
         EngineLoop.Run(10);
         Assert.Equal(parts.Count, loaded.Count);
-        // BepInEx writes a config file once a setting is bound; 001 binds none.
-        Assert.All(loaded.Where(p => p.Metadata.GUID != "custom.NoSonorousWhispers"),
+        // BepInEx writes a config file once a setting is bound; 001 and 019 bind none.
+        Assert.All(loaded.Where(p => p.Metadata.GUID != "custom.NoSonorousWhispers" && p.Metadata.GUID != "custom.SaveSlots"),
             p => Assert.True(File.Exists(Path.Combine(Paths.ConfigPath, p.Metadata.GUID + ".cfg"))));
         Assert.DoesNotContain(Log, e => e.Level <= LogLevel.Error);
     }

@@ -26,6 +26,7 @@ namespace SaveSlots
     /// </summary>
     [BepInPlugin(GUID, "SaveSlots", "1.0.0")]
     [BepInDependency(ProperSavePlugin.GUID)]
+    [BepInDependency("custom.VoidlingRework", BepInDependency.DependencyFlags.SoftDependency)]
     public class SaveSlotsPlugin : BaseUnityPlugin
     {
         internal const string GUID = "custom.SaveSlots";
@@ -46,8 +47,7 @@ namespace SaveSlots
         private void Awake()
         {
             Log = Logger;
-            var folder = Config.Bind("General", "Folder", "", "Folder of the slot files (slot01.sav to slot100.sav); empty for SaveSlots beside the config files.").Value;
-            Folder = folder.Length > 0 ? folder : Path.Combine(Paths.ConfigPath, "SaveSlots");
+            Folder = Path.Combine(Paths.ConfigPath, "SaveSlots");
             var harmony = new Harmony(GUID);
             harmony.PatchAll(typeof(SaveSlotsPlugin).Assembly);
             var setStage = AccessTools.Method("VoidlingRework.VLController:SetStage");
