@@ -231,20 +231,27 @@ public class BazaarOverhaulTests : PartTest
         Assert.Equal(3000f, newt.maxHealth, 2);
     }
 
-    [Fact]
-    public void TheComputationalExchangesExtractorNeverKicksOutAndGivesNoKarma()
+    // The vendor's machine leaves the steal: with DisableKickOut on (the default), no kick-out, Karma or speech.
+    [Theory]
+    [InlineData(null, false)]
+    [InlineData("[Computational Exchange]\nDisableKickOut = false\n", true)]
+    public void TheComputationalExchangesExtractorKicksOutOnlyWithDisableKickOutOff(string cfg, bool kicked)
     {
-        Load<BazaarOverhaulPlugin>();
+        Load<BazaarOverhaulPlugin>(cfg);
         GameObject kickOut = KickOutOfShop();
-        new GameObject("SolusVendor").AddComponent<SolusVendorShrineSpeechDriver>();
-        new StealItem().OnExit();
-        Assert.False(kickOut.activeSelf);
+        var machine = new GameObject("SolusVendor").AddComponent<EntityStateMachine>();
+        machine.gameObject.AddComponent<SolusVendorShrineSpeechDriver>();
+        machine.SetState(new StealItem());
+        machine.SetNextStateToMain();
+        EngineLoop.Frame();
+        Assert.True(machine.IsInMainState());
+        Assert.Equal(kicked, kickOut.activeSelf);
         Assert.Equal("KickOutOfShop", kickOut.name);
-        Assert.Empty(Util.karmaEvents);
-        Assert.Empty(Chat.log);
+        Assert.Equal(kicked, Util.karmaEvents.Any());
+        Assert.Equal(kicked, Chat.log.Any());
         // Outside the steal, the same Karma event counts.
         Assert.True(Util.KarmaEventTrigger("KickedOutOfCompExchange"));
-        Assert.Single(Util.karmaEvents);
+        Assert.Equal(kicked ? 2 : 1, Util.karmaEvents.Count);
     }
 
     [Fact]

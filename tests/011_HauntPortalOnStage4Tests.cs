@@ -148,7 +148,8 @@ public class HauntPortalOnStage4Tests : PartTest
         fixedExit.transform.SetParent(mission.clearedEffect.transform);
         next.gameObject.SetActive(false);
         mission.clearedEffect.SetActive(false);
-        new ArenaMissionController.MissionCompleted().OnEnter();
+        mission.gameObject.AddComponent<EntityStateMachine>().SetNextState(new ArenaMissionController.MissionCompleted());
+        EngineLoop.Frame();
         Assert.False(next.enabled);
         Assert.True(fixedExit.enabled);
     }

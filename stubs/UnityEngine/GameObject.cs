@@ -217,8 +217,8 @@ namespace UnityEngine
                 {
                     object v = f.GetValue(c);
                     if (v != null && map.TryGetValue(v, out object mapped)) f.SetValue(c, mapped);
-                    else if (v is System.Collections.IList list && f.FieldType.IsGenericType && f.FieldType.GetGenericTypeDefinition() == typeof(List<>))
-                        f.SetValue(c, Activator.CreateInstance(f.FieldType, list));
+                    else if (f.FieldType.IsGenericType && (f.FieldType.GetGenericTypeDefinition() == typeof(List<>) || f.FieldType.GetGenericTypeDefinition() == typeof(Dictionary<,>)))
+                        f.SetValue(c, Activator.CreateInstance(f.FieldType, v));
                 }
         }
 

@@ -36,6 +36,6 @@ namespace EntityStates.Acolyte.Backpack
         public override void OnEnter() { }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public void OnExit() { }
+        public override void OnExit() { }
     }
 }

@@ -8,6 +8,6 @@ namespace EntityStates
         public float damageCoefficient;
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public void OnExit() { }
+        public override void OnExit() { }
     }
 }

@@ -9,6 +9,6 @@ namespace EntityStates.Chef
         public override void OnEnter() { }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public void OnExit() { }
+        public override void OnExit() { }
     }
 }

@@ -9,7 +9,7 @@ namespace EntityStates.Drifter
         public override void OnEnter() { }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public void OnExit() { }
+        public override void OnExit() { }
     }
 
     public class TornadoSlam : BasicMeleeAttack

@@ -11,6 +11,6 @@ namespace EntityStates.FalseSon
         public override void OnEnter() { }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public void OnExit() { }
+        public override void OnExit() { }
     }
 }

@@ -12,13 +12,13 @@ namespace EntityStates.Seeker
 
         // On the first step with the key up and a good placement, the hand is released.
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public void FixedUpdate()
+        public override void FixedUpdate()
         {
             if (!skillReleased && goodPlacement && inputBank && !inputBank.skill2.down) skillReleased = true;
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public void Update() { }
+        public override void Update() { }
     }
 
     public class SoulSpiral : EntityState

@@ -16,7 +16,7 @@ namespace EntityStates.Toolbot
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public void OnExit()
+        public override void OnExit()
         {
             if (applyBonusBuff && characterBody) characterBody.RemoveBuff(bonusBuff);
         }

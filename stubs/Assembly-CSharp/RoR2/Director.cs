@@ -184,19 +184,23 @@ namespace RoR2
         public GameObject TrySpawnObject(DirectorSpawnRequest directorSpawnRequest)
         {
             DirectorPlacementRule rule = directorSpawnRequest.placementRule;
-            if (rule.placementMode == DirectorPlacementRule.PlacementMode.Approximate) return null;
             Vector3 position = rule.placementMode == DirectorPlacementRule.PlacementMode.Direct ? rule.position : Vector3.zero;
-            if (rule.placementMode == DirectorPlacementRule.PlacementMode.NearestNode)
+            // NearestNode takes the ground node nearest its target within range, Approximate any node within range.
+            if (rule.placementMode == DirectorPlacementRule.PlacementMode.NearestNode || rule.placementMode == DirectorPlacementRule.PlacementMode.Approximate)
             {
                 Vector3 from = rule.spawnOnTarget ? rule.spawnOnTarget.position : rule.position;
                 NodeGraph graph = SceneInfo.instance ? SceneInfo.instance.groundNodes : null;
-                float best = float.PositiveInfinity;
+                var inRange = new List<NodeGraph.Node>();
                 foreach (NodeGraph.Node node in graph ? graph.nodes : new NodeGraph.Node[0])
                 {
                     float d = Vector3.Distance(node.position, from);
-                    if (d >= rule.minDistance && d <= rule.maxDistance && d < best) { best = d; position = node.position; }
+                    if (d >= rule.minDistance && d <= rule.maxDistance) inRange.Add(node);
                 }
-                if (float.IsPositiveInfinity(best)) return null;
+                if (inRange.Count == 0) return null;
+                inRange.Sort((a, b) => Vector3.Distance(a.position, from).CompareTo(Vector3.Distance(b.position, from)));
+                int pick = rule.placementMode == DirectorPlacementRule.PlacementMode.NearestNode ? 0
+                    : directorSpawnRequest.rng?.RangeInt(0, inRange.Count) ?? UnityEngine.Random.Range(0, inRange.Count);
+                position = inRange[pick].position;
             }
             GameObject spawned = directorSpawnRequest.spawnCard.DoSpawn(position, Quaternion.identity, directorSpawnRequest).spawnedInstance;
             CharacterMaster master = spawned ? spawned.GetComponent<CharacterMaster>() : null;

@@ -20,9 +20,12 @@ namespace RoR2
             return null;
         }
 
+        // A next state set before Start is kept, and entered at the next FixedUpdate.
         public void Start()
         {
+            EntityState queued = nextState;
             if (state == null) SetState(EntityStateCatalog.InstantiateState(initialStateType.stateType ?? mainStateType.stateType));
+            nextState = queued;
         }
 
         public void SetState(EntityState newState)

@@ -35,7 +35,7 @@ namespace RoR2
         public class MissionCompleted : EntityState
         {
             [MethodImpl(MethodImplOptions.NoInlining)]
-            public void OnEnter() { }
+            public override void OnEnter() { }
         }
     }
 }

@@ -13,7 +13,7 @@ namespace EntityStates.PrimeMeridian
         public override void OnEnter() { }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public void FixedUpdate() => target.TakeDamage(new DamageInfo { damage = damage });
+        public override void FixedUpdate() => target.TakeDamage(new DamageInfo { damage = damage });
     }
 
     public class LunarGazeLaserFirePlus : LunarGazeLaserFire

@@ -11,7 +11,7 @@ namespace EntityStates.SolusVendor
     public class StealItem : EntityState
     {
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public void OnExit()
+        public override void OnExit()
         {
             var speech = Object.FindObjectOfType<SolusVendorShrineSpeechDriver>();
             if (speech) speech.SayGetOut();

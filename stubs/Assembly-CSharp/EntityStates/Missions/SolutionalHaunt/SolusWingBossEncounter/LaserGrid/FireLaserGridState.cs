@@ -13,6 +13,6 @@ namespace EntityStates.Missions.SolutionalHaunt.SolusWingBossEncounter.LaserGrid
         public void FireLaser() => target.TakeDamage(new DamageInfo { damage = damage });
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public void FixedUpdate() { }
+        public override void FixedUpdate() { }
     }
 }
