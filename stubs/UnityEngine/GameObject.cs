@@ -217,7 +217,7 @@ namespace UnityEngine
                 {
                     object v = f.GetValue(c);
                     if (v != null && map.TryGetValue(v, out object mapped)) f.SetValue(c, mapped);
-                    else if (f.FieldType.IsGenericType && (f.FieldType.GetGenericTypeDefinition() == typeof(List<>) || f.FieldType.GetGenericTypeDefinition() == typeof(Dictionary<,>)))
+                    else if (v != null && f.FieldType.IsGenericType && (f.FieldType.GetGenericTypeDefinition() == typeof(List<>) || f.FieldType.GetGenericTypeDefinition() == typeof(Dictionary<,>)))
                         f.SetValue(c, Activator.CreateInstance(f.FieldType, v));
                 }
         }

@@ -190,17 +190,18 @@ namespace RoR2
             {
                 Vector3 from = rule.spawnOnTarget ? rule.spawnOnTarget.position : rule.position;
                 NodeGraph graph = SceneInfo.instance ? SceneInfo.instance.groundNodes : null;
-                var inRange = new List<NodeGraph.Node>();
+                var inRange = new List<Vector3>();
+                float best = float.PositiveInfinity;
                 foreach (NodeGraph.Node node in graph ? graph.nodes : new NodeGraph.Node[0])
                 {
                     float d = Vector3.Distance(node.position, from);
-                    if (d >= rule.minDistance && d <= rule.maxDistance) inRange.Add(node);
+                    if (d < rule.minDistance || d > rule.maxDistance) continue;
+                    inRange.Add(node.position);
+                    if (d < best) { best = d; position = node.position; }
                 }
                 if (inRange.Count == 0) return null;
-                inRange.Sort((a, b) => Vector3.Distance(a.position, from).CompareTo(Vector3.Distance(b.position, from)));
-                int pick = rule.placementMode == DirectorPlacementRule.PlacementMode.NearestNode ? 0
-                    : directorSpawnRequest.rng?.RangeInt(0, inRange.Count) ?? UnityEngine.Random.Range(0, inRange.Count);
-                position = inRange[pick].position;
+                if (rule.placementMode == DirectorPlacementRule.PlacementMode.Approximate)
+                    position = inRange[directorSpawnRequest.rng?.RangeInt(0, inRange.Count) ?? UnityEngine.Random.Range(0, inRange.Count)];
             }
             GameObject spawned = directorSpawnRequest.spawnCard.DoSpawn(position, Quaternion.identity, directorSpawnRequest).spawnedInstance;
             CharacterMaster master = spawned ? spawned.GetComponent<CharacterMaster>() : null;
