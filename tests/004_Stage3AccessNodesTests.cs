@@ -118,12 +118,18 @@ public class Stage3AccessNodesTests : PartTest
     }
 
     [Fact]
-    public void AnActivatedCodeUnlocksUntilTheNextStage()
+    public void TheFinalActivatedCodeUnlocksUntilTheNextStage()
     {
         Begin();
-        var mc = Mission(new Idle());
+        // Two nodes, only the first one hit: neither its code nor its state unlocks.
+        var mc = Mission(new Complete());
+        mc.nodes = new[] { mc.nodes[0], new AccessCodesNodeData { node = new GameObject("Node") } };
+        mc.ActivateCode();
+        Assert.True(Locked());
+        mc._currentCode = 5;
         mc.ActivateCode();
         Assert.Contains("Access code activated - teleporter unlocked.", Lines(BepInEx.Logging.LogLevel.Info));
+        mc._currentCode = 2;
         Assert.False(Locked());
         NextStage();
         Assert.True(Locked());

@@ -306,14 +306,16 @@ public class BossSuperArmorTests : PartTest
         CharacterBody a = Body("BeetleBody", 1000f), b = Body("BeetleBody", 1000f);
         int dealt = 0;
         var manager = new GameObject("SharedSuffering").AddComponent<SharedSufferingManager>();
-        manager.damagePools = new[] { 100f };
-        manager.afflictedBodyPools = new[] { new List<CharacterBody> { a, b } };
+        manager.damagePools = new[] { 100f, 50f };
+        manager.afflictedBodyPools = new[] { new List<CharacterBody> { a, b }, new List<CharacterBody>() };
         manager.onDamageDealt = () => dealt++;
         manager.DealDamage();
         manager.DealDamage();
         Assert.Equal(900f, a.healthComponent.health);
         Assert.Equal(900f, b.healthComponent.health);
         Assert.Equal(2, dealt);
+        // A pool with no one afflicted is emptied too, not kept for a later tick.
+        Assert.Equal(new[] { 0f, 0f }, manager.damagePools);
     }
 
     [Fact]

@@ -112,11 +112,16 @@ namespace Stage3AccessNodes
         }
 
         /// <summary>
-        /// Runs on every ActivateCode call, so one activated code is enough to latch the unlock for
-        /// the rest of the stage.
+        /// Runs on every ActivateCode call. The unlock latches for the rest of the stage once the
+        /// activated code is the final one.
         /// </summary>
-        private static void ActivateCodePostfix()
+        private static void ActivateCodePostfix(AccessCodesMissionController __instance)
         {
+            if (!__instance || __instance._finalCode == 0 || __instance._currentCode != __instance._finalCode)
+            {
+                return;
+            }
+
             if (!completed)
             {
                 Log.LogInfo("Access code activated - teleporter unlocked.");
@@ -292,7 +297,7 @@ namespace Stage3AccessNodes
                 return true;
             }
 
-            int live = 0;
+            int live = 0, done = 0;
             foreach (var n in mc.nodes)
             {
                 if (!n.node)
@@ -301,16 +306,22 @@ namespace Stage3AccessNodes
                 }
 
                 live++;
-                // A single node whose state machine reaches a state named "Complete" unlocks the
-                // whole stage.
+                // The stage unlocks once every live node's state machine reaches a state named
+                // "Complete".
                 foreach (var esm in n.node.GetComponentsInChildren<EntityStateMachine>(true))
                 {
                     if (esm.state != null && esm.state.GetType().Name == "Complete")
                     {
-                        completed = true;
-                        return true;
+                        done++;
+                        break;
                     }
                 }
+            }
+
+            if (live > 0 && done == live)
+            {
+                completed = true;
+                return true;
             }
 
             return live == 0;

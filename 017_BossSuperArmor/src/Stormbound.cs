@@ -316,7 +316,7 @@ namespace BossSuperArmor {
             List<CharacterBody>[] afflicted = __instance.afflictedBodyPools;
             for (int p = 0; p < pools.Length && p < afflicted.Length; p++) {
                 float amt = pools[p];
-                if (amt <= 0f || afflicted[p] == null || afflicted[p].Count == 0) continue;
+                if (amt <= 0f || afflicted[p] == null || afflicted[p].Count == 0) { pools[p] = 0f; continue; }
                 // Iterates a copy because a kill inside TakeDamage can change the list. Each body
                 // has its own try so one failure doesn't stop the rest, and only the first failure
                 // is logged.
