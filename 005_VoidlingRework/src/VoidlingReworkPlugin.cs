@@ -931,7 +931,7 @@ namespace VoidlingRework {
                 if (!blackTex) { blackTex = new Texture2D(1, 1); blackTex.SetPixel(0, 0, Color.black); blackTex.Apply(); }
                 Color old = GUI.color;
                 if (timerMode == 0) {
-                    float dim = age < timerDur ? Mathf.Clamp01(age / timerDur) * VoidlingReworkPlugin.SafeDarken.Value : Mathf.Clamp01(1f - (age - timerDur) / 0.8f) * VoidlingReworkPlugin.SafeDarken.Value;
+                    float dim = (age < timerDur ? Mathf.Clamp01(age / timerDur) : Mathf.Clamp01(1f - (age - timerDur) / 0.8f)) * VoidlingReworkPlugin.SafeDarken.Value;
                     GUI.color = new Color(0f, 0f, 0f, dim);
                     GUI.DrawTexture(new Rect(0, 0, Screen.width, Screen.height), blackTex);
                 }
