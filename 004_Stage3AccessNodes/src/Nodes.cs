@@ -138,7 +138,7 @@ namespace Stage3AccessNodes
             offNodes[i].SetActive(false);
             onNodes[i].SetActive(true);
 
-            if ((bool)Stage3AccessNodesPlugin.SuccessVfx)
+            if (Stage3AccessNodesPlugin.SuccessVfx)
             {
                 // The final true argument makes the effect be sent to clients as well.
                 EffectManager.SpawnEffect(Stage3AccessNodesPlugin.SuccessVfx, new EffectData
