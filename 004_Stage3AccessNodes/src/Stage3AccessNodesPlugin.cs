@@ -163,26 +163,26 @@ namespace Stage3AccessNodes
 
                 NodesComplete(mc);
 
-                string s = "code " + mc._currentCode + "/" + mc._finalCode + " nodes:";
+                string summary = "code " + mc._currentCode + "/" + mc._finalCode + " nodes:";
                 if (mc.nodes != null)
                 {
                     foreach (var n in mc.nodes)
                     {
                         if (!n.node)
                         {
-                            s += " (missing)";
+                            summary += " (missing)";
                             continue;
                         }
 
                         var esm = n.node.GetComponentInChildren<EntityStateMachine>(true);
-                        s += " " + (esm != null && esm.state != null ? esm.state.GetType().Name : "?");
+                        summary += " " + (esm != null && esm.state != null ? esm.state.GetType().Name : "?");
                     }
                 }
 
-                if (s != lastStates)
+                if (summary != lastStates)
                 {
-                    lastStates = s;
-                    Log.LogInfo("Access nodes: " + s + (completed ? " [complete]" : ""));
+                    lastStates = summary;
+                    Log.LogInfo("Access nodes: " + summary + (completed ? " [complete]" : ""));
                 }
             }
             catch { }
@@ -409,13 +409,13 @@ namespace Stage3AccessNodes
         internal static bool IsCustomScene()
         {
             var sd = SceneCatalog.mostRecentSceneDef;
-            string s = sd ? sd.cachedName : null;
-            if (string.IsNullOrEmpty(s))
+            string scene = sd ? sd.cachedName : null;
+            if (string.IsNullOrEmpty(scene))
             {
                 return false;
             }
 
-            return (CustomScenes.Value ?? "").Split(';').Any(x => x.Trim().Equals(s, StringComparison.OrdinalIgnoreCase));
+            return (CustomScenes.Value ?? "").Split(';').Any(x => x.Trim().Equals(scene, StringComparison.OrdinalIgnoreCase));
         }
 
         /// <summary>
@@ -481,8 +481,8 @@ namespace Stage3AccessNodes
 
             try
             {
-                var s = Addressables.LoadAssetAsync<GameObject>("RoR2/DLC3/AccessCodesNode/NodeSuccessVFX.prefab");
-                SuccessVfx = s.WaitForCompletion();
+                var vfxA = Addressables.LoadAssetAsync<GameObject>("RoR2/DLC3/AccessCodesNode/NodeSuccessVFX.prefab");
+                SuccessVfx = vfxA.WaitForCompletion();
             }
             catch { }
         }
@@ -629,8 +629,8 @@ namespace Stage3AccessNodes
                 var graph = SceneInfo.instance ? SceneInfo.instance.groundNodes : null;
                 // Node positions are read by reflection. The element's position field is looked up
                 // once and reused for every sample.
-                var arr = graph ? AccessTools.Field(typeof(NodeGraph), "nodes")?.GetValue(graph) as Array : null;
-                if (arr != null && arr.Length > 0)
+                var graphNodes = graph ? AccessTools.Field(typeof(NodeGraph), "nodes")?.GetValue(graph) as Array : null;
+                if (graphNodes != null && graphNodes.Length > 0)
                 {
                     FieldInfo pf = null;
                     // Up to 400 random samples are taken, and only spots more than 60 m from every
@@ -638,7 +638,7 @@ namespace Stage3AccessNodes
                     // spots.
                     for (int tries = 0; spots.Count < want && tries < 400; tries++)
                     {
-                        var n = arr.GetValue(UnityEngine.Random.Range(0, arr.Length));
+                        var n = graphNodes.GetValue(UnityEngine.Random.Range(0, graphNodes.Length));
                         if (pf == null)
                         {
                             pf = n.GetType().GetField("position");
