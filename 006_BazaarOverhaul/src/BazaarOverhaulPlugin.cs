@@ -456,7 +456,7 @@ public class BazaarOverhaulPlugin : BaseUnityPlugin
         }
 
         // One value from the stage RNG seeds a private generator used for every roll below.
-        var rng = new Xoroshiro128Plus((ulong)Run.instance.stageRng.nextUlong);
+        var rng = new Xoroshiro128Plus(Run.instance.stageRng.nextUlong);
 
         // Waits up to 10 × 0.5 s = 5 s for both cauldrons, then carries on. Essence placement
         // falls back if they are still missing.
