@@ -280,26 +280,26 @@ public class BazaarOverhaulPlugin : BaseUnityPlugin
         if (!scrapperCard) { Log.LogWarning("Moon scrapper: scrapper spawn card not loaded."); yield break; }
         try
         {
-            Vector3 funcSpot = MoonQualityScrapperSpot;
-            var funcObj = FindQualityScrapper();
-            if (funcObj) funcSpot = funcObj.transform.position;
+            Vector3 qualitySpot = MoonQualityScrapperSpot;
+            var qualityScrapper = FindQualityScrapper();
+            if (qualityScrapper) qualitySpot = qualityScrapper.transform.position;
             var avoid = InteractablePositions();
             // Always keep clear of the Quality Scrapper spot, or of the default moon spot when
             // there is no Quality Scrapper.
-            avoid.Add(funcSpot);
+            avoid.Add(qualitySpot);
             Vector3 spot;
-            // minRadius 4.5 starts the search just beyond the 3.5 m clearance around funcSpot,
+            // minRadius 4.5 starts the search just beyond the 3.5 m clearance around qualitySpot,
             // which was added to avoid just above.
-            if (!FindClearSpot(funcSpot, 4.5f, 16f, 3f, avoid, out spot))
+            if (!FindClearSpot(qualitySpot, 4.5f, 16f, 3f, avoid, out spot))
             {
-                Log.LogWarning("Moon scrapper: no clear floor near " + funcSpot + "; not spawned.");
+                Log.LogWarning("Moon scrapper: no clear floor near " + qualitySpot + "; not spawned.");
                 yield break;
             }
             // Seeded only from the run seed XOR a constant, so it is independent of the stage RNG.
-            var st = new Xoroshiro128Plus(Run.instance.seed ^ 0x5C4A99E5ul);
-            var funcScrapper = Spawn(scrapperCard, spot, 0f, st);
-            if (funcScrapper) Log.LogInfo("Moon: spawned a normal scrapper at " + spot +
-                (funcObj ? " beside the Quality Scrapper." : "."));
+            var rng = new Xoroshiro128Plus(Run.instance.seed ^ 0x5C4A99E5ul);
+            var scrapper = Spawn(scrapperCard, spot, 0f, rng);
+            if (scrapper) Log.LogInfo("Moon: spawned a normal scrapper at " + spot +
+                (qualityScrapper ? " beside the Quality Scrapper." : "."));
         }
         catch (Exception e) { Log.LogError(e); }
     }
