@@ -168,10 +168,10 @@ public class BazaarOverhaulPlugin : BaseUnityPlugin
         harmony.Patch(AccessTools.Method(typeof(PurchaseInteraction), "GetInteractability"),
             prefix: new HarmonyMethod(typeof(BazaarOverhaulPlugin), nameof(InteractabilityPrefix)));
 
-        Type k = typeof(EntityStates.NewtMonster.KickFromShop);
-        harmony.Patch(AccessTools.Method(k, "OnEnter"), prefix: new HarmonyMethod(typeof(BazaarOverhaulPlugin), nameof(KickOnEnterPrefix)));
-        harmony.Patch(AccessTools.Method(k, "FixedUpdate"), prefix: new HarmonyMethod(typeof(BazaarOverhaulPlugin), nameof(KickSkipPrefix)));
-        harmony.Patch(AccessTools.Method(k, "OnExit"), prefix: new HarmonyMethod(typeof(BazaarOverhaulPlugin), nameof(KickSkipPrefix)));
+        Type kickState = typeof(EntityStates.NewtMonster.KickFromShop);
+        harmony.Patch(AccessTools.Method(kickState, "OnEnter"), prefix: new HarmonyMethod(typeof(BazaarOverhaulPlugin), nameof(KickOnEnterPrefix)));
+        harmony.Patch(AccessTools.Method(kickState, "FixedUpdate"), prefix: new HarmonyMethod(typeof(BazaarOverhaulPlugin), nameof(KickSkipPrefix)));
+        harmony.Patch(AccessTools.Method(kickState, "OnExit"), prefix: new HarmonyMethod(typeof(BazaarOverhaulPlugin), nameof(KickSkipPrefix)));
 
         CharacterBody.onBodyStartGlobal += OnBodyStart;
         // Catalog lookups by name need the game to have finished loading, which onLoad follows.
@@ -784,8 +784,8 @@ public class BazaarOverhaulPlugin : BaseUnityPlugin
                 placementMode = DirectorPlacementRule.PlacementMode.Direct,
                 position = pos
             }, rng);
-            var go = card.DoSpawn(pos, Quaternion.Euler(0f, yaw, 0f), req);
-            return go.spawnedInstance;
+            var result = card.DoSpawn(pos, Quaternion.Euler(0f, yaw, 0f), req);
+            return result.spawnedInstance;
         }
         catch (Exception e)
         {
