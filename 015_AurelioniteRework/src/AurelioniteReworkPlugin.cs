@@ -180,10 +180,10 @@ namespace AurelioniteRework
                 "ItemQualities: the Halcyon Seed never comes in a quality version (any that would be created or picked up become the normal seed).");
             // Entries that aren't whole numbers are ignored. An empty value leaves the set empty,
             // which keeps the seers vanilla.
-            foreach (var s in seerStages.Value.Split(','))
+            foreach (var entry in seerStages.Value.Split(','))
             {
                 int stage;
-                if (int.TryParse(s.Trim(), out stage)) seerStageSet.Add(stage);
+                if (int.TryParse(entry.Trim(), out stage)) seerStageSet.Add(stage);
             }
 
             // One Harmony instance holds every hook below.
@@ -191,11 +191,11 @@ namespace AurelioniteRework
 
             // Every hook below is patched by hand so a missing method can be logged
             // instead of throwing at startup.
-            var channel = typeof(GoldTitanManager);
-            TryPatch(harmony, Find(channel, "TryStartChannelingTitansServer", typeof(object), typeof(Vector3), typeof(Vector3?), typeof(Action)), null, "ChannelPostfix");
-            TryPatch(harmony, Find(channel, "TryStartChannelingAgainstCombatSquadServer", typeof(CombatSquad)), "ChannelSquadPrefix", null);
+            var titanManager = typeof(GoldTitanManager);
+            TryPatch(harmony, Find(titanManager, "TryStartChannelingTitansServer", typeof(object), typeof(Vector3), typeof(Vector3?), typeof(Action)), null, "ChannelPostfix");
+            TryPatch(harmony, Find(titanManager, "TryStartChannelingAgainstCombatSquadServer", typeof(CombatSquad)), "ChannelSquadPrefix", null);
             // The finalizer resets the kill flag even when KillTitansInList throws.
-            TryPatch(harmony, Find(channel, "KillTitansInList", typeof(List<CharacterMaster>)), "KillTitansPrefix", null, "KillTitansFinalizer");
+            TryPatch(harmony, Find(titanManager, "KillTitansInList", typeof(List<CharacterMaster>)), "KillTitansPrefix", null, "KillTitansFinalizer");
             // TakeDamageProcess is patched, or TakeDamage when it doesn't exist.
             var takeDamage = Find(typeof(HealthComponent), "TakeDamageProcess", typeof(DamageInfo)) ?? Find(typeof(HealthComponent), "TakeDamage", typeof(DamageInfo));
             // Priority 800 runs this guard ahead of other mods' prefixes, so rejected damage never
@@ -224,7 +224,7 @@ namespace AurelioniteRework
             TryPatch(harmony, Find(typeof(Language), "GetLocalizedStringByToken", typeof(string)), null, "LanguagePostfix", null, 0);
             TryPatch(harmony, Find(typeof(BossGroup), "UpdateObservations", typeof(BossGroup.BossMemory).MakeByRefType()), null, "BossBarPostfix", null, 0);
             TryPatch(harmony, Find(typeof(TeleporterInteraction), "AttemptToSpawnGoldshoresPortal"), "TeleporterGoldPortalPrefix", null);
-            TryPatch(harmony, Find(channel, "EndChannelingTitansServer", typeof(object)), "EndChannelPrefix", null);
+            TryPatch(harmony, Find(titanManager, "EndChannelingTitansServer", typeof(object)), "EndChannelPrefix", null);
             TryPatch(harmony, Find(typeof(EquipmentSlot), "UpdateTargets", typeof(EquipmentIndex), typeof(bool)), null, "TricornTargetPostfix");
             try { defeatBossTrackerType = AccessTools.Inner(typeof(BossGroup), "DefeatBossObjectiveTracker"); } catch (Exception) { }
             TryPatch(harmony, Find(typeof(ObjectivePanelController.ObjectiveTracker), "IsDirty"), null, "ObjectiveDirtyPostfix");
@@ -297,10 +297,10 @@ namespace AurelioniteRework
         private static HarmonyMethod Method(string name, int priority)
         {
             if (name == null) return null;
-            var m = new HarmonyMethod(typeof(AurelioniteReworkPlugin), name);
+            var harmonyMethod = new HarmonyMethod(typeof(AurelioniteReworkPlugin), name);
             // A negative priority leaves the default alone.
-            if (priority >= 0) m.priority = priority;
-            return m;
+            if (priority >= 0) harmonyMethod.priority = priority;
+            return harmonyMethod;
         }
 
         // ------------------------------------------------------------------
@@ -336,7 +336,7 @@ namespace AurelioniteRework
                     eyePickup = (eyeItem != ItemIndex.None) ? PickupCatalog.FindPickupIndex(eyeItem) : PickupIndex.none;
                     Log.LogInfo(eyePickup != PickupIndex.none ? (eyeNeedsAurelionite.Value ? "Eye of the Storm only drops when False Son is beaten with Aurelionite on his side." : "Eye of the Storm drops normally.") : "StormboundFalseSon's Eye of the Storm not found.");
                 }
-                catch (Exception ex_) { Log.LogWarning("Eye of the Storm lookup: " + ex_.Message); }
+                catch (Exception ex) { Log.LogWarning("Eye of the Storm lookup: " + ex.Message); }
                 try
                 {
                     goldPortalCard = LegacyResourcesAPI.Load<SpawnCard>("SpawnCards/InteractableSpawnCard/iscGoldshoresPortal");
@@ -365,8 +365,8 @@ namespace AurelioniteRework
                 try
                 {
                     // VoidlingRework is optional, so its method is looked up by name.
-                    var vl = AccessTools.TypeByName("VoidlingRework.VLController");
-                    var seedMethod = vl == null ? null : AccessTools.Method(vl, "SeedAurelionite");
+                    var controllerType = AccessTools.TypeByName("VoidlingRework.VLController");
+                    var seedMethod = controllerType == null ? null : AccessTools.Method(controllerType, "SeedAurelionite");
                     if (seedMethod != null)
                     {
                         // Patched under a separate Harmony id, after the game has loaded.
@@ -387,10 +387,10 @@ namespace AurelioniteRework
         private static bool MasterNamed(CharacterMaster master, string name)
         {
             if (!master) return false;
-            var n = master.name;
+            var masterName = master.name;
             // Accepts the exact name or an instantiated copy whose name goes on with "(", such as
             // "BrotherHurtMaster(Clone)".
-            return n == name || n.StartsWith(name + "(", StringComparison.Ordinal);
+            return masterName == name || masterName.StartsWith(name + "(", StringComparison.Ordinal);
         }
 
         private static Context Classify(object channeler)
@@ -407,8 +407,8 @@ namespace AurelioniteRework
                 foreach (var record in phase4States)
                 {
                     if (record.state == null) continue;
-                    var s = SquadOf(record.state);
-                    if (s && s == squad) return record.providence ? Context.Providence : Context.Mithrix;
+                    var phaseSquad = SquadOf(record.state);
+                    if (phaseSquad && phaseSquad == squad) return record.providence ? Context.Providence : Context.Mithrix;
                 }
                 foreach (var member in squad.readOnlyMembersList)
                 {
@@ -500,8 +500,8 @@ namespace AurelioniteRework
         /// </summary>
         private static bool IsPassiveTitan(CharacterMaster master)
         {
-            Context c;
-            return master && voidlingPassive.Value && titans.TryGetValue(master, out c) && c == Context.Voidling;
+            Context context;
+            return master && voidlingPassive.Value && titans.TryGetValue(master, out context) && context == Context.Voidling;
         }
 
         /// <summary>
@@ -1397,8 +1397,8 @@ namespace AurelioniteRework
                         // isn't immune, and that is either a boss with a boss drop table or the
                         // Brother.
                         if (IsTitanGold(body) || body.HasBuff(RoR2Content.Buffs.Immune)) continue;
-                        var d2 = body.GetComponent<DeathRewards>();
-                        if ((d2 && d2.bossDropTable) || BrotherKarmaUtils.IsBrother(body)) { replacement = hurtBox; break; }
+                        var deathRewards = body.GetComponent<DeathRewards>();
+                        if ((deathRewards && deathRewards.bossDropTable) || BrotherKarmaUtils.IsBrother(body)) { replacement = hurtBox; break; }
                     }
                 }
                 // The replacement, or no target at all.
