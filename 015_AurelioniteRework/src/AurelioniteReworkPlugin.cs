@@ -712,7 +712,7 @@ namespace AurelioniteRework
             if (seedIndex == ItemIndex.None) return false;
             return Util.GetTotalItemCountFromTeam(new Util.GetTotalItemCountFromTeamArgs(seedIndex)
             {
-                requiredTeam = new TeamIndex?(TeamIndex.Player),
+                requiredTeam = TeamIndex.Player,
                 requiresAlive = true,
                 requiresConnected = true
             }) > 0;
