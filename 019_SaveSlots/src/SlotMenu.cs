@@ -84,9 +84,9 @@ namespace SaveSlots
                         mover.anchoredPosition = new Vector2(mover.anchoredPosition.x, 0f);
                     }
 
-                    var fitCanvas = box.gameObject.AddComponent<FitToScreen>();
-                    fitCanvas.panel = panel;
-                    fitCanvas.mover = mover;
+                    var fitToScreen = box.gameObject.AddComponent<FitToScreen>();
+                    fitToScreen.panel = panel;
+                    fitToScreen.mover = mover;
                     // Only the first Attach in the game session writes the layout report.
                     if (hierarchyLogged) return;
                     hierarchyLogged = true;
@@ -121,8 +121,8 @@ namespace SaveSlots
                 try
                 {
                     if (!panel || !mover) return;
-                    var stage = panel.GetComponentInParent<Canvas>();
-                    var canvasRect = stage ? stage.rootCanvas.transform as RectTransform : null;
+                    var canvas = panel.GetComponentInParent<Canvas>();
+                    var canvasRect = canvas ? canvas.rootCanvas.transform as RectTransform : null;
                     if (!canvasRect) return;
                     var bounds = canvasRect.rect;
                     panel.GetWorldCorners(corners);
@@ -300,13 +300,13 @@ namespace SaveSlots
 
         private static void Build()
         {
-            var titleToken = box.headerLabel;
-            var textToken = box.descriptionLabel;
+            var headerLabel = box.headerLabel;
+            var descriptionLabel = box.descriptionLabel;
             box.headerToken = new SimpleDialogBox.TokenParamsPair("Save Slots");
 
             // The dialog's description text doubles as the last-action line, hidden
             // while empty; its parent is the window's vertical stack.
-            statusLabel = textToken;
+            statusLabel = descriptionLabel;
             statusLabel.text = string.Empty;
             var column = statusLabel.transform.parent;
 
@@ -334,23 +334,23 @@ namespace SaveSlots
                 // No vertical layout above it: its height comes from its own rows.
                 var fitter = listObject.AddComponent<ContentSizeFitter>();
                 fitter.verticalFit = ContentSizeFitter.FitMode.PreferredSize;
-                var window = (RectTransform)listObject.transform;
-                window.anchorMin = new Vector2(0.5f, 0.5f);
-                window.anchorMax = new Vector2(0.5f, 0.5f);
-                window.pivot = new Vector2(0.5f, 0.5f);
-                window.sizeDelta = new Vector2(ListWidth, InfoWidth);
+                var listRect = (RectTransform)listObject.transform;
+                listRect.anchorMin = new Vector2(0.5f, 0.5f);
+                listRect.anchorMax = new Vector2(0.5f, 0.5f);
+                listRect.pivot = new Vector2(0.5f, 0.5f);
+                listRect.sizeDelta = new Vector2(ListWidth, InfoWidth);
             }
 
             // There are never more rows than the 100 slots.
             rows = new Row[Math.Min(PerPage, 100)];
             for (var i = 0; i < rows.Length; i++)
             {
-                rows[i] = BuildRow(listObject.transform, i, titleToken, textToken);
+                rows[i] = BuildRow(listObject.transform, i, headerLabel, descriptionLabel);
             }
 
-            BuildPager(listObject.transform, textToken);
+            BuildPager(listObject.transform, descriptionLabel);
             box.AddCancelButton("Close");
-            FitToScreen.Attach(box, titleToken);
+            FitToScreen.Attach(box, headerLabel);
             Shade();
         }
 
