@@ -119,8 +119,8 @@ namespace SaveSlots
             {
                 cp.nextScene = r.ReadString();
                 cp.portals = ReadList(r);
-                var an = r.ReadInt32();
-                for (var i = 0; i < an; i++) { cp.accessNodes.Add(r.ReadInt32()); }
+                var nodeCount = r.ReadInt32();
+                for (var i = 0; i < nodeCount; i++) { cp.accessNodes.Add(r.ReadInt32()); }
                 cp.accessDone = r.ReadBoolean();
             }
             return cp;
@@ -198,20 +198,20 @@ namespace SaveSlots
             {
                 if (!pc || !pc.master) { continue; }
                 var user = pc.networkUser ? pc.networkUser.userName : "Player";
-                var body = string.Empty;
+                var survivorName = string.Empty;
                 try
                 {
                     var survivor = SurvivorCatalog.FindSurvivorDefFromBody(pc.master.bodyPrefab);
-                    body = survivor != null ? Language.GetString(survivor.displayNameToken) : string.Empty;
+                    survivorName = survivor != null ? Language.GetString(survivor.displayNameToken) : string.Empty;
                 }
                 catch { }
-                info.players.Add(string.IsNullOrEmpty(body) ? user : user + " (" + body + ")");
+                info.players.Add(string.IsNullOrEmpty(survivorName) ? user : user + " (" + survivorName + ")");
                 var local = pc.networkUser && pc.networkUser.isLocalPlayer;
                 // The local player's body wins. Until one is seen, only the first player added
                 // fills hostBody, so a later non-local player never overwrites it.
                 if (local || string.IsNullOrEmpty(info.hostBody))
                 {
-                    if (local || info.players.Count == 1) { info.hostBody = (pc.master.bodyPrefab ? pc.master.bodyPrefab.name : string.Empty); info.hostSurvivor = body; }
+                    if (local || info.players.Count == 1) { info.hostBody = (pc.master.bodyPrefab ? pc.master.bodyPrefab.name : string.Empty); info.hostSurvivor = survivorName; }
                 }
             }
             return info;
@@ -242,23 +242,23 @@ namespace SaveSlots
             for (var i = 0; i < users.Length; i++)
             {
                 var entry = users[i];
-                var name = string.Empty; var body = string.Empty;
+                var survivorName = string.Empty; var body = string.Empty;
                 try
                 {
                     // Null entries and entries with body index -1 get no survivor name and are
                     // listed as plain "Player n".
-                    if (entry != null && (int)entry.Body != -1)
+                    if (entry != null && entry.Body != BodyIndex.None)
                     {
                         body = BodyCatalog.GetBodyName(entry.Body) ?? string.Empty;
                         var survivor = SurvivorCatalog.GetSurvivorDef(SurvivorCatalog.GetSurvivorIndexFromBodyIndex(entry.Body));
-                        name = survivor != null ? Language.GetString(survivor.displayNameToken) : string.Empty;
+                        survivorName = survivor != null ? Language.GetString(survivor.displayNameToken) : string.Empty;
                     }
                 }
                 catch { }
                 var pl = "Player " + (i + 1);
-                info.players.Add(string.IsNullOrEmpty(name) ? pl : pl + " (" + name + ")");
+                info.players.Add(string.IsNullOrEmpty(survivorName) ? pl : pl + " (" + survivorName + ")");
                 // The first header entry is taken as the host.
-                if (i == 0) { info.hostBody = body; info.hostSurvivor = name; }
+                if (i == 0) { info.hostBody = body; info.hostSurvivor = survivorName; }
             }
             return info;
         }

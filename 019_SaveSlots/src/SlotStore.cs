@@ -121,10 +121,10 @@ namespace SaveSlots
                     else if (info.players.Count > 0)
                     {
                         // Version 2 files kept only the "Name (Survivor)" display strings.
-                        var dp = info.players[0]; var op = dp.LastIndexOf('(');
+                        var display = info.players[0]; var open = display.LastIndexOf('(');
                         // Takes the text inside the last parentheses: "Player 1 (Commando)" gives
                         // "Commando".
-                        if (op >= 0 && dp.EndsWith(")")) { info.hostSurvivor = dp.Substring(op + 1, dp.Length - op - 2); }
+                        if (open >= 0 && display.EndsWith(")")) { info.hostSurvivor = display.Substring(open + 1, display.Length - open - 2); }
                     }
                     if (r.ReadBoolean()) { info.checkpoint = Checkpoint.Read(r, version); }
                     // Without withBlob, reading stops after the checkpoint, so blob and backups
