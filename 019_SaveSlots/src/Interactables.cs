@@ -33,8 +33,8 @@ namespace SaveSlots
         {
             // This climbs to the nearest networked ancestor, because Add drops anything without a
             // NetworkIdentity. With none found, the object itself is returned and later excluded.
-            NetworkIdentity n = go ? go.GetComponentInParent<NetworkIdentity>() : null;
-            return n ? n.gameObject : go;
+            NetworkIdentity identity = go ? go.GetComponentInParent<NetworkIdentity>() : null;
+            return identity ? identity.gameObject : go;
         }
 
         // The seed is not taken out at this moment. It only remembers which one was

@@ -110,10 +110,10 @@ namespace SaveSlots
             if (arena > 0) WriteCheckpoint(CpKind.Voidling, __instance.gameObject, arena);
         }
 
-        private static void AddLobbyButton(CharacterSelectController __instance)
+        private static void AddLobbyButton(CharacterSelectController characterSelect)
         {
             var go = new GameObject("SaveSlotsButton", typeof(RectTransform));
-            go.transform.SetParent(__instance.transform, false);
+            go.transform.SetParent(characterSelect.transform, false);
             var button = go.AddComponent<MPButton>();
             var label = new GameObject("Text", typeof(RectTransform));
             label.transform.SetParent(go.transform, false);
