@@ -372,8 +372,8 @@ namespace MiscellaneousBuffs
             {
                 float oldDamage = EntityStates.Seeker.UnseenHand.fistDamageCoefficient;
                 // Turns the percent setting into a coefficient: 900 gives 9.
-                EntityStates.Seeker.UnseenHand.fistDamageCoefficient = unseenHandDamage.Value / VanillaPowerModeArmor;
-                Log.LogInfo("Unseen Hand damage " + Num(oldDamage * VanillaPowerModeArmor) + "% -> " + Num(unseenHandDamage.Value) + "%");
+                EntityStates.Seeker.UnseenHand.fistDamageCoefficient = unseenHandDamage.Value / 100f;
+                Log.LogInfo("Unseen Hand damage " + Num(oldDamage * 100f) + "% -> " + Num(unseenHandDamage.Value) + "%");
             }
             catch (Exception e) { Log.LogError("Unseen Hand: " + e); }
             ScaleModdedSurvivors(moddedDamageMultiplier.Value);
@@ -865,7 +865,7 @@ namespace MiscellaneousBuffs
                 __instance.armor += favorArmor.Value - VanillaFavorArmor;
             // Eating CHEF's food gives more damage for a while
             if (chefFeastBuff && chefFeastBuff.buffIndex != BuffIndex.None && __instance.HasBuff(chefFeastBuff) && chefFoodDamageBoost.Value > 0f)
-                __instance.damage *= 1f + chefFoodDamageBoost.Value / VanillaPowerModeArmor;
+                __instance.damage *= 1f + chefFoodDamageBoost.Value / 100f;
             // Artificer while in the air
             if (MageAirborne(__instance))
             {
