@@ -1653,7 +1653,7 @@ namespace MiscellaneousBuffs
                 if (maxStacks <= 0 || !NetworkServer.active || damageInfo == null || !victim || !DLC2Content.Buffs.lunarruin) return;
                 // Only False Son hits carrying this damage-type bit are handled. It is the same
                 // bit that is cleared and restored below.
-                if (((int)damageInfo.damageType.damageType & 0x40000000) == 0 || !IsFalseSon(damageInfo.attacker)) return;
+                if ((damageInfo.damageType.damageType & DamageType.LunarRuin) == 0 || !IsFalseSon(damageInfo.attacker)) return;
                 var body = victim.GetComponent<CharacterBody>();
                 if (!body) return;
                 __state = 1; // this hit is ours: trim afterwards
@@ -1663,7 +1663,7 @@ namespace MiscellaneousBuffs
                 {
                     // At the cap: drop the Lunar Ruin damage type for this hit (no new stack) and refresh
                     // the existing stacks instead. Restored in the postfix.
-                    damageInfo.damageType.damageType &= ~(DamageType)0x40000000;
+                    damageInfo.damageType.damageType &= ~DamageType.LunarRuin;
                     __state = 2;
                     bool longRefresh = ((int)damageInfo.damageType.damageTypeExtended & 0x20000000) != 0;
                     // The refresh length is one of two values, chosen by a bit of the extended
@@ -1681,7 +1681,7 @@ namespace MiscellaneousBuffs
                 // The bit is restored before the early return, so the DamageInfo leaves with the
                 // damage type it arrived with. A state-2 hit is not trimmed, since it added no
                 // stack.
-                if (__state == 2 && damageInfo != null) damageInfo.damageType.damageType |= (DamageType)0x40000000; // undo the prefix swap
+                if (__state == 2 && damageInfo != null) damageInfo.damageType.damageType |= DamageType.LunarRuin; // undo the prefix swap
                 if (__state != 1 || !victim) return;
                 var body = victim.GetComponent<CharacterBody>();
                 int maxStacks = lunarRuinMaxStacks.Value;
