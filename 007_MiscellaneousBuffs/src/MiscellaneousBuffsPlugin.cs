@@ -334,11 +334,11 @@ namespace MiscellaneousBuffs
             chefPassiveToken = PassiveToken("ChefBody", survivorFallback: true);
             try
             {
-                var s = FindSkill("AcolyteBody", "ACOLYTE_PRIMARY_NAME");
-                if (s)
+                var skill = FindSkill("AcolyteBody", "ACOLYTE_PRIMARY_NAME");
+                if (skill)
                 {
-                    acolytePrimaryToken = s.skillDescriptionToken;
-                    acolytePrimaryKeywords = s.keywordTokens ?? new string[0];
+                    acolytePrimaryToken = skill.skillDescriptionToken;
+                    acolytePrimaryKeywords = skill.keywordTokens ?? new string[0];
                 }
             }
             catch (Exception) { }
@@ -381,15 +381,15 @@ namespace MiscellaneousBuffs
             try
             {
                 var toolbot = BodyCatalog.FindBodyPrefab("ToolbotBody");
-                var tb = toolbot ? toolbot.GetComponent<CharacterBody>() : null;
-                if (tb && toolbotHealthMultiplier.Value != 1f)
+                var toolbotBody = toolbot ? toolbot.GetComponent<CharacterBody>() : null;
+                if (toolbotBody && toolbotHealthMultiplier.Value != 1f)
                 {
-                    float oldBase = tb.baseMaxHealth;
+                    float oldBase = toolbotBody.baseMaxHealth;
                     // Base and per-level health are scaled together, so the 1.5× ratio holds at
                     // every level.
-                    tb.baseMaxHealth *= toolbotHealthMultiplier.Value;
-                    tb.levelMaxHealth *= toolbotHealthMultiplier.Value;
-                    Log.LogInfo("MUL-T max health " + Num(oldBase) + " -> " + Num(tb.baseMaxHealth) + " (+" + Num(tb.levelMaxHealth) + " per level)");
+                    toolbotBody.baseMaxHealth *= toolbotHealthMultiplier.Value;
+                    toolbotBody.levelMaxHealth *= toolbotHealthMultiplier.Value;
+                    Log.LogInfo("MUL-T max health " + Num(oldBase) + " -> " + Num(toolbotBody.baseMaxHealth) + " (+" + Num(toolbotBody.levelMaxHealth) + " per level)");
                 }
             }
             catch (Exception e) { Log.LogError("MUL-T health: " + e); }
@@ -538,8 +538,8 @@ namespace MiscellaneousBuffs
                         bool looksLikePassive = (generic.skillName ?? "").IndexOf("passive", StringComparison.OrdinalIgnoreCase) >= 0
                             || (family && family.name.IndexOf("passive", StringComparison.OrdinalIgnoreCase) >= 0);
                         if (!generic || !looksLikePassive || family.variants == null || family.variants.Length == 0) continue;
-                        var v0 = family.variants[0].skillDef;
-                        if (v0 && !string.IsNullOrEmpty(v0.skillDescriptionToken)) return v0.skillDescriptionToken;
+                        var firstSkill = family.variants[0].skillDef;
+                        if (firstSkill && !string.IsNullOrEmpty(firstSkill.skillDescriptionToken)) return firstSkill.skillDescriptionToken;
                     }
                 // Fallback: the locator's passive token even if the passive is disabled
                 if (locator && !string.IsNullOrEmpty(locator.passiveSkill.skillDescriptionToken)) return locator.passiveSkill.skillDescriptionToken;
@@ -1051,10 +1051,10 @@ namespace MiscellaneousBuffs
                     // projectiles, projectiles without a team filter, and any on the field's team.
                     // A field without a team filter counts as the player team.
                     if (!projectile || projectile == ownController || projectile.cannotBeDeleted || !projectile.teamFilter || projectile.teamFilter.teamIndex == fieldTeam) continue;
-                    Vector3 p = projectile.transform.position;
+                    Vector3 point = projectile.transform.position;
                     // For other collider shapes, ClosestPoint returns the point itself when that
                     // point is inside, so a near-zero gap counts as inside.
-                    bool inside = sphere ? (p - center).sqrMagnitude <= radiusSqrLimit : (collider.ClosestPoint(p) - p).sqrMagnitude < 0.0001f;
+                    bool inside = sphere ? (point - center).sqrMagnitude <= radiusSqrLimit : (collider.ClosestPoint(point) - point).sqrMagnitude < 0.0001f;
                     if (!inside) continue;
                     (doomed ?? (doomed = new List<ProjectileController>())).Add(projectile);
                 }
@@ -1408,7 +1408,7 @@ namespace MiscellaneousBuffs
             for (int i = 0; i < code.Count && !hooked; i++)
             {
                 var inst = code[i];
-                if (inst.opcode == OpCodes.Ldsfld && inst.operand is System.Reflection.FieldInfo f && f.Name == "MercExpose")
+                if (inst.opcode == OpCodes.Ldsfld && inst.operand is System.Reflection.FieldInfo field && field.Name == "MercExpose")
                 {
                     // Each MercExpose read restarts a 60-instruction window. Only an ldc.r4 of 3.5
                     // inside that window is replaced, and the search stops after the first
@@ -1419,7 +1419,7 @@ namespace MiscellaneousBuffs
                 if (window > 0)
                 {
                     window--;
-                    if (inst.opcode == OpCodes.Ldc_R4 && inst.operand is float v && Mathf.Abs(v - 3.5f) < 0.0001f)
+                    if (inst.opcode == OpCodes.Ldc_R4 && inst.operand is float value && Mathf.Abs(value - 3.5f) < 0.0001f)
                     {
                         // The instruction is changed in place, so its labels are kept. The call
                         // pushes one float, just as the constant did, so the stack shape does not
