@@ -1102,11 +1102,11 @@ namespace MiscellaneousBuffs
                 palm.gameObject.AddComponent<PalmClientScaled>();
                 // Clients rebuild the server's size: (base + Chakra stacks × size per stack) ×
                 // multiplier. The multiplier is 1 when the setting is 0 or below.
-                float bonus = palmBaseSize(palm);
+                float size = palmBaseSize(palm);
                 var owner = __instance.owner ? __instance.owner.GetComponent<CharacterBody>() : null;
-                if (owner && DLC2Content.Buffs.ChakraBuff) bonus += owner.GetBuffCount(DLC2Content.Buffs.ChakraBuff) * palmSizePerStack(palm);
+                if (owner && DLC2Content.Buffs.ChakraBuff) size += owner.GetBuffCount(DLC2Content.Buffs.ChakraBuff) * palmSizePerStack(palm);
                 float multiplier = palmSize.Value > 0f ? palmSize.Value : 1f;
-                palm.transform.localScale *= bonus * multiplier;
+                palm.transform.localScale *= size * multiplier;
             }
             catch (Exception e) { Log.LogWarning("Palm Blast (client size): " + e.Message); }
         }
