@@ -660,7 +660,7 @@ namespace MiscellaneousBuffs
             try
             {
                 if (!__instance) return;
-                GameObject root; bool food = IsChefFood(__instance, out root);
+                bool food = IsChefFood(__instance, out _);
                 // OnTriggerStay runs on every physics step while something overlaps. The Boosted
                 // marker stops the healing from being multiplied again on each call.
                 if (!__instance.GetComponent<Boosted>())
@@ -779,8 +779,7 @@ namespace MiscellaneousBuffs
             if (buffs != null)
                 for (int i = 0; i < body.activeBuffsListCount && i < buffs.Length; i++)
                 {
-                    var buff = buffs[i];
-                    var buffDef = BuffCatalog.GetBuffDef(buff);
+                    var buffDef = BuffCatalog.GetBuffDef(buffs[i]);
                     if (buffDef && buffDef.isDebuff) return true;
                 }
             var dots = DotController.FindDotController(body.gameObject);
