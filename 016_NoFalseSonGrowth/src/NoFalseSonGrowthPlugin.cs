@@ -32,32 +32,32 @@ namespace NoFalseSonGrowth
                 "Also remove the Tampered Heart bonus regen / move speed / attack speed / armor.");
 
             var harmony = new Harmony("custom.NoFalseSonGrowth");
-            var t = typeof(FalseSonController);
+            var controllerType = typeof(FalseSonController);
 
             // As prefixes, these run before each original, so the costs are reset when the
             // controller is enabled or started and again before every expansion of the cost list.
-            Patch(harmony, AccessTools.Method(t, "ExpandGrowthLevelTotalCosts"), nameof(CostsPrefix), null);
-            Patch(harmony, AccessTools.Method(t, "OnEnable"), nameof(CostsPrefix), null);
-            Patch(harmony, AccessTools.Method(t, "Start"), nameof(CostsPrefix), null);
-            Patch(harmony, AccessTools.Method(t, "GetGrowthLaserBonusDuration"), null, nameof(ZeroFloatPostfix));
-            Patch(harmony, AccessTools.Method(t, "SetGrowthLevel"), nameof(SetLevelPrefix), null);
-            Patch(harmony, AccessTools.Method(t, "IsGrowthLevelDirty"), null, nameof(DirtyPostfix));
+            Patch(harmony, AccessTools.Method(controllerType, "ExpandGrowthLevelTotalCosts"), nameof(CostsPrefix), null);
+            Patch(harmony, AccessTools.Method(controllerType, "OnEnable"), nameof(CostsPrefix), null);
+            Patch(harmony, AccessTools.Method(controllerType, "Start"), nameof(CostsPrefix), null);
+            Patch(harmony, AccessTools.Method(controllerType, "GetGrowthLaserBonusDuration"), null, nameof(ZeroFloatPostfix));
+            Patch(harmony, AccessTools.Method(controllerType, "SetGrowthLevel"), nameof(SetLevelPrefix), null);
+            Patch(harmony, AccessTools.Method(controllerType, "IsGrowthLevelDirty"), null, nameof(DirtyPostfix));
             Patch(harmony, AccessTools.Method(typeof(CharacterBody), "ComputeTamperedHeartBonus"), null, nameof(HeartPostfix));
         }
 
-        private static void Patch(Harmony h, MethodInfo m, string pre, string post)
+        private static void Patch(Harmony h, MethodInfo original, string pre, string post)
         {
             // A missing target logs the handler name and is skipped, so the other patches still
             // apply.
-            if (m == null) { Log.LogWarning("Missing target for " + (pre ?? post)); return; }
+            if (original == null) { Log.LogWarning("Missing target for " + (pre ?? post)); return; }
             try
             {
                 // Failures are caught per target, so one failed patch leaves the rest in place.
-                h.Patch(m,
+                h.Patch(original,
                     prefix: pre == null ? null : new HarmonyMethod(typeof(NoFalseSonGrowthPlugin), pre),
                     postfix: post == null ? null : new HarmonyMethod(typeof(NoFalseSonGrowthPlugin), post));
             }
-            catch (System.Exception e) { Log.LogError("Patch " + m.Name + ": " + e.Message); }
+            catch (System.Exception e) { Log.LogError("Patch " + original.Name + ": " + e.Message); }
         }
 
         private static void CostsPrefix(FalseSonController __instance)
