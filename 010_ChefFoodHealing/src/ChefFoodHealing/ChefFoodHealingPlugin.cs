@@ -43,11 +43,11 @@ namespace ChefFoodHealing
                 __instance.gameObject.AddComponent<Boosted>();
                 if (!isFoodDrop) return;
 
-                float m = Mult.Value;
+                float multiplier = Mult.Value;
                 float flat = __instance.flatHealing, frac = __instance.fractionalHealing;
-                __instance.flatHealing *= m;
-                __instance.fractionalHealing *= m;
-                Log.LogDebug($"Chef food healing {flat} flat / {frac} fraction -> x{m}");
+                __instance.flatHealing *= multiplier;
+                __instance.fractionalHealing *= multiplier;
+                Log.LogDebug($"Chef food healing {flat} flat / {frac} fraction -> x{multiplier}");
             }
             catch (Exception e) { Log.LogWarning(e.Message); }
         }
