@@ -77,14 +77,14 @@ namespace TeleporterExpansionPlus
         private float startRadius;
         private bool subscribed;
 
-        private static FieldInfo fCleared;
+        private static FieldInfo monstersClearedField;
 
         private void Awake()
         {
             zone = GetComponent<HoldoutZoneController>();
             tp = GetComponent<TeleporterInteraction>();
-            if (fCleared == null)
-                fCleared = AccessTools.Field(typeof(TeleporterInteraction), "monstersCleared");
+            if (monstersClearedField == null)
+                monstersClearedField = AccessTools.Field(typeof(TeleporterInteraction), "monstersCleared");
         }
 
         private void OnEnable()
@@ -110,10 +110,10 @@ namespace TeleporterExpansionPlus
         // boss squad. Either one flips when the last boss is killed.
         private bool BossCleared()
         {
-            if (NetworkServer.active && fCleared != null)
+            if (NetworkServer.active && monstersClearedField != null)
             {
                 // If the reflected read throws, the replicated squad check is used instead.
-                try { return (bool)fCleared.GetValue(tp); }
+                try { return (bool)monstersClearedField.GetValue(tp); }
                 catch { }
             }
             try
@@ -150,10 +150,10 @@ namespace TeleporterExpansionPlus
             float t = Time.time - startTime;
             // The floor keeps a zero or negative setting from dividing by zero or shrinking the
             // zone.
-            float sec8 = Mathf.Max(0.1f, TeleporterExpansionPlusPlugin.SecondsTo8x.Value);
-            // This is 8^(t/sec8). For example, with 42.857 seconds, t = 21.43 gives about 2.83x
+            float secondsTo8x = Mathf.Max(0.1f, TeleporterExpansionPlusPlugin.SecondsTo8x.Value);
+            // This is 8^(t/secondsTo8x). For example, with 42.857 seconds, t = 21.43 gives about 2.83x
             // and t = 85.71 gives 64x.
-            float mult = Mathf.Exp(Mathf.Log(8f) * t / sec8);
+            float mult = Mathf.Exp(Mathf.Log(8f) * t / secondsTo8x);
 
             float cap = TeleporterExpansionPlusPlugin.MaxMultiplier.Value;
             if (cap > 0f) mult = Mathf.Min(mult, cap);
