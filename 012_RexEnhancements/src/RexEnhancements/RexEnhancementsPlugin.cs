@@ -143,11 +143,11 @@ namespace RexEnhancements
 			try
 			{
 				// Embedded resources are named with the default namespace as a prefix.
-				using (var s = Assembly.GetExecutingAssembly().GetManifestResourceStream("RexEnhancements." + fileName))
+				using (var stream = Assembly.GetExecutingAssembly().GetManifestResourceStream("RexEnhancements." + fileName))
 				{
-					if (s == null) return null;
-					byte[] data = new byte[s.Length];
-					s.Read(data, 0, data.Length);
+					if (stream == null) return null;
+					byte[] data = new byte[stream.Length];
+					stream.Read(data, 0, data.Length);
 					// The 2x2 size is only a placeholder; LoadImage replaces it with the image's
 					// real dimensions.
 					var tex = new Texture2D(2, 2);
@@ -220,15 +220,15 @@ namespace RexEnhancements
 			if (!slot) return;
 			var family = slot.skillFamily;
 			if (!family || family.variants == null) return;
-			foreach (var v in family.variants)
+			foreach (var variant in family.variants)
 			{
-				var sd = v.skillDef;
+				var skillDef = variant.skillDef;
 				// Only variants whose description token is listed get the keyword. Other skills in
 				// the same family are left alone.
-				if (!sd || !ConvalescenceSkillTokens.Contains(sd.skillDescriptionToken)) continue;
-				var keywords = sd.keywordTokens ?? new string[0];
+				if (!skillDef || !ConvalescenceSkillTokens.Contains(skillDef.skillDescriptionToken)) continue;
+				var keywords = skillDef.keywordTokens ?? new string[0];
 				// The keyword is appended only once, so repeated loads don't duplicate it.
-				if (!keywords.Contains(KeywordToken)) sd.keywordTokens = keywords.Concat(new[] { KeywordToken }).ToArray();
+				if (!keywords.Contains(KeywordToken)) skillDef.keywordTokens = keywords.Concat(new[] { KeywordToken }).ToArray();
 			}
 		}
 
@@ -303,12 +303,12 @@ namespace RexEnhancements
 				if (enableNewPassive.Value && hc.fullHealth > 0f)
 				{
 					// Clamped so that health above fullHealth never yields a negative bonus.
-					float hf = Mathf.Clamp01(hc.health / hc.fullHealth);
+					float healthFraction = Mathf.Clamp01(hc.health / hc.fullHealth);
 					// Both bonuses scale linearly with missing health. At 25% health with the
 					// default 4, damage becomes 1 + 4 * 0.75 = 4 times the base, and armor gains
 					// 50 * 0.75 = 37.5.
-					setDamage(body, body.damage * (1f + maxBonusDamage.Value * (1f - hf)));
-					setArmor(body, body.armor + maxBonusArmor.Value * (1f - hf));
+					setDamage(body, body.damage * (1f + maxBonusDamage.Value * (1f - healthFraction)));
+					setArmor(body, body.armor + maxBonusArmor.Value * (1f - healthFraction));
 				}
 
 				// Convalescence: health lost to curse is scaled by 0.85 ^ stacks,
@@ -402,11 +402,11 @@ namespace RexEnhancements
 			public void AddStack()
 			{
 				if (!body || !buffDef) return;
-				int n = body.GetBuffCount(buffDef);
+				int stacks = body.GetBuffCount(buffDef);
 				// A grant adds 9 s scaled by 0.815 per current stack: 9 s at 0 stacks and about
 				// 7.3 s at 1. Each grant adds less time than a full tier, so further stacks get
 				// harder to reach.
-				remainingTime += 9f * Mathf.Pow(0.815f, n);
+				remainingTime += 9f * Mathf.Pow(0.815f, stacks);
 				UpdateBuffStacks();
 			}
 
