@@ -23,7 +23,7 @@ namespace RexEnhancements
 	[BepInPlugin("com.Mitetix.RexEnhancements", "Rex Enhancements", "1.1.0")]
 	public class RexEnhancementsPlugin : BaseUnityPlugin
 	{
-		internal static new BepInEx.Logging.ManualLogSource Log;
+		internal static BepInEx.Logging.ManualLogSource Log;
 
 		// Configuration
 		public static ConfigEntry<float> maxBonusDamage;
