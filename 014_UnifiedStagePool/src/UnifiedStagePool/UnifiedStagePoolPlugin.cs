@@ -50,11 +50,11 @@ namespace UnifiedStagePool
         }
 
         // The scene entries of a collection
-        static SceneCollection.SceneEntry[] Raw(SceneCollection c)
+        static SceneCollection.SceneEntry[] Raw(SceneCollection collection)
         {
             // An empty array lets callers iterate without a null check.
-            if (c == null || entriesField == null) return new SceneCollection.SceneEntry[0];
-            return (SceneCollection.SceneEntry[])entriesField.GetValue(c) ?? new SceneCollection.SceneEntry[0];
+            if (collection == null || entriesField == null) return new SceneCollection.SceneEntry[0];
+            return (SceneCollection.SceneEntry[])entriesField.GetValue(collection) ?? new SceneCollection.SceneEntry[0];
         }
 
         static T Load<T>(string path) where T : UnityEngine.Object
@@ -80,9 +80,9 @@ namespace UnifiedStagePool
             };
             // Known DLC paths are tried first, then the scene catalog, then a path guessed from
             // each content folder.
-            if (dlc.TryGetValue(name, out var p))
+            if (dlc.TryGetValue(name, out var path))
             {
-                var sd = Load<SceneDef>(p);
+                var sd = Load<SceneDef>(path);
                 if (sd) return sd;
             }
             var found = SceneCatalog.FindSceneDef(name);
@@ -199,19 +199,19 @@ namespace UnifiedStagePool
                 if (sourceEntry.sceneDef == null) continue;
                 // A weight of zero or less counts as missing. With AddedStageWeight 2, a source
                 // entry at weight 0 is merged at weight 2.
-                float w = sourceEntry.weight > 0f ? sourceEntry.weight : addedWeight.Value;
+                float weight = sourceEntry.weight > 0f ? sourceEntry.weight : addedWeight.Value;
                 int index = existing.FindIndex(e => e.sceneDef == sourceEntry.sceneDef);
                 if (index < 0)
                 {
                     var entry = sourceEntry;
-                    entry.weight = w;
+                    entry.weight = weight;
                     existing.Add(entry);
                     changed = true;
                 }
                 else if (existing[index].weight <= 0f)
                 {
                     var entry = existing[index];
-                    entry.weight = w;
+                    entry.weight = weight;
                     // An existing fallback scene is kept; the source's is used only when none is
                     // set.
                     if (entry.fallbackSceneDef == null) entry.fallbackSceneDef = sourceEntry.fallbackSceneDef;
