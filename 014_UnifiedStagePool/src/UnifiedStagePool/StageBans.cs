@@ -174,8 +174,8 @@ namespace UnifiedStagePool
 
             try
             {
-                harmony.Patch(target, Hm(prefix, priority), Hm(postfix, priority),
-                    Hm(transpiler, priority));
+                harmony.Patch(target, ToHarmonyMethod(prefix, priority), ToHarmonyMethod(postfix, priority),
+                    ToHarmonyMethod(transpiler, priority));
             }
             catch (Exception ex)
             {
@@ -187,7 +187,7 @@ namespace UnifiedStagePool
         /// <summary>
         /// A negative priority keeps Harmony's default.
         /// </summary>
-        private static HarmonyMethod Hm(string name, int priority)
+        private static HarmonyMethod ToHarmonyMethod(string name, int priority)
         {
             if (name == null)
             {
@@ -407,9 +407,9 @@ namespace UnifiedStagePool
             Found(UnifiedStagePoolPlugin.Scene("conduitcanyon"), 4, false, false);
 
             // 3. The extra scenes.
-            foreach (var test in extraScenes)
+            foreach (var extra in extraScenes)
             {
-                Found(test.Key, test.Value, false, false);
+                Found(extra.Key, extra.Value, false, false);
             }
 
             // 4. Every other stage in the scene catalog, without a tier.
@@ -496,7 +496,7 @@ namespace UnifiedStagePool
             var entries = field != null
                 ? (SceneCollection.SceneEntry[])field.GetValue(collections[index])
                 : null;
-            return (IEnumerable<SceneCollection.SceneEntry>)entries ?? Enumerable.Empty<SceneCollection.SceneEntry>();
+            return entries ?? Enumerable.Empty<SceneCollection.SceneEntry>();
         }
 
         private static bool IsValidGameMode(GameModeIndex index)
@@ -763,10 +763,10 @@ namespace UnifiedStagePool
             var pixels = source.GetPixels32();
             for (int i = 0; i < pixels.Length; i++)
             {
-                Color32 c = pixels[i];
+                Color32 pixel = pixels[i];
                 // A factor below 1 keeps every channel in byte range; alpha is unchanged.
-                pixels[i] = new Color32((byte)(c.r * factor), (byte)(c.g * factor),
-                    (byte)(c.b * factor), c.a);
+                pixels[i] = new Color32((byte)(pixel.r * factor), (byte)(pixel.g * factor),
+                    (byte)(pixel.b * factor), pixel.a);
             }
 
             copy.SetPixels32(pixels);
@@ -1224,16 +1224,16 @@ namespace UnifiedStagePool
                 Transform button = UnityEngine.Object.Instantiate(buttons.GetChild(1), buttons);
                 button.name = "USP_BannedStagesButton";
 
-                var b = button.GetComponent<Button>();
-                if (!b)
+                var uiButton = button.GetComponent<Button>();
+                if (!uiButton)
                 {
                     UnityEngine.Object.Destroy(button.gameObject);
                     return;
                 }
 
                 // The copy carries the original button's listeners; replace them.
-                b.onClick = new Button.ButtonClickedEvent();
-                b.onClick.AddListener(ShowBanList);
+                uiButton.onClick = new Button.ButtonClickedEvent();
+                uiButton.onClick.AddListener(ShowBanList);
 
                 // Give the copy's label its own token, or its own text when it has no
                 // language controller.
