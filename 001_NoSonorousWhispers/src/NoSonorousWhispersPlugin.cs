@@ -99,8 +99,8 @@ namespace NoSonorousWhispers
             var catalog = typeof(CraftableCatalog);
             Postfix(harmony, AccessTools.Method(catalog, "Init"), nameof(PurgeCraftingPostfix));
             Postfix(harmony, AccessTools.Method(catalog, "SetCraftableDefs"), nameof(PurgeCraftingPostfix));
-            foreach (var q in new[] { "FindApplicableRecipesByIngredients", "FindRecipesThatCanAcceptIngredients", "FindAllRelatedRecipes", "GetAllRecipes" })
-                Postfix(harmony, AccessTools.Method(catalog, q), nameof(FilterRecipeArrayPostfix));
+            foreach (var query in new[] { "FindApplicableRecipesByIngredients", "FindRecipesThatCanAcceptIngredients", "FindAllRelatedRecipes", "GetAllRecipes" })
+                Postfix(harmony, AccessTools.Method(catalog, query), nameof(FilterRecipeArrayPostfix));
 
             // Catalogs initialise AFTER plugins Awake and the forging tables are built after
             // that, so register, Resolve at load, and purge crafting once that's done
@@ -245,14 +245,14 @@ namespace NoSonorousWhispers
                 var pick = pool[rng.Next(pool.Count)];
 
                 // keep quality tier if the picked default item maps to one
-                int q;
+                int quality;
                 // The tier is kept only for copies banned at tier 0 or above and only when
                 // ItemQualities resolved. A -1 entry always yields the plain pick.
-                if (bannedItems.TryGetValue(banned, out q) && q >= 0 && qGetPickupOfQuality != null)
+                if (bannedItems.TryGetValue(banned, out quality) && quality >= 0 && qGetPickupOfQuality != null)
                 {
                     try
                     {
-                        var swapped = (PickupIndex)qGetPickupOfQuality.Invoke(null, new object[] { pick, Enum.ToObject(qTierType, q) });
+                        var swapped = (PickupIndex)qGetPickupOfQuality.Invoke(null, new object[] { pick, Enum.ToObject(qTierType, quality) });
                         // Falls back to the plain pick when the quality lookup gives none or gives
                         // a banned pickup.
                         if (swapped != PickupIndex.none && !IsBanned(swapped)) pick = swapped;
@@ -296,9 +296,9 @@ namespace NoSonorousWhispers
                 }
 
                 // remove by index (covers any list we didn't itemize)
-                foreach (var isIdx in bannedItems.Keys)
+                foreach (var item in bannedItems.Keys)
                 {
-                    try { run.availableItems.Remove(isIdx); } catch { }
+                    try { run.availableItems.Remove(item); } catch { }
                 }
 
                 // rebuild weighted drop tables from the (now filtered) component lists
