@@ -104,11 +104,11 @@ namespace InstakillBossAttacks
             PatchDepth("EntityStates.PrimeMeridian.LunarGazeLaserFirePlus", new[] { "FixedUpdate", "OnEnter" }, "GazeEnter", "GazeExit");
             PatchDepth("EntityStates.SolusWing.SolusWingOverheatBeam", new[] { "FireBeamBulletAuthority" }, "BeamEnter", "BeamExit");
 
-            var fls = AccessTools.TypeByName("EntityStates.Missions.SolutionalHaunt.SolusWingBossEncounter.LaserGrid.FireLaserGridState");
-            if (fls != null)
+            var gridState = AccessTools.TypeByName("EntityStates.Missions.SolutionalHaunt.SolusWingBossEncounter.LaserGrid.FireLaserGridState");
+            if (gridState != null)
                 foreach (var m in new[] { "FireLaser", "FixedUpdate" })
                 {
-                    var mi = AccessTools.Method(fls, m);
+                    var mi = AccessTools.Method(gridState, m);
                     if (mi == null) continue;
                     // Uses AccessTools.Method rather than DeclaredMethod, so an inherited
                     // FireLaser or FixedUpdate is also patched.
@@ -119,9 +119,9 @@ namespace InstakillBossAttacks
 
             // TakeDamageProcess is preferred and TakeDamage is the fallback. The prefix needs the
             // DamageInfo before health is touched.
-            var dmg = AccessTools.Method(typeof(HealthComponent), "TakeDamageProcess", new[] { typeof(DamageInfo) })
+            var takeDamage = AccessTools.Method(typeof(HealthComponent), "TakeDamageProcess", new[] { typeof(DamageInfo) })
                 ?? AccessTools.Method(typeof(HealthComponent), "TakeDamage", new[] { typeof(DamageInfo) });
-            harmony.Patch(dmg,
+            harmony.Patch(takeDamage,
                 prefix: new HarmonyMethod(typeof(InstakillBossAttacksPlugin), "TakeDamagePrefix"),
                 postfix: new HarmonyMethod(typeof(InstakillBossAttacksPlugin), "CursePostfix"));
             harmony.Patch(AccessTools.Method(typeof(EntityStateMachine), "SetState"),
@@ -272,15 +272,15 @@ namespace InstakillBossAttacks
         {
             try
             {
-                var s = string.Empty;
+                var states = string.Empty;
                 foreach (var esm in atk.GetComponents<EntityStateMachine>())
-                    if (esm && esm.state != null) s += esm.customName + "=" + esm.state.GetType().Name + " ";
+                    if (esm && esm.state != null) states += esm.customName + "=" + esm.state.GetType().Name + " ";
                 // The key includes the current states, so one projectile logs again under each
                 // distinct attacker state.
-                var k = atk.name + "|" + (inf ? inf.name : "null") + "|" + s;
+                var key = atk.name + "|" + (inf ? inf.name : "null") + "|" + states;
                 // Roughly 200 distinct lines at most, which stops logging from growing without
                 // limit over a long run.
-                if (loggedHits.Count <= 200 && loggedHits.Add(k)) Log.LogInfo("[BossHit] attacker=" + atk.name + " inflictor=" + (inf ? inf.name : "null") + " states: " + s);
+                if (loggedHits.Count <= 200 && loggedHits.Add(key)) Log.LogInfo("[BossHit] attacker=" + atk.name + " inflictor=" + (inf ? inf.name : "null") + " states: " + states);
             }
             catch { }
         }
@@ -374,20 +374,20 @@ namespace InstakillBossAttacks
 
                 if (!match && StormEnabled.Value && IsReaper(atk) && atk != body)
                 {
-                    bool st = false;
+                    bool inStorm = false;
                     // Destroyed state machines compare as null in Unity and are dropped before the
                     // scan.
                     stormEsms.RemoveWhere(e => !e);
-                    foreach (var esm in stormEsms) if (esm.gameObject == atk.gameObject) { st = true; break; }
+                    foreach (var esm in stormEsms) if (esm.gameObject == atk.gameObject) { inStorm = true; break; }
                     // Also checks the attacker's current states, in case a storm state was entered
                     // before tracking saw it.
-                    if (!st) foreach (var esm in atk.GetComponents<EntityStateMachine>()) if (esm && esm.state != null && HasKeyword(esm.state.GetType().FullName, stormKeywords)) { st = true; break; }
-                    bool st_proj = inflictor && inflictor != damageInfo.attacker && NameMatches(inflictor, stormProjNames);
+                    if (!inStorm) foreach (var esm in atk.GetComponents<EntityStateMachine>()) if (esm && esm.state != null && HasKeyword(esm.state.GetType().FullName, stormKeywords)) { inStorm = true; break; }
+                    bool stormProjectile = inflictor && inflictor != damageInfo.attacker && NameMatches(inflictor, stormProjNames);
                     // During a storm, both direct hits and storm projectiles count. Afterwards
                     // only projectiles count, and only within the grace window. With lastStormEnd
                     // = 100 and a grace of 4, projectile hits until time 104 still kill.
-                    if (st && (st_proj || !inflictor || inflictor == damageInfo.attacker)) match = true;
-                    else if (st_proj && Time.time - lastStormEnd <= StormGrace.Value) match = true;
+                    if (inStorm && (stormProjectile || !inflictor || inflictor == damageInfo.attacker)) match = true;
+                    else if (stormProjectile && Time.time - lastStormEnd <= StormGrace.Value) match = true;
                 }
 
                 if (!match && HarvesterEnabled.Value && damageInfo.attacker)
