@@ -392,12 +392,11 @@ namespace InstakillBossAttacks
 
                 if (!match && HarvesterEnabled.Value && damageInfo.attacker)
                 {
-                    var atkB = atk;
-                    if (IsReaper(atkB) && atkB != body)
+                    if (IsReaper(atk) && atk != body)
                     {
                         // The malachite body can count as phase 2 even when no phase change state
                         // was seen.
-                        if (harvesterPhase2 || (MalachiteAlwaysPhase2.Value && atkB.bodyIndex == reaperMalachite))
+                        if (harvesterPhase2 || (MalachiteAlwaysPhase2.Value && atk.bodyIndex == reaperMalachite))
                             match = true;
                     }
                 }
