@@ -402,7 +402,7 @@ namespace GuaranteedHalcyonShrine
                 // 1,005,000.
                 damageInfo.damage = Mathf.Max(damageInfo.damage, __instance.fullCombinedHealth * 10f + 1e6f);
                 damageInfo.damageType.damageType |= DamageType.BypassArmor | DamageType.BypassBlock | DamageType.BypassOneShotProtection;
-                damageInfo.damageType.damageType &= ~(DamageType)65536;
+                damageInfo.damageType.damageType &= ~DamageType.VoidDeath;
             }
             catch (Exception ex) { Log.LogWarning(ex.Message); }
         }
