@@ -236,15 +236,15 @@ namespace GuaranteedHalcyonShrine
             return stageShrine;
         }
 
-        private static bool ShrineFinished(HalcyoniteShrineInteractable s)
+        private static bool ShrineFinished(HalcyoniteShrineInteractable shrine)
         {
             try
             {
                 if (fShrineEsm == null)
                     fShrineEsm = AccessTools.Field(typeof(HalcyoniteShrineInteractable), "stateMachine");
-                var esm = fShrineEsm != null ? fShrineEsm.GetValue(s) as EntityStateMachine : null;
+                var esm = fShrineEsm != null ? fShrineEsm.GetValue(shrine) as EntityStateMachine : null;
                 if (!esm)
-                    esm = s.GetComponent<EntityStateMachine>();
+                    esm = shrine.GetComponent<EntityStateMachine>();
                 // The finished state is matched by the type's full name string. If the state
                 // machine cannot be read, this returns false and the lock stays on.
                 return esm && esm.state != null && esm.state.GetType().FullName == "EntityStates.ShrineHalcyonite.ShrineHalcyoniteFinished";
@@ -270,13 +270,13 @@ namespace GuaranteedHalcyonShrine
             if (!wanted)
                 return false;
 
-            var s = Shrine();
+            var shrine = Shrine();
             // With no shrine on the stage, the teleporter stays usable, so a failed placement
             // cannot lock the exit.
-            if (!s)
+            if (!shrine)
                 return false;
 
-            if (ShrineFinished(s))
+            if (ShrineFinished(shrine))
             {
                 shrineDefeated = true;
                 return false;
@@ -328,23 +328,23 @@ namespace GuaranteedHalcyonShrine
 
         // ---------- Halcyonite death -> unlock ----------
 
-        private static void OnDeath(DamageReport r)
+        private static void OnDeath(DamageReport report)
         {
             try
             {
-                if (!NetworkServer.active || r == null || !r.victimBody || !r.victimMaster)
+                if (!NetworkServer.active || report == null || !report.victimBody || !report.victimMaster)
                     return;
-                if (r.victimBody.bodyIndex != halcyoniteBodyIndex)
+                if (report.victimBody.bodyIndex != halcyoniteBodyIndex)
                     return;
 
-                var spawnMarker = r.victimMaster.GetComponent<HalcyonShrineSpawn>();
+                var spawnMarker = report.victimMaster.GetComponent<HalcyonShrineSpawn>();
                 // Halcyonites not spawned by a shrine director lack this marker and are ignored.
                 if (!spawnMarker)
                     return;
 
                 // The stored flag or the current affix is enough. A non-Gilded shrine Halcyonite
                 // does not unlock the teleporter.
-                if (spawnMarker.gilded || IsGilded(r.victimBody))
+                if (spawnMarker.gilded || IsGilded(report.victimBody))
                 {
                     shrineDefeated = true;
                     Log.LogInfo("Shrine Halcyonite defeated; teleporter unlocked.");
