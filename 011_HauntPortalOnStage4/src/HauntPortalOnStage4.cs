@@ -87,8 +87,8 @@ namespace HauntPortalOnStage4
 
         private static bool InArena()
         {
-            var d = SceneCatalog.mostRecentSceneDef;
-            return d && d.cachedName == "arena";
+            var scene = SceneCatalog.mostRecentSceneDef;
+            return scene && scene.cachedName == "arena";
         }
 
         private static void PortalSpawnerStartPostfix(PortalSpawner __instance)
@@ -228,13 +228,13 @@ namespace HauntPortalOnStage4
                 foreach (var locator in Addr.ResourceLocators)
                     foreach (var key in locator.Keys)
                     {
-                        var k = key as string;
-                        if (k != null && k.EndsWith("/PortalArena.prefab", StringComparison.OrdinalIgnoreCase))
+                        var path = key as string;
+                        if (path != null && path.EndsWith("/PortalArena.prefab", StringComparison.OrdinalIgnoreCase))
                         {
-                            go = TryLoadPrefab(k);
+                            go = TryLoadPrefab(path);
                             if (go)
                             {
-                                Logger.LogInfo("Null Portal found at " + k);
+                                Logger.LogInfo("Null Portal found at " + path);
                                 return go;
                             }
                         }
