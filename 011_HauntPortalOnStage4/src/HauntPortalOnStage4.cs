@@ -267,7 +267,7 @@ namespace HauntPortalOnStage4
 
         private void OnTeleporterCharged(RoR2.TeleporterInteraction teleporter)
         {
-            // Spawn only on the stage chosen in config, on the server.
+            // Spawn only on stage 4 (and its loop stages when ApplyOnLoops is on), on the server.
             if (!NetworkServer.active || Run.instance == null || teleporter == null)
                 return;
 
