@@ -53,10 +53,10 @@ public class VLLeave : BaseState
 		{
 		}
 		Transform modelTransform = GetModelTransform();
-		if ((bool)modelTransform)
+		if (modelTransform)
 		{
-			hurtBoxes = ((Component)modelTransform).GetComponent<HurtBoxGroup>();
-			if ((bool)hurtBoxes)
+			hurtBoxes = modelTransform.GetComponent<HurtBoxGroup>();
+			if (hurtBoxes)
 			{
 				// This counter is shared, so every increment needs one matching decrement. hurtOff
 				// makes OnExit undo it once.
@@ -78,13 +78,13 @@ public class VLLeave : BaseState
 			{
 			}
 			Util.PlaySound(escapeDeath.enterSoundString, base.gameObject);
-			if (escapeDeath.addPrintController && (bool)modelTransform && VLMaterialSnapshot.Take(modelTransform))
+			if (escapeDeath.addPrintController && modelTransform && VLMaterialSnapshot.Take(modelTransform))
 			{
-				PrintController val = ((Component)modelTransform).gameObject.AddComponent<PrintController>();
+				PrintController val = modelTransform.gameObject.AddComponent<PrintController>();
 				// Tracked so Restore can disable the controller when the boss comes back.
 				VLMaterialSnapshot.Track(modelTransform, val);
 				val.printTime = escapeDeath.printDuration;
-				((Behaviour)val).enabled = true;
+				val.enabled = true;
 				val.startingPrintHeight = escapeDeath.startingPrintHeight;
 				val.maxPrintHeight = escapeDeath.maxPrintHeight;
 				val.startingPrintBias = 0f;
@@ -95,7 +95,7 @@ public class VLLeave : BaseState
 				val.printCurve = AnimationCurve.EaseInOut(0f, 0f, 1f, 1f);
 			}
 		}
-		if ((bool)base.rigidbodyMotor)
+		if (base.rigidbodyMotor)
 		{
 			base.rigidbodyMotor.moveVector = Vector3.zero;
 		}
@@ -104,7 +104,7 @@ public class VLLeave : BaseState
 	public override void FixedUpdate()
 	{
 		base.FixedUpdate();
-		if ((bool)base.rigidbodyMotor)
+		if (base.rigidbodyMotor)
 		{
 			// Re-zeroed every tick, so the boss holds still for the whole exit.
 			base.rigidbodyMotor.moveVector = Vector3.zero;
@@ -118,7 +118,7 @@ public class VLLeave : BaseState
 
 	public override void OnExit()
 	{
-		if (hurtOff && (bool)hurtBoxes)
+		if (hurtOff && hurtBoxes)
 		{
 			hurtBoxes.hurtBoxesDeactivatorCounter--;
 			hurtOff = false;
@@ -145,28 +145,28 @@ public class VLHidden : BaseState
 	{
 		base.OnEnter();
 		Transform modelTransform = GetModelTransform();
-		if ((bool)modelTransform)
+		if (modelTransform)
 		{
-			model = ((Component)modelTransform).GetComponent<CharacterModel>();
-			hurtBoxes = ((Component)modelTransform).GetComponent<HurtBoxGroup>();
+			model = modelTransform.GetComponent<CharacterModel>();
+			hurtBoxes = modelTransform.GetComponent<HurtBoxGroup>();
 		}
 		// Set before the counters change, so OnExit undoes exactly what this entry applied.
 		applied = true;
-		if ((bool)model)
+		if (model)
 		{
 			model.invisibilityCount++;
 		}
-		if ((bool)hurtBoxes)
+		if (hurtBoxes)
 		{
 			hurtBoxes.hurtBoxesDeactivatorCounter++;
 		}
-		if ((bool)base.rigidbodyMotor)
+		if (base.rigidbodyMotor)
 		{
 			base.rigidbodyMotor.moveVector = Vector3.zero;
-			((Behaviour)base.rigidbodyMotor).enabled = false;
+			base.rigidbodyMotor.enabled = false;
 		}
 		// The buff is added once even if another source already gave it.
-		if (NetworkServer.active && (bool)base.characterBody && !base.characterBody.HasBuff(RoR2Content.Buffs.HiddenInvincibility))
+		if (NetworkServer.active && base.characterBody && !base.characterBody.HasBuff(RoR2Content.Buffs.HiddenInvincibility))
 		{
 			base.characterBody.AddBuff(RoR2Content.Buffs.HiddenInvincibility);
 		}
@@ -199,22 +199,22 @@ public class VLHidden : BaseState
 		if (applied)
 		{
 			applied = false;
-			if ((bool)model)
+			if (model)
 			{
 				model.invisibilityCount--;
 			}
-			if ((bool)hurtBoxes)
+			if (hurtBoxes)
 			{
 				hurtBoxes.hurtBoxesDeactivatorCounter--;
 			}
-			if ((bool)base.rigidbodyMotor)
+			if (base.rigidbodyMotor)
 			{
-				((Behaviour)base.rigidbodyMotor).enabled = true;
+				base.rigidbodyMotor.enabled = true;
 			}
 			// Brings back the materials dissolved by VLLeave or VLFakeDeath.
 			VLMaterialSnapshot.Restore(GetModelTransform());
 			VoidlingReworkPlugin.DarkenIfFinal(base.characterBody);
-			if (NetworkServer.active && (bool)base.characterBody)
+			if (NetworkServer.active && base.characterBody)
 			{
 				// Removes every stack, including any added elsewhere.
 				while (base.characterBody.HasBuff(RoR2Content.Buffs.HiddenInvincibility))
@@ -275,7 +275,7 @@ public class VLReappear : BaseState
 					PlayAnimation(spawnState.animationLayerName, spawnState.animationStateName, spawnState.animationPlaybackRateParam, duration);
 				}
 				Util.PlaySound(spawnState.spawnSoundString, base.gameObject);
-				if ((bool)spawnState.spawnEffectPrefab)
+				if (spawnState.spawnEffectPrefab)
 				{
 					EffectManager.SimpleMuzzleFlash(spawnState.spawnEffectPrefab, base.gameObject, spawnState.spawnMuzzleName, transmit: false);
 				}
@@ -283,7 +283,7 @@ public class VLReappear : BaseState
 		}
 		catch (Exception ex)
 		{
-			VoidlingReworkPlugin.Log.LogWarning((object)("Reappear: " + ex.Message));
+			VoidlingReworkPlugin.Log.LogWarning("Reappear: " + ex.Message);
 		}
 	}
 
@@ -309,7 +309,7 @@ public class VLMaterialSnapshot : MonoBehaviour
 
 	internal static bool Take(Transform model)
 	{
-		CharacterModel characterModel = (model ? ((Component)model).GetComponent<CharacterModel>() : null);
+		CharacterModel characterModel = (model ? model.GetComponent<CharacterModel>() : null);
 		// Returns false whenever a dissolve could not be undone, so callers then add no
 		// PrintController.
 		if (!characterModel || characterModel.baseRendererInfos == null)
@@ -320,16 +320,16 @@ public class VLMaterialSnapshot : MonoBehaviour
 		{
 			// A renderer without a default material would leave nothing to put back after the
 			// dissolve.
-			if ((bool)characterModel.baseRendererInfos[i].renderer && !characterModel.baseRendererInfos[i].defaultMaterial)
+			if (characterModel.baseRendererInfos[i].renderer && !characterModel.baseRendererInfos[i].defaultMaterial)
 			{
-				VoidlingReworkPlugin.Log.LogWarning((object)"The voidling is missing a material; no dissolve this time.");
+				VoidlingReworkPlugin.Log.LogWarning("The voidling is missing a material; no dissolve this time.");
 				return false;
 			}
 		}
-		VLMaterialSnapshot vLMaterialSnapshot = ((Component)model).GetComponent<VLMaterialSnapshot>();
+		VLMaterialSnapshot vLMaterialSnapshot = model.GetComponent<VLMaterialSnapshot>();
 		if (!vLMaterialSnapshot)
 		{
-			vLMaterialSnapshot = ((Component)model).gameObject.AddComponent<VLMaterialSnapshot>();
+			vLMaterialSnapshot = model.gameObject.AddComponent<VLMaterialSnapshot>();
 		}
 		// The first snapshot is kept until Restore, so a second Take never overwrites it.
 		if (vLMaterialSnapshot.mats == null)
@@ -342,8 +342,8 @@ public class VLMaterialSnapshot : MonoBehaviour
 
 	internal static void Track(Transform model, PrintController pc)
 	{
-		VLMaterialSnapshot vLMaterialSnapshot = (model ? ((Component)model).GetComponent<VLMaterialSnapshot>() : null);
-		if ((bool)vLMaterialSnapshot && (bool)pc)
+		VLMaterialSnapshot vLMaterialSnapshot = (model ? model.GetComponent<VLMaterialSnapshot>() : null);
+		if (vLMaterialSnapshot && pc)
 		{
 			vLMaterialSnapshot.added.Add(pc);
 		}
@@ -355,19 +355,19 @@ public class VLMaterialSnapshot : MonoBehaviour
 		{
 			return;
 		}
-		CharacterModel component = ((Component)model).GetComponent<CharacterModel>();
-		VLMaterialSnapshot component2 = ((Component)model).GetComponent<VLMaterialSnapshot>();
+		CharacterModel component = model.GetComponent<CharacterModel>();
+		VLMaterialSnapshot component2 = model.GetComponent<VLMaterialSnapshot>();
 		if (!component2 || component2.mats == null)
 		{
 			return;
 		}
 		// Materials are written back only when the snapshot matches the renderer count one to one.
-		bool flag = (bool)component && component.baseRendererInfos != null && component2.mats.Length == component.baseRendererInfos.Length;
+		bool flag = component && component.baseRendererInfos != null && component2.mats.Length == component.baseRendererInfos.Length;
 		if (flag)
 		{
 			for (int i = 0; i < component2.mats.Length; i++)
 			{
-				if ((bool)component2.mats[i])
+				if (component2.mats[i])
 				{
 					component.baseRendererInfos[i].defaultMaterial = component2.mats[i];
 				}
@@ -381,9 +381,9 @@ public class VLMaterialSnapshot : MonoBehaviour
 		int num = 0;
 		foreach (PrintController item in component2.added)
 		{
-			if ((bool)item)
+			if (item)
 			{
-				((Behaviour)item).enabled = false;
+				item.enabled = false;
 				if (flag)
 				{
 					// Controllers are always disabled but destroyed only when every material was
@@ -396,7 +396,7 @@ public class VLMaterialSnapshot : MonoBehaviour
 		component2.added.Clear();
 		// Cleared, so the next Take captures fresh materials.
 		component2.mats = null;
-		VoidlingReworkPlugin.Log.LogInfo((object)("The voidling's own materials are back (" + num + " dissolve(s) removed" + (flag ? "" : ", some materials were missing") + ")."));
+		VoidlingReworkPlugin.Log.LogInfo("The voidling's own materials are back (" + num + " dissolve(s) removed" + (flag ? "" : ", some materials were missing") + ").");
 	}
 }
 public class VLBlinkOut : BaseState
@@ -413,28 +413,28 @@ public class VLBlinkOut : BaseState
 	{
 		base.OnEnter();
 		Transform modelTransform = GetModelTransform();
-		if ((bool)modelTransform)
+		if (modelTransform)
 		{
-			model = ((Component)modelTransform).GetComponent<CharacterModel>();
-			hurtBoxes = ((Component)modelTransform).GetComponent<HurtBoxGroup>();
+			model = modelTransform.GetComponent<CharacterModel>();
+			hurtBoxes = modelTransform.GetComponent<HurtBoxGroup>();
 		}
 		applied = true;
-		if ((bool)model)
+		if (model)
 		{
 			model.invisibilityCount++;
 		}
-		if ((bool)hurtBoxes)
+		if (hurtBoxes)
 		{
 			hurtBoxes.hurtBoxesDeactivatorCounter++;
 		}
-		if ((bool)base.rigidbodyMotor)
+		if (base.rigidbodyMotor)
 		{
 			base.rigidbodyMotor.moveVector = Vector3.zero;
 		}
 		// Unlike VLHidden, this state leaves the motor enabled and adds no invincibility. It only
 		// hides the model for 0.3 s.
 		Util.PlaySound("Play_voidRaid_snipe_shoot_final", base.gameObject);
-		if (NetworkServer.active && (bool)base.characterBody)
+		if (NetworkServer.active && base.characterBody)
 		{
 			VoidlingReworkPlugin.FxVanilla(VoidlingReworkPlugin.BlinkEffect, base.characterBody.corePosition, 75f);
 		}
@@ -443,7 +443,7 @@ public class VLBlinkOut : BaseState
 	public override void FixedUpdate()
 	{
 		base.FixedUpdate();
-		if ((bool)base.rigidbodyMotor)
+		if (base.rigidbodyMotor)
 		{
 			base.rigidbodyMotor.moveVector = Vector3.zero;
 		}
@@ -459,11 +459,11 @@ public class VLBlinkOut : BaseState
 		if (applied)
 		{
 			applied = false;
-			if ((bool)model)
+			if (model)
 			{
 				model.invisibilityCount--;
 			}
-			if ((bool)hurtBoxes)
+			if (hurtBoxes)
 			{
 				hurtBoxes.hurtBoxesDeactivatorCounter--;
 			}
@@ -484,11 +484,11 @@ public class VLBlinkIn : BaseState
 	{
 		base.OnEnter();
 		Util.PlaySound("Play_voidRaid_snipe_shoot_final", base.gameObject);
-		if (NetworkServer.active && (bool)base.characterBody)
+		if (NetworkServer.active && base.characterBody)
 		{
 			VoidlingReworkPlugin.FxVanilla(VoidlingReworkPlugin.BlinkEffect, base.characterBody.corePosition, 75f);
 		}
-		if ((bool)base.rigidbodyMotor)
+		if (base.rigidbodyMotor)
 		{
 			base.rigidbodyMotor.moveVector = Vector3.zero;
 		}
@@ -582,10 +582,10 @@ public class VLFakeDeath : BaseState
 		template = Template();
 		duration = ((template == null || !(template.duration > 0.1f)) ? 4f : template.duration);
 		Transform modelTransform = GetModelTransform();
-		if ((bool)modelTransform)
+		if (modelTransform)
 		{
-			hurtBoxes = ((Component)modelTransform).GetComponent<HurtBoxGroup>();
-			if ((bool)hurtBoxes)
+			hurtBoxes = modelTransform.GetComponent<HurtBoxGroup>();
+			if (hurtBoxes)
 			{
 				hurtBoxes.hurtBoxesDeactivatorCounter++;
 				hurtOff = true;
@@ -600,7 +600,7 @@ public class VLFakeDeath : BaseState
 		}
 		try
 		{
-			if ((bool)base.sfxLocator && !string.IsNullOrEmpty(base.sfxLocator.deathSound))
+			if (base.sfxLocator && !string.IsNullOrEmpty(base.sfxLocator.deathSound))
 			{
 				PointSoundManager.EmitSoundLocal(base.sfxLocator.deathSound, modelTransform ? modelTransform.position : base.transform.position);
 			}
@@ -615,15 +615,15 @@ public class VLFakeDeath : BaseState
 				// Recorded for ClearLayer, so the reappear can drop this pose.
 				usedLayer = template.animationLayerName;
 				PlayCrossfade(template.animationLayerName, template.animationStateName, template.animationPlaybackRateParam, duration, 0.1f);
-				VoidlingReworkPlugin.Log.LogInfo((object)("Death animation: " + template.animationLayerName + " / " + template.animationStateName + ", " + duration.ToString("0.0") + "s" + (template.addPrintController ? ", dissolve" : "") + "."));
+				VoidlingReworkPlugin.Log.LogInfo("Death animation: " + template.animationLayerName + " / " + template.animationStateName + ", " + duration.ToString("0.0") + "s" + (template.addPrintController ? ", dissolve" : "") + ".");
 			}
 			catch (Exception ex)
 			{
-				VoidlingReworkPlugin.Log.LogWarning((object)("Death animation: " + ex.Message));
+				VoidlingReworkPlugin.Log.LogWarning("Death animation: " + ex.Message);
 			}
 			try
 			{
-				if ((bool)template.initialEffectPrefab)
+				if (template.initialEffectPrefab)
 				{
 					EffectManager.SimpleMuzzleFlash(template.initialEffectPrefab, base.gameObject, template.initialEffectMuzzle, transmit: false);
 				}
@@ -631,12 +631,12 @@ public class VLFakeDeath : BaseState
 			catch
 			{
 			}
-			if (template.addPrintController && (bool)modelTransform && VLMaterialSnapshot.Take(modelTransform))
+			if (template.addPrintController && modelTransform && VLMaterialSnapshot.Take(modelTransform))
 			{
-				PrintController val = ((Component)modelTransform).gameObject.AddComponent<PrintController>();
+				PrintController val = modelTransform.gameObject.AddComponent<PrintController>();
 				VLMaterialSnapshot.Track(modelTransform, val);
 				val.printTime = template.printDuration;
-				((Behaviour)val).enabled = true;
+				val.enabled = true;
 				// Height is pinned at 99 at both ends, so only the print bias from the death
 				// template animates.
 				val.startingPrintHeight = 99f;
@@ -647,7 +647,7 @@ public class VLFakeDeath : BaseState
 				val.printCurve = AnimationCurve.EaseInOut(0f, 0f, 1f, 1f);
 			}
 		}
-		if ((bool)base.rigidbodyMotor)
+		if (base.rigidbodyMotor)
 		{
 			base.rigidbodyMotor.moveVector = Vector3.zero;
 		}
@@ -656,7 +656,7 @@ public class VLFakeDeath : BaseState
 	public override void FixedUpdate()
 	{
 		base.FixedUpdate();
-		if ((bool)base.rigidbodyMotor)
+		if (base.rigidbodyMotor)
 		{
 			base.rigidbodyMotor.moveVector = Vector3.zero;
 		}
@@ -664,7 +664,7 @@ public class VLFakeDeath : BaseState
 		{
 			try
 			{
-				if (template != null && (bool)template.explosionEffectPrefab)
+				if (template != null && template.explosionEffectPrefab)
 				{
 					// The explosion is sent to clients, while the initial effect above plays
 					// locally only.
@@ -680,7 +680,7 @@ public class VLFakeDeath : BaseState
 
 	public override void OnExit()
 	{
-		if (hurtOff && (bool)hurtBoxes)
+		if (hurtOff && hurtBoxes)
 		{
 			hurtBoxes.hurtBoxesDeactivatorCounter--;
 			hurtOff = false;
@@ -725,7 +725,7 @@ public class VLDisillusion : BaseState
 		if (NetworkServer.active)
 		{
 			CharacterBody val = VoidlingReworkPlugin.PickTarget(base.characterBody);
-			if ((bool)val)
+			if (val)
 			{
 				predictor = new Predictor(base.transform);
 				predictor.SetTargetTransform(val.transform);
@@ -748,7 +748,7 @@ public class VLDisillusion : BaseState
 		{
 			predictor.Update();
 			bombStopwatch += Time.fixedDeltaTime;
-			if (bombStopwatch >= VoidlingReworkPlugin.DisBombInterval.Value && (bool)VoidlingReworkPlugin.BombPrefab)
+			if (bombStopwatch >= VoidlingReworkPlugin.DisBombInterval.Value && VoidlingReworkPlugin.BombPrefab)
 			{
 				bombStopwatch -= VoidlingReworkPlugin.DisBombInterval.Value;
 				// Each bomb spawns where the target is predicted to be 1 s ahead. Nothing fires if
@@ -787,7 +787,7 @@ public class VLDisillusion : BaseState
 		// Counted before the prefab check, so the wave cap is still reached when the missile
 		// prefab is absent.
 		wavesFired++;
-		if ((bool)VoidlingReworkPlugin.MissileMuzzle)
+		if (VoidlingReworkPlugin.MissileMuzzle)
 		{
 			EffectManager.SimpleMuzzleFlash(VoidlingReworkPlugin.MissileMuzzle, base.gameObject, "EyeProjectileCenter", transmit: true);
 		}
@@ -816,7 +816,7 @@ public class VLDisillusion : BaseState
 				crit = Util.CheckRoll(critStat, base.characterBody.master)
 			});
 		}
-		if ((bool)VoidlingReworkPlugin.PortalBombMuzzle)
+		if (VoidlingReworkPlugin.PortalBombMuzzle)
 		{
 			EffectManager.SimpleMuzzleFlash(VoidlingReworkPlugin.PortalBombMuzzle, base.gameObject, "EyeProjectileCenter", transmit: true);
 		}
