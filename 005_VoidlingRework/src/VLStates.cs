@@ -29,9 +29,9 @@ public class VLLeave : BaseState
 	{
 		try
 		{
-			if (EntityStateCatalog.InstantiateState(typeof(EscapeDeath)) is EscapeDeath { duration: var num } && num > 0.1f)
+			if (EntityStateCatalog.InstantiateState(typeof(EscapeDeath)) is EscapeDeath { duration: var seconds } && seconds > 0.1f)
 			{
-				return num;
+				return seconds;
 			}
 		}
 		catch
@@ -80,19 +80,19 @@ public class VLLeave : BaseState
 			Util.PlaySound(escapeDeath.enterSoundString, base.gameObject);
 			if (escapeDeath.addPrintController && modelTransform && VLMaterialSnapshot.Take(modelTransform))
 			{
-				PrintController val = modelTransform.gameObject.AddComponent<PrintController>();
+				PrintController printController = modelTransform.gameObject.AddComponent<PrintController>();
 				// Tracked so Restore can disable the controller when the boss comes back.
-				VLMaterialSnapshot.Track(modelTransform, val);
-				val.printTime = escapeDeath.printDuration;
-				val.enabled = true;
-				val.startingPrintHeight = escapeDeath.startingPrintHeight;
-				val.maxPrintHeight = escapeDeath.maxPrintHeight;
-				val.startingPrintBias = 0f;
-				val.maxPrintBias = 0f;
+				VLMaterialSnapshot.Track(modelTransform, printController);
+				printController.printTime = escapeDeath.printDuration;
+				printController.enabled = true;
+				printController.startingPrintHeight = escapeDeath.startingPrintHeight;
+				printController.maxPrintHeight = escapeDeath.maxPrintHeight;
+				printController.startingPrintBias = 0f;
+				printController.maxPrintBias = 0f;
 				// The model stays dissolved after printing ends, until VLHidden exits and restores
 				// the materials.
-				val.disableWhenFinished = false;
-				val.printCurve = AnimationCurve.EaseInOut(0f, 0f, 1f, 1f);
+				printController.disableWhenFinished = false;
+				printController.printCurve = AnimationCurve.EaseInOut(0f, 0f, 1f, 1f);
 			}
 		}
 		if (base.rigidbodyMotor)
@@ -176,12 +176,12 @@ public class VLHidden : BaseState
 	private void UpdateBars()
 	{
 		// Bars are hidden in phase 3 unless the stage buff stands at exactly 42 stacks.
-		bool flag = VoidlingReworkPlugin.PhaseOf(base.characterBody) == 3 && (!VoidlingReworkPlugin.StageBuff || base.characterBody.GetBuffCount(VoidlingReworkPlugin.StageBuff) != 42);
+		bool hide = VoidlingReworkPlugin.PhaseOf(base.characterBody) == 3 && (!VoidlingReworkPlugin.StageBuff || base.characterBody.GetBuffCount(VoidlingReworkPlugin.StageBuff) != 42);
 		// HideBossBars is only called when the wanted state changes.
-		if (flag != barHidden)
+		if (hide != barHidden)
 		{
-			barHidden = flag;
-			VoidlingReworkPlugin.HideBossBars(flag);
+			barHidden = hide;
+			VoidlingReworkPlugin.HideBossBars(hide);
 		}
 	}
 
@@ -244,9 +244,9 @@ public class VLReappear : BaseState
 	{
 		try
 		{
-			if (EntityStateCatalog.InstantiateState(typeof(SpawnState)) is SpawnState { duration: var num } && num > 0.1f)
+			if (EntityStateCatalog.InstantiateState(typeof(SpawnState)) is SpawnState { duration: var seconds } && seconds > 0.1f)
 			{
-				return num;
+				return seconds;
 			}
 		}
 		catch
@@ -326,15 +326,15 @@ public class VLMaterialSnapshot : MonoBehaviour
 				return false;
 			}
 		}
-		VLMaterialSnapshot vLMaterialSnapshot = model.GetComponent<VLMaterialSnapshot>();
-		if (!vLMaterialSnapshot)
+		VLMaterialSnapshot snapshot = model.GetComponent<VLMaterialSnapshot>();
+		if (!snapshot)
 		{
-			vLMaterialSnapshot = model.gameObject.AddComponent<VLMaterialSnapshot>();
+			snapshot = model.gameObject.AddComponent<VLMaterialSnapshot>();
 		}
 		// The first snapshot is kept until Restore, so a second Take never overwrites it.
-		if (vLMaterialSnapshot.mats == null)
+		if (snapshot.mats == null)
 		{
-			vLMaterialSnapshot.mats = (from r in characterModel.baseRendererInfos
+			snapshot.mats = (from r in characterModel.baseRendererInfos
 				select r.defaultMaterial).ToArray();
 		}
 		return true;
@@ -342,10 +342,10 @@ public class VLMaterialSnapshot : MonoBehaviour
 
 	internal static void Track(Transform model, PrintController pc)
 	{
-		VLMaterialSnapshot vLMaterialSnapshot = (model ? model.GetComponent<VLMaterialSnapshot>() : null);
-		if (vLMaterialSnapshot && pc)
+		VLMaterialSnapshot snapshot = (model ? model.GetComponent<VLMaterialSnapshot>() : null);
+		if (snapshot && pc)
 		{
-			vLMaterialSnapshot.added.Add(pc);
+			snapshot.added.Add(pc);
 		}
 	}
 
@@ -355,48 +355,48 @@ public class VLMaterialSnapshot : MonoBehaviour
 		{
 			return;
 		}
-		CharacterModel component = model.GetComponent<CharacterModel>();
-		VLMaterialSnapshot component2 = model.GetComponent<VLMaterialSnapshot>();
-		if (!component2 || component2.mats == null)
+		CharacterModel characterModel = model.GetComponent<CharacterModel>();
+		VLMaterialSnapshot snapshot = model.GetComponent<VLMaterialSnapshot>();
+		if (!snapshot || snapshot.mats == null)
 		{
 			return;
 		}
 		// Materials are written back only when the snapshot matches the renderer count one to one.
-		bool flag = component && component.baseRendererInfos != null && component2.mats.Length == component.baseRendererInfos.Length;
-		if (flag)
+		bool complete = characterModel && characterModel.baseRendererInfos != null && snapshot.mats.Length == characterModel.baseRendererInfos.Length;
+		if (complete)
 		{
-			for (int i = 0; i < component2.mats.Length; i++)
+			for (int i = 0; i < snapshot.mats.Length; i++)
 			{
-				if (component2.mats[i])
+				if (snapshot.mats[i])
 				{
-					component.baseRendererInfos[i].defaultMaterial = component2.mats[i];
+					characterModel.baseRendererInfos[i].defaultMaterial = snapshot.mats[i];
 				}
 				else
 				{
 					// Any missing entry marks the restore as partial.
-					flag = false;
+					complete = false;
 				}
 			}
 		}
-		int num = 0;
-		foreach (PrintController item in component2.added)
+		int removed = 0;
+		foreach (PrintController item in snapshot.added)
 		{
 			if (item)
 			{
 				item.enabled = false;
-				if (flag)
+				if (complete)
 				{
 					// Controllers are always disabled but destroyed only when every material was
 					// put back.
 					Object.Destroy(item);
 				}
-				num++;
+				removed++;
 			}
 		}
-		component2.added.Clear();
+		snapshot.added.Clear();
 		// Cleared, so the next Take captures fresh materials.
-		component2.mats = null;
-		VoidlingReworkPlugin.Log.LogInfo("The voidling's own materials are back (" + num + " dissolve(s) removed" + (flag ? "" : ", some materials were missing") + ").");
+		snapshot.mats = null;
+		VoidlingReworkPlugin.Log.LogInfo("The voidling's own materials are back (" + removed + " dissolve(s) removed" + (complete ? "" : ", some materials were missing") + ").");
 	}
 }
 public class VLBlinkOut : BaseState
@@ -548,23 +548,23 @@ public class VLFakeDeath : BaseState
 	{
 		// The stored layer is consumed on read, so only the first reappear after a fake death
 		// clears it.
-		string text = usedLayer;
+		string layer = usedLayer;
 		usedLayer = null;
 		// Nothing to clear when the death used the same layer, because the spawn animation
 		// replaces it there.
-		if (!animator || string.IsNullOrEmpty(text) || text == spawnLayer)
+		if (!animator || string.IsNullOrEmpty(layer) || layer == spawnLayer)
 		{
 			return false;
 		}
 		try
 		{
-			int layerIndex = animator.GetLayerIndex(text);
-			int num = Animator.StringToHash("Empty");
+			int layerIndex = animator.GetLayerIndex(layer);
+			int emptyState = Animator.StringToHash("Empty");
 			// A layer with an "Empty" state is reset in place. Otherwise Rebind resets every
 			// layer, and the caller must replay its animation.
-			if (layerIndex >= 0 && animator.HasState(layerIndex, num))
+			if (layerIndex >= 0 && animator.HasState(layerIndex, emptyState))
 			{
-				animator.Play(num, layerIndex, 0f);
+				animator.Play(emptyState, layerIndex, 0f);
 				return false;
 			}
 			animator.Rebind();
@@ -633,18 +633,18 @@ public class VLFakeDeath : BaseState
 			}
 			if (template.addPrintController && modelTransform && VLMaterialSnapshot.Take(modelTransform))
 			{
-				PrintController val = modelTransform.gameObject.AddComponent<PrintController>();
-				VLMaterialSnapshot.Track(modelTransform, val);
-				val.printTime = template.printDuration;
-				val.enabled = true;
+				PrintController printController = modelTransform.gameObject.AddComponent<PrintController>();
+				VLMaterialSnapshot.Track(modelTransform, printController);
+				printController.printTime = template.printDuration;
+				printController.enabled = true;
 				// Height is pinned at 99 at both ends, so only the print bias from the death
 				// template animates.
-				val.startingPrintHeight = 99f;
-				val.maxPrintHeight = 99f;
-				val.startingPrintBias = template.startingPrintBias;
-				val.maxPrintBias = template.maxPrintBias;
-				val.disableWhenFinished = false;
-				val.printCurve = AnimationCurve.EaseInOut(0f, 0f, 1f, 1f);
+				printController.startingPrintHeight = 99f;
+				printController.maxPrintHeight = 99f;
+				printController.startingPrintBias = template.startingPrintBias;
+				printController.maxPrintBias = template.maxPrintBias;
+				printController.disableWhenFinished = false;
+				printController.printCurve = AnimationCurve.EaseInOut(0f, 0f, 1f, 1f);
 			}
 		}
 		if (base.rigidbodyMotor)
@@ -724,11 +724,11 @@ public class VLDisillusion : BaseState
 		fireInterval = duration / Mathf.Max(1f, VoidlingReworkPlugin.DisWaves.Value);
 		if (NetworkServer.active)
 		{
-			CharacterBody val = VoidlingReworkPlugin.PickTarget(base.characterBody);
-			if (val)
+			CharacterBody target = VoidlingReworkPlugin.PickTarget(base.characterBody);
+			if (target)
 			{
 				predictor = new Predictor(base.transform);
-				predictor.SetTargetTransform(val.transform);
+				predictor.SetTargetTransform(target.transform);
 			}
 			// The opening wave counts toward the cap. With 4 waves, the rest fire at about 1, 2
 			// and 3 s.
@@ -796,20 +796,20 @@ public class VLDisillusion : BaseState
 			return;
 		}
 		Ray aimRay = GetAimRay();
-		Transform val = FindModelChild("EyeProjectileCenter");
-		Vector3 val2 = (val ? val.position : aimRay.origin);
-		Quaternion val3 = Util.QuaternionSafeLookRotation(aimRay.direction);
-		int num = (int)VoidlingReworkPlugin.DisMissiles.Value;
-		for (int i = 0; i < num; i++)
+		Transform muzzle = FindModelChild("EyeProjectileCenter");
+		Vector3 origin = (muzzle ? muzzle.position : aimRay.origin);
+		Quaternion aim = Util.QuaternionSafeLookRotation(aimRay.direction);
+		int count = (int)VoidlingReworkPlugin.DisMissiles.Value;
+		for (int i = 0; i < count; i++)
 		{
 			// Each missile rolls a random angle around the aim axis and tilts up to 20 degrees off
 			// it, scattering the volley in a cone.
-			Quaternion val4 = Quaternion.AngleAxis((float)Random.Range(0, 360), Vector3.forward) * Quaternion.AngleAxis(Random.Range(0f, 20f), Vector3.left);
+			Quaternion spread = Quaternion.AngleAxis(Random.Range(0, 360), Vector3.forward) * Quaternion.AngleAxis(Random.Range(0f, 20f), Vector3.left);
 			ProjectileManager.instance.FireProjectile(new FireProjectileInfo
 			{
 				projectilePrefab = VoidlingReworkPlugin.MissilePrefab,
-				position = val2,
-				rotation = val3 * val4,
+				position = origin,
+				rotation = aim * spread,
 				owner = base.gameObject,
 				damage = damageStat * 0.3f,
 				force = 100f,
