@@ -435,7 +435,7 @@ namespace VoidlingRework {
 				case Atk.VanillaLaserBurst:
 					Anchor();
 					if (multiSlot) RunVanilla(multiSlot);
-					else if (weapon) weapon.SetState(new VLAttack { kind = 4 });
+					else if (weapon) weapon.SetState(new VLAttack { kind = (int)Atk.LaserBurst });
 					break;
 				case Atk.LaserBurst: case Atk.LaserBurst2: case Atk.LaserBurst3: case Atk.Singularity: case Atk.NeedleBurst:
 					Anchor();
@@ -507,7 +507,7 @@ namespace VoidlingRework {
 			blinkInAt           = Time.time + 0.4f;
 			// The blink-in state starts 0.4 s after the teleport and the voidling is shown 0.5 s
 			// after that.
-			showAt              = blinkInAt + 0.3f + 0.2f;
+			showAt              = blinkInAt + VLBlinkIn.Duration + 0.2f;
 		}
 
 		Vector3 ReturnPoint() {
@@ -546,7 +546,7 @@ namespace VoidlingRework {
 			BlinkOut();
 			adds.Clear(); addsSpawned = false;
 			// The adds arrive 0.8 s after the blink-out starts.
-			addsAt = Time.time + 0.3f + 0.5f;
+			addsAt = Time.time + VLBlinkOut.Duration + 0.5f;
 		}
 
 		float addsAt = -1f;

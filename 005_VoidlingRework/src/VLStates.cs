@@ -447,8 +447,7 @@ public class VLBlinkOut : BaseState
 		{
 			base.rigidbodyMotor.moveVector = Vector3.zero;
 		}
-		// Matches Duration, and both must change together.
-		if (NetworkServer.active && base.fixedAge >= 0.3f)
+		if (NetworkServer.active && base.fixedAge >= Duration)
 		{
 			outer.SetNextState(new VLHidden());
 		}
@@ -497,7 +496,7 @@ public class VLBlinkIn : BaseState
 	public override void FixedUpdate()
 	{
 		base.FixedUpdate();
-		if (NetworkServer.active && base.fixedAge >= 0.3f)
+		if (NetworkServer.active && base.fixedAge >= Duration)
 		{
 			outer.SetNextStateToMain();
 		}
