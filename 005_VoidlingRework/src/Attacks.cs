@@ -26,7 +26,7 @@ public class VLAttack : BaseState
     bool server;
     float duration = 1f;
     int count, count2, animCount;
-    bool flag;
+    bool released;
     float a0, sign;
     Vector3 v0;
 
@@ -71,9 +71,9 @@ public class VLAttack : BaseState
     public override void FixedUpdate()
     {
         base.FixedUpdate();
-        // flag makes the release animation and sound play only once, on the first tick after the
+        // released makes the release animation and sound play only once, on the first tick after the
         // charge time.
-        if (IsCrush && !flag && fixedAge >= P(VoidlingReworkPlugin.CrushCharge)) { flag = true; PlayAnimation("Body", "SuckExit", "Suck.playbackRate", 3.3f, 0f); Util.PlaySound("Play_voidRaid_snipe_shoot", gameObject); }
+        if (IsCrush && !released && fixedAge >= P(VoidlingReworkPlugin.CrushCharge)) { released = true; PlayAnimation("Body", "SuckExit", "Suck.playbackRate", 3.3f, 0f); Util.PlaySound("Play_voidRaid_snipe_shoot", gameObject); }
         if (IsLB)
         {
             // Uses the same clamp and timing as Begin and Tick so the animations line up with the

@@ -13,7 +13,7 @@ namespace VoidlingRework
         /// <summary>
         /// Beam height, measured up from the arena floor.
         /// </summary>
-        public float H { get { return A.groundY + VoidlingReworkPlugin.BeamHeight.Value; } } 
+        public float BeamY { get { return A.groundY + VoidlingReworkPlugin.BeamHeight.Value; } } 
         /// <summary>
         /// Falls back to the Void team when the body has no team component.
         /// </summary>

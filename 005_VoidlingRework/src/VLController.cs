@@ -61,7 +61,7 @@ namespace VoidlingRework {
 		static readonly Atk[] P3 = { Atk.LaserBurst3, Atk.Crush3, Atk.PortalBeams3, Atk.Maze3, Atk.GiantMeteor2, Atk.Spiral2, Atk.LaserCircle2, Atk.LaserGrid2, Atk.GiantLaserPizza2, Atk.SafeZone, Atk.QuadMeteors };
 
 		// The ultimate's layers switch on one after another, an intro delay apart
-		bool U(int k) {
+		bool UltLayerOn(int k) {
 			// Layer k starts k delays after the start: with a 2 s delay, layer 4 (crushes) begins
 			// at 8 s.
 			return Time.time - uStart >= k * UltIntroDelay.Value;
@@ -911,21 +911,21 @@ namespace VoidlingRework {
 			if (!anchored) Anchor();
 			Ctx c               = Ctx.For(body);
 			float pizzaEvery    = PizzaDuration.Value / Mathf.Max(1f, PizzaBursts.Value) * UltPizzaFactor.Value;
-			if (U(0)) {
+			if (UltLayerOn(0)) {
 				uPizza          -= dt;
 				if (uPizza <= 0f) {
 					uPizza      = Mathf.Max(0.5f, pizzaEvery);
 					VLLib.PizzaBurst(c, VLLib.RotatingPizza(), 3, (int)PizzaCenters.Value);
 				}
 			}
-			if (U(1)) {
+			if (UltLayerOn(1)) {
 				uRain           -= dt;
 				if (uRain <= 0f) {
 					uRain       = UltRainFactor.Value / Mathf.Max(0.05f, RainRate.Value);
 					for (int i = 0; i < 4; i++) VLLib.RainShot(c, i);
 				}
 			}
-			if (U(2)) {
+			if (UltLayerOn(2)) {
 				uMaze           -= dt;
 				if (uMaze <= 0f) {
 					float warn  = MazeWarn.Value, fire = MazeFire.Value;
@@ -933,7 +933,7 @@ namespace VoidlingRework {
 					VLLib.MazeSet(c, Dir(Random.Range(0f, 360f)), warn, fire, 0f, 1, true);
 				}
 			}
-			if (U(3)) {
+			if (UltLayerOn(3)) {
 				uWander         -= dt;
 				if (uWander <= 0f) {
 					uWander     = Mathf.Max(3f, RLDuration.Value);
@@ -941,7 +941,7 @@ namespace VoidlingRework {
 					VLLib.Wander(c, (int)UltRandomLasers.Value, 1.5f, life, RLRadius.Value);
 				}
 			}
-			if (U(4)) {
+			if (UltLayerOn(4)) {
 				uCrush          -= dt;
 				if (uCrush <= 0f) {
 					uCrush      = CrushDuration.Value / Mathf.Max(1f, CrushCount.Value) * UltCrushFactor.Value;

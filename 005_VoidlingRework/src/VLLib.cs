@@ -170,8 +170,8 @@ namespace VoidlingRework
 
         public static void MazeSet(Ctx c, Vector3 dir, float warn, float fire, float shift, int count, bool sounds)
         {
-            // Every lane is flattened to c.H, not to c.A.groundY.
-            float groundY = c.H; Vector3 cen = c.A.CenterAt(groundY); float rr = c.A.Rim;
+            // Every lane is flattened to c.BeamY, not to c.A.groundY.
+            float groundY = c.BeamY; Vector3 cen = c.A.CenterAt(groundY); float rr = c.A.Rim;
             Vector3 tp = c.TargetFoot(); tp.y = groundY;
             // dir rotated 90 degrees in the horizontal plane; lanes are stepped along it.
             Vector3 side = new Vector3(-dir.z, 0f, dir.x);
@@ -420,7 +420,7 @@ namespace VoidlingRework
 
             int n = Mathf.Max(1, (int)P(VoidlingReworkPlugin.GPizzaCount));
             float ang = UnityEngine.Random.Range(0f, 360f);
-            Vector3 cen = c.A.CenterAt(c.H);
+            Vector3 cen = c.A.CenterAt(c.BeamY);
             float rr = c.A.Rim;
 
             int motion = reverse ? 8 : 3;
