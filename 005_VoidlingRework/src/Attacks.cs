@@ -110,7 +110,7 @@ public class VLAttack : BaseState
 
     void Begin()
     {
-        Arena A = C.A;
+        Arena arena = C.arena;
         switch (atk)
         {
             case Atk.LaserBurst:
@@ -140,7 +140,7 @@ public class VLAttack : BaseState
                 float w = P(VoidlingReworkPlugin.MeteorWarn);
                 duration = w + 0.8f;
                 VLLib.GiantMeteorAt(C, VLLib.BestSector(C), P(VoidlingReworkPlugin.MeteorRadius), w, true);
-                VoidlingReworkPlugin.FxTimer(A.center, 0f, w, 2);
+                VoidlingReworkPlugin.FxTimer(arena.center, 0f, w, 2);
                 Util.PlaySound("Play_voidRaid_snipe_shoot", gameObject);
                 break;
             }
@@ -152,7 +152,7 @@ public class VLAttack : BaseState
                 // a0 is when the mirrored second meteor is placed; with warn 4 and lead 1 that is
                 // 3s, and the attack lasts 3 + 4 + 0.8 = 7.8s.
                 duration = (a0 = Mathf.Max(0f, w - P(VoidlingReworkPlugin.Meteor2Lead))) + w + 0.8f;
-                VoidlingReworkPlugin.FxTimer(A.center, 0f, a0 + w, 3);
+                VoidlingReworkPlugin.FxTimer(arena.center, 0f, a0 + w, 3);
                 Util.PlaySound("Play_voidRaid_snipe_shoot", gameObject);
                 break;
             }
@@ -175,7 +175,7 @@ public class VLAttack : BaseState
                 a0 = UnityEngine.Random.Range(0f, 360f); sign = UnityEngine.Random.value < 0.5f ? 1f : -1f;
                 // The spiral centre is fixed at the boss's feet, at ground height, when the attack
                 // starts.
-                v0 = new Vector3(characterBody.footPosition.x, A.groundY, characterBody.footPosition.z);
+                v0 = new Vector3(characterBody.footPosition.x, arena.groundY, characterBody.footPosition.z);
                 float sets = atk == Atk.Spiral2 ? P(VoidlingReworkPlugin.Spiral2Sets) : P(VoidlingReworkPlugin.SpiralSets);
                 float delay = atk == Atk.Spiral2 ? P(VoidlingReworkPlugin.Spiral2Delay) : P(VoidlingReworkPlugin.SpiralSecondDelay);
                 duration = (Mathf.Max(1f, sets) - 1f) * delay + P(VoidlingReworkPlugin.SpiralWarn) + P(VoidlingReworkPlugin.SpiralDuration) + 0.5f;
@@ -258,7 +258,7 @@ public class VLAttack : BaseState
 
     void Tick(float t)
     {
-        Arena A = C.A;
+        Arena arena = C.arena;
         switch (atk)
         {
             case Atk.LaserBurst:
@@ -333,8 +333,8 @@ public class VLAttack : BaseState
                     count = 1;
                     // Flattening the offset and subtracting it from the centre mirrors the first
                     // meteor through the arena centre.
-                    Vector3 off = v0 - A.center; off.y = 0;
-                    VLLib.GiantMeteorAt(C, VoidlingReworkPlugin.Ground(A.center - off, A.groundY), P(VoidlingReworkPlugin.MeteorRadius), P(VoidlingReworkPlugin.MeteorWarn), true);
+                    Vector3 off = v0 - arena.center; off.y = 0;
+                    VLLib.GiantMeteorAt(C, VoidlingReworkPlugin.Ground(arena.center - off, arena.groundY), P(VoidlingReworkPlugin.MeteorRadius), P(VoidlingReworkPlugin.MeteorWarn), true);
                 }
                 break;
             case Atk.QuadMeteors:
@@ -348,9 +348,9 @@ public class VLAttack : BaseState
                     // Keeps each meteor's whole radius between the inner and outer ring. The Max
                     // keeps the upper bound at least 1 above the lower when the ring is narrower
                     // than the meteor.
-                    float dist = UnityEngine.Random.Range(A.inner + r * 0.5f, Mathf.Max(A.inner + r * 0.5f + 1f, A.outer - r * 0.5f));
+                    float dist = UnityEngine.Random.Range(arena.inner + r * 0.5f, Mathf.Max(arena.inner + r * 0.5f + 1f, arena.outer - r * 0.5f));
                     // Four meteors are placed 90 degrees apart at the same distance.
-                    for (int i = 0; i < 4; i++) VLLib.GiantMeteorAt(C, VoidlingReworkPlugin.Ground(A.center + VoidlingReworkPlugin.Dir(yaw + i * 90f) * dist, A.groundY), r, w, false);
+                    for (int i = 0; i < 4; i++) VLLib.GiantMeteorAt(C, VoidlingReworkPlugin.Ground(arena.center + VoidlingReworkPlugin.Dir(yaw + i * 90f) * dist, arena.groundY), r, w, false);
                     count++;
                 }
                 break;

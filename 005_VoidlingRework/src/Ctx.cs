@@ -9,11 +9,11 @@ namespace VoidlingRework
         public CharacterBody body;
         public GameObject go { get { return body.gameObject; } }
         public VLHazards hz;
-        public Arena A;
+        public Arena arena;
         /// <summary>
         /// Beam height, measured up from the arena floor.
         /// </summary>
-        public float BeamY { get { return A.groundY + VoidlingReworkPlugin.BeamHeight.Value; } } 
+        public float BeamY { get { return arena.groundY + VoidlingReworkPlugin.BeamHeight.Value; } } 
         /// <summary>
         /// Falls back to the Void team when the body has no team component.
         /// </summary>
@@ -23,7 +23,7 @@ namespace VoidlingRework
             Ctx c = new Ctx { body = b, hz = b.GetComponent<VLHazards>() };
             VLController ctrl = b.GetComponent<VLController>();
             // This fallback ring (60 to 220) differs from the 0 to 1000 one used by VLTranspose.
-            c.A = ctrl ? ctrl.arena : new Arena { center = b.footPosition, groundY = b.footPosition.y, inner = 60, outer = 220 };
+            c.arena = ctrl ? ctrl.arena : new Arena { center = b.footPosition, groundY = b.footPosition.y, inner = 60, outer = 220 };
             return c;
         }
         //Projectile origin at eye
@@ -53,15 +53,15 @@ namespace VoidlingRework
         /// <summary>
         /// With no target, picks a random point on the ring's middle radius.
         /// </summary>
-        public Vector3 TargetFoot() { CharacterBody t = Target(); return t ? t.footPosition : A.center + VoidlingReworkPlugin.Dir(UnityEngine.Random.Range(0f, 360f)) * A.Mid; }
+        public Vector3 TargetFoot() { CharacterBody t = Target(); return t ? t.footPosition : arena.center + VoidlingReworkPlugin.Dir(UnityEngine.Random.Range(0f, 360f)) * arena.Mid; }
         //Random point on donut
         public Vector3 RandomOnDonut(float margin)
         {
             float ang = UnityEngine.Random.Range(0f, 360f);
             // The upper bound stays at least 1 above the lower one when the margin swallows the
             // band. Example: inner 60, outer 220, margin 10 gives radius 70 to 210.
-            float r = UnityEngine.Random.Range(A.inner + margin, Mathf.Max(A.inner + margin + 1f, A.outer - margin));
-            return VoidlingReworkPlugin.Ground(A.center + VoidlingReworkPlugin.Dir(ang) * r, A.groundY);
+            float r = UnityEngine.Random.Range(arena.inner + margin, Mathf.Max(arena.inner + margin + 1f, arena.outer - margin));
+            return VoidlingReworkPlugin.Ground(arena.center + VoidlingReworkPlugin.Dir(ang) * r, arena.groundY);
         }
     }
 }

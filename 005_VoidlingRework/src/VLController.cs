@@ -782,7 +782,7 @@ namespace VoidlingRework {
 					// A spiral starts only if its whole warning and duration fit in the maze time;
 					// directions alternate from the random start sign.
 					while (spiralsFired * every + life <= mazeTime + 0.01f && inMaze >= spiralsFired * every) {
-						VLLib.Spiral(c, c.A.CenterAt(c.A.groundY), Mathf.Max(1, (int)Spiral2Count.Value), spiralA0,
+						VLLib.Spiral(c, c.arena.CenterAt(c.arena.groundY), Mathf.Max(1, (int)Spiral2Count.Value), spiralA0,
 							spiralsFired % 2 == 0 ? spiralSign : -spiralSign,
 							SpiralWarn.Value, SpiralDuration.Value);
 						spiralsFired++;
@@ -871,7 +871,7 @@ namespace VoidlingRework {
 			finalSpiralTimer    = Mathf.Max(1f, SpiralSecondDelay.Value);
 			RefreshArena();
 			Ctx c               = Ctx.For(body);
-			VLLib.Spiral(c, c.A.CenterAt(c.A.groundY), Mathf.Max(1, (int)SpiralCount.Value), spiralA0,
+			VLLib.Spiral(c, c.arena.CenterAt(c.arena.groundY), Mathf.Max(1, (int)SpiralCount.Value), spiralA0,
 				finalSpirals % 2 == 0 ? spiralSign : -spiralSign, SpiralWarn.Value, SpiralDuration.Value);
 			finalSpirals++;
 		}

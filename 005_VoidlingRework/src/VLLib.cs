@@ -72,10 +72,10 @@ namespace VoidlingRework
                 else
                 {
                     Vector2 e = UnityEngine.Random.insideUnitCircle * P(VoidlingReworkPlugin.RainVariance);
-                    dest = VoidlingReworkPlugin.Ground(t.footPosition + new Vector3(e.x, 0f, e.y), c.A.groundY);
+                    dest = VoidlingReworkPlugin.Ground(t.footPosition + new Vector3(e.x, 0f, e.y), c.arena.groundY);
                 }
             }
-            else dest = c.A.center;
+            else dest = c.arena.center;
 
             float warn = P(VoidlingReworkPlugin.RainDelay);
             float rr = P(VoidlingReworkPlugin.RainRadius);
@@ -97,12 +97,12 @@ namespace VoidlingRework
         public static void CrushMeteor(Ctx c)
         {
             CharacterBody t = c.Target();
-            Vector3 baseP = t ? t.footPosition : c.A.center;
+            Vector3 baseP = t ? t.footPosition : c.arena.center;
             bool onTarget = UnityEngine.Random.value < P(VoidlingReworkPlugin.CrushTargetChance);
             // A targeted meteor scatters within a quarter of CrushSpread (spread 20 gives radius
             // 5). A miss scatters within the full CrushMissSpread.
             Vector2 e = UnityEngine.Random.insideUnitCircle * (onTarget ? P(VoidlingReworkPlugin.CrushSpread) * 0.25f : P(VoidlingReworkPlugin.CrushMissSpread));
-            Vector3 ground = VoidlingReworkPlugin.Ground(baseP + new Vector3(e.x, 0f, e.y), c.A.groundY);
+            Vector3 ground = VoidlingReworkPlugin.Ground(baseP + new Vector3(e.x, 0f, e.y), c.arena.groundY);
 
             Vector3 fall = c.EyePos() + new Vector3(UnityEngine.Random.Range(-100f, 100f), UnityEngine.Random.Range(50f, 75f), UnityEngine.Random.Range(-100f, 100f));
             float travel = P(VoidlingReworkPlugin.CrushTravel);
@@ -126,7 +126,7 @@ namespace VoidlingRework
                 // With maxOff > 0 the offset is a random direction scaled to between minOff and
                 // maxOff, forming a ring around the feet. Otherwise it stays within 3 units.
                 Vector2 e = maxOff > 0f ? UnityEngine.Random.insideUnitCircle.normalized * UnityEngine.Random.Range(minOff, maxOff) : UnityEngine.Random.insideUnitCircle * 3f;
-                dest = VoidlingReworkPlugin.Ground(t.footPosition + new Vector3(e.x, 0f, e.y), c.A.groundY);
+                dest = VoidlingReworkPlugin.Ground(t.footPosition + new Vector3(e.x, 0f, e.y), c.arena.groundY);
             }
             else dest = c.RandomOnDonut(10f);
 
@@ -170,8 +170,8 @@ namespace VoidlingRework
 
         public static void MazeSet(Ctx c, Vector3 dir, float warn, float fire, float shift, int count, bool sounds)
         {
-            // Every lane is flattened to c.BeamY, not to c.A.groundY.
-            float groundY = c.BeamY; Vector3 cen = c.A.CenterAt(groundY); float rr = c.A.Rim;
+            // Every lane is flattened to c.BeamY, not to c.arena.groundY.
+            float groundY = c.BeamY; Vector3 cen = c.arena.CenterAt(groundY); float rr = c.arena.Rim;
             Vector3 tp = c.TargetFoot(); tp.y = groundY;
             // dir rotated 90 degrees in the horizontal plane; lanes are stepped along it.
             Vector3 side = new Vector3(-dir.z, 0f, dir.x);
@@ -198,7 +198,7 @@ namespace VoidlingRework
         {
             CharacterBody t = c.Target();
             if (!t || !prefab || !ProjectileManager.instance) return;
-            Vector3 cen = VoidlingReworkPlugin.Ground(t.footPosition, c.A.groundY);
+            Vector3 cen = VoidlingReworkPlugin.Ground(t.footPosition, c.arena.groundY);
             float off = P(VoidlingReworkPlugin.PizzaOffset);
             Vector3[] offs =
             {
@@ -234,7 +234,7 @@ namespace VoidlingRework
             // exists.
             GameObject pz = RotatingPizza();
             if (!pz || !ProjectileManager.instance) return;
-            Vector3 origin = VoidlingReworkPlugin.Ground(c.body.footPosition, c.A.groundY);
+            Vector3 origin = VoidlingReworkPlugin.Ground(c.body.footPosition, c.arena.groundY);
             lines = Mathf.Max(1, lines);
             float step = 360f / lines;
             float baseYaw = UnityEngine.Random.Range(0f, 360f);
@@ -280,7 +280,7 @@ namespace VoidlingRework
             // every time and none are tracked.
             for (int i = 0; i < n && current + i < n; i++)
             {
-                Vector3 at = VoidlingReworkPlugin.Ground(c.A.center + VoidlingReworkPlugin.Dir(baseYaw + i * 360f / n) * c.A.Mid, c.A.groundY);
+                Vector3 at = VoidlingReworkPlugin.Ground(c.arena.center + VoidlingReworkPlugin.Dir(baseYaw + i * 360f / n) * c.arena.Mid, c.arena.groundY);
                 Portal(at, 8f);
                 try
                 {
@@ -326,8 +326,8 @@ namespace VoidlingRework
         {
             // Half the ring width plus a margin. Inner 50, outer 150, margin 5 and multiplier 1
             // give radius 55.
-            float radius = ((c.A.outer - c.A.inner) * 0.5f + P(VoidlingReworkPlugin.CircleMargin)) * P(VoidlingReworkPlugin.CircleSizeMult);
-            Vector3 g = c.A.center + VoidlingReworkPlugin.Dir(ang) * c.A.Mid; g.y = c.A.groundY;
+            float radius = ((c.arena.outer - c.arena.inner) * 0.5f + P(VoidlingReworkPlugin.CircleMargin)) * P(VoidlingReworkPlugin.CircleSizeMult);
+            Vector3 g = c.arena.center + VoidlingReworkPlugin.Dir(ang) * c.arena.Mid; g.y = c.arena.groundY;
             Pillar(c, g, radius, P(VoidlingReworkPlugin.CircleWarn), P(VoidlingReworkPlugin.CirclePillarTime) * fireMult, sounds);
         }
 
@@ -336,14 +336,14 @@ namespace VoidlingRework
             Vector3 side = new Vector3(-d.z, 0f, d.x);
             // The beam is offset sideways by half the outer radius, so one half of the arena is
             // covered.
-            float outerW = c.A.outer, radius = outerW * 0.5f + 12f;
-            Vector3 cen = c.A.CenterAt(c.A.groundY), chord = cen + side * (outerW * 0.5f);
+            float outerW = c.arena.outer, radius = outerW * 0.5f + 12f;
+            Vector3 cen = c.arena.CenterAt(c.arena.groundY), chord = cen + side * (outerW * 0.5f);
             // Clipping against the rim widened by the beam radius lets the beam run past the edge.
             // If there is no intersection, a fixed segment of length 2 * (outer + radius) is used
             // instead.
-            if (!VoidlingReworkPlugin.Chord(cen, c.A.Rim + radius, chord, d, out Vector3 a, out Vector3 b))
+            if (!VoidlingReworkPlugin.Chord(cen, c.arena.Rim + radius, chord, d, out Vector3 a, out Vector3 b))
             { a = chord - d * (outerW + radius); b = chord + d * (outerW + radius); }
-            a.y = c.A.groundY; b.y = c.A.groundY;
+            a.y = c.arena.groundY; b.y = c.arena.groundY;
             Portal(a, 40f); Portal(b, 40f);
             StaticLaser(c, a, b, radius, warn, fire, sounds);
         }
@@ -355,11 +355,11 @@ namespace VoidlingRework
             // 2n lanes of pitch outer / n span -outer..outer. Width at least 0.6 pitch (1.2 pitch
             // in total) makes neighbours overlap with no gaps. With outer 100 and n 4, lanes sit
             // at -87.5..87.5 in steps of 25.
-            float w = c.A.outer, pitch = 2f * w / (2 * n), g = Mathf.Max(P(VoidlingReworkPlugin.GridWidth) * 0.5f, pitch * 0.6f) * P(VoidlingReworkPlugin.GridSizeMult), far = w + g + 10f;
+            float w = c.arena.outer, pitch = 2f * w / (2 * n), g = Mathf.Max(P(VoidlingReworkPlugin.GridWidth) * 0.5f, pitch * 0.6f) * P(VoidlingReworkPlugin.GridSizeMult), far = w + g + 10f;
             float total = perSweep * sweeps;
             float ang = rotating ? UnityEngine.Random.Range(0f, 360f) : 0f;
             float rot = rotating ? P(VoidlingReworkPlugin.GridRotate) * (UnityEngine.Random.value < 0.5f ? -1f : 1f) : 0f;
-            Vector3 cy = c.A.CenterAt(c.A.groundY);
+            Vector3 cy = c.arena.CenterAt(c.arena.groundY);
             bool first = true;
             for (int i = 0; i < 2 * n; i++)
             {
@@ -385,12 +385,12 @@ namespace VoidlingRework
         // n lasers wandering in the mid-arena band, each firing for the full duration.
         public static void Wander(Ctx c, int n, float warn, float fire, float radius)
         {
-            Vector3 center = c.A.CenterAt(c.A.groundY);
+            Vector3 center = c.arena.CenterAt(c.arena.groundY);
             for (int i = 0; i < n; i++)
             {
                 float g = UnityEngine.Random.Range(0f, 1000f);
                 // Band limits pull the path in by 30% of the beam radius from both ring edges.
-                Motion(c, 6, center, new Vector3(c.A.inner + radius * 0.3f, c.A.outer - radius * 0.3f, g),
+                Motion(c, 6, center, new Vector3(c.arena.inner + radius * 0.3f, c.arena.outer - radius * 0.3f, g),
                     radius, warn, fire, i == 0);
             }
         }
@@ -398,10 +398,10 @@ namespace VoidlingRework
         // n spiral lasers evenly spaced around center
         public static void Spiral(Ctx c, Vector3 center, int n, float a0, float sign, float warn, float dur)
         {
-            Vector3 away = c.A.center - center; away.y = 0;
+            Vector3 away = c.arena.center - center; away.y = 0;
             // Adding the centre's offset keeps beams reaching past the boundary when the spiral
             // starts off-centre.
-            float far = c.A.outer + away.magnitude + 10f; // land well past the boundary
+            float far = c.arena.outer + away.magnitude + 10f; // land well past the boundary
             float turns = P(VoidlingReworkPlugin.SpiralTurns) * 360f * sign;
             for (int k = 0; k < n; k++)
                 Motion(c, 2, center, new Vector3(far, a0 + k * 360f / n, turns), P(VoidlingReworkPlugin.SpiralRadius), warn, dur, k == 0, hideWarn: k != 0);
@@ -420,8 +420,8 @@ namespace VoidlingRework
 
             int n = Mathf.Max(1, (int)P(VoidlingReworkPlugin.GPizzaCount));
             float ang = UnityEngine.Random.Range(0f, 360f);
-            Vector3 cen = c.A.CenterAt(c.BeamY);
-            float rr = c.A.Rim;
+            Vector3 cen = c.arena.CenterAt(c.BeamY);
+            float rr = c.arena.Rim;
 
             int motion = reverse ? 8 : 3;
             int sweeps = 1;
@@ -445,7 +445,7 @@ namespace VoidlingRework
             for (int i = 0; i < 8; i++) sectors[i] = new List<CharacterBody>();
             foreach (CharacterBody e in live)
             {
-                Vector3 r = e.footPosition - c.A.center;
+                Vector3 r = e.footPosition - c.arena.center;
                 // Yaw is measured from +Z and mapped to 0..360. The clamp keeps a rounded 360 in
                 // sector 7.
                 float y = Mathf.Atan2(r.x, r.z) * Mathf.Rad2Deg; if (y < 0) y += 360f;
@@ -460,7 +460,7 @@ namespace VoidlingRework
             // The list is never empty here: live has entries, so the fullest sector has at least
             // one.
             avg /= list.Count;
-            return VoidlingReworkPlugin.Ground(avg, c.A.groundY);
+            return VoidlingReworkPlugin.Ground(avg, c.arena.groundY);
         }
     }
 }
