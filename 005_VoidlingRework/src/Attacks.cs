@@ -22,7 +22,7 @@ public class VLAttack : BaseState
 {
     public int kind;
     Atk atk;
-    Ctx C;
+    Ctx ctx;
     bool server;
     float duration = 1f;
     int count, count2, animCount;
@@ -53,10 +53,10 @@ public class VLAttack : BaseState
         if (IsCrush) PlayAnimation("Body", "SuckEnter", "Suck.playbackRate", P(VoidlingReworkPlugin.CrushCharge), 0f);
         if (IsRain) { PlayAnimation("Gesture", "ChargeMultiBeam", "MultiBeam.playbackRate", P(VoidlingReworkPlugin.RainCharge), 0f); Util.PlaySound("Play_voidRaid_snipe_chargeUp", gameObject); }
         if (IsPizza || atk == Atk.RandomPizza) Util.PlaySound("Play_moonBrother_blueWall_active_loop", gameObject);
-        // Clients stop here, so C stays unset on them; Begin and Tick must only run where server
+        // Clients stop here, so ctx stays unset on them; Begin and Tick must only run where server
         // is true.
         if (!server) return;
-        C = Ctx.For(characterBody);
+        ctx = Ctx.For(characterBody);
         // If Begin throws, the short duration ends the state almost at once instead of leaving the
         // boss stuck in it.
         try { Begin(); } catch (Exception e) { VoidlingReworkPlugin.Log.LogError($"Begin {atk}: {e}"); duration = 0.1f; }
@@ -110,7 +110,7 @@ public class VLAttack : BaseState
 
     void Begin()
     {
-        Arena arena = C.arena;
+        Arena arena = ctx.arena;
         switch (atk)
         {
             case Atk.LaserBurst:
@@ -139,7 +139,7 @@ public class VLAttack : BaseState
             {
                 float w = P(VoidlingReworkPlugin.MeteorWarn);
                 duration = w + 0.8f;
-                VLLib.GiantMeteorAt(C, VLLib.BestSector(C), P(VoidlingReworkPlugin.MeteorRadius), w, true);
+                VLLib.GiantMeteorAt(ctx, VLLib.BestSector(ctx), P(VoidlingReworkPlugin.MeteorRadius), w, true);
                 VoidlingReworkPlugin.FxTimer(arena.center, 0f, w, 2);
                 Util.PlaySound("Play_voidRaid_snipe_shoot", gameObject);
                 break;
@@ -147,8 +147,8 @@ public class VLAttack : BaseState
             case Atk.GiantMeteor2:
             {
                 float w = P(VoidlingReworkPlugin.MeteorWarn);
-                v0 = VLLib.BestSector(C);
-                VLLib.GiantMeteorAt(C, v0, P(VoidlingReworkPlugin.MeteorRadius), w, true);
+                v0 = VLLib.BestSector(ctx);
+                VLLib.GiantMeteorAt(ctx, v0, P(VoidlingReworkPlugin.MeteorRadius), w, true);
                 // a0 is when the mirrored second meteor is placed; with warn 4 and lead 1 that is
                 // 3s, and the attack lasts 3 + 4 + 0.8 = 7.8s.
                 duration = (a0 = Mathf.Max(0f, w - P(VoidlingReworkPlugin.Meteor2Lead))) + w + 0.8f;
@@ -194,7 +194,7 @@ public class VLAttack : BaseState
                 // From phase 3 on, Summon is replaced by the jailer summon. atk itself is changed,
                 // so the choices below follow it.
                 if (atk == Atk.Summon && ctrl && ctrl.phase >= 3) atk = Atk.SummonJailers;
-                VLLib.Summon(C, atk == Atk.Summon ? VoidlingReworkPlugin.SummonCard : VoidlingReworkPlugin.JailerCard, (int)P(atk == Atk.Summon ? VoidlingReworkPlugin.SummonCount : VoidlingReworkPlugin.JailerCount));
+                VLLib.Summon(ctx, atk == Atk.Summon ? VoidlingReworkPlugin.SummonCard : VoidlingReworkPlugin.JailerCard, (int)P(atk == Atk.Summon ? VoidlingReworkPlugin.SummonCount : VoidlingReworkPlugin.JailerCount));
                 duration = 2f;
                 break;
             }
@@ -203,16 +203,16 @@ public class VLAttack : BaseState
             {
                 Vector3 d = VoidlingReworkPlugin.Dir(UnityEngine.Random.Range(0f, 360f));
                 float w = P(VoidlingReworkPlugin.GLWarn), f = P(VoidlingReworkPlugin.GLFire);
-                VLLib.GiantLaser(C, d, w, f, true);
+                VLLib.GiantLaser(ctx, d, w, f, true);
                 // The second laser runs perpendicular to the first, rotated 90 degrees in the
                 // horizontal plane.
-                if (atk == Atk.GiantLaser2) VLLib.GiantLaser(C, new Vector3(-d.z, 0, d.x), w, f, false);
+                if (atk == Atk.GiantLaser2) VLLib.GiantLaser(ctx, new Vector3(-d.z, 0, d.x), w, f, false);
                 duration = w + f + 0.5f;
                 break;
             }
             case Atk.GiantLaserPizza:
             case Atk.GiantLaserPizza2:
-                VLLib.GiantPizza(C, atk == Atk.GiantLaserPizza2);
+                VLLib.GiantPizza(ctx, atk == Atk.GiantLaserPizza2);
                 duration = P(VoidlingReworkPlugin.GPizzaWarn) + (atk == Atk.GiantLaserPizza2 ? 2f * P(VoidlingReworkPlugin.GPizzaRotationTime) + 2f * Mathf.Max(0f, P(VoidlingReworkPlugin.GPizzaRamp)) : P(VoidlingReworkPlugin.GPizzaDuration)) + 0.5f;
                 break;
             case Atk.LaserGrid:
@@ -221,16 +221,16 @@ public class VLAttack : BaseState
                 float w = P(VoidlingReworkPlugin.GridWarn);
                 int sweeps = Mathf.Max(1, (int)P(VoidlingReworkPlugin.GridSweeps));
                 float dur = P(VoidlingReworkPlugin.GridDuration);
-                VLLib.Grid(C, atk == Atk.LaserGrid2, sweeps, w, dur);
+                VLLib.Grid(ctx, atk == Atk.LaserGrid2, sweeps, w, dur);
                 duration = w + dur * sweeps + 0.5f;
                 break;
             }
             case Atk.SafeZone:
             {
                 float r = P(VoidlingReworkPlugin.SafeRadius), ft = P(VoidlingReworkPlugin.SafeTime);
-                Vector3 c = C.RandomOnDonut(r * 0.5f);
+                Vector3 c = ctx.RandomOnDonut(r * 0.5f);
                 VoidlingReworkPlugin.FxTimer(c, r, ft);
-                if (C.hz) C.hz.AddOutsideBurst(ft, c, r, null);
+                if (ctx.hz) ctx.hz.AddOutsideBurst(ft, c, r, null);
                 duration = ft + 1f;
                 break;
             }
@@ -241,13 +241,13 @@ public class VLAttack : BaseState
             case Atk.NeedleBurst:
             {
                 float w = P(VoidlingReworkPlugin.NeedleWindup);
-                Vector3 eye = C.EyePos(), to = C.TargetFoot();
+                Vector3 eye = ctx.EyePos(), to = ctx.TargetFoot();
                 VoidlingReworkPlugin.FxLaser(0, eye + (to - eye).normalized * 400f, eye, 8f, w, 0.05f, true);
                 duration = w + P(VoidlingReworkPlugin.NeedleDuration) + 0.3f;
                 break;
             }
             case Atk.RandomLasers:
-                VLLib.Wander(C, (int)P(VoidlingReworkPlugin.RLCount), 1.5f, P(VoidlingReworkPlugin.RLDuration), P(VoidlingReworkPlugin.RLRadius));
+                VLLib.Wander(ctx, (int)P(VoidlingReworkPlugin.RLCount), 1.5f, P(VoidlingReworkPlugin.RLDuration), P(VoidlingReworkPlugin.RLRadius));
                 duration = 1.5f + P(VoidlingReworkPlugin.RLDuration) + 0.3f;
                 break;
             default:
@@ -258,7 +258,7 @@ public class VLAttack : BaseState
 
     void Tick(float t)
     {
-        Arena arena = C.arena;
+        Arena arena = ctx.arena;
         switch (atk)
         {
             case Atk.LaserBurst:
@@ -272,16 +272,16 @@ public class VLAttack : BaseState
                 while (count < shots && t >= count * per)
                 {
                     bool last = count == shots - 1;
-                    if (atk == Atk.LaserBurst) VLLib.LaserBurstShot(C, last, P(VoidlingReworkPlugin.LB1RadiusMult), 0f, 0f);
+                    if (atk == Atk.LaserBurst) VLLib.LaserBurstShot(ctx, last, P(VoidlingReworkPlugin.LB1RadiusMult), 0f, 0f);
                     else if (atk == Atk.LaserBurst3)
                     {
                         float off = P(VoidlingReworkPlugin.LB3FarOffset);
-                        VLLib.LaserBurstShot(C, last, P(VoidlingReworkPlugin.LB3RadiusMult), 0f, 0f);
+                        VLLib.LaserBurstShot(ctx, last, P(VoidlingReworkPlugin.LB3RadiusMult), 0f, 0f);
                         // The second burst of LaserBurst3 lands between 0.9 and 1.1 times the far
                         // offset.
-                        VLLib.LaserBurstShot(C, last, P(VoidlingReworkPlugin.LB3RadiusMult), off * 0.9f, off * 1.1f);
+                        VLLib.LaserBurstShot(ctx, last, P(VoidlingReworkPlugin.LB3RadiusMult), off * 0.9f, off * 1.1f);
                     }
-                    else VLLib.LaserBurstShot(C, last, P(VoidlingReworkPlugin.LB2RadiusMult), P(VoidlingReworkPlugin.LB2MinOff), P(VoidlingReworkPlugin.LB2MaxOff));
+                    else VLLib.LaserBurstShot(ctx, last, P(VoidlingReworkPlugin.LB2RadiusMult), P(VoidlingReworkPlugin.LB2MinOff), P(VoidlingReworkPlugin.LB2MaxOff));
                     count++;
                 }
                 break;
@@ -297,7 +297,7 @@ public class VLAttack : BaseState
                 float tw = P(VoidlingReworkPlugin.CrushDuration) * mult;
                 // Meteors are spread evenly over tw once the charge is over; meteor k falls at ch
                 // + k*tw/n.
-                while (count < n && t >= ch + count * (tw / n)) { VLLib.CrushMeteor(C); count++; }
+                while (count < n && t >= ch + count * (tw / n)) { VLLib.CrushMeteor(ctx); count++; }
                 break;
             }
             case Atk.PortalBeams:
@@ -311,7 +311,7 @@ public class VLAttack : BaseState
                 while (count < n && t >= ch + count / rr)
                 {
                     int portals = atk == Atk.PortalBeams3 ? 4 : atk == Atk.PortalBeams2 ? 2 : 1;
-                    for (int p = 0; p < portals; p++) VLLib.RainShot(C, p);
+                    for (int p = 0; p < portals; p++) VLLib.RainShot(ctx, p);
                     count++;
                 }
                 break;
@@ -323,7 +323,7 @@ public class VLAttack : BaseState
                 float w = MazeWarnFor, f = P(VoidlingReworkPlugin.MazeFire);
                 int n = Mathf.Max(1, (int)P(VoidlingReworkPlugin.MazeWaves));
                 // Wave k starts at k*(warn+fire), and each wave gets its own random direction.
-                while (count < n && t >= count * (w + f)) { VLLib.MazeSet(C, VoidlingReworkPlugin.Dir(UnityEngine.Random.Range(0f, 360f)), w, f, 0f, 3, true); count++; }
+                while (count < n && t >= count * (w + f)) { VLLib.MazeSet(ctx, VoidlingReworkPlugin.Dir(UnityEngine.Random.Range(0f, 360f)), w, f, 0f, 3, true); count++; }
                 break;
             }
             case Atk.GiantMeteor2:
@@ -334,7 +334,7 @@ public class VLAttack : BaseState
                     // Flattening the offset and subtracting it from the centre mirrors the first
                     // meteor through the arena centre.
                     Vector3 off = v0 - arena.center; off.y = 0;
-                    VLLib.GiantMeteorAt(C, VoidlingReworkPlugin.Ground(arena.center - off, arena.groundY), P(VoidlingReworkPlugin.MeteorRadius), P(VoidlingReworkPlugin.MeteorWarn), true);
+                    VLLib.GiantMeteorAt(ctx, VoidlingReworkPlugin.Ground(arena.center - off, arena.groundY), P(VoidlingReworkPlugin.MeteorRadius), P(VoidlingReworkPlugin.MeteorWarn), true);
                 }
                 break;
             case Atk.QuadMeteors:
@@ -350,7 +350,7 @@ public class VLAttack : BaseState
                     // than the meteor.
                     float dist = UnityEngine.Random.Range(arena.inner + r * 0.5f, Mathf.Max(arena.inner + r * 0.5f + 1f, arena.outer - r * 0.5f));
                     // Four meteors are placed 90 degrees apart at the same distance.
-                    for (int i = 0; i < 4; i++) VLLib.GiantMeteorAt(C, VoidlingReworkPlugin.Ground(arena.center + VoidlingReworkPlugin.Dir(yaw + i * 90f) * dist, arena.groundY), r, w, false);
+                    for (int i = 0; i < 4; i++) VLLib.GiantMeteorAt(ctx, VoidlingReworkPlugin.Ground(arena.center + VoidlingReworkPlugin.Dir(yaw + i * 90f) * dist, arena.groundY), r, w, false);
                     count++;
                 }
                 break;
@@ -367,7 +367,7 @@ public class VLAttack : BaseState
                 while (count < total && t >= count * lap / perRing)
                 {
                     for (int r = 0; r < rings; r++)
-                        VLLib.CirclePillar(C, a0 + r * 360f / rings + sign * 360f * count / perRing, 1f, r == 0);
+                        VLLib.CirclePillar(ctx, a0 + r * 360f / rings + sign * 360f * count / perRing, 1f, r == 0);
                     count++;
                 }
                 break;
@@ -382,7 +382,7 @@ public class VLAttack : BaseState
                 while (count < sets && t >= count * dlay)
                 {
                     // Sets alternate their turning direction.
-                    VLLib.Spiral(C, v0, n, a0, count % 2 != 0 ? -sign : sign, P(VoidlingReworkPlugin.SpiralWarn), P(VoidlingReworkPlugin.SpiralDuration));
+                    VLLib.Spiral(ctx, v0, n, a0, count % 2 != 0 ? -sign : sign, P(VoidlingReworkPlugin.SpiralWarn), P(VoidlingReworkPlugin.SpiralDuration));
                     count++;
                 }
                 break;
@@ -398,7 +398,7 @@ public class VLAttack : BaseState
                 {
                     // Only the first variant uses the static prefab; the later ones rotate.
                     GameObject pref = atk == Atk.Pizza ? VoidlingReworkPlugin.UltStatic : VLLib.RotatingPizza();
-                    VLLib.PizzaBurst(C, pref, (int)P(atk == Atk.Pizza3 ? VoidlingReworkPlugin.Pizza3Lines : VoidlingReworkPlugin.PizzaLines), (int)P(VoidlingReworkPlugin.PizzaCenters));
+                    VLLib.PizzaBurst(ctx, pref, (int)P(atk == Atk.Pizza3 ? VoidlingReworkPlugin.Pizza3Lines : VoidlingReworkPlugin.PizzaLines), (int)P(VoidlingReworkPlugin.PizzaCenters));
                     count++;
                 }
                 break;
@@ -409,7 +409,7 @@ public class VLAttack : BaseState
                 // Fires the same total number of lines as bursts*centers*lines, one at a time and
                 // evenly spread over the duration.
                 int n = Mathf.Max(1, (int)(P(VoidlingReworkPlugin.PizzaBursts) * P(VoidlingReworkPlugin.PizzaCenters) * P(VoidlingReworkPlugin.PizzaLines)));
-                while (count < n && t >= count * (dur / n)) { VLLib.RandomPizzaLine(C); count++; }
+                while (count < n && t >= count * (dur / n)) { VLLib.RandomPizzaLine(ctx); count++; }
                 break;
             }
             case Atk.NeedleBurst:
@@ -428,9 +428,9 @@ public class VLAttack : BaseState
     {
         if (VoidlingReworkPlugin.NeedlePrefab && ProjectileManager.instance)
         {
-            Vector3 eye = C.EyePos();
-            CharacterBody target = C.Target();
-            Vector3 aim = target ? (target.corePosition - eye).normalized : C.Forward();
+            Vector3 eye = ctx.EyePos();
+            CharacterBody target = ctx.Target();
+            Vector3 aim = target ? (target.corePosition - eye).normalized : ctx.Forward();
             float spread = P(VoidlingReworkPlugin.NeedleSpread);
             aim = Quaternion.Euler(UnityEngine.Random.Range(-spread, spread), UnityEngine.Random.Range(-spread, spread), 0f) * aim;
             ProjectileManager.instance.FireProjectile(VoidlingReworkPlugin.NeedlePrefab, eye, Util.QuaternionSafeLookRotation(aim), gameObject, damageStat * 1f, 0f, false);
@@ -444,9 +444,9 @@ public class VLAttack : BaseState
     {
         if (VoidlingReworkPlugin.SingularityPrefab && ProjectileManager.instance)
         {
-            CharacterBody target = C.Target();
-            Vector3 eye = C.EyePos();
-            Vector3 dir = target ? (target.corePosition - eye).normalized : C.Forward();
+            CharacterBody target = ctx.Target();
+            Vector3 eye = ctx.EyePos();
+            Vector3 dir = target ? (target.corePosition - eye).normalized : ctx.Forward();
             // Spawned 20 units in front of the eye along the aim, homing on the target when there
             // is one.
             ProjectileManager.instance.FireProjectile(new FireProjectileInfo { projectilePrefab = VoidlingReworkPlugin.SingularityPrefab, position = eye + dir * 20f, rotation = Util.QuaternionSafeLookRotation(dir), owner = gameObject, damage = damageStat * 1f, force = 0f, crit = false, target = target ? target.gameObject : null });
