@@ -84,13 +84,12 @@ namespace VoidlingRework
             VoidlingReworkPlugin.FxSphere(dest, rr, warn, true);
             VoidlingReworkPlugin.FxLaser(0, dest, o, 2f, warn, 0.15f, false, true, 1, false, 0f);
 
-            Vector3 oo = o, tt = dest;
             // The tracer and explosion are queued with the hazard. Without c.hz only the portal,
             // sphere and warning laser appear.
             if (c.hz) c.hz.AddBurst(warn, dest, rr, delegate
             {
-                VoidlingReworkPlugin.FxTracer(oo, tt);
-                VoidlingReworkPlugin.FxVanilla(VoidlingReworkPlugin.RainExplosion, tt, rr);
+                VoidlingReworkPlugin.FxTracer(o, dest);
+                VoidlingReworkPlugin.FxVanilla(VoidlingReworkPlugin.RainExplosion, dest, rr);
             });
         }
 
@@ -137,7 +136,6 @@ namespace VoidlingRework
             VoidlingReworkPlugin.FxSphere(dest, rr, warn, false);
             VoidlingReworkPlugin.FxLaser(0, dest, from, finale ? 6f : 3f, warn, 0.05f, false, false, 1, false, 0f);
 
-            Vector3 oo = from, tt = dest;
             // Owner and damage are captured now, so the puddle uses the body's damage from
             // telegraph time, not from impact time.
             GameObject owner = c.go;
@@ -150,8 +148,8 @@ namespace VoidlingRework
             {
                 GameObject tracer = (finale && VoidlingReworkPlugin.TracerBig) ? VoidlingReworkPlugin.TracerBig : VoidlingReworkPlugin.TracerEffect;
                 // Effect failures are swallowed so the explosion and puddle still run.
-                if (tracer) { try { EffectManager.SpawnEffect(tracer, new EffectData { origin = tt, start = oo }, true); } catch { } }
-                VoidlingReworkPlugin.FxVanilla(VoidlingReworkPlugin.RainExplosion, tt, rr);
+                if (tracer) { try { EffectManager.SpawnEffect(tracer, new EffectData { origin = dest, start = from }, true); } catch { } }
+                VoidlingReworkPlugin.FxVanilla(VoidlingReworkPlugin.RainExplosion, dest, rr);
 
                 if (VoidlingReworkPlugin.MultiBeamMuzzle && owner) { try { EffectManager.SimpleMuzzleFlash(VoidlingReworkPlugin.MultiBeamMuzzle, owner, "EyeProjectileCenter", true); } catch { } }
 
@@ -160,7 +158,7 @@ namespace VoidlingRework
                     try
                     {
                         // The puddle spawns one unit above the impact with at least 1 damage.
-                        ProjectileManager.instance.FireProjectile(VoidlingReworkPlugin.PuddlePrefab, tt + Vector3.up,
+                        ProjectileManager.instance.FireProjectile(VoidlingReworkPlugin.PuddlePrefab, dest + Vector3.up,
                             Quaternion.identity, owner, Mathf.Max(1f, dmg), 0f, false, DamageColorIndex.Default, null);
                     }
                     catch { }
