@@ -67,8 +67,7 @@ namespace BossDefenseStrip
             // Barrier and shield are changed only on the server, whose values are then synced to
             // clients.
             if (newState == null || !NetworkServer.active) return;
-            var t = newState.GetType();
-            var fn = t.FullName;
+            var fn = newState.GetType().FullName;
 
             // Providence encounter detection
             if (fn.StartsWith("EntityStates.Missions.ProvidenceBossEncounter.", System.StringComparison.Ordinal))
@@ -110,9 +109,9 @@ namespace BossDefenseStrip
             }
         }
 
-        private static void Strip(CharacterBody b, bool barrier, bool shield)
+        private static void Strip(CharacterBody body, bool barrier, bool shield)
         {
-            var hc = b ? b.healthComponent : null;
+            var hc = body ? body.healthComponent : null;
             if (!hc || !hc.alive) return;
             // Writes only when there is something to remove.
             if (barrier && hc.barrier > 0f) hc.Networkbarrier = 0f;
@@ -124,11 +123,11 @@ namespace BossDefenseStrip
             foreach (var body in CharacterBody.readOnlyInstancesList)
             {
                 if (!body || !body.healthComponent || !body.healthComponent.alive) continue;
-                var n = BodyCatalog.GetBodyName(body.bodyIndex);
+                var name = BodyCatalog.GetBodyName(body.bodyIndex);
                 // Only the boss body counts; names containing Shadow or Mine are skipped.
-                if (n != null && n.StartsWith("Providence", System.StringComparison.Ordinal)
-                    && n.IndexOf("Shadow", System.StringComparison.Ordinal) < 0
-                    && n.IndexOf("Mine", System.StringComparison.Ordinal) < 0)
+                if (name != null && name.StartsWith("Providence", System.StringComparison.Ordinal)
+                    && name.IndexOf("Shadow", System.StringComparison.Ordinal) < 0
+                    && name.IndexOf("Mine", System.StringComparison.Ordinal) < 0)
                     return true;
             }
             return false;
@@ -144,13 +143,13 @@ namespace BossDefenseStrip
                 !__instance.teamComponent || __instance.teamComponent.teamIndex != TeamIndex.Player) return;
             try
             {
-                // With no getter, succ stays 1 and no increase is ever seen.
-                float succ = cursePenaltyGetter != null ? (float)cursePenaltyGetter.Invoke(__instance, null) : 1f;
+                // With no getter, curse stays 1 and no increase is ever seen.
+                float curse = cursePenaltyGetter != null ? (float)cursePenaltyGetter.Invoke(__instance, null) : 1f;
                 // A body's first reading is only stored, never acted on.
                 bool had = lastCurse.TryGetValue(__instance, out var prev);
-                lastCurse[__instance] = succ;
+                lastCurse[__instance] = curse;
                 // only react to increases (losses)
-                if (!had || succ <= prev + 0.0001f) return;
+                if (!had || curse <= prev + 0.0001f) return;
                 // only in Echo fight
                 if (!providenceFight && !ProvidenceAlive()) return;
 
@@ -163,10 +162,10 @@ namespace BossDefenseStrip
         /// <summary>
         /// Strip re-checks the body, since it may be gone or dead by the next frame.
         /// </summary>
-        private static IEnumerator StripNextFrame(CharacterBody b)
+        private static IEnumerator StripNextFrame(CharacterBody body)
         {
             yield return null;
-            Strip(b, EchoBarrier.Value, EchoShield.Value);
+            Strip(body, EchoBarrier.Value, EchoShield.Value);
         }
     }
 }
