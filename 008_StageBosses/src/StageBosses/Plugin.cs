@@ -116,7 +116,7 @@ namespace StageBosses
             r.dropsEnabled = dropDesc == null ? null : Config.Bind(section, "GuaranteeDrops", true, dropDesc);
             // The card loads asynchronously, so card stays null until loading completes. Until
             // then the boss override is skipped.
-            if (cardPath != null) Addressables.LoadAssetAsync<CharacterSpawnCard>(cardPath).Completed += hnd => r.card = hnd.Result;
+            if (cardPath != null) Addressables.LoadAssetAsync<CharacterSpawnCard>(cardPath).Completed += handle => r.card = handle.Result;
             rules.Add(r);
         }
 
@@ -298,17 +298,17 @@ namespace StageBosses
             return Math.Max(1, PlayerCharacterMasterController.instances.Count);
         }
 
-        static bool ScaleByPlayers(BossGroup g)
+        static bool ScaleByPlayers(BossGroup group)
         {
-            try { FieldInfo fi = AccessTools.Field(typeof(BossGroup), "scaleRewardsByPlayerCount"); if (fi != null) return (bool)fi.GetValue(g); }
+            try { FieldInfo fi = AccessTools.Field(typeof(BossGroup), "scaleRewardsByPlayerCount"); if (fi != null) return (bool)fi.GetValue(group); }
             catch { }
             // Defaults to per-player scaling when the field can't be read.
             return true;
         }
 
-        static Transform DropPosition(BossGroup g)
+        static Transform DropPosition(BossGroup group)
         {
-            try { FieldInfo fi = AccessTools.Field(typeof(BossGroup), "dropPosition"); if (fi != null) return fi.GetValue(g) as Transform; }
+            try { FieldInfo fi = AccessTools.Field(typeof(BossGroup), "dropPosition"); if (fi != null) return fi.GetValue(group) as Transform; }
             catch { }
             return null;
         }
@@ -398,8 +398,8 @@ namespace StageBosses
                 BossGroup group = null;
                 try
                 {
-                    MethodInfo fb = AccessTools.Method(typeof(BossGroup), "FindBossGroup");
-                    if (fb != null) group = fb.Invoke(null, new object[] { body }) as BossGroup;
+                    MethodInfo findBossGroup = AccessTools.Method(typeof(BossGroup), "FindBossGroup");
+                    if (findBossGroup != null) group = findBossGroup.Invoke(null, new object[] { body }) as BossGroup;
                 }
                 catch (Exception e) { Log.LogError(e); yield break; }
                 if (group)
