@@ -384,7 +384,7 @@ namespace StageBosses
         {
             if (!NetworkServer.active || !body) return;
             // Only the sanctum scavenger bodies start group tracking.
-            if ((BodyCatalog.GetBodyName(body.bodyIndex) as string) is string name && sanctumScavs.Contains(name))
+            if (BodyCatalog.GetBodyName(body.bodyIndex) is string name && sanctumScavs.Contains(name))
                 StartCoroutine(MarkSanctumGroup(body));
         }
         System.Collections.IEnumerator MarkSanctumGroup(CharacterBody body)
