@@ -62,8 +62,8 @@ namespace BossSuperArmor
         private static string[] JoinNames(string[] a, string[] b)
         {
             string[] result = new string[a.Length + b.Length];
-            a.CopyTo((Array)result, 0);
-            b.CopyTo((Array)result, a.Length);
+            a.CopyTo(result, 0);
+            b.CopyTo(result, a.Length);
             return result;
         }
 

@@ -463,7 +463,7 @@ namespace BossSuperArmor {
                 // Soft cap: filter the hit against HP (main layer) or the weak points' combined HP.
                 if (SoftCap.Value && (!wpBody || WeakPointSoftCap.Value) && damageInfo.damage > 0f) {
                         float mitigated = 1f;
-                        if (((int)damageInfo.damageType.damageType & (int)DamageType.BypassArmor) == 0) {
+                        if ((damageInfo.damageType.damageType & DamageType.BypassArmor) == 0) {
                             float a = b.armor + __instance.adaptiveArmorValue;
                             // Armor's multiplier on incoming damage. 100 armor gives 100 / 200 =
                             // 0.5, and -50 armor gives 2 - 100 / 150 ≈ 1.33. Hits that bypass
