@@ -120,7 +120,7 @@ namespace BossSuperArmor {
         private static readonly Dictionary<string, ConfigEntry<bool>> nameToToggle = new Dictionary<string, ConfigEntry<bool>>(StringComparer.OrdinalIgnoreCase);
         private static readonly Dictionary<BodyIndex, ConfigEntry<bool>> idx = new Dictionary<BodyIndex, ConfigEntry<bool>>();
         private static readonly HashSet<BodyIndex> checkedIdx = new HashSet<BodyIndex>();
-        private static BodyIndex halcyoniteIndex = (BodyIndex)(-1);
+        private static BodyIndex halcyoniteIndex = BodyIndex.None;
         private static bool halcyoniteResolved = false;
         internal static bool IsHalcyonite(CharacterBody b) {
             // Resolved once the body catalog is filled; a call before that retries later. If the
@@ -129,7 +129,7 @@ namespace BossSuperArmor {
                 halcyoniteResolved = true;
                 halcyoniteIndex = BodyCatalog.FindBodyIndex(BossSuperArmorPlugin.HalcyoniteBodies[0]);
             }
-            return b && (int)halcyoniteIndex != -1 && b.bodyIndex == halcyoniteIndex;
+            return b && halcyoniteIndex != BodyIndex.None && b.bodyIndex == halcyoniteIndex;
         }
         // A Halcyonite whose master was spawned by a Halcyon Shrine's director.
         internal static bool IsShrineHalcyonite(CharacterBody b) {
@@ -196,7 +196,7 @@ namespace BossSuperArmor {
         // VoidlingRework's add marker buff, used to tell its own spawns apart from Halcyon Shrine Halcyonites.
         internal static bool IsVoidlingAdd(CharacterBody b) {
             ResolveMarkers();
-            return b && (int)addMarker != -1 && b.HasBuff(addMarker);
+            return b && addMarker != BuffIndex.None && b.HasBuff(addMarker);
         }
         // VoidlingRework stages 20 to 21, 23 and 30 to 32 count a third of the bar as one part;
         // every other stage counts the whole bar.
@@ -211,7 +211,7 @@ namespace BossSuperArmor {
         // The VoidlingRework stage is the count of its stage buff.
         internal static int VoidlingStage(CharacterBody b) {
             ResolveMarkers();
-            if (!b || (int)stageMarker == -1) return 0;
+            if (!b || stageMarker == BuffIndex.None) return 0;
             return b.GetBuffCount(stageMarker);
         }
         private static void ResolveMarkers() {
@@ -291,7 +291,7 @@ namespace BossSuperArmor {
 
         // ---- applies ------------------------------------------------------
         internal static bool Applies(CharacterBody b) {
-            if (!b || (int)b.bodyIndex == -1) return false;
+            if (!b || b.bodyIndex == BodyIndex.None) return false;
             // Ordinary Halcyonites are excluded before anything else. VoidlingRework adds follow
             // their own toggle whatever their body's entry says.
             if (IsOrdinaryHalcyonite(b)) return false;
@@ -393,7 +393,7 @@ namespace BossSuperArmor {
         }
 
         private static bool markersResolved = false;
-        private static BuffIndex addMarker = (BuffIndex)(-1), stageMarker = (BuffIndex)(-1);
+        private static BuffIndex addMarker = BuffIndex.None, stageMarker = BuffIndex.None;
         private static void RecalcPostfix(CharacterBody __instance) {
             // Runs after the game has set the body's armor, so the pool's total isn't overwritten.
             if (__instance && NetworkServer.active && WeakPointAdaptive.Value && weakPointIdx.Contains(__instance.bodyIndex)) { WeakPointArmorPool p = PoolFor(__instance); if (p && p.Total > 0f) __instance.armor += p.Total; }  // after the game has set the body's armor
