@@ -108,17 +108,17 @@ namespace BossSuperArmor {
             foreach (var g in groups) {
                 string shown = g.Key == "Halcyonite" ? "the Halcyonites a Halcyon Shrine spawns (not normal ones)" :
                                g.Key == "Voidling Adds" ? "the Voidtouched Halcyon Knights and Alloy Hunters of VoidlingRework's phases 4 and 10" : g.Key;
-                ConfigEntry<bool> e = cfg.Bind("Bosses", g.Key.Replace(" ", ""), true,
+                ConfigEntry<bool> toggle = cfg.Bind("Bosses", g.Key.Replace(" ", ""), true,
                     "Give " + shown + " the adaptive armor and the soft damage cap (False Son has Stormbound False Son's own).");
-                if (g.Key == "Voidling Adds") VoidlingAddsToggle = e;
+                if (g.Key == "Voidling Adds") VoidlingAddsToggle = toggle;
                 // Several body names can share one toggle, and lookups ignore case. Config keys
                 // drop the spaces of the group name.
-                foreach (string n in g.Value) nameToToggle[n] = e;
+                foreach (string n in g.Value) nameToToggle[n] = toggle;
             }
         }
 
         private static readonly Dictionary<string, ConfigEntry<bool>> nameToToggle = new Dictionary<string, ConfigEntry<bool>>(StringComparer.OrdinalIgnoreCase);
-        private static readonly Dictionary<BodyIndex, ConfigEntry<bool>> idx = new Dictionary<BodyIndex, ConfigEntry<bool>>();
+        private static readonly Dictionary<BodyIndex, ConfigEntry<bool>> indexToToggle = new Dictionary<BodyIndex, ConfigEntry<bool>>();
         private static readonly HashSet<BodyIndex> checkedIdx = new HashSet<BodyIndex>();
         private static BodyIndex halcyoniteIndex = BodyIndex.None;
         private static bool halcyoniteResolved = false;
@@ -298,14 +298,14 @@ namespace BossSuperArmor {
             if (IsVoidlingAdd(b)) return (VoidlingAddsToggle == null || VoidlingAddsToggle.Value) && (!b.teamComponent || b.teamComponent.teamIndex != TeamIndex.Player);
             // Toggles are cached per body index. checkedIdx stops repeated name lookups for bodies
             // in no group.
-            if (!idx.TryGetValue(b.bodyIndex, out ConfigEntry<bool> e)) {
+            if (!indexToToggle.TryGetValue(b.bodyIndex, out ConfigEntry<bool> toggle)) {
                 if (checkedIdx.Contains(b.bodyIndex)) return false;
                 checkedIdx.Add(b.bodyIndex);
                 string n = BodyCatalog.GetBodyName(b.bodyIndex);
-                if (n == null || !nameToToggle.TryGetValue(n, out e)) return false;
-                idx[b.bodyIndex] = e;
+                if (n == null || !nameToToggle.TryGetValue(n, out toggle)) return false;
+                indexToToggle[b.bodyIndex] = toggle;
             }
-            return e.Value && (!b.teamComponent || b.teamComponent.teamIndex != TeamIndex.Player);
+            return toggle.Value && (!b.teamComponent || b.teamComponent.teamIndex != TeamIndex.Player);
         }
 
         // ---- Shared Suffering fix -----------------------------------------
