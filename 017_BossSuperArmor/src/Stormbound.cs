@@ -202,10 +202,10 @@ namespace BossSuperArmor {
         // every other stage counts the whole bar.
         internal static float PartHealth(HealthComponent hc) {
             float thirdOrWhole = hc.fullCombinedHealth;
-            int s = VoidlingStage(hc.body);
+            int stage = VoidlingStage(hc.body);
             // Example: 90000 combined HP on stage 21 counts as a 30000 part. Max(1) keeps Postfix
             // from dividing by zero.
-            if ((s >= 20 && s <= 21) || s == 23 || (s >= 30 && s <= 32)) return Mathf.Max(1f, thirdOrWhole / 3f);
+            if ((stage >= 20 && stage <= 21) || stage == 23 || (stage >= 30 && stage <= 32)) return Mathf.Max(1f, thirdOrWhole / 3f);
             return Mathf.Max(1f, thirdOrWhole);
         }
         // The VoidlingRework stage is the count of its stage buff.
@@ -266,8 +266,8 @@ namespace BossSuperArmor {
             m = b.master.gameObject.AddComponent<AnimaP2>();
             // Example: multiplier 8 gives 70 stacks. RoundToInt rounds halves to even, so 1.25
             // gives 2. A multiplier of 1 or below gives none.
-            int k = Mathf.RoundToInt((AnimaP2HpMult.Value - 1f) * 10f);
-            if (k > 0) b.inventory.GiveItem(RoR2Content.Items.BoostHp, k);
+            int stacks = Mathf.RoundToInt((AnimaP2HpMult.Value - 1f) * 10f);
+            if (stacks > 0) b.inventory.GiveItem(RoR2Content.Items.BoostHp, stacks);
             BossSuperArmorPlugin.Log.LogInfo("Anima Harvester phase 2: HP x" + AnimaP2HpMult.Value + " on " + BodyCatalog.GetBodyName(b.bodyIndex));
             // The healing lock starts a second later.
             if (BossSuperArmorPlugin.Instance) BossSuperArmorPlugin.Instance.StartCoroutine(LockHealing(b, m));
@@ -340,12 +340,12 @@ namespace BossSuperArmor {
             // The marker makes this run once per body until Restore removes it. It records how
             // many stacks were taken.
             if (!b || b.GetComponent<AdaptiveStripped>()) return;
-            AdaptiveStripped n = b.gameObject.AddComponent<AdaptiveStripped>();
+            AdaptiveStripped marker = b.gameObject.AddComponent<AdaptiveStripped>();
             if (b.inventory && RoR2Content.Items.AdaptiveArmor) {
                 int c = b.inventory.GetItemCountPermanent(RoR2Content.Items.AdaptiveArmor);
                 if (c > 0) {
                     b.inventory.RemoveItemPermanent(RoR2Content.Items.AdaptiveArmor, c);
-                    n.removedItems = c;
+                    marker.removedItems = c;
                 }
             }
             if (b.healthComponent) b.healthComponent.adaptiveArmorValue = 0f;
@@ -369,11 +369,11 @@ namespace BossSuperArmor {
             try {   // Echo of Providence: extra HP on every phase body, once per master.
                     if (NetworkServer.active && b && b.master && b.inventory && Array.IndexOf(EchoHpBodies, BodyCatalog.GetBodyName(b.bodyIndex)) >= 0 && (!b.teamComponent || b.teamComponent.teamIndex != TeamIndex.Player)
                         && !b.master.GetComponent<EchoHpGiven>()) {
-                        int k = Mathf.RoundToInt((EchoHpMult.Value - 1f) * 10f);
+                        int stacks = Mathf.RoundToInt((EchoHpMult.Value - 1f) * 10f);
                         // The marker is set only when stacks are given, so HP is added once per
                         // master. A later phase body of the same master gets none. Example:
                         // multiplier 8 gives 70 stacks.
-                        if (k > 0) { b.master.gameObject.AddComponent<EchoHpGiven>(); b.inventory.GiveItem(RoR2Content.Items.BoostHp, k); BossSuperArmorPlugin.Log.LogInfo("Echo of Providence HP x" + EchoHpMult.Value + " for " + BodyCatalog.GetBodyName(b.bodyIndex)); }
+                        if (stacks > 0) { b.master.gameObject.AddComponent<EchoHpGiven>(); b.inventory.GiveItem(RoR2Content.Items.BoostHp, stacks); BossSuperArmorPlugin.Log.LogInfo("Echo of Providence HP x" + EchoHpMult.Value + " for " + BodyCatalog.GetBodyName(b.bodyIndex)); }
                     }
             } catch (Exception e) { BossSuperArmorPlugin.Log.LogWarning("Echo HP: " + e.Message); }
             SetupAdaptive(b);
@@ -464,11 +464,11 @@ namespace BossSuperArmor {
                 if (SoftCap.Value && (!wpBody || WeakPointSoftCap.Value) && damageInfo.damage > 0f) {
                         float mitigated = 1f;
                         if ((damageInfo.damageType.damageType & DamageType.BypassArmor) == 0) {
-                            float a = b.armor + __instance.adaptiveArmorValue;
+                            float armor = b.armor + __instance.adaptiveArmorValue;
                             // Armor's multiplier on incoming damage. 100 armor gives 100 / 200 =
                             // 0.5, and -50 armor gives 2 - 100 / 150 ≈ 1.33. Hits that bypass
                             // armor keep 1.
-                            mitigated = a >= 0f ? 100f / (100f + a) : 2f - 100f / (100f - a);
+                            mitigated = armor >= 0f ? 100f / (100f + armor) : 2f - 100f / (100f - armor);
                         }
                         float eff = damageInfo.damage * mitigated;
                         // A CapPercent of 0 or below gives a cap of 0, which turns the soft cap
@@ -490,9 +490,9 @@ namespace BossSuperArmor {
             if (__state.hp < 0f || !__instance) return;
             try {
                 float lost = __state.hp - (__instance.health + __instance.shield + __instance.barrier);
-                CharacterBody wpBody = __instance.body;
-                if (!Applies(wpBody)) {   // weak point: count the hit for the core's shared pool
-                    WeakPointArmorPool wpp = lost > 0f ? PoolFor(wpBody) : null;
+                CharacterBody body = __instance.body;
+                if (!Applies(body)) {   // weak point: count the hit for the core's shared pool
+                    WeakPointArmorPool wpp = lost > 0f ? PoolFor(body) : null;
                     // The pool gains the percent of the group's combined HP lost. Example: four
                     // weak points of 1000 each, and a 200 hit adds 5.
                     if (wpp && WeakPointAdaptive.Value) { float hp = wpp.GroupMaxHealth(__instance); if (hp > 0f) wpp.Add(lost / hp * 100f); }
@@ -501,15 +501,15 @@ namespace BossSuperArmor {
                 if (!AdaptiveEnabled.Value || !__instance.body.inventory || !RoR2Content.Items.AdaptiveArmor || __instance.fullCombinedHealth <= 0f || __instance.body.GetComponent<AdaptiveStripped>()) return;
                 int stacks = __instance.body.inventory.GetItemCountEffective(RoR2Content.Items.AdaptiveArmor);
                 if (stacks <= 0) return;
-                float val = __instance.adaptiveArmorValue;
+                float armor = __instance.adaptiveArmorValue;
                 // Rebuilt from the pre-hit value, so the game's own gain for this hit is replaced;
                 // Max keeps any larger value the game set. Example: part HP 10000, 200 lost (2%),
                 // 2 stacks adds 2 x 30 x 2 = 120 armor.
-                if (lost > 0f) val = Mathf.Max(val, __state.adaptive + lost / PartHealth(__instance) * 100f * 30f * stacks);
+                if (lost > 0f) armor = Mathf.Max(armor, __state.adaptive + lost / PartHealth(__instance) * 100f * 30f * stacks);
                 // This also clamps a value the game raised on its own. A negative cap setting acts
                 // as 0.
-                val = Mathf.Min(val, Mathf.Max(0f, AdaptiveCap.Value));
-                if (val != __instance.adaptiveArmorValue) __instance.adaptiveArmorValue = val;
+                armor = Mathf.Min(armor, Mathf.Max(0f, AdaptiveCap.Value));
+                if (armor != __instance.adaptiveArmorValue) __instance.adaptiveArmorValue = armor;
             } catch { }
         }
     }
