@@ -232,8 +232,7 @@ namespace BossSuperArmor {
         // Watches every state change by the entered type's full name.
         private static void PhasePostfix(EntityState newState) {
             if (newState == null || !NetworkServer.active) return;
-            string s = newState.GetType().FullName;
-            switch (s) {
+            switch (newState.GetType().FullName) {
                 case "EntityStates.Missions.ChampRush.ReaperSpawnSecondPhase":
                 case "EntityStates.Missions.ChampRush.ReaperFightSecondPhase":
                 case "EntityStates.ChampRushReaper.PhaseTransitionSpawnState":
